@@ -1,0 +1,22 @@
+using System.Text.Json;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Calrorel.AssetCommon.Assets.Utilities;
+using Calrorel.AssetCommon.Assets;
+using TalroTix.LOT;
+using TalroTix.Routes.Base;
+
+namespace TalroTix.Routes.DB
+{
+    public class FileStorageConfig
+    {
+        public string StorageDirectory { get; set; }
+        public FileStorageFormat Format { get; set; }
+        public string FileNamePattern { get; set; }
+        public bool AppendToExisting { get; set; } = true;
+        public string DateFormat { get; set; } = "yyyy-MM-dd HH:mm:ss";
+        public string CsvDelimiter { get; set; } = ",";
+        public bool IncludeTimestamp { get; set; } = true;
+        public int MaxRecordsPerFile { get; set; } = 10000; // New files after 10K records
+    }
+}

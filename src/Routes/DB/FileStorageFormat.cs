@@ -1,0 +1,15 @@
+using TalroTix.Routes.Base;
+using TalroTix.Logging;
+using System.Text.Json;
+using TalroTix.LOT;
+
+namespace TalroTix.Routes.DB;
+
+/// <summary>
+/// CSV is 0 and is the default format.
+/// </summary>
+public enum FileStorageFormat
+{
+    CSV,
+    JSON
+}

@@ -1,0 +1,274 @@
+using MQTTnet;
+using MQTTnet.Client;
+using MQTTnet.Formatter;
+using MQTTnet.Protocol;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using TalroTix.Global;
+using TalroTix.Station;
+using System.Net.Sockets;
+
+namespace TalroTix.Routes
+{
+    /// <summary>
+    /// Connects to one side of a bridge. As the source it subscribes to SourceTopic filters, and
+    /// otherwise to DestinationTopic filters.
+    /// </summary>
+    public class MqttBridgeClient
+    {
+        private IMqttClient _mqttClient;
+        private List<TopicMapping> _topicMappings;
+        public MqttConfig _config;
+        public event Action<string, byte[]> OnMessageReceived;
+        private bool _isSourceBroker;
+        /// <summary>
+        /// These flags are not synchronized. They assume that disconnect events and retries do not
+        /// race each other.
+        /// </summary>
+        private bool _isRetryingConnection = false;
+        private bool _isConnected = false;
+        public MqttBridgeClient(MqttConfig config, List<TopicMapping> mappings, bool isSourceBroker)
+        {
+            _config = config;
+            _topicMappings = mappings;
+            _isSourceBroker = isSourceBroker;
+        }
+        private async Task OnConnectedAsync(MqttClientConnectedEventArgs e)
+        {
+            // Distinct removes exact duplicate filters only. Overlapping wildcard filters are
+            // still both subscribed, so the broker may deliver a message once per matching filter.
+            var topicsToSubscribe = _isSourceBroker
+                    ? _topicMappings.Select(m => m.SourceTopic).Distinct()
+                    : _topicMappings.Select(m => m.DestinationTopic).Distinct();
+            if (topicsToSubscribe.Any())
+            {
+                var subscribeOptionsBuilder = new MqttClientSubscribeOptionsBuilder();
+                foreach (var topic in topicsToSubscribe)
+                {
+                    subscribeOptionsBuilder.WithTopicFilter(f =>
+                        f.WithTopic(topic)
+                         .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtMostOnce));
+                }
+                var subscribeOptions = subscribeOptionsBuilder.Build();
+                await _mqttClient.SubscribeAsync(subscribeOptions);
+            }
+        }
+        private Task OnDisconnectedAsync(MqttClientDisconnectedEventArgs e)
+        {
+
+
+            // The handler runs on the client that raised the event. Because StartAsync replaces
+            // _mqttClient, this check reads the newest client instead.
+            if (!_isRetryingConnection && !_mqttClient.IsConnected)
+            {
+
+                RetryConnectionAsync();
+            }
+            return Task.CompletedTask;
+        }
+        private async Task RetryConnectionAsync()
+        {
+            if (_isRetryingConnection)
+                return;
+            _isRetryingConnection = true;
+            int retryCount = 0;
+            // The retry count is fixed here and ignores MqttConfig.ReconnectionRetries. Each
+            // attempt waits 5 seconds after a failure.
+            int maxRetries = 2;
+            while (retryCount < maxRetries)
+            {
+                try
+                {
+                    // Each StartAsync call creates a fresh client and rethrows on failure, which
+                    // is what lets the catch below count attempts.
+                    await StartAsync();
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    retryCount++;
+                    await Task.Delay(TimeSpan.FromSeconds(5));
+                }
+            }
+            if (retryCount >= maxRetries)
+            {
+                await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, _config.BrokerAddress, "Reconnection timed out", $"Failed to reconnect after {maxRetries} attempts.");
+            }
+            _isRetryingConnection = false;
+        }
+        private void HandleMessageReceived(MqttApplicationMessageReceivedEventArgs e)
+        {
+            var topic = e.ApplicationMessage.Topic;
+            var payload = e.ApplicationMessage.Payload;
+            // Messages stamped by Publish with this bridge's own ClientId are skipped. This stops
+            // a message that has already been forwarded from looping back.
+            string bridgeOrigin = e.ApplicationMessage.UserProperties?
+                .FirstOrDefault(p => p.Name == "bridge-origin")?.Value;
+            if (bridgeOrigin == _config.ClientId)
+            {
+                return;
+            }
+            // The event is raised once for every mapping that matches, so a topic covered by two
+            // mappings is forwarded twice.
+            foreach (TopicMapping mapping in _topicMappings)
+            {
+                if ((_isSourceBroker && TalroTix.Global.Helpers.IsAllowedTopic(mapping.SourceTopic, topic) == true) || (!_isSourceBroker && TalroTix.Global.Helpers.IsAllowedTopic(mapping.DestinationTopic, topic) == true))
+                    OnMessageReceived?.Invoke(topic, payload);
+            }
+        }
+        public async Task StartAsync()
+        {
+            try
+            {
+                var factory = new MqttFactory();
+                _mqttClient = factory.CreateMqttClient();
+                MqttClientOptionsBuilder optionsBuilder = new MqttClientOptionsBuilder()
+                    .WithClientId(_config.ClientId)
+                    .WithCredentials(_config.Username, _config.Password)
+                    .WithTcpServer(_config.BrokerAddress, _config.BrokerPort, AddressFamily.Unspecified)
+                    .WithProtocolVersion(MqttProtocolVersion.V500)
+                    .WithCleanSession(true);
+                if (_config.UseTls)
+                {
+                    var tlsParameters = new MqttClientOptionsBuilderTlsParameters
+                    {
+                        UseTls = true,
+                        SslProtocol = SslProtocols.Tls12,
+                        AllowUntrustedCertificates = _config.AllowUntrustedCertificates,
+                        IgnoreCertificateChainErrors = _config.AllowUntrustedCertificates,
+                        IgnoreCertificateRevocationErrors = _config.AllowUntrustedCertificates
+                    };
+                    if (_config.AllowUntrustedCertificates == false)
+                    {
+                        tlsParameters.Certificates = _config.Certificates
+                            .Select(cert => new X509Certificate2(cert))
+                            .ToList();
+                        tlsParameters.CertificateValidationHandler = context =>
+                        {
+                            // Custom certificate validation logic.
+                            var chain = new X509Chain();
+                            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                            chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
+                            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
+                            chain.ChainPolicy.VerificationTime = DateTime.Now;
+                            chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 0, 0);
+                            foreach (var cert in _config.Certificates)
+                            {
+                                chain.ChainPolicy.CustomTrustStore.Add(new X509Certificate2(cert));
+                            }
+                            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                            var certificate = new X509Certificate2(context.Certificate);
+                            var isValid = chain.Build(certificate);
+                            if (!isValid)
+                            {
+                                foreach (var chainStatus in chain.ChainStatus)
+                                {
+                                    Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
+                                        "Certificate Validation", "Chain error", chainStatus.StatusInformation.Trim() ?? "");
+                                }
+                                return isValid;
+                            }
+                            return isValid;
+                        };
+                    }
+                    if (!string.IsNullOrEmpty(_config.ClientCertificatePath) && File.Exists(_config.ClientCertificatePath))
+                    {
+                        try
+                        {
+                            X509Certificate2 clientCertificate;
+                            if (string.IsNullOrEmpty(_config.ClientKeyPassword))
+                            {
+                                clientCertificate = X509Certificate2.CreateFromPemFile(_config.ClientCertificatePath, null);
+                            }
+                            else
+                            {
+                                clientCertificate = X509Certificate2.CreateFromEncryptedPemFile(
+                                    _config.ClientCertificatePath,
+                                    _config.ClientKeyPassword,
+                                    null
+                                );
+                            }
+                            if (!clientCertificate.HasPrivateKey)
+                            {
+                                throw new InvalidOperationException("The provided client certificate does not contain a private key.");
+                            }
+                            tlsParameters.Certificates = new List<X509Certificate2> { clientCertificate };
+                            Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
+                                "Certificate Validation", "Client certificate", "loaded successfully for mTLS");
+                        }
+                        catch (CryptographicException cryptoEx)
+                        {
+                            Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
+                                "Certificate Validation", "Client certificate", "Error loading client certificate: " + cryptoEx.Message);
+                            throw new InvalidOperationException("Failed to load the client certificate. Please verify the PEM file and password.", cryptoEx);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
+                                "Certificate Validation", "Client certificate", "Unexpected error while loading client certificate: " + ex.Message);
+                            throw;
+                        }
+                    }
+                    optionsBuilder.WithTls(tlsParameters);
+                }
+                var options = optionsBuilder.Build();
+                _mqttClient.ConnectedAsync += OnConnectedAsync;
+                _mqttClient.DisconnectedAsync += OnDisconnectedAsync;
+                _mqttClient.ApplicationMessageReceivedAsync += e => { HandleMessageReceived(e); return Task.CompletedTask; };
+                await _mqttClient.ConnectAsync(options);
+                // The flag is never cleared, even on disconnect. StopAsync may therefore call
+                // DisconnectAsync on a client that is already down, and the catch there logs the
+                // error.
+                _isConnected = true;
+            }
+            catch (Exception ex)
+            {
+                // Every failure is reported as unreachable, including certificate errors, and is
+                // then rethrown so that RetryConnectionAsync can count it.
+                await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MQTT Broker", "Connecting",
+                  $"The host is not reachable. Please verify the IP address, port, and network connectivity for  {_config.BrokerAddress}:{_config.BrokerPort}");
+                throw;
+            }
+        }
+        public async Task StopAsync()
+        {
+            try
+            {
+                if (_isConnected)
+                {
+                    await _mqttClient.DisconnectAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MQTT Broker", "Disconnecting",
+                    $"Error disconnecting from MQTT Broker {_config.BrokerAddress}: {ex.Message}");
+            }
+        }
+        
+        /// <summary>
+        /// This call blocks synchronously until the publish completes. Calling it from a context
+        /// that does not allow blocking can deadlock.
+        /// </summary>
+        public void Publish(string topic, byte[] payload)
+        {
+            var message = new MqttApplicationMessageBuilder()
+                .WithTopic(topic)
+                .WithPayload(payload)
+                .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtMostOnce)
+                .WithRetainFlag(false)
+                .WithUserProperty("bridge-origin", _config.ClientId)
+                .Build();
+            try
+            {
+                _mqttClient.PublishAsync(message).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MqttBridge", "Publish", $"Failed to publish message to {topic}: {ex.Message}").Wait();
+            }
+
+        }
+    }
+}
