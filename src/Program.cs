@@ -14,13 +14,10 @@ using Serilog.Formatting.Compact;
 using Coravel;
 // internal
 
-using TalroTix.Mongo;
 using TalroTix.MQTT;
-using TalroTix.MQTT.Config;
+using static TalroTix.MQTT.Config;
 using System.Diagnostics;
-using TalroTix.MqttClientPublisher;
 using Serilog.Formatting.Json;
-using TalroTix.Pillars;
 using TalroTix.Schedulers;
 using TalroTix.Station;
 using System.IO;

@@ -5,7 +5,7 @@ using TalroTix.Cloud;
 using TalroTix.Helpers;
 using TalroTix.Rules;
 using TalroTix.Station;
-using TalroTix.Station.Instances;
+using static TalroTix.Station.Instances;
 using TalroTix.Users;
 using Firebase.Database;
 using McMaster.Extensions.CommandLineUtils;

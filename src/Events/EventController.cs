@@ -1,5 +1,4 @@
 using TalroTix.LOT;
-using TalroTix.Global;
 using TalroTix.Actions;
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;

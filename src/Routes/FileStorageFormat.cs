@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using TalroTix.LOT;
 using TalroTix.Station;
-using TalroTix.Global;
 using TalroTix.Events;
 
 namespace TalroTix.Routes

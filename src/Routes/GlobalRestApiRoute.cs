@@ -1,5 +1,4 @@
 using TalroTix.LOT;
-using TalroTix.Methods;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
 using Newtonsoft.Json;

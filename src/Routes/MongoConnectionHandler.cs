@@ -1,5 +1,5 @@
 using TalroTix.LOT;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Station;
 using TalroTix.Routes.DB;
 

@@ -5,7 +5,6 @@ using MQTTnet.Protocol;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using TalroTix.Global;
 using TalroTix.Station;
 using System.Net.Sockets;
 

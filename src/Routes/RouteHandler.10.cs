@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 using TalroTix.Commands;
-using TalroTix.Exceptions;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;

@@ -1,12 +1,7 @@
 using TalroTix.Commands;
-using TalroTix.Layers.Structural.Base;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.BusTier;
-using TalroTix.Routes.Connectivity;
 using TalroTix.Routes.DB;
-using TalroTix.Routes.Observable;
-using TalroTix.Routes.Storable;
 using TalroTix.Routes.Structural;
 using TalroTix.Station;
 using System;

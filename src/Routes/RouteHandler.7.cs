@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using TalroTix.LOT;
-using TalroTix.Messages;
 using TalroTix.Routes.AI;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
-using TalroTix.Routes.DB.Providers;
 using TalroTix.Routes.OT;
-using TalroTix.Routes.OT.Bacnet;
 using TalroTix.Services;
 using TalroTix.Station;
 using MQTTnet;

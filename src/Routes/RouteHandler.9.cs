@@ -1,13 +1,5 @@
 using TalroTix.LOT;
 using TalroTix.Commands;
-using TalroTix.DataAccess;
-using TalroTix.MQTT.PubSub;
-using TalroTix.MQTT.PubSub.MessagesCache;
-using TalroTix.MQTT.Security;
-using TalroTix.MQTT.Serializers;
-using TalroTix.Node;
-using TalroTix.Node.Header;
-using TalroTix.Utilities.DiskIO.ChunkManager;
 using TalroTix.Routes.OT;
 using TalroTix.Routes.Structural;
 using Newtonsoft.Json;
@@ -18,8 +10,6 @@ using System.Text;
 using System.Threading;
 using System.Text.Json;
 using System.Net.Sockets;
-using TalroTix.Controllers;
-using TalroTix.Graphs;
 using System.Net;
 using System.Net.Http;
 using System.Net.Mail;
@@ -28,7 +18,6 @@ using System.Text.Json.Serialization;
 using System.Security.Cryptography.X509Certificates;
 using System.Data.Common;
 using System.Diagnostics;
-using TalroTix.Security.Authentication;
 
 
 namespace TalroTix.Routes

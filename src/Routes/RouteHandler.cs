@@ -13,10 +13,8 @@ using System.Threading.Channels;
 using ModelContextProtocol;
 using ModelContextProtocol.Server;
 using TwinCAT.Ads;
-using TalroTix.Routes.IO;
 using TalroTix.Routes.Base;
 using System.Threading.Tasks;
-using static SqlCommon.SqlProfileExtensions;
 using Coravel;
 
 namespace TalroTix.Routes

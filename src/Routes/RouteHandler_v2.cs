@@ -3,17 +3,10 @@ using System.Linq;
 using System.IO;
 using TalroTix.Commands;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.DB.LoadBalancing;
 using TalroTix.Station;
 using TalroTix.Routes.DB;
 using TalroTix.LOT;
-using TalroTix.Buffer;
 using Snowflake.Data; 
-using TalroTix.Routes.Base.Metrics;
-using TalroTix.Routes.Base.Recovery;
-using TalroTix.Routes.Base.Health;
-using TalroTix.Routes.Base.Encryption;
-using TalroTix.Routes.Base.CircuitBreaker;
 using System.Text;
 
 namespace TalroTix.Routes

@@ -1,4 +1,3 @@
-using TalroTix.Logging;
 using TalroTix.MQTT;
 using TalroTix.Projects;
 using TalroTix.Routes.Base;

@@ -1,5 +1,4 @@
 using TalroTix.Commands;
-using TalroTix.Data;
 using TalroTix.Helpers;
 using TalroTix.LOT;
 using TalroTix.Station;

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using TalroTix.LOT;
-using global::TalroTix.Logging;
 
 namespace TalroTix.Serialization;
 

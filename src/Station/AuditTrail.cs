@@ -25,25 +25,6 @@ namespace TalroTix.Station
     }
 
     /// <summary>
-    /// Represents an encrypted audit block
-    /// </summary>
-    public class AuditBlock
-    {
-        /// <summary>
-        /// The sizes match what the reader expects: a 12-byte nonce and a 16-byte authentication
-        /// tag.
-        /// </summary>
-        public byte[] Iv { get; set; } = new byte[12]; // 12 bytes for GCM
-        public byte[] Ciphertext { get; set; } = Array.Empty<byte>();
-        public byte[] Tag { get; set; } = new byte[16]; // 16 bytes for GCM tag
-        /// <summary>
-        /// Length is the ciphertext size, the same value as the 4-byte prefix of the block in the
-        /// file.
-        /// </summary>
-        public int Length { get; set; }
-    }
-
-    /// <summary>
     /// Metadata stored alongside encrypted audit files
     /// </summary>
     public class AuditFileMetadata

@@ -1,10 +1,7 @@
 using TalroTix.Commands;
-using TalroTix.MQTT.Config;
-using TalroTix.MQTTLegacy;
-using TalroTix.Reports;
+using static TalroTix.MQTT.Config;
 using TalroTix.Rules;
 using TalroTix.Station;
-using TalroTix.TCP;
 using MQTTnet.Protocol;
 using Newtonsoft.Json;
 using Serilog;

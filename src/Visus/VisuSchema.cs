@@ -6,37 +6,6 @@ namespace TalroTix.Visus;
 // LoTV AST Schema - Abstract Syntax Tree for VisusPanel Language
 // ============================================================
 
-/// <summary>Visibility mode for panel access control.</summary>
-public enum VisibilityMode { Private, Shared, Public }
-
-/// <summary>Interaction scope for component-level authority.</summary>
-public enum InteractScope { Default, AuthRequired, GroupRestricted, OwnerOnly, Inherit }
-
-/// <summary>Denial rendering mode for restricted components.</summary>
-public enum InteractDenyMode { Hide, Redact, Error }
-
-/// <summary>Action kinds that a component event handler can perform.</summary>
-public enum ActionKind
-{
-    Publish,
-    Navigate,
-    NavigateBack,
-    InvokeLotAction,
-    TriggerRouteEvent,
-    SetModelField,
-    Conditional
-}
-
-/// <summary>Binding source kinds.</summary>
-public enum BindSource { Topic, Model, Query, Static }
-
-/// <summary>Panel binding target properties.</summary>
-public enum BindTarget
-{
-    Value, State, Content, Color, Title, Label, Max, Min, Visible, Data, Speed,
-    Location, Markers, Trace, SvgText, SvgElement, CssVar
-}
-
 // ============================================================
 // AST Node Definitions
 // ============================================================

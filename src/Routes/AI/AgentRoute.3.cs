@@ -1,6 +1,5 @@
 using TalroTix.Routes.Base;
 using TalroTix.Station;
-using TalroTix.Data;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
-using TalroTix.Utils;
 using Docker.DotNet;
 using Docker.DotNet.Models;
 using ModelContextProtocol.Client;

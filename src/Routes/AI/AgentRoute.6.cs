@@ -12,14 +12,7 @@ using Newtonsoft.Json.Linq;
 using Serilog.Events;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.AI.MCP;
-using TalroTix.Routes.AI.AgentTools;
 using TalroTix.Station;
-using TalroTix.Routes.AI.AgentTools.VectorStorage;
-using TalroTix.Routes.AI.Native;
-using TalroTix.Routes.AI.Skills;
-using TalroTix.Routes.AI.Orchestration;
-using TalroTix.Routes.AI.Tools;
 using TalroTix.Rules;
 
 namespace TalroTix.Routes.AI

@@ -12,7 +12,6 @@ using TalroTix.Models;
 using TalroTix.Rules;
 using TalroTix.Visus;
 using TalroTix.VoT;
-using TalroTix.AI;
 using TalroTix.Station;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

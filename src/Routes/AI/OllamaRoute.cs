@@ -1,4 +1,3 @@
-using TalroTix.Routes.AI.MCP;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
 

@@ -3,7 +3,7 @@ using TalroTix.LOT;
 using TalroTix.Routes.Base;
 using System.Collections.Concurrent;
 using TalroTix.Station;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 
 namespace TalroTix.Routes.DB
 {

@@ -1,4 +1,3 @@
-using Calrorel.AssetCommon.Assets.Utilities;
 using TalroTix.Routes.Base;
 using Npgsql;
 using System.Data.Common;

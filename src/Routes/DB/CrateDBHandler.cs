@@ -1,4 +1,3 @@
-using Calrorel.AssetCommon.Assets.Utilities;
 using Calrorel.SqlCommon;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;

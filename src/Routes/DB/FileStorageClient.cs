@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
  using TalroTix.LOT;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
 using Newtonsoft.Json;

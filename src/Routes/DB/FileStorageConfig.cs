@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Calrorel.AssetCommon.Assets.Utilities;
-using Calrorel.AssetCommon.Assets;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;
 

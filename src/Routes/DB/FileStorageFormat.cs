@@ -1,5 +1,4 @@
 using TalroTix.Routes.Base;
-using TalroTix.Logging;
 using System.Text.Json;
 using TalroTix.LOT;
 

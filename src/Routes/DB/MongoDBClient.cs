@@ -3,7 +3,7 @@ using MongoDB.Driver;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalroTix.LOT;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using TalroTix.Routes.Base;
 using TalroTix.Station;
 using System.Collections.Concurrent;

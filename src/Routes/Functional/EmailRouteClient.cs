@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 using TalroTix.Routes.Base;
 using TalroTix.LOT;
 using TalroTix.Station;
-using TalroTix.LOT.ModelProvider;
+using static TalroTix.LOT.ModelProvider;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using TalroTix.Routes.Base;
-using TalroTix.Routes.OT.Base;
 using TalroTix.LOT;
 using TalroTix.Station;
-using TalroTix.Routes.OT.OPCUA;
 using Opc.Ua;
 using Opc.Ua.Client;
 using System.Text.Json;
