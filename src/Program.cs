@@ -19,6 +19,7 @@ using static TalroTix.MQTT.Config;
 using System.Diagnostics;
 using Serilog.Formatting.Json;
 using TalroTix.Schedulers;
+using TalroTix.Requirements;
 using TalroTix.Station;
 using System.IO;
 using Coravel.Scheduling.Schedule.Interfaces;
@@ -35,18 +36,19 @@ using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
 using TalroTix.Assets;
 using System.Net.NetworkInformation;
-using Config = TalroTix.MQTT.Config.MQTTConfig;
 
 
 
 public class Program
 {
+    private static MqttServiceConfiguration Config => TalroTix.MQTT.Config.MQTTConfig;
+
     private static void Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         // The /health endpoint reports this value.
         StationRuntime.Version = typeof(Program).Assembly.GetName().Version!.ToString();
-        StationRuntime.ProcessCommand(args, throwOnExit: true);
+        StationRuntime.ProcessCommand(args, isTerminal: true);
 
         // Logging setup
         bool cloudLogging = string.Equals(
@@ -97,7 +99,7 @@ public class Program
         builder.Services.AddTransient<ProcessStartCheck>();
         builder.Services.AddTransient<GarbageCollectorCleanup>();
         builder.Services.AddTransient<CheckHealthOfComms>();
-        builder.Services.AddTransient<CheckHealthOfComms>();
+        builder.Services.AddTransient<StoreBrokerStatsFile>();
 
 
 

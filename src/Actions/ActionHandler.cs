@@ -836,6 +836,54 @@ namespace TalroTix.Actions
             }
         }
 
+        /// <summary>
+        /// Runs an action invoked from a panel with the raw payload of the invoke: the payload is
+        /// stored on the action's Invoke topic, and the run gets that topic as its triggered topic,
+        /// where a script reads its trigger payload. Unlike RunAction, any registered action runs,
+        /// whatever its trigger, and it runs before this returns.
+        /// </summary>
+        public static CommandResult RunActionFromVisuInvoke(string actionName, string payload, string clientId)
+        {
+            var result = new CommandResult();
+            try
+            {
+                actionName = actionName?.Trim();
+                var action = Actions.FirstOrDefault(a => string.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase));
+                if (action == null || !CompiledActionScripts.TryGetValue(action.Name, out var compiledScript))
+                {
+                    result.Success = false;
+                    result.Message = $"Action '{actionName}' not found.";
+                    return result;
+                }
+
+                string invokeTopic = $"$SYS/Calrorel/Actions/{action.Name}/Invoke";
+                LOT.ScriptManager.InjectTopicPayload(invokeTopic, payload ?? "");
+
+                var guid = Helpers.Diagnostic.GenerateEventTrace(action.Name);
+                try
+                {
+                    var globals = new LOT.LOTGlobals("ActionScript", null, null, invokeTopic, invokeTopic, invokeTopic, guid, clientId ?? "");
+                    globals.TopicSnapshot = LOT.ScriptManager.GetTopicSnapshot();
+                    compiledScript.RunModelOrAction(globals, false);
+                }
+                finally
+                {
+                    Helpers.Diagnostic.EndEventTrace(guid);
+                }
+
+                result.Success = true;
+                result.Message = $"Action '{action.Name}' was executed successfully.";
+                return result;
+            }
+            catch (Exception ex)
+            {
+                result.Success = false;
+                result.Message = "An unexpected error occurred while running the action.";
+                result.Errors.Add(ex.Message);
+                return result;
+            }
+        }
+
         public static CommandResult RemoveAction(string actionName)
         {
             var result = new CommandResult();

@@ -165,7 +165,7 @@ namespace TalroTix.Actions
             }
             catch (Exception ex)
             {
-                Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, $"MsTimerCallback", $"Error in millisecond timer dispatch: {ex.Message}");
+                Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, $"MsTimerCallback", $"Error in millisecond timer dispatch: {ex.Message}", "");
             }
             finally
             {

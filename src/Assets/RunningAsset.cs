@@ -99,7 +99,7 @@ namespace TalroTix.Assets
                 return false;
 
             // If the restart policy doesn't allow reboots then return false
-            if (this.RestartPolicy == RebootPolicy.NoReboots)
+            if (this.RestartPolicy == RebootPolicy.Never)
                 return false;
 
             // If it was stopped manually return false;

@@ -7,7 +7,6 @@ using TalroTix.Rules;
 using TalroTix.Station;
 using static TalroTix.Station.Instances;
 using TalroTix.Users;
-using Firebase.Database;
 using McMaster.Extensions.CommandLineUtils;
 using Newtonsoft.Json.Linq;
 using Serilog.Events;

@@ -178,7 +178,7 @@ namespace TalroTix.Commands
             {
                 CommandName = "LotDiagnostic",
                 RequiredPermission = OperationType.CommandCall,
-                Namespace = "TalroTix.Global",
+                Namespace = "TalroTix.Helpers",
                 HandlerName = "Diagnostic",
                 MethodName = "ChangeDiagnostic",
                 GenerateFeedback = (result) => result.Success
@@ -856,13 +856,13 @@ namespace TalroTix.Commands
             {
                 Log.Warning("Permission denied for user {User} on command {CommandName}", requestingUser, commandName);
                 AuditLogger.LogOperation(
-                    operation: commandSpec.CommandName,
+                    operationName: commandSpec.CommandName,
                     operationCategory: "Authorization",
-                    entryPoint: "CLI",
-                    authenticatedPrincipal: requestingUser,
-                    clientIp: "127.0.0.1",
+                    sourceType: "CLI",
+                    operatorName: requestingUser,
+                    ipAddress: "127.0.0.1",
                     success: false,
-                    reason: $"Permission denied for command: {commandName}");
+                    details: $"Permission denied for command: {commandName}");
                 await ProvideFeedbackAsync(FormatSimpleErrorFeedback($"Permission denied: You are not allowed to execute {commandName}."), baseTopic);
                 return;
             }
@@ -870,12 +870,12 @@ namespace TalroTix.Commands
             // BeginOperation and EndOperation always pair up here, because ExecuteHandlerMethod
             // catches every exception and returns a result.
             var auditGuid = AuditLogger.BeginOperation(
-                operation: commandSpec.CommandName,
+                operationName: commandSpec.CommandName,
                 operationCategory: "Commands",
-                entryPoint: "CLI",
-                authenticatedPrincipal: requestingUser,
-                clientIp: "127.0.0.1",
-                parameters: $"Args: {loggedArgument}");
+                sourceType: "CLI",
+                operatorName: requestingUser,
+                ipAddress: "127.0.0.1",
+                details: $"Args: {loggedArgument}");
 
             Log.Information("Executing command: {CommandName} for user: {User}", commandName, requestingUser);
             var result = ExecuteHandlerMethod(commandSpec.Namespace, commandSpec.HandlerName, commandSpec.MethodName, argument);
@@ -998,8 +998,8 @@ namespace TalroTix.Commands
 
         private static async Task LogActionAsync(string commandName, CommandResult result, string text)
         {
-            var level = result.Success ? Logger.Level.INFO : Logger.Level.ERROR;
-            var outcome = result.Success ? Logger.Outcome.SUCCESS : Logger.Outcome.FAILURE;
+            var level = result.Success ? Logger.Level.Information : Logger.Level.Error;
+            var outcome = result.Success ? Logger.Outcome.Success : Logger.Outcome.Fail;
             await Logger.LogActionAsync(level, outcome, commandName, result.Message,
                 $"{commandName} Result: {{Result}}", text);
         }

@@ -295,6 +295,7 @@ namespace TalroTix.LOT
                 }
             }
 
+            bool untilInsideBlock = _blockEndedAtUntil;
             ExpectToken(TokenType.UNTIL);
             ConsumeToken();
 
@@ -302,9 +303,9 @@ namespace TalroTix.LOT
             // condition is checked.
             var condition = ParseExpression();
 
-            // A trailing DEDENT after the condition is consumed only if present, closing the
-            // indentation opened for the loop.
-            if (CurrentToken.Type == TokenType.DEDENT)
+            // When UNTIL sits inside the loop's indented block, the DEDENT after the condition
+            // closes the indentation opened for the loop.
+            if (untilInsideBlock && CurrentToken?.Type == TokenType.DEDENT)
             {
                 ConsumeToken();
             }
@@ -371,7 +372,7 @@ namespace TalroTix.LOT
                 if (CurrentToken != null && CurrentToken.Type == TokenType.ELSE_IF)
                 {
                     ConsumeToken();
-                    elseIfStatement = ParseIfStatement(elseIfStatementComputation: false);
+                    elseIfStatement = ParseIfStatement(elseIfStatementComputation: true);
                 }
                 else if (CurrentToken != null && CurrentToken.Type == TokenType.ELSE)
                 {
@@ -826,6 +827,209 @@ namespace TalroTix.LOT
                 left = new BinaryExpression { Left = left, Operator = op, Right = right };
             }
             return left;
+        }
+
+        /// <summary>
+        /// Statements of one indented block, from INDENT through its DEDENT. The INDENT may already
+        /// have been consumed by the caller. An UNTIL inside the block ends it without its DEDENT:
+        /// that UNTIL closes a LOOP body, and ParseRepeatUntil reads the DEDENT after the condition.
+        /// </summary>
+        public List<ASTNode> ParseBlock()
+        {
+            var statements = new List<ASTNode>();
+            if (CurrentToken?.Type == TokenType.INDENT)
+                ConsumeToken();
+
+            while (CurrentToken != null && CurrentToken.Type != TokenType.DEDENT)
+            {
+                if (CurrentToken.Type == TokenType.UNTIL)
+                {
+                    _blockEndedAtUntil = true;
+                    return statements;
+                }
+                statements.Add(ParseStatement());
+            }
+
+            if (CurrentToken?.Type == TokenType.DEDENT)
+                ConsumeToken();
+            _blockEndedAtUntil = false;
+            return statements;
+        }
+
+        /// <summary>
+        /// Literals, variables, parentheses and the keyword expressions (GET, TIMESTAMP, PAYLOAD ...),
+        /// followed by any AS type casts and AND_THEN transformations. A statement keyword here (the
+        /// body of a one-line IF) is parsed as that statement.
+        /// </summary>
+        private ASTNode ParsePrimaryExpression()
+        {
+            var token = CurrentToken;
+            if (token == null)
+                ExpectToken(TokenType.STRING, TokenType.NUMBER, TokenType.IDENTIFIER, TokenType.LEFT_CURLY_BRACKET);
+
+            ASTNode node;
+            switch (token.Type)
+            {
+                case TokenType.STRING:
+                case TokenType.NUMBER:
+                case TokenType.TRUE:
+                case TokenType.FALSE:
+                    node = new LiteralExpression { Value = token };
+                    ConsumeToken();
+                    break;
+                case TokenType.EMPTY:
+                    node = new LiteralExpression { Value = token, isEmpty = true };
+                    ConsumeToken();
+                    break;
+                case TokenType.NULL:
+                case TokenType.NOTHING:
+                    node = new LiteralExpression { Value = token, isNull = true };
+                    ConsumeToken();
+                    break;
+                case TokenType.IDENTIFIER:
+                    node = new VariableExpression { Name = token.Value };
+                    ConsumeToken();
+                    break;
+                case TokenType.LEFT_CURLY_BRACKET:
+                    ConsumeToken();
+                    node = new VariableExpression { Name = ExpectToken(TokenType.IDENTIFIER).Value };
+                    ConsumeToken();
+                    ExpectToken(TokenType.RIGHT_CURLY_BRACKET);
+                    ConsumeToken();
+                    break;
+                case TokenType.LEFT_PAREN:
+                    ConsumeToken();
+                    node = ParseExpression();
+                    ExpectToken(TokenType.RIGHT_PAREN);
+                    ConsumeToken();
+                    break;
+                case TokenType.LEFT_SQUARE_BRACKET:
+                    ConsumeToken();
+                    var array = new ArrayExpression();
+                    while (CurrentToken != null && CurrentToken.Type != TokenType.RIGHT_SQUARE_BRACKET)
+                    {
+                        array.Elements.Add(ParseExpression());
+                        if (CurrentToken?.Type != TokenType.COMMA)
+                            break;
+                        ConsumeToken();
+                    }
+                    ExpectToken(TokenType.RIGHT_SQUARE_BRACKET);
+                    ConsumeToken();
+                    node = array;
+                    break;
+                case TokenType.MINUS:
+                    ConsumeToken();
+                    node = new UnaryOperationExpression { Operator = token.Type, Operand = ParsePrimaryExpression() };
+                    break;
+                case TokenType.NOT:
+                    // NOT takes the whole comparison after it: NOT a == b is NOT (a == b).
+                    ConsumeToken();
+                    node = new UnaryOperationExpression { Operator = token.Type, Operand = ParseEqualityExpression() };
+                    break;
+                case TokenType.GET:
+                    node = ParseGetValueExpression();
+                    break;
+                case TokenType.PAYLOAD:
+                case TokenType.CLIENTID:
+                case TokenType.RESULT:
+                    node = new KeywordExpression { Keyword = token.Type };
+                    ConsumeToken();
+                    break;
+                case TokenType.TOPIC:
+                    ConsumeToken();
+                    if (CurrentToken?.Type == TokenType.IDENTIFIER && CurrentToken.Value == "IS")
+                    {
+                        ConsumeToken();
+                        node = new UserCheckExpression { Subject = TokenType.TOPIC, Check = "IS", Value = ExpectToken(TokenType.STRING).Value.Trim('"') };
+                        ConsumeToken();
+                        break;
+                    }
+                    ExpectToken(TokenType.POSITION);
+                    ConsumeToken();
+                    node = new KeywordExpression { Keyword = TokenType.POSITION, Argument = ParsePrimaryExpression() };
+                    break;
+                case TokenType.TIMESTAMP:
+                    ConsumeToken();
+                    var format = "ISO";
+                    if (CurrentToken?.Type == TokenType.STRING)
+                    {
+                        format = CurrentToken.Value.Trim('"');
+                        ConsumeToken();
+                    }
+                    node = new TimestampExpression
+                    {
+                        Format = format,
+                        FormatType = format.ToUpperInvariant() switch
+                        {
+                            "ISO" => TimestampExpression.TimestampFormat.ISO,
+                            "UTC" => TimestampExpression.TimestampFormat.UTC,
+                            "UNIX" => TimestampExpression.TimestampFormat.UNIX,
+                            "UNIX-MS" or "UNIX_MS" => TimestampExpression.TimestampFormat.UNIX_MS,
+                            _ => TimestampExpression.TimestampFormat.Custom
+                        }
+                    };
+                    break;
+                case TokenType.RANDOM:
+                    node = ParseRandomExpression();
+                    break;
+                case TokenType.FILTER:
+                case TokenType.REPLACE:
+                case TokenType.TRIM:
+                case TokenType.SPLIT:
+                    var step = ParseTransformation(out var source);
+                    var transform = new TransformExpression { Source = source ?? new KeywordExpression { Keyword = TokenType.RESULT } };
+                    transform.Steps.Add(step);
+                    node = transform;
+                    break;
+                case TokenType.USER:
+                case TokenType.CLIENT:
+                    node = ParseUserCheckExpression();
+                    break;
+                case TokenType.ALLOW:
+                case TokenType.DENY:
+                case TokenType.SET:
+                case TokenType.PUBLISH:
+                case TokenType.KEEP:
+                case TokenType.DELETE:
+                case TokenType.CALL:
+                case TokenType.INVOKE:
+                case TokenType.TRIGGER:
+                case TokenType.IF:
+                case TokenType.LOOP:
+                case TokenType.SWITCH:
+                    return ParseStatement();
+                default:
+                    ExpectToken(TokenType.STRING, TokenType.NUMBER, TokenType.IDENTIFIER, TokenType.LEFT_CURLY_BRACKET,
+                        TokenType.LEFT_PAREN, TokenType.GET, TokenType.PAYLOAD, TokenType.TIMESTAMP);
+                    return null;
+            }
+
+            // The topic of GET TOPIC takes no casts or transformations of its own: they belong to
+            // the GET.
+            while (_noPostfix == 0 && CurrentToken != null)
+            {
+                if (CurrentToken.Type == TokenType.AS)
+                {
+                    ConsumeToken();
+                    node = new CastExpression { Operand = node, TargetType = ParseTypeName() };
+                }
+                else if (CurrentToken.Type == TokenType.AND_THEN)
+                {
+                    ConsumeToken();
+                    var chained = ParseTransformation(out _);
+                    if (node is not TransformExpression chain)
+                    {
+                        chain = new TransformExpression { Source = node };
+                        node = chain;
+                    }
+                    chain.Steps.Add(chained);
+                }
+                else
+                {
+                    break;
+                }
+            }
+            return node;
         }
 
         private ASTNode ParseMultiplicativeExpression()

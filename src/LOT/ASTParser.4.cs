@@ -679,6 +679,11 @@ namespace TalroTix.LOT
                    operatorType == TokenType.LOWER_THAN_OR_EQUAL;
         }
 
+        private bool IsLogicalOperator(TokenType type)
+        {
+            return type == TokenType.AND || type == TokenType.OR;
+        }
+
         /// <summary>
         /// Only comparisons and the logical AND and OR count here; arithmetic operators are not
         /// binary operators for this check.

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using static TalroTix.LOT.ModelProvider;
 
 namespace TalroTix.LOT
 {
@@ -10,6 +12,22 @@ namespace TalroTix.LOT
         private string[] _sourceLines = Array.Empty<string>();
         private List<Token> _tokens;
         private int _position;
+
+        /// <summary>
+        /// Token kinds that may follow ADD in a route body as a component other than MAPPING: the
+        /// config blocks and EVENT.
+        /// </summary>
+        private static readonly HashSet<TokenType> ConfigTokens = new HashSet<TokenType>
+        {
+            TokenType.KAFKA_CONFIG, TokenType.REST_API_CONFIG, TokenType.OPENSEARCH_CONFIG,
+            TokenType.SOURCE_CONFIG, TokenType.CLUSTER_CONFIG, TokenType.DESTINATION_CONFIG,
+            TokenType.MQTT_CONFIG, TokenType.SMTP_CONFIG, TokenType.SQL_CONFIG, TokenType.FILE_STORAGE_CONFIG,
+            TokenType.VIDEO_INPUT_CONFIG, TokenType.BARCODE_CONFIG, TokenType.VIDEO_OUTPUT_CONFIG,
+            TokenType.MONGODB_CONFIG, TokenType.MCP_CONFIG, TokenType.LLM_CONFIG, TokenType.AGENT_CONFIG,
+            TokenType.MODBUS_CONFIG, TokenType.S7_CONFIG, TokenType.ETHERNETIP_CONFIG, TokenType.OPCUA_CONFIG,
+            TokenType.ALLEN_BRADLEY_CONFIG, TokenType.ADS_CONFIG, TokenType.FINS_CONFIG, TokenType.BACNET_CONFIG,
+            TokenType.CRATEDB_CONFIG, TokenType.EVENT
+        };
 
         public ASTParser(List<Token> tokens)
         {
@@ -31,6 +49,38 @@ namespace TalroTix.LOT
         public void ConsumeToken()
         {
             _position++;
+        }
+
+        /// <summary>
+        /// Returns the current token, without consuming it, when it is of one of the expected
+        /// kinds; otherwise throws the parse error with its position and suggestions.
+        /// </summary>
+        public Token ExpectToken(params TokenType[] expectedTypes)
+        {
+            var token = CurrentToken;
+            if (token != null && Array.IndexOf(expectedTypes, token.Type) >= 0)
+                return token;
+
+            var found = token == null ? "end of input" : $"{token.Type} '{token.Value}'";
+            throw new Exception(FormatParseError($"Expected {string.Join(" or ", expectedTypes)} but found {found}", expectedTypes));
+        }
+
+        /// <summary>
+        /// The error text callers read: the message with "at line N, column M", the source line,
+        /// then the suggestions after "\n\nSuggestions:\n".
+        /// </summary>
+        private string FormatParseError(string message, TokenType[] expectedTypes)
+        {
+            var token = CurrentToken ?? (_tokens.Count > 0 ? _tokens[_tokens.Count - 1] : null);
+            int line = token?.Line ?? 1;
+            int column = token?.Column ?? 1;
+            var text = $"{message} at line {line}, column {column}.";
+            if (line >= 1 && line <= _sourceLines.Length)
+                text += $"\n\nLine {line}: {_sourceLines[line - 1].TrimEnd('\r')}";
+            var suggestions = GetContextualSuggestions(expectedTypes);
+            if (suggestions.Count > 0)
+                text += "\n\nSuggestions:\n" + string.Join("\n", suggestions);
+            return text;
         }
 
         public Script Parse(string originalCode, ParseType parseType)
@@ -156,6 +206,534 @@ namespace TalroTix.LOT
             }
 
             return route;
+        }
+
+        /// <summary>
+        /// Rule grammar: WHEN RULE &lt;name&gt; TO PRIORITY &lt;n&gt; FOR &lt;operation&gt; [TO TOPIC
+        /// "&lt;pattern&gt;"], then an indented block of IF / ALLOW / DENY statements.
+        /// </summary>
+        public ASTNode ParseRuleDefinition(string originalCode)
+        {
+            ConsumeToken(); // Consume WHEN
+            ExpectToken(TokenType.RULE);
+            ConsumeToken();
+            var name = ExpectToken(TokenType.IDENTIFIER).Value;
+            _currentEntityName = name;
+            ConsumeToken();
+            ExpectToken(TokenType.TO);
+            ConsumeToken();
+            ExpectToken(TokenType.PRIORITY);
+            ConsumeToken();
+            var priority = int.Parse(ExpectToken(TokenType.NUMBER).Value);
+            ConsumeToken();
+            ExpectToken(TokenType.FOR);
+            ConsumeToken();
+            var operationToken = ExpectToken(TokenType.IDENTIFIER);
+            if (!Enum.TryParse<TalroTix.Rules.OperationType>(operationToken.Value, true, out var operation))
+                throw new Exception(FormatParseError($"Unknown rule scope '{operationToken.Value}'", new[] { TokenType.FOR }));
+            ConsumeToken();
+
+            // Without TO TOPIC the rule covers every topic.
+            string topic = "#";
+            if (CurrentToken?.Type == TokenType.TO)
+            {
+                ConsumeToken();
+                ExpectToken(TokenType.TOPIC);
+                ConsumeToken();
+                topic = ExpectToken(TokenType.STRING).Value.Trim('"');
+                ConsumeToken();
+            }
+
+            var rule = new RuleProvider
+            {
+                Name = name,
+                Priority = priority,
+                Operation = operation,
+                Topic = topic,
+                OriginalCode = originalCode
+            };
+
+            ExpectToken(TokenType.INDENT);
+            rule.Body = ParseBlock();
+            return rule;
+        }
+
+        /// <summary>
+        /// Model grammar: WHEN MODEL &lt;name&gt; [COLLAPSED] [FROM &lt;parent&gt;] [TO TOPIC "&lt;base&gt;"]
+        /// [RETAIN] [QOSn] [OUTPUT JSON|PROTOBUF|BOTH] [DESCRIPTION "..."], then an indented block of
+        /// ADD fields, STORE IN and FETCH FROM clauses. A model without a base topic is a declared
+        /// model: a type other models use, with no script of its own.
+        /// </summary>
+        public ASTNode ParseModelDefinition(string originalCode)
+        {
+            ConsumeToken(); // Consume WHEN
+            ExpectToken(TokenType.MODEL);
+            ConsumeToken();
+            var name = ExpectToken(TokenType.IDENTIFIER).Value;
+            _currentEntityName = name;
+            ConsumeToken();
+
+            var model = new ModelProvider { Name = name, MqttClientID = name, OutputFormat = TalroTix.Serialization.ModelOutputFormat.JSON };
+            string? parentName = null;
+
+            while (CurrentToken != null && CurrentToken.Type != TokenType.INDENT && CurrentToken.Type != TokenType.DEDENT)
+            {
+                switch (CurrentToken.Type)
+                {
+                    case TokenType.COLLAPSED:
+                        model.Behaviour = ModelProvider.ModelTypeBehaviour.Collapsed;
+                        ConsumeToken();
+                        break;
+                    case TokenType.FROM:
+                        ConsumeToken();
+                        parentName = ExpectToken(TokenType.IDENTIFIER, TokenType.STRING).Value.Trim('"');
+                        ConsumeToken();
+                        break;
+                    case TokenType.TO:
+                        ConsumeToken();
+                        ExpectToken(TokenType.TOPIC);
+                        ConsumeToken();
+                        model.BaseTopic = ExpectToken(TokenType.STRING).Value.Trim('"');
+                        ConsumeToken();
+                        break;
+                    case TokenType.RETAIN:
+                        model.Retain = true;
+                        ConsumeToken();
+                        break;
+                    case TokenType.QOS0:
+                    case TokenType.QOS1:
+                    case TokenType.QOS2:
+                        model.Qos = CurrentToken.Type == TokenType.QOS2 ? 2 : CurrentToken.Type == TokenType.QOS1 ? 1 : 0;
+                        ConsumeToken();
+                        break;
+                    case TokenType.OUTPUT:
+                        ConsumeToken();
+                        var format = ExpectToken(TokenType.JSON, TokenType.PROTO_KEY, TokenType.BOTH);
+                        model.OutputFormat = format.Type == TokenType.PROTO_KEY ? TalroTix.Serialization.ModelOutputFormat.PROTOBUF
+                            : format.Type == TokenType.BOTH ? TalroTix.Serialization.ModelOutputFormat.BOTH
+                            : TalroTix.Serialization.ModelOutputFormat.JSON;
+                        ConsumeToken();
+                        break;
+                    case TokenType.DESCRIPTION:
+                        ConsumeToken();
+                        ExpectToken(TokenType.STRING);
+                        ConsumeToken();
+                        break;
+                    default:
+                        ExpectToken(TokenType.TO, TokenType.COLLAPSED, TokenType.FROM, TokenType.RETAIN, TokenType.OUTPUT, TokenType.INDENT);
+                        break;
+                }
+            }
+
+            if (CurrentToken?.Type == TokenType.INDENT)
+            {
+                ConsumeToken();
+                ParseModelBody(model, model);
+            }
+
+            model.IsDeclaredModel = string.IsNullOrEmpty(model.BaseTopic) && parentName == null;
+
+            if (parentName != null)
+                InheritFieldsFromParentModel(model, parentName);
+
+            foreach (var field in model.Fields.Values)
+                DetermineFieldType(field, model);
+
+            return model;
+        }
+
+        /// <summary>
+        /// The ADD, STORE and FETCH lines of a model or nested field, through the block's DEDENT.
+        /// </summary>
+        private void ParseModelBody(ModelProvider model, IModelContainer container)
+        {
+            while (CurrentToken != null && CurrentToken.Type != TokenType.DEDENT)
+            {
+                if (CurrentToken.Type == TokenType.ADD)
+                {
+                    ConsumeToken();
+                    var field = ParseModelField(model);
+                    container.Fields[field.Name] = field;
+                }
+                else if (CurrentToken.Type == TokenType.STORE && container == model)
+                {
+                    ConsumeToken();
+                    ExpectToken(TokenType.TO);
+                    ConsumeToken();
+                    var store = new StoreDefinition { ConnectionName = ExpectToken(TokenType.STRING, TokenType.IDENTIFIER).Value.Trim('"') };
+                    ConsumeToken();
+                    // WITH TABLE and WHEN are read so the line parses; the route decides where
+                    // the values go.
+                    if (CurrentToken?.Type == TokenType.TO && PeekToken()?.Type == TokenType.TABLE)
+                    {
+                        ConsumeToken();
+                        ConsumeToken();
+                        ExpectToken(TokenType.STRING);
+                        ConsumeToken();
+                    }
+                    if (CurrentToken?.Type == TokenType.WHEN)
+                    {
+                        ConsumeToken();
+                        ParseExpression();
+                    }
+                    model.StoreClauses.Add(store);
+                }
+                else if (CurrentToken.Type == TokenType.FETCH && container == model)
+                {
+                    ConsumeToken();
+                    ExpectToken(TokenType.FROM);
+                    ConsumeToken();
+                    var fetch = new FetchDefinition { ConnectionName = ExpectToken(TokenType.STRING, TokenType.IDENTIFIER).Value.Trim('"') };
+                    ConsumeToken();
+                    while (CurrentToken != null && CurrentToken.Type != TokenType.DEDENT && CurrentToken.Type != TokenType.ADD
+                           && CurrentToken.Type != TokenType.STORE && CurrentToken.Type != TokenType.FETCH)
+                    {
+                        if (CurrentToken.Type == TokenType.TO)
+                        {
+                            ConsumeToken();
+                            ExpectToken(TokenType.TABLE);
+                            ConsumeToken();
+                            fetch.TableName = ExpectToken(TokenType.STRING).Value.Trim('"');
+                            ConsumeToken();
+                        }
+                        else if (CurrentToken.Type == TokenType.WHEN || CurrentToken.Type == TokenType.WHERE)
+                        {
+                            ConsumeToken();
+                            // The condition is kept as written, for the route's query.
+                            int from = _position;
+                            ParseExpression();
+                            fetch.Condition = string.Join(" ", _tokens.GetRange(from, _position - from).Select(t => t.Value));
+                        }
+                        else if (CurrentToken.Type == TokenType.GET)
+                        {
+                            ConsumeToken();
+                            var columns = new List<string>();
+                            columns.Add(ExpectToken(TokenType.STRING, TokenType.IDENTIFIER).Value.Trim('"'));
+                            ConsumeToken();
+                            while (CurrentToken?.Type == TokenType.COMMA)
+                            {
+                                ConsumeToken();
+                                columns.Add(ExpectToken(TokenType.STRING, TokenType.IDENTIFIER).Value.Trim('"'));
+                                ConsumeToken();
+                            }
+                            fetch.Columns = string.Join(", ", columns);
+                        }
+                        else if (CurrentToken.Type == TokenType.LIMIT)
+                        {
+                            ConsumeToken();
+                            fetch.Limit = ExpectToken(TokenType.NUMBER).Value;
+                            ConsumeToken();
+                        }
+                        else if (CurrentToken.Type == TokenType.IDENTIFIER && CurrentToken.Value == "ORDER")
+                        {
+                            // ORDER BY column
+                            ConsumeToken();
+                            if (CurrentToken?.Type == TokenType.IDENTIFIER && CurrentToken.Value == "BY")
+                                ConsumeToken();
+                            fetch.OrderBy = ExpectToken(TokenType.STRING, TokenType.IDENTIFIER).Value.Trim('"');
+                            ConsumeToken();
+                        }
+                        else
+                        {
+                            ExpectToken(TokenType.TO, TokenType.WHEN, TokenType.GET, TokenType.LIMIT);
+                        }
+                    }
+                    model.FetchClauses.Add(fetch);
+                }
+                else
+                {
+                    ExpectToken(TokenType.ADD, TokenType.STORE, TokenType.FETCH);
+                }
+            }
+            if (CurrentToken?.Type == TokenType.DEDENT)
+                ConsumeToken();
+        }
+
+        /// <summary>
+        /// One field after ADD: &lt;type&gt; "&lt;name&gt;" [TO TOPIC "t" [AS TRIGGER] [WHEN condition]]
+        /// [TO VALUE expression] [DESCRIPTION "..."] [AND_THEN transformations], and for OBJECT an
+        /// indented block of child fields. MODEL "&lt;declared&gt;" takes the fields of a declared model.
+        /// </summary>
+        private ModelField ParseModelField(ModelProvider model)
+        {
+            var typeToken = ExpectToken(TokenType.INT_TYPE, TokenType.DOUBLE_TYPE, TokenType.BOOL_TYPE, TokenType.STRING_TYPE,
+                TokenType.TIMESTAMP, TokenType.ARRAY_TYPE, TokenType.OBJECT_TYPE, TokenType.MODEL, TokenType.COLLECTION, TokenType.JSON);
+            ConsumeToken();
+            string? declaredModel = null;
+            bool isCollection = typeToken.Type == TokenType.COLLECTION || typeToken.Type == TokenType.ARRAY_TYPE;
+            if (typeToken.Type == TokenType.MODEL || typeToken.Type == TokenType.COLLECTION)
+            {
+                // MODEL and COLLECTION carry the declared model's name (the lexer gives it as an
+                // IDENTIFIER after MODEL).
+                declaredModel = ExpectToken(TokenType.IDENTIFIER, TokenType.STRING).Value.Trim('"');
+                ConsumeToken();
+            }
+
+            var fieldName = ExpectToken(TokenType.STRING, TokenType.IDENTIFIER).Value.Trim('"');
+            ConsumeToken();
+
+            var keyword = typeToken.Type switch
+            {
+                TokenType.INT_TYPE => ExpressionVarHolder.KeywordType.INT,
+                TokenType.DOUBLE_TYPE => ExpressionVarHolder.KeywordType.DOUBLE,
+                TokenType.BOOL_TYPE => ExpressionVarHolder.KeywordType.BOOL,
+                TokenType.STRING_TYPE => ExpressionVarHolder.KeywordType.STRING,
+                TokenType.TIMESTAMP => ExpressionVarHolder.KeywordType.TIME_STRING,
+                TokenType.ARRAY_TYPE => ExpressionVarHolder.KeywordType.ARRAY,
+                TokenType.OBJECT_TYPE or TokenType.JSON => ExpressionVarHolder.KeywordType.OBJECT,
+                TokenType.MODEL => ExpressionVarHolder.KeywordType.MODEL,
+                _ => ExpressionVarHolder.KeywordType.MODELARRAY
+            };
+
+            string? mappedTopic = null;
+            ASTNode? value = null;
+            ASTNode? triggerCondition = null;
+            string? description = null;
+            bool isTrigger = false;
+            var transformations = new List<TransformationNode>();
+
+            while (CurrentToken != null && CurrentToken.Type != TokenType.DEDENT && CurrentToken.Type != TokenType.INDENT
+                   && CurrentToken.Type != TokenType.ADD && CurrentToken.Type != TokenType.STORE && CurrentToken.Type != TokenType.FETCH)
+            {
+                if (CurrentToken.Type == TokenType.TO && PeekToken()?.Type == TokenType.TOPIC)
+                {
+                    ConsumeToken();
+                    ConsumeToken();
+                    mappedTopic = ExpectToken(TokenType.STRING).Value.Trim('"');
+                    ConsumeToken();
+                    if (CurrentToken?.Type == TokenType.AS && PeekToken()?.Type == TokenType.TRIGGER)
+                    {
+                        ConsumeToken();
+                        ConsumeToken();
+                        isTrigger = true;
+                    }
+                }
+                else if (CurrentToken.Type == TokenType.TO && PeekToken()?.Type == TokenType.VALUE)
+                {
+                    ConsumeToken();
+                    ConsumeToken();
+                    value = ParseExpression();
+                }
+                else if (CurrentToken.Type == TokenType.WHEN)
+                {
+                    ConsumeToken();
+                    triggerCondition = ParseExpression();
+                }
+                else if (CurrentToken.Type == TokenType.DESCRIPTION)
+                {
+                    ConsumeToken();
+                    description = ExpectToken(TokenType.STRING).Value.Trim('"');
+                    ConsumeToken();
+                }
+                else if (CurrentToken.Type == TokenType.AND_THEN)
+                {
+                    ConsumeToken();
+                    transformations.Add(ParseTransformationStep());
+                }
+                else
+                {
+                    ExpectToken(TokenType.TO, TokenType.WHEN, TokenType.DESCRIPTION, TokenType.AND_THEN);
+                }
+            }
+
+            var field = new ModelField
+            {
+                Name = fieldName,
+                Description = description,
+                SpecificType = new ExpressionVarHolder(keyword, declaredModel ?? ""),
+                Value = value,
+                MappedTopic = mappedTopic,
+                IsCollection = isCollection,
+                IsDeclaredField = declaredModel != null,
+                DeclaredModelName = declaredModel,
+                isUsedInTrigger = triggerCondition != null,
+                TriggerCondition = triggerCondition,
+                isTypeScripted = true,
+                isTrigger = isTrigger,
+                MqttClientID = model.MqttClientID,
+                Transformations = transformations
+            };
+
+            if (declaredModel != null)
+            {
+                var declared = TalroTix.Models.ModelHandler.Models.FirstOrDefault(m => m.Name == declaredModel);
+                if (declared == null)
+                    throw new TalroTix.Models.ModelNotFoundException(declaredModel, $"Model '{declaredModel}' not found.");
+                foreach (var child in declared.Fields)
+                    field.Fields[child.Key] = DeepCopyModelField(child.Value, model.MqttClientID);
+                field.IsNested = field.Fields.Count > 0;
+            }
+
+            if (CurrentToken?.Type == TokenType.INDENT)
+            {
+                ConsumeToken();
+                field.IsNested = true;
+                ParseModelBody(model, field);
+            }
+
+            return field;
+        }
+
+        /// <summary>
+        /// Action grammar: WHEN ACTION &lt;name&gt; [INPUT p AS type, ...] [DESCRIPTION "..."]
+        /// [ON TOPIC|CHANGE "t" | ON EVERY n unit | ON EVERY &lt;day&gt; AT "hh:mm" | ON TIMESTAMP
+        /// "when" | ON START] DO, an indented block of statements, then an optional RETURN block of
+        /// OUTPUT names. Without ON the action is CALLED (run by name); with INPUT it is callable
+        /// from CALL ACTION only.
+        /// </summary>
+        public ASTNode ParseActionDefinition(string originalCode)
+        {
+            ConsumeToken(); // Consume WHEN
+            ExpectToken(TokenType.ACTION);
+            ConsumeToken();
+            var name = ExpectToken(TokenType.IDENTIFIER).Value;
+            _currentEntityName = name;
+            ConsumeToken();
+
+            var action = new ActionNode { Name = name, Trigger = triggerType.CALLED, TriggerType = ActionTriggerType.OnTopic };
+            int headerIndents = 0;
+
+            while (CurrentToken != null && CurrentToken.Type != TokenType.DO)
+            {
+                switch (CurrentToken.Type)
+                {
+                    case TokenType.INPUT:
+                        ConsumeToken();
+                        action.IsCallable = true;
+                        while (true)
+                        {
+                            var parameter = new ActionParameter { Name = ExpectToken(TokenType.IDENTIFIER).Value };
+                            ConsumeToken();
+                            if (CurrentToken?.Type == TokenType.AS)
+                            {
+                                ConsumeToken();
+                                parameter.Type = CurrentToken?.Value;
+                                ConsumeToken();
+                            }
+                            action.Inputs.Add(parameter);
+                            if (CurrentToken?.Type != TokenType.COMMA)
+                                break;
+                            ConsumeToken();
+                        }
+                        break;
+                    case TokenType.DESCRIPTION:
+                        ConsumeToken();
+                        action.Description = ExpectToken(TokenType.STRING).Value.Trim('"');
+                        ConsumeToken();
+                        break;
+                    case TokenType.ON:
+                        ConsumeToken();
+                        ParseActionTrigger(action);
+                        break;
+                    case TokenType.INDENT:
+                        ConsumeToken();
+                        headerIndents++;
+                        break;
+                    default:
+                        ExpectToken(TokenType.ON, TokenType.DO, TokenType.INPUT, TokenType.DESCRIPTION);
+                        break;
+                }
+            }
+
+            ExpectToken(TokenType.DO);
+            ConsumeToken();
+            action.Body = CurrentToken?.Type == TokenType.INDENT ? ParseBlock() : new List<ASTNode> { ParseStatement() };
+
+            if (CurrentToken?.Type == TokenType.RETURN)
+            {
+                ConsumeToken();
+                bool block = CurrentToken?.Type == TokenType.INDENT;
+                if (block)
+                    ConsumeToken();
+                while (CurrentToken?.Type == TokenType.OUTPUT)
+                {
+                    ConsumeToken();
+                    action.Outputs.Add(ExpectToken(TokenType.IDENTIFIER).Value);
+                    ConsumeToken();
+                    if (CurrentToken?.Type == TokenType.COMMA)
+                        ConsumeToken();
+                }
+                if (block)
+                {
+                    ExpectToken(TokenType.DEDENT);
+                    ConsumeToken();
+                }
+            }
+
+            for (; headerIndents > 0 && CurrentToken?.Type == TokenType.DEDENT; headerIndents--)
+                ConsumeToken();
+
+            if (CurrentToken != null)
+                ExpectToken(TokenType.DEDENT);
+
+            return action;
+        }
+
+        private void ParseActionTrigger(ActionNode action)
+        {
+            var token = ExpectToken(TokenType.TOPIC, TokenType.CHANGE, TokenType.EVERY, TokenType.START, TokenType.TIMESTAMP, TokenType.AT);
+            ConsumeToken();
+            switch (token.Type)
+            {
+                case TokenType.TOPIC:
+                case TokenType.CHANGE:
+                    action.Trigger = token.Type == TokenType.TOPIC ? triggerType.TOPIC_PUBLISH : triggerType.TOPIC_PUBLISH_CHANGED;
+                    action.Topic = ExpectToken(TokenType.STRING).Value.Trim('"');
+                    ConsumeToken();
+                    break;
+                case TokenType.START:
+                    action.Trigger = triggerType.CALLED;
+                    action.TriggerType = ActionTriggerType.OnStart;
+                    break;
+                case TokenType.TIMESTAMP:
+                case TokenType.AT:
+                    // A date "dd-MM-yyyy HH:mm:ss" runs once; a time "HH:mm[:ss]" runs daily.
+                    action.Trigger = triggerType.DATE_TIME;
+                    action.TriggerCondition = ExpectToken(TokenType.STRING).Value.Trim('"');
+                    ConsumeToken();
+                    break;
+                default:
+                    if (CurrentToken?.Type == TokenType.NUMBER)
+                    {
+                        var amount = CurrentToken.Value;
+                        ConsumeToken();
+                        var unit = ExpectToken(TokenType.IDENTIFIER).Value.ToUpperInvariant();
+                        ConsumeToken();
+                        action.Trigger = triggerType.CYCLIC;
+                        action.TriggerCondition = $"{amount} {unit}";
+                    }
+                    else
+                    {
+                        var day = ExpectToken(TokenType.MONDAY, TokenType.TUESDAY, TokenType.WEDNESDAY, TokenType.THURSDAY,
+                            TokenType.FRIDAY, TokenType.SATURDAY, TokenType.SUNDAY, TokenType.WEEKDAY, TokenType.WEEKEND, TokenType.NUMBER);
+                        ConsumeToken();
+                        ExpectToken(TokenType.AT);
+                        ConsumeToken();
+                        var time = ExpectToken(TokenType.STRING).Value.Trim('"');
+                        ConsumeToken();
+                        action.Trigger = triggerType.DATE_TIME;
+                        action.TriggerCondition = $"{day.Type} {time}";
+                    }
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// ADD EVENT &lt;name&gt; with a block of TO &lt;key&gt; &lt;value&gt; settings (SOURCE_TOPIC,
+        /// DESTINATION_TOPIC, QUERY, EVERY ...). Routes read events as mappings that carry a
+        /// QUERY, so the event is kept in Mappings.
+        /// </summary>
+        private void ParseRouteEvent(RouteProvider route)
+        {
+            ExpectToken(TokenType.EVENT);
+            ConsumeToken();
+            var name = ExpectToken(TokenType.IDENTIFIER).Value;
+            ConsumeToken();
+            var mapping = new RouteMapping { Name = name };
+            ExpectToken(TokenType.INDENT);
+            ConsumeToken();
+            ParseMappingEntries(mapping);
+            route.Mappings.Add(mapping);
         }
 
         private void ParseRouteComponents(RouteProvider route)
@@ -969,6 +1547,43 @@ namespace TalroTix.LOT
                 "LITTLEENDIAN" or "LITTLE_ENDIAN" or "LE" => TalroTix.Routes.OT.ByteOrder.LittleEndian,
                 _ => TalroTix.Routes.OT.ByteOrder.BigEndian
             };
+        }
+
+        private TalroTix.Routes.OT.WordOrder ParseWordOrder(string wordOrderStr)
+        {
+            // Same spellings and BigEndian default as ParseByteOrder.
+            return wordOrderStr.ToUpper() switch
+            {
+                "BIGENDIAN" or "BIG_ENDIAN" or "BE" => TalroTix.Routes.OT.WordOrder.BigEndian,
+                "LITTLEENDIAN" or "LITTLE_ENDIAN" or "LE" => TalroTix.Routes.OT.WordOrder.LittleEndian,
+                _ => TalroTix.Routes.OT.WordOrder.BigEndian
+            };
+        }
+
+        private TalroTix.Routes.OT.OTPublishMode ParsePublishMode(string publishModeStr)
+        {
+            // Unrecognised text keeps the tag's default, VALUE_ONLY.
+            return publishModeStr.ToUpper() switch
+            {
+                "JSON" => TalroTix.Routes.OT.OTPublishMode.JSON,
+                _ => TalroTix.Routes.OT.OTPublishMode.VALUE_ONLY
+            };
+        }
+
+        /// <summary>
+        /// Reads TRUE or FALSE, or a string "true"/"1" (anything else is false), and consumes it.
+        /// </summary>
+        private bool ParseTagBooleanValue()
+        {
+            if (CurrentToken?.Type == TokenType.TRUE || CurrentToken?.Type == TokenType.FALSE)
+            {
+                var value = CurrentToken.Type == TokenType.TRUE;
+                ConsumeToken();
+                return value;
+            }
+            var text = ExpectToken(TokenType.STRING).Value.Trim('"').ToLower();
+            ConsumeToken();
+            return text == "true" || text == "1";
         }
     }
 }

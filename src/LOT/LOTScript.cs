@@ -181,7 +181,7 @@ return new Script();";
                 if (shouldTrace && sw != null)
                 {
                     sw.Stop();
-                    Helpers.ActionTracer.PublishTrace(ID, globals.TriggeredTopic, triggerPayload, globals.ClientId, sw.ElapsedMilliseconds, execStart, DateTime.UtcNow, globals.TracedMessages);
+                    Helpers.ActionTracer.PublishTrace(ID, globals.TriggeredTopic, triggerPayload, globals.ClientId, sw.ElapsedMilliseconds, execStart, DateTime.UtcNow, globals.TracedMessages, true);
                 }
             }
             catch (Exception ex)

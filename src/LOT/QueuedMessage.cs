@@ -35,7 +35,7 @@ namespace TalroTix.LOT
         {
             // LogEventAsync is not awaited, so the script continues before the log entry is
             // written.
-            Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, $"LOT Script", message);
+            Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, $"LOT Script", message, "");
         }
     }
 }

@@ -140,18 +140,18 @@ namespace TalroTix.MQTT
             {
                 // Certificate problems are only logged at Information level and never added to
                 // errors, so a missing certificate file or password does not stop loading.
-                Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Fail, "CertificateCheck", "The certificate path " + Config.MQTTConfig.ServerCertificatePath + " does not exist");
+                Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Fail, "CertificateCheck", "The certificate path " + Config.MQTTConfig.ServerCertificatePath + " does not exist", "");
             }
             // Path.Exists accepts either a file or a directory for the client certificate source.
             if (!string.IsNullOrWhiteSpace(Config.MQTTConfig.ClientCertificateSourcePath) && (!System.IO.Path.Exists((string?)Config.MQTTConfig.ClientCertificateSourcePath)))
             {
-                Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Fail, "CertificateCheck", "The certificate path " + Config.MQTTConfig.ClientCertificateSourcePath + " does not exist");
+                Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Fail, "CertificateCheck", "The certificate path " + Config.MQTTConfig.ClientCertificateSourcePath + " does not exist", "");
             }
             // A server certificate path without a password is reported, even though some
             // certificates need none.
             if (!string.IsNullOrWhiteSpace(Config.MQTTConfig.ServerCertificatePath) && string.IsNullOrWhiteSpace(Config.MQTTConfig.ServerCertificatePassword)) 
             {
-                Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Fail, "CertificateCheck", "The certificate password is not set");
+                Logger.LogActionAsync(Logger.Level.Information, Logger.Outcome.Fail, "CertificateCheck", "The certificate password is not set", "");
             }
 
             if (errors.Any())
@@ -162,7 +162,7 @@ namespace TalroTix.MQTT
                         Logger.Level.Fatal,
                         Logger.Outcome.Fail,
                         "ConfigLoad",
-                        e);
+                        e, "");
                 }
                 // On any error this throws, so the method never returns false; callers checking
                 // for false never see that branch.

@@ -4,6 +4,7 @@ using TalroTix.MQTT;
 using TalroTix.Station;
 using TalroTix.Users;
 using Newtonsoft.Json;
+using Serilog;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Routing;
@@ -79,11 +80,11 @@ namespace TalroTix.MQTT
                     CleanSession                = false,
                     SessionExpiryInterval       = 0
                 };
-                StationRuntime.CreateOrUpdateConfig(mqttConfig, StationRuntime.ConfigPathBroker);
+                StationRuntime.CreateOrUpdateConfig(mqttConfig, StationRuntime.ConfigPathBroker, true);
             }
             else
             {
-                mqttConfig = StationRuntime.ReadConfig<MqttServiceConfiguration>(StationRuntime.ConfigPathBroker);
+                mqttConfig = StationRuntime.ReadConfig<MqttServiceConfiguration>(StationRuntime.ConfigPathBroker, true);
             }
             // Assigned before IsValidToLoad, which reads this global rather than the local
             // instance.
@@ -161,12 +162,12 @@ namespace TalroTix.MQTT
                     rootUser.Password = "calrorel";
                     rootUser.AllowedSystemConfiguration = true;
                     users.Add(rootUser);
-                    StationRuntime.CreateOrUpdateConfig(users, StationRuntime.ConfigPathUsers);
+                    StationRuntime.CreateOrUpdateConfig(users, StationRuntime.ConfigPathUsers, true);
                 }
                 else
                 {
                     // Replaces the list entirely; nothing loaded earlier survives this branch.
-                    users = StationRuntime.ReadConfig<Users.Users>(StationRuntime.ConfigPathUsers);
+                    users = StationRuntime.ReadConfig<Users.Users>(StationRuntime.ConfigPathUsers, true);
                 }
             }
 

@@ -118,6 +118,24 @@ namespace TalroTix.Models
             return fetches;
         }
 
+        /// <summary>
+        /// Maps Model.FieldPath to the topic the field is published on, which a panel's SET MODEL
+        /// writes to: the base topic and the path with dots as levels, the convention
+        /// ModelBindingResolver reads with. Model names match ignoring case. False when the model
+        /// is unknown or has no base topic.
+        /// </summary>
+        public static bool TryResolveFieldWriteTopic(string modelName, string fieldPath, out string topic, out ModelProvider model)
+        {
+            topic = null;
+            model = Models.FirstOrDefault(m => string.Equals(m.Name, modelName, StringComparison.OrdinalIgnoreCase));
+            if (model == null || string.IsNullOrEmpty(model.BaseTopic))
+                return false;
+
+            // Example: base "plant/pump1/" and field "Motor.Speed" give "plant/pump1/Motor/Speed".
+            topic = model.BaseTopic.TrimEnd('/') + "/" + fieldPath.Replace('.', '/');
+            return true;
+        }
+
         private static void LoadModelsFromFile(string filePath)
         {
             // A missing file is created with the default text, and that same text is then parsed.

@@ -5,7 +5,7 @@ namespace TalroTix.Routes
     /// <summary>
     /// Settings for one notification e-mail; all text properties stay null until set.
     /// </summary>
-    public class EmailMapping
+    public class EmailEventConfig
     {
         // Name of the email
         public string? Name { get; set; }

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using static TalroTix.Station.Logger;
 using HttpMethod = System.Net.Http.HttpMethod;
 
-namespace TalroTix.Routes
+namespace TalroTix.Routes.Structural
 {
     public class GlobalRestApiRoute : IEventBasedRoute, ITriggerableRoute
     {
@@ -24,6 +24,7 @@ namespace TalroTix.Routes
         private bool _isRunning = false;
 
         public string Name => _routeName;
+        public RouteStatus Status { get; } = new RouteStatus(20);
         private readonly List<DatabaseEvent> _events = new List<DatabaseEvent>();
         private readonly ConcurrentDictionary<string, RestApiEndpoint> _endpoints = new ConcurrentDictionary<string, RestApiEndpoint>();
 
@@ -32,7 +33,7 @@ namespace TalroTix.Routes
             _config = config;
             _routeName = routeName;
 
-            _server = new RestApiServer(config, routeName);
+            _server = new RestApiServer(config, routeName, Status);
             _client = new RestApiClient(config);
         }
 
@@ -737,5 +738,21 @@ namespace TalroTix.Routes
         /// </summary>
         public int MaxRequestBodySize { get; set; } = 1048576;
         public Dictionary<string, string> DefaultHeaders { get; set; } = new Dictionary<string, string>();
+        public string AuthMode { get; set; }
+        public string AuthHeader { get; set; }
+        public string AuthSecret { get; set; }
+        public bool EnableOAuth { get; set; }
+        public string JwtSecret { get; set; }
+        public string JwtIssuer { get; set; }
+        public string JwtAudience { get; set; }
+        /// <summary>
+        /// Lifetime of issued tokens in seconds.
+        /// </summary>
+        public int JwtExpiry { get; set; } = 3600;
+        public string JwksUrl { get; set; }
+        /// <summary>
+        /// JSON array of the OAuth clients allowed to get tokens.
+        /// </summary>
+        public string OAuthClients { get; set; }
     }
 }

@@ -1,11 +1,12 @@
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
+using System.Buffers;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using TalroTix.Station;
+using TalroTix.Routes.Base;
 using System.Net.Sockets;
 
 namespace TalroTix.Routes
@@ -14,7 +15,7 @@ namespace TalroTix.Routes
     /// Connects to one side of a bridge. As the source it subscribes to SourceTopic filters, and
     /// otherwise to DestinationTopic filters.
     /// </summary>
-    public class MqttBridgeClient
+    public class MqttBridgeClient : IMonitoredRoute
     {
         private IMqttClient _mqttClient;
         private List<TopicMapping> _topicMappings;
@@ -27,6 +28,8 @@ namespace TalroTix.Routes
         /// </summary>
         private bool _isRetryingConnection = false;
         private bool _isConnected = false;
+        public string Name => _config.ClientId;
+        public RouteStatus Status { get; } = new RouteStatus(20);
         public MqttBridgeClient(MqttConfig config, List<TopicMapping> mappings, bool isSourceBroker)
         {
             _config = config;
@@ -55,6 +58,7 @@ namespace TalroTix.Routes
         }
         private Task OnDisconnectedAsync(MqttClientDisconnectedEventArgs e)
         {
+            Status.RecordDisconnected();
 
 
             // The handler runs on the client that raised the event. Because StartAsync replaces
@@ -71,6 +75,7 @@ namespace TalroTix.Routes
             if (_isRetryingConnection)
                 return;
             _isRetryingConnection = true;
+            Status.RecordReconnecting();
             int retryCount = 0;
             // The retry count is fixed here and ignores MqttConfig.ReconnectionRetries. Each
             // attempt waits 5 seconds after a failure.
@@ -99,7 +104,7 @@ namespace TalroTix.Routes
         private void HandleMessageReceived(MqttApplicationMessageReceivedEventArgs e)
         {
             var topic = e.ApplicationMessage.Topic;
-            var payload = e.ApplicationMessage.Payload;
+            var payload = e.ApplicationMessage.Payload.ToArray();
             // Messages stamped by Publish with this bridge's own ClientId are skipped. This stops
             // a message that has already been forwarded from looping back.
             string bridgeOrigin = e.ApplicationMessage.UserProperties?
@@ -112,7 +117,7 @@ namespace TalroTix.Routes
             // mappings is forwarded twice.
             foreach (TopicMapping mapping in _topicMappings)
             {
-                if ((_isSourceBroker && TalroTix.Global.Helpers.IsAllowedTopic(mapping.SourceTopic, topic) == true) || (!_isSourceBroker && TalroTix.Global.Helpers.IsAllowedTopic(mapping.DestinationTopic, topic) == true))
+                if ((_isSourceBroker && TalroTix.Helpers.Helpers.IsAllowedTopic(mapping.SourceTopic, topic) == true) || (!_isSourceBroker && TalroTix.Helpers.Helpers.IsAllowedTopic(mapping.DestinationTopic, topic) == true))
                     OnMessageReceived?.Invoke(topic, payload);
             }
         }
@@ -120,30 +125,129 @@ namespace TalroTix.Routes
         {
             try
             {
-                var factory = new MqttFactory();
+                Status.RecordConnecting();
+                var factory = new MqttClientFactory();
                 _mqttClient = factory.CreateMqttClient();
-                MqttClientOptionsBuilder optionsBuilder = new MqttClientOptionsBuilder()
-                    .WithClientId(_config.ClientId)
-                    .WithCredentials(_config.Username, _config.Password)
-                    .WithTcpServer(_config.BrokerAddress, _config.BrokerPort, AddressFamily.Unspecified)
-                    .WithProtocolVersion(MqttProtocolVersion.V500)
-                    .WithCleanSession(true);
-                if (_config.UseTls)
+                var options = BuildClientOptions(_config, _config.ClientId);
+                _mqttClient.ConnectedAsync += OnConnectedAsync;
+                _mqttClient.DisconnectedAsync += OnDisconnectedAsync;
+                _mqttClient.ApplicationMessageReceivedAsync += e => { HandleMessageReceived(e); return Task.CompletedTask; };
+                await _mqttClient.ConnectAsync(options);
+                // The flag is never cleared, even on disconnect. StopAsync may therefore call
+                // DisconnectAsync on a client that is already down, and the catch there logs the
+                // error.
+                _isConnected = true;
+                Status.RecordConnected();
+            }
+            catch (Exception ex)
+            {
+                Status.RecordError();
+                // Every failure is reported as unreachable, including certificate errors, and is
+                // then rethrown so that RetryConnectionAsync can count it.
+                await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MQTT Broker", "Connecting",
+                  $"The host is not reachable. Please verify the IP address, port, and network connectivity for  {_config.BrokerAddress}:{_config.BrokerPort}");
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Connects once with the given settings and client id, then disconnects. Returns whether
+        /// the connection succeeded within the timeout, and the error text when it did not.
+        /// </summary>
+        public static async Task<(bool Success, string Message)> TryConnectOnceAsync(MqttConfig config, TimeSpan timeout, string clientId)
+        {
+            try
+            {
+                using var client = new MqttClientFactory().CreateMqttClient();
+                using var cts = new CancellationTokenSource(timeout);
+                await client.ConnectAsync(BuildClientOptions(config, clientId), cts.Token);
+                await client.DisconnectAsync();
+                return (true, null);
+            }
+            catch (OperationCanceledException)
+            {
+                return (false, $"Connection to {config.BrokerAddress}:{config.BrokerPort} timed out after {timeout.TotalSeconds} seconds.");
+            }
+            catch (Exception ex)
+            {
+                return (false, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Loads a PEM client certificate with its private key, either from keyPath or from the
+        /// certificate file itself, decrypting the key with password when one is given.
+        /// </summary>
+        public static X509Certificate2 LoadClientCertificate(string certificatePath, string keyPath, string password)
+        {
+            if (string.IsNullOrEmpty(keyPath))
+                keyPath = null;
+            X509Certificate2 clientCertificate;
+            if (string.IsNullOrEmpty(password))
+            {
+                clientCertificate = X509Certificate2.CreateFromPemFile(certificatePath, keyPath);
+            }
+            else
+            {
+                clientCertificate = X509Certificate2.CreateFromEncryptedPemFile(
+                    certificatePath,
+                    password,
+                    keyPath
+                );
+            }
+            if (!clientCertificate.HasPrivateKey)
+            {
+                throw new InvalidOperationException("The provided client certificate does not contain a private key.");
+            }
+            return clientCertificate;
+        }
+
+        private static MqttClientOptions BuildClientOptions(MqttConfig config, string clientId)
+        {
+            MqttClientOptionsBuilder optionsBuilder = new MqttClientOptionsBuilder()
+                .WithClientId(clientId)
+                .WithCredentials(config.Username, config.Password)
+                .WithTcpServer(config.BrokerAddress, config.BrokerPort, AddressFamily.Unspecified)
+                .WithProtocolVersion(MqttProtocolVersion.V500)
+                .WithCleanSession(true);
+            if (config.UseTls)
+            {
+                var clientCertificates = new List<X509Certificate2>();
+                if (!string.IsNullOrEmpty(config.ClientCertificatePath) && File.Exists(config.ClientCertificatePath))
                 {
-                    var tlsParameters = new MqttClientOptionsBuilderTlsParameters
+                    try
                     {
-                        UseTls = true,
-                        SslProtocol = SslProtocols.Tls12,
-                        AllowUntrustedCertificates = _config.AllowUntrustedCertificates,
-                        IgnoreCertificateChainErrors = _config.AllowUntrustedCertificates,
-                        IgnoreCertificateRevocationErrors = _config.AllowUntrustedCertificates
-                    };
-                    if (_config.AllowUntrustedCertificates == false)
+                        clientCertificates.Add(LoadClientCertificate(config.ClientCertificatePath, config.ClientKeyPath, config.ClientKeyPassword));
+                        Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
+                            "Certificate Validation", "Client certificate", "loaded successfully for mTLS");
+                    }
+                    catch (CryptographicException cryptoEx)
                     {
-                        tlsParameters.Certificates = _config.Certificates
-                            .Select(cert => new X509Certificate2(cert))
-                            .ToList();
-                        tlsParameters.CertificateValidationHandler = context =>
+                        Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
+                            "Certificate Validation", "Client certificate", "Error loading client certificate: " + cryptoEx.Message);
+                        throw new InvalidOperationException("Failed to load the client certificate. Please verify the PEM file and password.", cryptoEx);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
+                            "Certificate Validation", "Client certificate", "Unexpected error while loading client certificate: " + ex.Message);
+                        throw;
+                    }
+                }
+                optionsBuilder.WithTlsOptions(tls =>
+                {
+                    tls.UseTls()
+                       .WithSslProtocols(SslProtocols.Tls12)
+                       .WithAllowUntrustedCertificates(config.AllowUntrustedCertificates)
+                       .WithIgnoreCertificateChainErrors(config.AllowUntrustedCertificates)
+                       .WithIgnoreCertificateRevocationErrors(config.AllowUntrustedCertificates);
+                    if (clientCertificates.Count > 0)
+                    {
+                        tls.WithClientCertificates(clientCertificates);
+                    }
+                    if (config.AllowUntrustedCertificates == false)
+                    {
+                        tls.WithCertificateValidationHandler(context =>
                         {
                             // Custom certificate validation logic.
                             var chain = new X509Chain();
@@ -152,7 +256,7 @@ namespace TalroTix.Routes
                             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
                             chain.ChainPolicy.VerificationTime = DateTime.Now;
                             chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 0, 0);
-                            foreach (var cert in _config.Certificates)
+                            foreach (var cert in config.Certificates)
                             {
                                 chain.ChainPolicy.CustomTrustStore.Add(new X509Certificate2(cert));
                             }
@@ -169,66 +273,11 @@ namespace TalroTix.Routes
                                 return isValid;
                             }
                             return isValid;
-                        };
+                        });
                     }
-                    if (!string.IsNullOrEmpty(_config.ClientCertificatePath) && File.Exists(_config.ClientCertificatePath))
-                    {
-                        try
-                        {
-                            X509Certificate2 clientCertificate;
-                            if (string.IsNullOrEmpty(_config.ClientKeyPassword))
-                            {
-                                clientCertificate = X509Certificate2.CreateFromPemFile(_config.ClientCertificatePath, null);
-                            }
-                            else
-                            {
-                                clientCertificate = X509Certificate2.CreateFromEncryptedPemFile(
-                                    _config.ClientCertificatePath,
-                                    _config.ClientKeyPassword,
-                                    null
-                                );
-                            }
-                            if (!clientCertificate.HasPrivateKey)
-                            {
-                                throw new InvalidOperationException("The provided client certificate does not contain a private key.");
-                            }
-                            tlsParameters.Certificates = new List<X509Certificate2> { clientCertificate };
-                            Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
-                                "Certificate Validation", "Client certificate", "loaded successfully for mTLS");
-                        }
-                        catch (CryptographicException cryptoEx)
-                        {
-                            Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
-                                "Certificate Validation", "Client certificate", "Error loading client certificate: " + cryptoEx.Message);
-                            throw new InvalidOperationException("Failed to load the client certificate. Please verify the PEM file and password.", cryptoEx);
-                        }
-                        catch (Exception ex)
-                        {
-                            Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
-                                "Certificate Validation", "Client certificate", "Unexpected error while loading client certificate: " + ex.Message);
-                            throw;
-                        }
-                    }
-                    optionsBuilder.WithTls(tlsParameters);
-                }
-                var options = optionsBuilder.Build();
-                _mqttClient.ConnectedAsync += OnConnectedAsync;
-                _mqttClient.DisconnectedAsync += OnDisconnectedAsync;
-                _mqttClient.ApplicationMessageReceivedAsync += e => { HandleMessageReceived(e); return Task.CompletedTask; };
-                await _mqttClient.ConnectAsync(options);
-                // The flag is never cleared, even on disconnect. StopAsync may therefore call
-                // DisconnectAsync on a client that is already down, and the catch there logs the
-                // error.
-                _isConnected = true;
+                });
             }
-            catch (Exception ex)
-            {
-                // Every failure is reported as unreachable, including certificate errors, and is
-                // then rethrown so that RetryConnectionAsync can count it.
-                await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MQTT Broker", "Connecting",
-                  $"The host is not reachable. Please verify the IP address, port, and network connectivity for  {_config.BrokerAddress}:{_config.BrokerPort}");
-                throw;
-            }
+            return optionsBuilder.Build();
         }
         public async Task StopAsync()
         {
@@ -262,9 +311,11 @@ namespace TalroTix.Routes
             try
             {
                 _mqttClient.PublishAsync(message).GetAwaiter().GetResult();
+                Status.RecordSuccess();
             }
             catch (Exception ex)
             {
+                Status.RecordError();
                 Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MqttBridge", "Publish", $"Failed to publish message to {topic}: {ex.Message}").Wait();
             }
 

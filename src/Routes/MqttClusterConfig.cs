@@ -16,6 +16,7 @@ namespace TalroTix.Routes
         public bool AllowUntrustedCertificates { get; set; }
         public List<byte[]> Certificates { get; set; }
         public string ClientCertificatePath { get; set; }
+        public string ClientKeyPath { get; set; }
         public string ClientKeyPassword { get; set; }
 
         public int MessageValiditySeconds { get; set; } = 30;

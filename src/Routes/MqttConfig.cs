@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 using System;
 using System.Collections.Generic;
 
@@ -19,6 +18,7 @@ namespace TalroTix.Routes
         public bool AllowUntrustedCertificates { get; set; } = false;
         public List<byte[]> Certificates { get; set; }
         public string ClientCertificatePath { get; set; }
+        public string ClientKeyPath { get; set; }
         public string ClientKeyPassword { get; set; }
         /// <summary>
         /// This setting is read by nothing shown in MqttBridgeClient, which uses its own fixed

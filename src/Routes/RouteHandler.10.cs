@@ -12,7 +12,7 @@ using Docker.DotNet.Models;
 using Opc.Ua;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using MQTTnet.Client;
+using TalroTix.Routes.Streaming;
 using MQTTnet.Protocol;
 using NModbus;
 using S7.Net;

@@ -3,6 +3,7 @@ using TalroTix.LOT;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
 using TalroTix.Routes.Structural;
+using TalroTix.Routes.Streaming;
 using TalroTix.Station;
 using System;
 using System.Collections.Concurrent;
@@ -489,14 +490,14 @@ namespace TalroTix.Routes
                     var stopTasks = new List<Task>();
                     
                     // Endpoints marked Self are not stopped here; only the other side is stopped.
-                    if (!clients.MqttSrc._config.Self)
+                    if (!clients.local._config.Self)
                     {
-                        stopTasks.Add(clients.MqttSrc.StopAsync());
+                        stopTasks.Add(clients.local.StopAsync());
                     }
                     
-                    if (!clients.MqttDst._config.Self)
+                    if (!clients.destination._config.Self)
                     {
-                        stopTasks.Add(clients.MqttDst.StopAsync());
+                        stopTasks.Add(clients.destination.StopAsync());
                     }
                     
                     if (stopTasks.Count > 0)
@@ -609,7 +610,7 @@ namespace TalroTix.Routes
             var mappings = GetTopicMappings(route);
 
             var mqttClient = new MqttBridgeClient(mqttConfig, mappings, true);
-            var kafkaClient = new KafkaClient(kafkaConfig, mappings);
+            var kafkaClient = new KafkaClient(kafkaConfig, route.Name);
 
             if (!_mqttBridgeClients.ContainsKey(route.Name))
             {
@@ -650,7 +651,7 @@ namespace TalroTix.Routes
 
             // The producer task is neither awaited nor observed, so this method returns without
             // waiting for it.
-            kafkaClient.StartProducerAsync(CancellationToken.None);
+            kafkaClient.StartAsync();
         }
 
         private static void InitializeMqttToRestRoute(RouteProvider route)

@@ -5,10 +5,10 @@ using TalroTix.LOT;
 using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
 using TalroTix.Routes.Structural;
+using TalroTix.Routes.Streaming;
 using TalroTix.Station;
 using static TalroTix.LOT.ModelProvider;
 using static TalroTix.Station.StationRuntime;
-using static TalroTix.Station.Project;
 using static TalroTix.Station.Logger;
 
 namespace TalroTix.Routes
@@ -292,7 +292,7 @@ namespace TalroTix.Routes
             {
                 BrokerAddress = GetResolvedSetting(config.Settings, "BROKER_ADDRESS"),
                 GroupId = GetResolvedSetting(config.Settings, "GROUP_ID"),
-                UseSsl = bool.Parse(GetResolvedSetting(config.Settings, "USE_SSL", "false")),
+                SecurityProtocol = bool.Parse(GetResolvedSetting(config.Settings, "USE_SSL", "false")) ? "SSL" : "PLAINTEXT",
                 SslCaLocation = GetResolvedSetting(config.Settings, "SSL_CA_LOCATION"),
                 SslCertificateLocation = GetResolvedSetting(config.Settings, "SSL_CERTIFICATE_LOCATION"),
                 SslKeyLocation = GetResolvedSetting(config.Settings, "SSL_KEY_LOCATION"),
@@ -521,7 +521,7 @@ namespace TalroTix.Routes
 
         /// <summary>
         /// Turns every mapping that has a QUERY into a database event. The event is Scheduled when
-        /// EVERY is present and TopicTriggered otherwise. A topic-triggered event with no
+        /// EVERY is present and Triggered otherwise. A topic-triggered event with no
         /// SOURCE_TOPIC is added to the client but registered with no trigger. One invalid mapping
         /// aborts the whole route, and the error is logged and rethrown to the caller.
         /// </summary>
@@ -542,8 +542,8 @@ namespace TalroTix.Routes
                     {
                         // Determine event type first from EVERY clause presence
                         var eventType = mapping.Settings.ContainsKey("EVERY")
-                            ? Routes.Base.EventType.Scheduled
-                            : Routes.Base.EventType.TopicTriggered;
+                            ? global::TalroTix.Routes.Base.EventType.Scheduled
+                            : global::TalroTix.Routes.Base.EventType.Triggered;
                             
                         var dbEvent = new Routes.Base.DatabaseEvent
                         {
@@ -556,7 +556,7 @@ namespace TalroTix.Routes
                         };
 
                         // Validate scheduled events have a proper schedule
-                        if (dbEvent.Type == Routes.Base.EventType.Scheduled)
+                        if (dbEvent.Type == global::TalroTix.Routes.Base.EventType.Scheduled)
                         {
                             // A scheduled event needs both an interval and a topic to publish its
                             // results to. Without either it is rejected.
@@ -575,7 +575,7 @@ namespace TalroTix.Routes
                         fileClient.AddEvent(dbEvent);
 
                         // Register in event engine
-                        if (dbEvent.Type == Routes.Base.EventType.Scheduled)
+                        if (dbEvent.Type == global::TalroTix.Routes.Base.EventType.Scheduled)
                         {
                             RouteEventController.RegisterTimeTriggeredRoute(route.Name, dbEvent.Name, dbEvent);
                         }
@@ -664,8 +664,8 @@ namespace TalroTix.Routes
                     {
                         // Determine event type first from EVERY clause presence
                         var eventType = mapping.Settings.ContainsKey("EVERY")
-                            ? Routes.Base.EventType.Scheduled
-                            : Routes.Base.EventType.TopicTriggered;
+                            ? global::TalroTix.Routes.Base.EventType.Scheduled
+                            : global::TalroTix.Routes.Base.EventType.Triggered;
                             
                         var dbEvent = new Routes.Base.DatabaseEvent
                         {
@@ -677,7 +677,7 @@ namespace TalroTix.Routes
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", "")
                         };
 
-                        if (dbEvent.Type == Routes.Base.EventType.Scheduled)
+                        if (dbEvent.Type == global::TalroTix.Routes.Base.EventType.Scheduled)
                         {
                             if (string.IsNullOrEmpty(dbEvent.Schedule))
                             {
@@ -692,7 +692,7 @@ namespace TalroTix.Routes
 
                         mongoClient.AddEvent(dbEvent);
 
-                        if (dbEvent.Type == Routes.Base.EventType.Scheduled)
+                        if (dbEvent.Type == global::TalroTix.Routes.Base.EventType.Scheduled)
                         {
                             RouteEventController.RegisterTimeTriggeredRoute(route.Name, dbEvent.Name, dbEvent);
                         }

@@ -667,7 +667,7 @@ namespace TalroTix.Routes
             {
                 // Configuration is read and the client built in one step, so a configuration error
                 // is caught and logged below like any other failure.
-                var barcodeRoute = new Routes.Functional.BarcodeRouteClient(Routes.Functional.BarcodeRouteClient.GetBarcodeConfig(route), route.Name);
+                var barcodeRoute = new Routes.Functional.BarcodeRouteClient(global::TalroTix.Routes.Functional.BarcodeRouteClient.GetBarcodeConfig(route), route.Name);
 
                 RouteEventController.RegisterRoute(route.Name, barcodeRoute);
 
@@ -740,7 +740,7 @@ namespace TalroTix.Routes
             try
             {
                 var mcpClientRoute = new Routes.AI.McpClientRoute(
-                    Routes.AI.McpClientRoute.GetMcpConfig(route),
+                    global::TalroTix.Routes.AI.McpClientRoute.GetMcpConfig(route),
                     route.Name);
 
                 RouteEventController.RegisterRoute(route.Name, mcpClientRoute);
@@ -811,7 +811,7 @@ namespace TalroTix.Routes
             try
             {
                 var mcpServerRoute = new Routes.MCP.McpServerRoute(
-                    Routes.MCP.McpServerRoute.GetMcpServerConfig(route),
+                    global::TalroTix.Routes.MCP.McpServerRoute.GetMcpServerConfig(route),
                     route.Name);
 
                 RouteEventController.RegisterRoute(route.Name, mcpServerRoute);

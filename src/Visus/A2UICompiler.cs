@@ -143,7 +143,7 @@ public static class A2UICompiler
         if (comp.RowSpan.HasValue) a2uiComp.Props["rowSpan"] = comp.RowSpan.Value;
 
         // Interact metadata
-        if (comp.Interact.Scope != InteractScope.Default)
+        if (comp.Interact.Scope != InteractScope.None)
             a2uiComp.Props["interact"] = BuildInteractMeta(comp);
 
         // Event handlers

@@ -168,7 +168,7 @@ public class PanelDefinition
     /// <summary>
     /// State, Visibility, SharedGroups, SharedUsers and SourceText are not read by the compiler.
     /// </summary>
-    public VisuState? State { get; set; }
+    public VisuState State { get; set; }
 
     // Layout
     public string? Layout { get; set; }

@@ -208,7 +208,7 @@ public static class ThemeHandler
 
             // Clear the MQTT retained message so browsers get nothing on next connect
             StationRuntime.SendPublishOfTopic(TopicThemes + themeName, string.Empty,
-                clientId: BrokerClientId, qos: 1, retain: true);
+                clientid: BrokerClientId, qos: 1, retain: true);
 
             result.Success = true;
             result.Message = themeName;
@@ -230,11 +230,11 @@ public static class ThemeHandler
             // Unit: clear MQTT retained messages so browsers stop receiving stale data
             foreach (var name in CompiledThemes.Keys.ToList())
                 StationRuntime.SendPublishOfTopic(TopicThemes + name, string.Empty,
-                    clientId: BrokerClientId, qos: 1, retain: true);
+                    clientid: BrokerClientId, qos: 1, retain: true);
             // ToList snapshots the values, so the collection is not enumerated while publishing.
             foreach (var variant in ParsedVariants.Values.ToList())
                 StationRuntime.SendPublishOfTopic(TopicVariants + variant.Component + "/" + variant.Variant, string.Empty,
-                    clientId: BrokerClientId, qos: 1, retain: true);
+                    clientid: BrokerClientId, qos: 1, retain: true);
 
             CompiledThemes.Clear();
             ParsedThemes.Clear();
@@ -361,7 +361,7 @@ public static class ThemeHandler
             return;
         }
         StationRuntime.SendPublishOfTopic(TopicThemes + theme.Name, compiled,
-            clientId: BrokerClientId, qos: 1, retain: true);
+            clientid: BrokerClientId, qos: 1, retain: true);
     }
 
     private static void PublishVariant(ThemeVariantDefinition variant)
@@ -381,7 +381,7 @@ public static class ThemeHandler
         // Sub-topic: ThemeVariants/Button/primary — separate from all theme retained messages
         StationRuntime.SendPublishOfTopic(
             TopicVariants + variant.Component + "/" + variant.Variant,
-            compiled, clientId: BrokerClientId, qos: 1, retain: true);
+            compiled, clientid: BrokerClientId, qos: 1, retain: true);
     }
 
     /// <summary>Converts literal \n sequences (from CLI input) to real newlines.</summary>

@@ -228,7 +228,7 @@ namespace TalroTix.Routes.AI
                     // Only timed events with a destination topic count as polls, since only those
                     // leave data the agent can read.
                     var pollEvents = allEvents.Where(e => 
-                        e.Type == EventType.Timed && !string.IsNullOrEmpty(e.DestinationTopic)).ToList();
+                        e.Type == EventType.Scheduled && !string.IsNullOrEmpty(e.DestinationTopic)).ToList();
                     var triggerEvents = allEvents.Where(e => 
                         e.Type == EventType.Triggered).ToList();
 

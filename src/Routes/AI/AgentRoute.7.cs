@@ -35,7 +35,7 @@ namespace TalroTix.Routes.AI;
 
 public partial class AgentRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRoute, IStorableRoute
 {
-    private async Task<string> ExecuteTaskAsync(string? task, string sessionId)
+    public async Task<string> ExecuteTaskAsync(string? task, string sessionId = "default", bool useHistory = true, bool streaming = false, bool isSystem = false)
     {
         var sessionStopwatch = System.Diagnostics.Stopwatch.StartNew();
         var iteration = 0;

@@ -77,7 +77,7 @@ public partial class AgentRoute
         var sb = new StringBuilder();
         sb.Append($"Trigger event '{dbEvent.Name}' on {routeDesc}");
 
-        if (dbEvent.Type == EventType.Repeated && !string.IsNullOrEmpty(dbEvent.Schedule))
+        if (dbEvent.Type == EventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
             sb.Append($" (scheduled every {dbEvent.Schedule})");
 
         if (!string.IsNullOrEmpty(dbEvent.Query))
@@ -112,7 +112,7 @@ public partial class AgentRoute
             foreach (var evt in events)
             {
                 catalog.Append($"- {evt.Name}");
-                if (evt.Type == EventType.Repeated && !string.IsNullOrEmpty(evt.Schedule))
+                if (evt.Type == EventType.Scheduled && !string.IsNullOrEmpty(evt.Schedule))
                     catalog.Append($" (polls every {evt.Schedule})");
                 if (!string.IsNullOrEmpty(evt.Query))
                 {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Buffers;
 using TalroTix.LOT;
 using TalroTix.Actions;
 using TalroTix.Helpers;
@@ -190,7 +191,7 @@ namespace TalroTix.Routes.AI
                         // Route through the broker's publish pipeline so the agent's publish is
                         // tracked like any other station publish.
                         var senderLabel = $"Agent_{Name}";
-                        StationRuntime.SendPublishOfTopic(pubTopic, pubPayload, senderLabel, qosLevel: 0, retain: false);
+                        StationRuntime.SendPublishOfTopic(pubTopic, pubPayload, senderLabel, qos: 0, retain: false);
 
                         await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success,
                             nameof(AgentRoute), nameof(ExecuteBrokerTool), $"Agent '{Name}' published to topic '{pubTopic}'");
@@ -1023,7 +1024,7 @@ namespace TalroTix.Routes.AI
                                 var traceSessionId = args.TryGetValue("session_id", out var tsi) ? tsi?.ToString() : sessionId;
                                 if (_activeTraces.TryGetValue(traceSessionId, out var trace))
                                 {
-                                    return trace.ToJson(compact: false);
+                                    return trace.ToJson(indented: true);
                                 }
                                 return JsonConvert.SerializeObject(new
                                 {

@@ -20,7 +20,7 @@ namespace TalroTix.Routes.DB
         private readonly ConcurrentDictionary<string, System.Threading.Timer> _scheduledTimers = new();
 
         public string Name { get; }
-        public RouteStatus Status { get; } = new RouteStatus(historySize: 20);
+        public RouteStatus Status { get; } = new RouteStatus(historyMaxItems: 20);
 
         /// <summary>
         /// Initializes a new REST API client with the specified configuration

@@ -1,6 +1,7 @@
 using Calrorel.SqlCommon;
 using TalroTix.LOT;
 using TalroTix.Routes.Base;
+using TalroTix.Station;
 
 using System;
 using System.Collections.Generic;
@@ -89,7 +90,7 @@ namespace TalroTix.Routes.DB
             }
             catch (Exception e)
             {
-                Logger.LogEventAsync(Logger.Level.FATAL, Logger.Outcome.Failure, "CrateDB Route", "Error", e.Message ?? "");
+                Logger.LogEventAsync(Logger.Level.Fatal, Logger.Outcome.Fail, "CrateDB Route", "Error", e.Message ?? "");
             }
         }
         //*****************************
@@ -113,7 +114,7 @@ namespace TalroTix.Routes.DB
         {
             if (fields == null || fields.Any() == false)
             {
-                Logger.LogEventAsync(Logger.Level.WARNING, Logger.Outcome.Failure,
+                Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
                                  "CrateDB Store", "Missing schema",
                                 $"Cannot store data in CrateDB table '{tableName}' without a schema from a model.");
                 return;
@@ -128,7 +129,7 @@ namespace TalroTix.Routes.DB
         {
             if (fields == null || fields.Any() == false)
             {
-                await Logger.LogEventAsync(Logger.Level.WARNING, Logger.Outcome.Failure,
+                await Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
                                  "CrateDB Store", "Missing schema",
                                 $"Cannot store data in CrateDB table '{tableName}' without a schema from a model.");
                 return;
@@ -199,7 +200,7 @@ namespace TalroTix.Routes.DB
             {
                 Status.RecordError();
                 Status.RecordDisconnected();
-                Logger.LogEventAsync(Logger.Level.FATAL, Logger.Outcome.Failure,
+                Logger.LogEventAsync(Logger.Level.Fatal, Logger.Outcome.Fail,
                                     "CrateDB", "Store Query",
                                     ex.Message ?? "");
                 // Don't rethrow to prevent stopping the entire broker
@@ -273,7 +274,7 @@ namespace TalroTix.Routes.DB
             }
             catch (Exception ex)
             {
-                Logger.LogEventAsync(Logger.Level.FATAL, Logger.Outcome.Failure,
+                Logger.LogEventAsync(Logger.Level.Fatal, Logger.Outcome.Fail,
                                     "CrateDB", "Create Table Query",
                                     $"Error creating table '{table}' for route '{Name}': {ex.Message}");
                 throw;
@@ -330,14 +331,14 @@ namespace TalroTix.Routes.DB
 
                 if (ex.Message.Contains("relation") && ex.Message.Contains("does not exist"))
                 {
-                    Logger.LogEventAsync(Logger.Level.FATAL, Logger.Outcome.Failure,
+                    Logger.LogEventAsync(Logger.Level.Fatal, Logger.Outcome.Fail,
                                          "CrateDB Route", "Retrieve",
                                         $"Table '{table}' does not exist for route '{routeName}'.");
                     return "Error: Table '" + table + "' does not exist.";
                 }
                 else
                 {
-                    Logger.LogEventAsync(Logger.Level.FATAL, Logger.Outcome.Failure,
+                    Logger.LogEventAsync(Logger.Level.Fatal, Logger.Outcome.Fail,
                                          "CrateDB Retrieve", "Error",
                                          ex.Message ?? "");
                     throw;
@@ -406,7 +407,7 @@ namespace TalroTix.Routes.DB
                 }
                 catch (Newtonsoft.Json.JsonReaderException jsonEx)
                 {
-                    Logger.LogEventAsync(Logger.Level.WARNING, Logger.Outcome.Failure,
+                    Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
                                         "CrateDBHandler", "ConvertCleanJsonToProperJson",
                                         $"JSON validation failed: {jsonEx.Message}. Result: {result}").Wait();
 
@@ -420,7 +421,7 @@ namespace TalroTix.Routes.DB
             }
             catch (Exception ex)
             {
-                Logger.LogEventAsync(Logger.Level.FATAL, Logger.Outcome.Failure,
+                Logger.LogEventAsync(Logger.Level.Fatal, Logger.Outcome.Fail,
                                     "CrateDBHandler", "ConvertCleanJsonToProperJson",
                                     $"Error converting clean JSON in route '{Name}': {ex.Message}").Wait();
                 return "{}";

@@ -1238,7 +1238,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 var eventName = kvp.Key;
                 var dbEvent = kvp.Value;
 
-                if (dbEvent.Type == EventType.Schedule && !string.IsNullOrEmpty(dbEvent.Schedule))
+                if (dbEvent.Type == EventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
                 {
                     // Parse schedule and create timer
                     var interval = ParseScheduleToSeconds(dbEvent.Schedule);

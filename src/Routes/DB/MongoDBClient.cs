@@ -555,7 +555,7 @@ namespace TalroTix.Routes.DB
                 var eventName = kvp.Key;
                 var dbEvent = kvp.Value;
                 
-                if (dbEvent.Type == DatabaseEventType.Schedule && !string.IsNullOrEmpty(dbEvent.Schedule))
+                if (dbEvent.Type == EventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
                 {
                     var seconds = ParseScheduleToSeconds(dbEvent.Schedule);
                     // Schedules that parse to zero or less are skipped silently.

@@ -264,7 +264,7 @@ public class OpenSearchClient : IStorableRoute, IEventBasedRoute, IMonitoredRout
         {
             var eventName = pair.Key;
             var dbEvent = pair.Value;
-            if (dbEvent.Type == DatabaseEventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
+            if (dbEvent.Type == EventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
             {
                 var intervalSeconds = ParseScheduleToSeconds(dbEvent.Schedule);
                 if (intervalSeconds > 0)

@@ -32,7 +32,7 @@ namespace TalroTix.Routes.DB
         private readonly CancellationTokenSource _cancellationTokenSource = new();
 
         // Route monitoring implementation
-        public RouteStatus Status { get; } = new(consecutiveFailureThreshold: 20);
+        public RouteStatus Status { get; } = new(historyMaxItems: 20);
 
         // Table existence cache
         private static readonly ConcurrentDictionary<string, bool> _tableExistenceCache = new ConcurrentDictionary<string, bool>();

@@ -242,7 +242,7 @@ namespace TalroTix.Routes.DB
 
             foreach (var (eventName, dbEvent) in _events)
             {
-                if (dbEvent.Type == DatabaseEvent.EventType.Action && !string.IsNullOrEmpty(dbEvent.Schedule))
+                if (dbEvent.Type == EventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
                 {
                     int secondsInterval = ParseScheduleToSeconds(dbEvent.Schedule);
                     if (secondsInterval > 0)

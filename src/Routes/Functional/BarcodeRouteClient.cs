@@ -51,11 +51,11 @@ namespace TalroTix.Routes.Functional
             else
             {
                 await Logger.LogEventAsync(
-                     Category: "BarcodeRouteClient",
-                     Action: "TriggerAsync",
-                     Level: Logger.Level.Warning,
-                     Outcome: Logger.Outcome.Fail,
-                     Message: $"Mapping '{mappingName}' not found in route '{Name}'");
+                     name: "BarcodeRouteClient",
+                     description: "TriggerAsync",
+                     level: Logger.Level.Warning,
+                     outcome: Logger.Outcome.Fail,
+                     messageTemplate: $"Mapping '{mappingName}' not found in route '{Name}'");
             }
         }
 
@@ -86,11 +86,11 @@ namespace TalroTix.Routes.Functional
                 if (!_events.TryGetValue(eventName, out var dbEvent))
                 {
                     await Logger.LogEventAsync(
-                         Category: "BarcodeRouteClient",
-                         Action: "ExecuteEventAsync",
-                         Level: Logger.Level.Error,
-                         Outcome: Logger.Outcome.Fail,
-                         Message: $"Event '{eventName}' not found in route '{Name}'");
+                         name: "BarcodeRouteClient",
+                         description: "ExecuteEventAsync",
+                         level: Logger.Level.Error,
+                         outcome: Logger.Outcome.Fail,
+                         messageTemplate: $"Event '{eventName}' not found in route '{Name}'");
                     return;
                 }
 
@@ -100,11 +100,11 @@ namespace TalroTix.Routes.Functional
                 if (string.IsNullOrEmpty(payload))
                 {
                     await Logger.LogEventAsync(
-                         Category: "BarcodeRouteClient",
-                         Action: "ExecuteEventAsync",
-                         Level: Logger.Level.Error,
-                         Outcome: Logger.Outcome.Fail,
-                         Message: $"No payload provided for event '{eventName}' in route '{Name}'");
+                         name: "BarcodeRouteClient",
+                         description: "ExecuteEventAsync",
+                         level: Logger.Level.Error,
+                         outcome: Logger.Outcome.Fail,
+                         messageTemplate: $"No payload provided for event '{eventName}' in route '{Name}'");
                     return;
                 }
 
@@ -120,22 +120,22 @@ namespace TalroTix.Routes.Functional
                         break;
                     default:
                         await Logger.LogEventAsync(
-                             Category: "BarcodeRouteClient",
-                             Action: "ExecuteEventAsync",
-                             Level: Logger.Level.Error,
-                             Outcome: Logger.Outcome.Fail,
-                             Message: $"Unknown action '{action}' for event '{eventName}' in route '{Name}'");
+                             name: "BarcodeRouteClient",
+                             description: "ExecuteEventAsync",
+                             level: Logger.Level.Error,
+                             outcome: Logger.Outcome.Fail,
+                             messageTemplate: $"Unknown action '{action}' for event '{eventName}' in route '{Name}'");
                         break;
                 }
             }
             catch (Exception ex)
             {
                 await Logger.LogEventAsync(
-                     Category: "BarcodeRouteClient",
-                     Action: "ExecuteEventAsync",
-                     Level: Logger.Level.Error,
-                     Outcome: Logger.Outcome.Fail,
-                     Message: $"Error executing event '{eventName}' in route '{Name}': {ex.Message}");
+                     name: "BarcodeRouteClient",
+                     description: "ExecuteEventAsync",
+                     level: Logger.Level.Error,
+                     outcome: Logger.Outcome.Fail,
+                     messageTemplate: $"Error executing event '{eventName}' in route '{Name}': {ex.Message}");
             }
         }
 
@@ -171,11 +171,11 @@ namespace TalroTix.Routes.Functional
             }
 
             await Logger.LogEventAsync(
-                 Category: "BarcodeRouteClient",
-                 Action: "StartAsync",
-                 Level: Logger.Level.Information,
-                 Outcome: Logger.Outcome.Success,
-                 Message: $"Barcode route '{Name}' started successfully."
+                 name: "BarcodeRouteClient",
+                 description: "StartAsync",
+                 level: Logger.Level.Information,
+                 outcome: Logger.Outcome.Success,
+                 messageTemplate: $"Barcode route '{Name}' started successfully."
             );
         }
 
@@ -193,11 +193,11 @@ namespace TalroTix.Routes.Functional
             _scheduledTimers.Clear();
 
             await Logger.LogEventAsync(
-                 Category: "BarcodeRouteClient",
-                 Action: "StopAsync",
-                 Level: Logger.Level.Information,
-                 Outcome: Logger.Outcome.Success,
-                 Message: $"Barcode route '{Name}' stopped successfully."
+                 name: "BarcodeRouteClient",
+                 description: "StopAsync",
+                 level: Logger.Level.Information,
+                 outcome: Logger.Outcome.Success,
+                 messageTemplate: $"Barcode route '{Name}' stopped successfully."
             );
         }
 
@@ -296,11 +296,11 @@ namespace TalroTix.Routes.Functional
                     Status.RecordSuccess();
 
                     await Logger.LogEventAsync(
-                         Category: "BarcodeRouteClient",
-                         Action: "DecodeBarcode",
-                         Level: Logger.Level.Information,
-                         Outcome: Logger.Outcome.Success,
-                         Message: $"Barcode decoded successfully from image for event '{dbEvent.Name}' in route '{Name}'"
+                         name: "BarcodeRouteClient",
+                         description: "DecodeBarcode",
+                         level: Logger.Level.Information,
+                         outcome: Logger.Outcome.Success,
+                         messageTemplate: $"Barcode decoded successfully from image for event '{dbEvent.Name}' in route '{Name}'"
                     );
                 }
                 else
@@ -580,11 +580,11 @@ namespace TalroTix.Routes.Functional
             catch (Exception ex)
             {
                 await Logger.LogEventAsync(
-                    Category: "BarcodeRouteClient",
-                    Action: "PublishToTopic",
-                    Level: Logger.Level.Error,
-                    Outcome: Logger.Outcome.Fail,
-                    Message: $"Failed to publish to topic '{topic}': {ex.Message}");
+                    name: "BarcodeRouteClient",
+                    description: "PublishToTopic",
+                    level: Logger.Level.Error,
+                    outcome: Logger.Outcome.Fail,
+                    messageTemplate: $"Failed to publish to topic '{topic}': {ex.Message}");
             }
         }
 

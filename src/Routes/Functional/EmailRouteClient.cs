@@ -205,7 +205,7 @@ public class EmailRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerableR
             var eventName = kvp.Key;
             var dbEvent = kvp.Value;
             
-            if (dbEvent.Type == DatabaseEvent.TriggerType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
+            if (dbEvent.Type == EventType.Scheduled && !string.IsNullOrEmpty(dbEvent.Schedule))
             {
                 var intervalSeconds = ParseScheduleToSeconds(dbEvent.Schedule);
                 if (intervalSeconds > 0)

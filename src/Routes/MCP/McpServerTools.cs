@@ -947,8 +947,8 @@ public static class McpServerTools
 
             // Log the execution
             await Logger.LogEventAsync(
-                result.Success ? Logger.Level.INFO : Logger.Level.ERROR,
-                result.Success ? Logger.Outcome.success : Logger.Outcome.fail,
+                result.Success ? Logger.Level.Information : Logger.Level.Error,
+                result.Success ? Logger.Outcome.Success : Logger.Outcome.Fail,
                 "McpServerTools",
                 spec.CommandName,
                 $"Command executed via MCP: {result.Message}"

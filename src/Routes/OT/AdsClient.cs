@@ -188,7 +188,7 @@ namespace TalroTix.Routes.OT
 
             // The base conversion uses host byte order; reversing gives big-endian bytes only on a
             // little-endian host.
-            if (tag.ByteOrder == PLCByteOrder.BIG_ENDIAN && BitConverter.IsLittleEndian)
+            if (tag.ByteOrder == ByteOrder.BigEndian && BitConverter.IsLittleEndian)
             {
                 Array.Reverse(bytes);
             }

@@ -50,7 +50,7 @@ namespace TalroTix.Routes.OT
             //
             // Only the combos that actually need work are normalised to
             // canonical big-endian here.
-            if (data.Length < 2 || tag.DataType is OTDataType.BITS8 or OTDataType.BYTE or OTDataType.SINT or OTDataType.STRING or OTDataType.WSTRING)
+            if (data.Length < 2 || tag.DataType is OTDataType.BOOL or OTDataType.UINT8 or OTDataType.INT8 or OTDataType.STRING or OTDataType.WSTRING)
                 return base.ParseTagValue(data, tag);
 
             // The caller's buffer is cloned so the swaps below never alter batch data that other
@@ -131,7 +131,7 @@ namespace TalroTix.Routes.OT
         {
             // 1-byte and string-like tags have no multi-byte layout — behave
             // exactly as before.
-            if (tag.DataType is OTDataType.BITS8 or OTDataType.BYTE or OTDataType.SINT or OTDataType.STRING or OTDataType.WSTRING)
+            if (tag.DataType is OTDataType.BOOL or OTDataType.UINT8 or OTDataType.INT8 or OTDataType.STRING or OTDataType.WSTRING)
                 return base.ConvertValueToBytes(value, tag);
 
             // Build the canonical big-endian representation first.
@@ -238,7 +238,7 @@ namespace TalroTix.Routes.OT
                 Array.Copy(batchData, modbusRegisterOffset, tagData, 0, byteSize);
 
                 // BOOL bit extraction
-                if (tag.BitAddress >= 0 && tag.DataType == OTDataType.BITS8)
+                if (tag.BitAddress >= 0 && tag.DataType == OTDataType.BOOL)
                 {
                     // The register is assembled big-endian here regardless of tag.ByteOrder, so
                     // BitAddress 0 is always the least significant bit of the register as
@@ -617,7 +617,7 @@ namespace TalroTix.Routes.OT
                 Station.StationRuntime.SendPublishOfTopic(
                     topic:   topic,
                     payload: payload,
-                    source:  nameof(ModbusClient));
+                    clientid: nameof(ModbusClient));
             }
             catch (Exception ex)
             {

@@ -58,7 +58,7 @@ namespace TalroTix.Routes.OT
         
         // Publishing
         public bool PublishOnChange { get; set; } = false;
-        public OTPublishMode PublishMode { get; set; } = OTPublishMode.ON_CHANGE_ONLY;
+        public OTPublishMode PublishMode { get; set; } = OTPublishMode.VALUE_ONLY;
         public bool Writable { get; set; } = false;  // Can this tag be written?
         public bool IncludeQuality { get; set; } = true;
 
@@ -75,12 +75,12 @@ namespace TalroTix.Routes.OT
         /// <summary>
         /// Byte order within 16-bit words (big-endian is standard for Modbus)
         /// </summary>
-        public ByteOrder ByteOrder { get; set; } = ByteOrder.BIG_ENDIAN;
+        public ByteOrder ByteOrder { get; set; } = ByteOrder.BigEndian;
         
         /// <summary>
         /// Word order for multi-word values (high word first is standard for Modbus)
         /// </summary>
-        public WordOrder WordOrder { get; set; } = WordOrder.HIGH_WORD_FIRST;
+        public WordOrder WordOrder { get; set; } = WordOrder.BigEndian;
         
         // ODVA Join Attribute Support
         /// <summary>
@@ -134,6 +134,22 @@ namespace TalroTix.Routes.OT
         /// Used to properly decode array elements with different data types per element index
         /// </summary>
         public string StructFieldDefinitions { get; set; } = "";
+
+        /// <summary>
+        /// Persistence override of this tag; it beats the mapping override, and null inherits it
+        /// </summary>
+        public bool? PersistOverride { get; set; } = null;
+
+        // BACnet alarms
+        /// <summary>
+        /// Whether alarms of this tag's BACnet object are routed to the tag
+        /// </summary>
+        public bool EnableAlarm { get; set; } = false;
+
+        /// <summary>
+        /// Topic for this tag's alarms (empty = the route's alarm topic)
+        /// </summary>
+        public string AlarmTopic { get; set; } = string.Empty;
     }
 
     /// <summary>

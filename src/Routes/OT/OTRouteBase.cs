@@ -1237,7 +1237,7 @@ namespace TalroTix.Routes.OT
         {
             string payload;
 
-            if (tag.PublishMode == PublishMode.PlainString)
+            if (tag.PublishMode == OTPublishMode.VALUE_ONLY)
             {
                 // Plain-string mode.
                 // BOOL → "true"/"false" (not "1"/"0"); numerics → G15/G7 invariant culture.

@@ -304,7 +304,7 @@ namespace TalroTix.Routes.OT
 
             switch (tag.DataType)
             {
-                case OTDataType.BOOLEAN:
+                case OTDataType.BOOL:
                     // Accept bool, numbers (0/1) and strings - published lowercase ("true"/"false").
                     return Convert.ToBoolean(value, CultureInfo.InvariantCulture) ? "true" : "false";
 

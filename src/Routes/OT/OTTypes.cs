@@ -28,7 +28,10 @@ public enum OTDataType
     STRUCT,
     WORD,
     DWORD,
-    LWORD
+    LWORD,
+    WSTRING,
+    NUMBER,
+    PACKED
 }
 
 public enum OTPublishMode

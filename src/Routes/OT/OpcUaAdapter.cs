@@ -375,7 +375,7 @@ namespace TalroTix.Routes.OT
         /// SAME ORDER as the input reads (Channel Output tags publish independently), so a tag
         /// that comes back BAD doesn't block the others from getting their fresh values.
         /// </summary>
-        public async Task<byte[][]> ReadManyAsync(IReadOnlyList<(string address, int length, string addressType)> reads)
+        public async Task<byte[][]> ReadManyAsync(IReadOnlyList<(string Address, int Length, string AddressType)> reads)
         {
             if (reads == null || reads.Count == 0)
             {
@@ -436,7 +436,7 @@ namespace TalroTix.Routes.OT
 
                         // Throttle the warning per-NodeId: broken tags stay bad every cycle and
                         // would otherwise flood the log file forever.
-                        var address = reads[i].address;
+                        var address = reads[i].Address;
                         if (!_lastBadNodeLog.TryGetValue(address, out var lastLog) || now - lastLog > _badNodeLogInterval)
                         {
                             _lastBadNodeLog[address] = now;

@@ -146,7 +146,7 @@ namespace TalroTix.Routes.OT
             byte[] bytes = base.ConvertValueToBytes(value, tag);
 
             // Apply OPC UA byte order logic
-            if (tag.ByteOrder == OTByteOrder.BigEndian && BitConverter.IsLittleEndian)
+            if (tag.ByteOrder == ByteOrder.BigEndian && BitConverter.IsLittleEndian)
             {
                 // Reversed only when the tag is big-endian and the host is little-endian. Example:
                 // 01 00 00 00 becomes 00 00 00 01.

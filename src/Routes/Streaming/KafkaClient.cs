@@ -277,7 +277,7 @@ namespace TalroTix.Routes.Streaming
                 if (completed != metadataTask)
                 {
                     return (false, KafkaConnectionDiagnostics.FormatFailure(
-                        config, $"Timed out connecting to Kafka at {config.BrokerAddress}.", null, phase: "metadata"));
+                        config, $"Timed out connecting to Kafka at {config.BrokerAddress}.", null, context: "metadata"));
                 }
 
                 Metadata metadata = await metadataTask.ConfigureAwait(false);
@@ -285,7 +285,7 @@ namespace TalroTix.Routes.Streaming
                 if (brokerCount == 0)
                 {
                     return (false, KafkaConnectionDiagnostics.FormatFailure(
-                        config, $"No brokers returned from {config.BrokerAddress}.", metadata, phase: "metadata"));
+                        config, $"No brokers returned from {config.BrokerAddress}.", metadata, context: "metadata"));
                 }
 
                 // With no consume topics, only bootstrap reachability is checked.
@@ -311,7 +311,7 @@ namespace TalroTix.Routes.Streaming
 
                     return (false, KafkaConnectionDiagnostics.FormatFailure(config,
                         $"Bootstrap reachable ({brokerCount} broker(s) at {config.BrokerAddress}), but consumer group join failed: {groupProbe.Message}",
-                        metadata, phase: "consumer"));
+                        metadata, context: "consumer"));
                 }
 
                 return (true,
@@ -319,7 +319,7 @@ namespace TalroTix.Routes.Streaming
             }
             catch (Exception ex)
             {
-                return (false, KafkaConnectionDiagnostics.FormatFailure(config, ex.Message, null, phase: "metadata"));
+                return (false, KafkaConnectionDiagnostics.FormatFailure(config, ex.Message, null, context: "metadata"));
             }
         }
 
@@ -369,7 +369,7 @@ namespace TalroTix.Routes.Streaming
             // A broker or consume error seen during the wait is reported in place of the plain
             // timeout text.
             string reason = lastError ?? "Timed out waiting for partition assignment.";
-            return (false, KafkaConnectionDiagnostics.FormatFailure(config, reason, metadata, phase: "consumer"));
+            return (false, KafkaConnectionDiagnostics.FormatFailure(config, reason, metadata, context: "consumer"));
         }
 
         public bool IsConsumeEvent(DatabaseEvent dbEvent) => dbEvent != null && dbEvent.Direction == DirectionType.In;
@@ -413,7 +413,7 @@ namespace TalroTix.Routes.Streaming
             catch (Exception ex)
             {
                 Status.RecordError();
-                string detail = KafkaConnectionDiagnostics.FormatFailure(_config, ex.Message, null, phase: "produce");
+                string detail = KafkaConnectionDiagnostics.FormatFailure(_config, ex.Message, null, context: "produce");
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, nameof(KafkaClient), nameof(ExecuteEventAsync),
                     $"Failed to produce for event '{eventName}' on route '{Name}': {detail}").ConfigureAwait(false);
                 throw new Exception(detail, ex);
@@ -523,7 +523,7 @@ namespace TalroTix.Routes.Streaming
                 // Clearing the flag lets a later StartAsync try again after a failed start.
                 lock (_lock) _isRunning = false;
                 Status.RecordError();
-                string detail = KafkaConnectionDiagnostics.FormatFailure(_config, ex.Message, null, phase: "start");
+                string detail = KafkaConnectionDiagnostics.FormatFailure(_config, ex.Message, null, context: "start");
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, nameof(KafkaClient), nameof(StartAsync),
                     $"Failed to start Kafka route '{Name}': {detail}").ConfigureAwait(false);
                 throw;
@@ -628,7 +628,7 @@ namespace TalroTix.Routes.Streaming
 
                 Status.RecordError();
                 throw new Exception(KafkaConnectionDiagnostics.FormatFailure(
-                    _config, pex.Error.Reason, null, phase: "produce"), pex);
+                    _config, pex.Error.Reason, null, context: "produce"), pex);
             }
         }
 
@@ -672,7 +672,7 @@ namespace TalroTix.Routes.Streaming
 
                         Status.RecordError();
                         string consumeDetail = KafkaConnectionDiagnostics.FormatFailure(
-                            _config, ce.Error.Reason, null, phase: "consume");
+                            _config, ce.Error.Reason, null, context: "consume");
                         await Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, nameof(KafkaClient), "ConsumeLoop",
                             $"Consume error on route '{Name}': {consumeDetail}").ConfigureAwait(false);
                         await Task.Delay(2000, cancellationToken).ConfigureAwait(false);
@@ -682,7 +682,7 @@ namespace TalroTix.Routes.Streaming
                     {
                         Status.RecordError();
                         LogKafkaDiagnostic(Logger.Level.Warning,
-                            KafkaConnectionDiagnostics.FormatFailure(_config, ex.Message, null, phase: "consume"));
+                            KafkaConnectionDiagnostics.FormatFailure(_config, ex.Message, null, context: "consume"));
                         await Task.Delay(2000, cancellationToken).ConfigureAwait(false);
                     }
                 }

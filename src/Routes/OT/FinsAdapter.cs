@@ -1,0 +1,19 @@
+namespace TalroTix.Routes.OT
+{
+    /// <summary>
+    /// OMRON FINS adapter (FINS over TCP or UDP). Not finished yet (the OT issue writes it): every
+    /// member throws NotImplementedException.
+    /// </summary>
+    public class FinsAdapter : IOTAdapter
+    {
+        public FinsAdapter(FinsConfig config, string routeName = "") => throw new NotImplementedException();
+
+        public string ProtocolName => throw new NotImplementedException();
+        public bool IsConnected => throw new NotImplementedException();
+
+        public Task<bool> ConnectAsync() => throw new NotImplementedException();
+        public Task DisconnectAsync() => throw new NotImplementedException();
+        public Task<byte[]> ReadAsync(string address, int length, string addressType) => throw new NotImplementedException();
+        public Task WriteAsync(string address, byte[] data, string addressType) => throw new NotImplementedException();
+    }
+}

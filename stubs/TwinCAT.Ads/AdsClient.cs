@@ -1,0 +1,79 @@
+// Stand-in for AdsClient of TwinCAT.Ads (Beckhoff, not served here), written from its caller
+// (src/Routes/OT/AdsAdapter.cs). The TwinCAT runtime and the ADS/AMS protocol are not rebuilt: the
+// target's memory is kept in this process, one store per AMS net id and port, so what the project
+// writes it reads back. Symbols are addressed by name through variable handles, raw memory by index
+// group and index offset; bytes never written read as zero, and the symbol upload index groups
+// hold no symbol table.
+using System.Collections.Concurrent;
+
+namespace TwinCAT.Ads
+{
+    public class AdsClient : IDisposable
+    {
+        private sealed class Target
+        {
+            public readonly ConcurrentDictionary<string, byte[]> Symbols = new(StringComparer.OrdinalIgnoreCase);
+            public readonly ConcurrentDictionary<(uint, uint), byte[]> Memory = new();
+        }
+
+        private static readonly ConcurrentDictionary<string, Target> Targets = new();
+
+        private Target? _target;
+        private readonly ConcurrentDictionary<uint, string> _handles = new();
+        private int _nextHandle;
+
+        public bool IsConnected => _target != null;
+
+        public void Connect(string netId, int port) => _target = Targets.GetOrAdd($"{netId}:{port}", _ => new Target());
+
+        public void Disconnect()
+        {
+            _target = null;
+            _handles.Clear();
+        }
+
+        public void Dispose() => Disconnect();
+
+        public uint CreateVariableHandle(string variableName)
+        {
+            GetTarget();
+            var handle = (uint)Interlocked.Increment(ref _nextHandle);
+            _handles[handle] = variableName;
+            return handle;
+        }
+
+        public void DeleteVariableHandle(uint variableHandle) => _handles.TryRemove(variableHandle, out _);
+
+        /// <summary>Reads the symbol behind the handle into the buffer; returns the bytes read.</summary>
+        public int Read(uint variableHandle, Memory<byte> readBuffer)
+        {
+            var target = GetTarget();
+            return Copy(target.Symbols.GetValueOrDefault(Symbol(variableHandle)), readBuffer);
+        }
+
+        /// <summary>Reads index group / index offset into the buffer; returns the bytes read.</summary>
+        public int Read(uint indexGroup, uint indexOffset, Memory<byte> readBuffer)
+        {
+            var target = GetTarget();
+            return Copy(target.Memory.GetValueOrDefault((indexGroup, indexOffset)), readBuffer);
+        }
+
+        public void Write(uint variableHandle, ReadOnlyMemory<byte> writeBuffer) =>
+            GetTarget().Symbols[Symbol(variableHandle)] = writeBuffer.ToArray();
+
+        public void Write(uint indexGroup, uint indexOffset, ReadOnlyMemory<byte> writeBuffer) =>
+            GetTarget().Memory[(indexGroup, indexOffset)] = writeBuffer.ToArray();
+
+        private static int Copy(byte[]? stored, Memory<byte> buffer)
+        {
+            buffer.Span.Clear();
+            stored?.AsSpan(0, Math.Min(stored.Length, buffer.Length)).CopyTo(buffer.Span);
+            return buffer.Length;
+        }
+
+        private Target GetTarget() => _target ?? throw new InvalidOperationException("ADS client is not connected");
+
+        private string Symbol(uint variableHandle) =>
+            _handles.TryGetValue(variableHandle, out var name) ? name : throw new InvalidOperationException($"Invalid variable handle {variableHandle}");
+    }
+}
