@@ -108,10 +108,11 @@ public class Program
             StationRuntime.CFBasePath);
 
 
+        // The tier limits are set before Prepare parses the stored entities against them.
+        LicenseManager.Initialize();
+
         // This runs before StationRuntime.Assets is read below.
         StationRuntime.Prepare();
-
-        LicenseManager.Initialize();
 
         try
         {
@@ -525,8 +526,19 @@ public class Program
                 // Try to get process info (requires elevated permissions)
                 try
                 {
+                    // Linux: the listening socket's inode (/proc/net/tcp*), then the process
+                    // holding it among its file descriptors.
+                    var sockets = new[] { "/proc/net/tcp", "/proc/net/tcp6" }.Where(File.Exists)
+                        .SelectMany(f => File.ReadLines(f).Skip(1))
+                        .Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                        .Where(c => c[3] == "0A" && Convert.ToInt32(c[1].Split(':')[1], 16) == port)
+                        .Select(c => $"socket:[{c[9]}]").ToHashSet();
                     var process = Process.GetProcesses()
-                        .FirstOrDefault(p => p.Id == endpoint.Port);
+                        .FirstOrDefault(p =>
+                        {
+                            try { return Directory.GetFiles($"/proc/{p.Id}/fd").Any(fd => sockets.Contains(new FileInfo(fd).LinkTarget ?? "")); }
+                            catch { return false; }
+                        });
 
                     processInfo = process != null
                         ? $"{process.ProcessName} (PID {process.Id})"

@@ -22,9 +22,9 @@ namespace TalroTix.LOT
             var fullToolName = CurrentToken.Value.Trim('"');
             ConsumeToken();
 
-            // The name must have exactly one dot. "Route.Tool" is accepted, while "Tool" or
-            // "a.b.c" throws.
-            var parts = fullToolName.Split('.');
+            // "Route.Tool" must have exactly one dot ("Tool" or "a.b.c" throws), unless the tool
+            // follows as TOOL "tool".
+            var parts = ReadCallTarget(fullToolName);
             if (parts.Length != 2)
                 throw new Exception($"Invalid MCP tool call format. Expected: 'RouteName.ToolName'");
             
@@ -99,6 +99,10 @@ namespace TalroTix.LOT
                 ExpectToken(TokenType.DEDENT);
                 ConsumeToken();
             }
+            else
+            {
+                ParseInlineCallClauses(stmt.Arguments, name => stmt.ReturnVariable = name);
+            }
 
             return stmt;
         }
@@ -115,7 +119,7 @@ namespace TalroTix.LOT
             ConsumeToken();
 
             // Same exact-one-dot rule as the MCP call, splitting the name into route and method.
-            var parts = fullMethodName.Split('.');
+            var parts = ReadCallTarget(fullMethodName);
             if (parts.Length != 2)
                 throw new Exception($"Invalid LLM call format. Expected: 'RouteName.Method' (e.g., 'MyAI.generate')");
             
@@ -182,6 +186,10 @@ namespace TalroTix.LOT
                 ExpectToken(TokenType.DEDENT);
                 ConsumeToken();
             }
+            else
+            {
+                ParseInlineCallClauses(stmt.Arguments, name => stmt.ReturnVariable = name);
+            }
 
             return stmt;
         }
@@ -198,7 +206,7 @@ namespace TalroTix.LOT
             ConsumeToken();
 
             // Same exact-one-dot rule, splitting the name into agent route and method.
-            var parts = fullMethodName.Split('.');
+            var parts = ReadCallTarget(fullMethodName);
             if (parts.Length != 2)
                 throw new Exception($"Invalid AGENT call format. Expected: 'RouteName.Method' (e.g., 'MyAgent.execute')");
             
@@ -263,6 +271,10 @@ namespace TalroTix.LOT
                 }
                 ExpectToken(TokenType.DEDENT);
                 ConsumeToken();
+            }
+            else
+            {
+                ParseInlineCallClauses(stmt.Arguments, name => stmt.ReturnVariable = name);
             }
 
             return stmt;

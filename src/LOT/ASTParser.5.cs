@@ -327,6 +327,65 @@ namespace TalroTix.LOT
         }
 
         /// <summary>
+        /// The route and tool or method of CALL MCP/LLM/AGENT: "Route.Tool" in one string, or the
+        /// documented form "Route" TOOL "tool" / "Route" METHOD "method".
+        /// </summary>
+        private string[] ReadCallTarget(string fullName)
+        {
+            if (CurrentToken?.Type == TokenType.METHOD || (CurrentToken?.Type == TokenType.IDENTIFIER && CurrentToken.Value == "TOOL"))
+            {
+                ConsumeToken();
+                var second = ExpectToken(TokenType.STRING).Value.Trim('"');
+                ConsumeToken();
+                return new[] { fullName, second };
+            }
+            return fullName.Split('.');
+        }
+
+        /// <summary>
+        /// The one-line clauses of CALL MCP/LLM/AGENT: WITH name = value, ... (or WITH (...)) and
+        /// RETURN AS|TO {variable}.
+        /// </summary>
+        private void ParseInlineCallClauses(Dictionary<string, ASTNode> arguments, Action<string> setReturn)
+        {
+            if (CurrentToken?.Type == TokenType.TO)
+            {
+                ConsumeToken();
+                bool parenthesised = CurrentToken?.Type == TokenType.LEFT_PAREN;
+                if (parenthesised)
+                    ConsumeToken();
+                while (CurrentToken?.Type == TokenType.IDENTIFIER)
+                {
+                    var argument = CurrentToken.Value;
+                    ConsumeToken();
+                    ExpectToken(TokenType.EQUALS);
+                    ConsumeToken();
+                    arguments[argument] = ParseExpression();
+                    if (CurrentToken?.Type != TokenType.COMMA)
+                        break;
+                    ConsumeToken();
+                }
+                if (parenthesised)
+                {
+                    ExpectToken(TokenType.RIGHT_PAREN);
+                    ConsumeToken();
+                }
+            }
+            if (CurrentToken?.Type == TokenType.RETURN)
+            {
+                ConsumeToken();
+                ExpectToken(TokenType.AS, TokenType.TO);
+                ConsumeToken();
+                ExpectToken(TokenType.LEFT_CURLY_BRACKET);
+                ConsumeToken();
+                setReturn(ExpectToken(TokenType.IDENTIFIER).Value);
+                ConsumeToken();
+                ExpectToken(TokenType.RIGHT_CURLY_BRACKET);
+                ConsumeToken();
+            }
+        }
+
+        /// <summary>
         /// GET JSON|PROTOBUF path IN source [USING MODEL m], GET ENV|SECRET name, GET MODEL m FROM
         /// route [WHERE condition]; GET TOPIC goes to ParseGetExpression.
         /// </summary>
@@ -381,13 +440,26 @@ namespace TalroTix.LOT
                     ExpectToken(TokenType.TO);
                     ConsumeToken();
                     get.Source = ParsePrimaryExpression();
-                    if (get.Kind == TokenType.PROTO_KEY && CurrentToken?.Type == TokenType.USING)
+                    if (get.Kind == TokenType.PROTO_KEY)
                     {
-                        ConsumeToken();
-                        ExpectToken(TokenType.MODEL);
-                        ConsumeToken();
-                        get.ModelName = ExpectToken(TokenType.IDENTIFIER, TokenType.STRING).Value.Trim('"');
-                        ConsumeToken();
+                        // GET PROTOBUF "f" IN PAYLOAD AS DOUBLE USING MODEL "M": the cast may
+                        // come before USING MODEL.
+                        ExpressionVarHolder.KeywordType? castType = null;
+                        if (CurrentToken?.Type == TokenType.AS)
+                        {
+                            ConsumeToken();
+                            castType = ParseTypeName();
+                        }
+                        if (CurrentToken?.Type == TokenType.USING)
+                        {
+                            ConsumeToken();
+                            ExpectToken(TokenType.MODEL);
+                            ConsumeToken();
+                            get.ModelName = ExpectToken(TokenType.IDENTIFIER, TokenType.STRING).Value.Trim('"');
+                            ConsumeToken();
+                        }
+                        if (castType != null)
+                            return new CastExpression { Operand = get, TargetType = castType.Value };
                     }
                 }
                 return get;

@@ -274,55 +274,12 @@ namespace TalroTix.LOT
             ConsumeToken();
 
             var model = new ModelProvider { Name = name, MqttClientID = name, OutputFormat = TalroTix.Serialization.ModelOutputFormat.JSON };
-            string? parentName = null;
+            _parentModelName = null;
 
             while (CurrentToken != null && CurrentToken.Type != TokenType.INDENT && CurrentToken.Type != TokenType.DEDENT)
             {
-                switch (CurrentToken.Type)
-                {
-                    case TokenType.COLLAPSED:
-                        model.Behaviour = ModelProvider.ModelTypeBehaviour.Collapsed;
-                        ConsumeToken();
-                        break;
-                    case TokenType.FROM:
-                        ConsumeToken();
-                        parentName = ExpectToken(TokenType.IDENTIFIER, TokenType.STRING).Value.Trim('"');
-                        ConsumeToken();
-                        break;
-                    case TokenType.TO:
-                        ConsumeToken();
-                        ExpectToken(TokenType.TOPIC);
-                        ConsumeToken();
-                        model.BaseTopic = ExpectToken(TokenType.STRING).Value.Trim('"');
-                        ConsumeToken();
-                        break;
-                    case TokenType.RETAIN:
-                        model.Retain = true;
-                        ConsumeToken();
-                        break;
-                    case TokenType.QOS0:
-                    case TokenType.QOS1:
-                    case TokenType.QOS2:
-                        model.Qos = CurrentToken.Type == TokenType.QOS2 ? 2 : CurrentToken.Type == TokenType.QOS1 ? 1 : 0;
-                        ConsumeToken();
-                        break;
-                    case TokenType.OUTPUT:
-                        ConsumeToken();
-                        var format = ExpectToken(TokenType.JSON, TokenType.PROTO_KEY, TokenType.BOTH);
-                        model.OutputFormat = format.Type == TokenType.PROTO_KEY ? TalroTix.Serialization.ModelOutputFormat.PROTOBUF
-                            : format.Type == TokenType.BOTH ? TalroTix.Serialization.ModelOutputFormat.BOTH
-                            : TalroTix.Serialization.ModelOutputFormat.JSON;
-                        ConsumeToken();
-                        break;
-                    case TokenType.DESCRIPTION:
-                        ConsumeToken();
-                        ExpectToken(TokenType.STRING);
-                        ConsumeToken();
-                        break;
-                    default:
-                        ExpectToken(TokenType.TO, TokenType.COLLAPSED, TokenType.FROM, TokenType.RETAIN, TokenType.OUTPUT, TokenType.INDENT);
-                        break;
-                }
+                if (!ParseModelHeaderClause(model))
+                    ExpectToken(TokenType.TO, TokenType.COLLAPSED, TokenType.FROM, TokenType.RETAIN, TokenType.OUTPUT, TokenType.INDENT);
             }
 
             if (CurrentToken?.Type == TokenType.INDENT)
@@ -331,6 +288,7 @@ namespace TalroTix.LOT
                 ParseModelBody(model, model);
             }
 
+            var parentName = _parentModelName;
             model.IsDeclaredModel = string.IsNullOrEmpty(model.BaseTopic) && parentName == null;
 
             if (parentName != null)
@@ -340,6 +298,64 @@ namespace TalroTix.LOT
                 DetermineFieldType(field, model);
 
             return model;
+        }
+
+        /// <summary>
+        /// The FROM clause of the model being parsed.
+        /// </summary>
+        private string? _parentModelName;
+
+        /// <summary>
+        /// One clause of a model's header (COLLAPSED, FROM, WITH TOPIC, RETAIN, QOSn, OUTPUT,
+        /// DESCRIPTION), on the DEFINE line or on indented lines before the fields. False when the
+        /// current token starts none.
+        /// </summary>
+        private bool ParseModelHeaderClause(ModelProvider model)
+        {
+            switch (CurrentToken.Type)
+            {
+                case TokenType.COLLAPSED:
+                    model.Behaviour = ModelProvider.ModelTypeBehaviour.Collapsed;
+                    ConsumeToken();
+                    return true;
+                case TokenType.FROM:
+                    ConsumeToken();
+                    _parentModelName = ExpectToken(TokenType.IDENTIFIER, TokenType.STRING).Value.Trim('"');
+                    ConsumeToken();
+                    return true;
+                case TokenType.TO:
+                    ConsumeToken();
+                    ExpectToken(TokenType.TOPIC);
+                    ConsumeToken();
+                    model.BaseTopic = ExpectToken(TokenType.STRING).Value.Trim('"');
+                    ConsumeToken();
+                    return true;
+                case TokenType.RETAIN:
+                    model.Retain = true;
+                    ConsumeToken();
+                    return true;
+                case TokenType.QOS0:
+                case TokenType.QOS1:
+                case TokenType.QOS2:
+                    model.Qos = CurrentToken.Type == TokenType.QOS2 ? 2 : CurrentToken.Type == TokenType.QOS1 ? 1 : 0;
+                    ConsumeToken();
+                    return true;
+                case TokenType.OUTPUT:
+                    ConsumeToken();
+                    var format = ExpectToken(TokenType.JSON, TokenType.PROTO_KEY, TokenType.BOTH);
+                    model.OutputFormat = format.Type == TokenType.PROTO_KEY ? TalroTix.Serialization.ModelOutputFormat.PROTOBUF
+                        : format.Type == TokenType.BOTH ? TalroTix.Serialization.ModelOutputFormat.BOTH
+                        : TalroTix.Serialization.ModelOutputFormat.JSON;
+                    ConsumeToken();
+                    return true;
+                case TokenType.DESCRIPTION:
+                    ConsumeToken();
+                    ExpectToken(TokenType.STRING);
+                    ConsumeToken();
+                    return true;
+                default:
+                    return false;
+            }
         }
 
         /// <summary>
@@ -362,19 +378,17 @@ namespace TalroTix.LOT
                     ConsumeToken();
                     var store = new StoreDefinition { ConnectionName = ExpectToken(TokenType.STRING, TokenType.IDENTIFIER).Value.Trim('"') };
                     ConsumeToken();
-                    // WITH TABLE and WHEN are read so the line parses; the route decides where
-                    // the values go.
                     if (CurrentToken?.Type == TokenType.TO && PeekToken()?.Type == TokenType.TABLE)
                     {
                         ConsumeToken();
                         ConsumeToken();
-                        ExpectToken(TokenType.STRING);
+                        store.TableName = ExpectToken(TokenType.STRING).Value.Trim('"');
                         ConsumeToken();
                     }
                     if (CurrentToken?.Type == TokenType.WHEN)
                     {
                         ConsumeToken();
-                        ParseExpression();
+                        store.Condition = ParseExpression();
                     }
                     model.StoreClauses.Add(store);
                 }
@@ -440,7 +454,7 @@ namespace TalroTix.LOT
                     }
                     model.FetchClauses.Add(fetch);
                 }
-                else
+                else if (container != model || !ParseModelHeaderClause(model))
                 {
                     ExpectToken(TokenType.ADD, TokenType.STORE, TokenType.FETCH);
                 }
@@ -986,6 +1000,9 @@ namespace TalroTix.LOT
                         // Store as JSON array for multiple values
                         valueJson = Newtonsoft.Json.JsonConvert.SerializeObject(values);
                     }
+                    // Both block forms have already consumed their DEDENT.
+                    config.Settings[key] = valueJson;
+                    continue;
                 }
                 else if (CurrentToken.Type == TokenType.IDENTIFIER)
                 {
@@ -1033,9 +1050,7 @@ namespace TalroTix.LOT
                 }
 
                 // Every scalar branch leaves its value token as the current token, and it is
-                // consumed here in one place. The DEFAULT_HEADERS and list branches have already
-                // consumed their DEDENT, so this call also consumes whatever token follows that
-                // block.
+                // consumed here in one place.
                 ConsumeToken();
                 // A duplicate key overwrites the earlier setting.
                 config.Settings[key] = valueJson; // Store as JSON

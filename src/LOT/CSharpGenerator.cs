@@ -461,7 +461,10 @@ public class CSharpGenerator
         if (!string.IsNullOrEmpty(model.BaseTopic))
             EmitModelOutput(model, "__values", "__topic", Str(model.MqttClientID ?? model.Name));
         foreach (var store in model.StoreClauses)
-            Line($"globals.StoreDataByRoute({Str(store.ConnectionName)}, {Str(model.Name)}, JsonConvert.SerializeObject(__values));");
+        {
+            var storeCall = $"globals.StoreDataByRoute({Str(store.ConnectionName)}, {Str(store.TableName ?? model.Name)}, JsonConvert.SerializeObject(__values));";
+            Line(store.Condition == null ? storeCall : $"if ({AsBool(store.Condition)}) {storeCall}");
+        }
     }
 
     private void EmitModelFields(Dictionary<string, ModelProvider.ModelField> fields, string target)

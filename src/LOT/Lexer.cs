@@ -89,7 +89,7 @@ public class Lexer
             }
 
             // Blank and comment-only lines do not touch the indentation.
-            if (pos >= line.Length || line.Substring(pos).StartsWith("//"))
+            if (pos >= line.Length || line.Substring(pos).StartsWith("//", StringComparison.Ordinal))
                 continue;
 
             if (indent > indents.Peek())
@@ -115,11 +115,12 @@ public class Lexer
             TokenizeLine(line, pos, lineNumber);
         }
 
-        int lastLine = lines.Length;
+        // Blocks still open at the end close right after the last token.
+        var last = _tokens.Count > 0 ? _tokens[^1] : null;
         while (indents.Count > 1)
         {
             indents.Pop();
-            Add(TokenType.DEDENT, "", lastLine, 1);
+            Add(TokenType.DEDENT, "", last?.Line ?? 1, last == null ? 1 : last.Column + last.Value.Length);
         }
 
         return _tokens;
@@ -164,9 +165,14 @@ public class Lexer
                 continue;
             }
 
-            if (char.IsDigit(c))
+            // A minus right before a digit is the number's sign unless it follows a value
+            // (WITH OFFSET -5 is a negative number; {x} -1 is a subtraction).
+            bool negative = c == '-' && pos + 1 < line.Length && char.IsDigit(line[pos + 1]) && !FollowsValue();
+            if (char.IsDigit(c) || negative)
             {
                 int start = pos;
+                if (negative)
+                    pos++;
                 while (pos < line.Length && char.IsDigit(line[pos]))
                     pos++;
                 if (pos + 1 < line.Length && line[pos] == '.' && char.IsDigit(line[pos + 1]))
@@ -235,6 +241,17 @@ public class Lexer
             Add(type, c.ToString(), lineNumber, column);
             pos++;
         }
+    }
+
+    private bool FollowsValue()
+    {
+        if (_tokens.Count == 0)
+            return false;
+        var previous = _tokens[^1].Type;
+        return previous == TokenType.NUMBER || previous == TokenType.STRING || previous == TokenType.IDENTIFIER
+            || previous == TokenType.RIGHT_PAREN || previous == TokenType.RIGHT_CURLY_BRACKET || previous == TokenType.RIGHT_SQUARE_BRACKET
+            || previous == TokenType.PAYLOAD || previous == TokenType.RESULT || previous == TokenType.CLIENTID
+            || previous == TokenType.TRUE || previous == TokenType.FALSE;
     }
 
     private void AddWord(string word, int lineNumber, int column)

@@ -164,10 +164,19 @@ public static class ScriptManager
             RegisterActionTopics(action);
     }
 
+    /// <summary>
+    /// Allows the model's field topics, and its base topic and the topics below it, where it
+    /// publishes.
+    /// </summary>
     public static void RegisterModelTopics(ModelProvider model)
     {
         foreach (var dependent in CollectDependentTopics(model))
             AddAllowedTopic(dependent.Topic);
+        if (!model.IsDeclaredModel && !string.IsNullOrEmpty(model.BaseTopic))
+        {
+            AddAllowedTopic(model.BaseTopic);
+            AddAllowedTopic(model.BaseTopic.TrimEnd('/') + "/#");
+        }
     }
 
     public static void RegisterActionTopics(ActionNode action)
@@ -252,8 +261,12 @@ public static class ScriptManager
         }
         void AddModel(string name)
         {
+            // A model publishes on its base topic and its fields below it.
             var model = ModelHandler.Models.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
-            Add(model?.BaseTopic, false);
+            if (string.IsNullOrEmpty(model?.BaseTopic))
+                return;
+            Add(model.BaseTopic, false);
+            Add(model.BaseTopic.TrimEnd('/') + "/#", false);
         }
         void Walk(IEnumerable<object?> items)
         {

@@ -29,19 +29,6 @@ namespace TalroTix.MQTT
         public static string CFBasePath { get => _basePath; set => _basePath = value; }
 
         /// <summary>
-        /// <see cref="Users.Users"/> and <see cref="MqttServiceConfiguration"/> files should remain in bin folder
-        /// </summary>
-        public static string ConfigPathBroker
-        {
-            get
-            {
-                Directory.CreateDirectory(Path.Combine(CFBasePath, "bin"));
-                // The getter creates the bin directory as a side effect, so simply reading the
-                // path can touch the file system under CFBasePath.
-                return Path.Combine(CFBasePath, "bin", "Orlen.vault");
-            }
-        }
-        /// <summary>
         /// Configures the MQTT Broker. Reading configurations and adding <see cref="MqttServiceConfiguration"/>, <see cref="Users.Users"/> and <see cref="MqttService"/> to the service collection
         /// to be injected so it can be used by Startup.
         /// </summary>
@@ -51,17 +38,12 @@ namespace TalroTix.MQTT
         /// <exception cref="Exception">throws execptions if config is not valid</exception>
         public static void ConfigureServices(IServiceCollection services, Microsoft.Extensions.Configuration.IConfiguration configuration, string basepath)
         {
-            // Must be set before ConfigPathBroker is read, since that path is built from
-            // CFBasePath.
             CFBasePath = basepath;
 
             MqttServiceConfiguration mqttConfig = new MqttServiceConfiguration();
             Users.Users users = new Users.Users();
 
-            // Existence is checked on this class's path, but the file is written and read via
-            // StationRuntime.ConfigPathBroker; the two must point at the same file or the defaults
-            // are rewritten on every start.
-            if (System.IO.File.Exists(ConfigPathBroker) is false)
+            if (System.IO.File.Exists(StationRuntime.ConfigPathBroker) is false)
             {
                 // First run: write the broker configuration with defaults.
                 mqttConfig = new MqttServiceConfiguration
@@ -227,6 +209,12 @@ namespace TalroTix.MQTT
                         server.InterceptingSubscriptionAsync += InterceptSubscriptionAsync;
                         server.InterceptingPublishAsync += InterceptApplicationMessagePublishAsync;
                         server.ClientDisconnectedAsync += DisconnectDetectedAsync;
+                        server.InterceptingUnsubscriptionAsync += dataHub.InterceptUnsubscriptionAsync;
+                        server.ClientSubscribedTopicAsync += dataHub.OnClientSubscribedTopicAsync;
+                        server.LoadingRetainedMessageAsync += dataHub.LoadRetainedMessagesAsync;
+                        server.RetainedMessageChangedAsync += dataHub.StoreRetainedMessagesAsync;
+                        server.RetainedMessagesClearedAsync += dataHub.ClearRetainedMessagesAsync;
+                        server.StartedAsync += dataHub.OnServerStartedAsync;
                     }
                 }
                 catch { }

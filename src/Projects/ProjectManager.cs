@@ -79,7 +79,7 @@ public static class ProjectManager
 
             ClearAllEntities();
 
-            var loadErrors = new List<string>();
+            var loadErrors = new List<string>(parseResult.Errors);
             int loadedCount = 0;
 
             if (parseResult.Models.Count > 0)

@@ -316,9 +316,13 @@ namespace TalroTix.Python
         /// <summary>
         /// PYTHONHOME is set to the library's own directory, which matches the Windows layout where
         /// pythonXY.dll sits next to Lib. The PATH separator is ';', which is the Windows form.
+        /// Elsewhere the library sits in a lib folder away from its home and finds its prefix
+        /// itself (an embedded runtime has PYTHONHOME set already), so nothing is changed there.
         /// </summary>
         private static void ConfigurePythonEnv(string pythonDll)
         {
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                return;
             var pythonDir = Path.GetDirectoryName(pythonDll) ?? "";
             Environment.SetEnvironmentVariable("PYTHONHOME", pythonDir);
             Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(pythonDir, "Lib"));
@@ -400,14 +404,15 @@ namespace TalroTix.Python
 
             // Returns "MAJOR.MINOR"
             const string versionScript = "import sys; print(f'{sys.version_info.major}.{sys.version_info.minor}')";
-            // BINDIR is preferred over LIBDIR because on Windows the DLL lives beside python.exe.
-            // When LDLIBRARY is empty, which is the usual case on Windows, the name is built as
-            // pythonXY.dll. Example: 3.11 gives python311.dll.
+            // On Windows the DLL lives beside python.exe (BINDIR); elsewhere the shared library is
+            // in LIBDIR under its soname (INSTSONAME, e.g. libpython3.11.so.1.0, which the runtime
+            // package installs without the -dev symlink). When no name is set, which is the usual
+            // case on Windows, it is built as pythonXY.dll. Example: 3.11 gives python311.dll.
             const string dllPathScript =
             "import sysconfig, os, sys;"
-            + "lib=sysconfig.get_config_var('LDLIBRARY') or '';"
-            + "libdir=sysconfig.get_config_var('BINDIR') or sysconfig.get_config_var('LIBDIR') or '';"
-            + "if not lib: lib=f'python{sys.version_info.major}{sys.version_info.minor}.dll';"
+            + "lib=sysconfig.get_config_var('INSTSONAME') or sysconfig.get_config_var('LDLIBRARY') or '';"
+            + "libdir=(sysconfig.get_config_var('BINDIR') if os.name=='nt' else sysconfig.get_config_var('LIBDIR')) or '';"
+            + "lib=lib or f'python{sys.version_info.major}{sys.version_info.minor}.dll';"
             + "print(os.path.join(libdir, lib) if libdir else lib)";
 
             foreach (var pythonCmd in pythonExePaths)

@@ -3,11 +3,15 @@ using Coravel.Invocable;
 namespace TalroTix.Requirements
 {
     /// <summary>
-    /// Scheduled job (see Program). Not finished yet (the start issue): Invoke throws
-    /// NotImplementedException.
+    /// Scheduled job (see Program): runs a full garbage collection and the finalizers it queues.
     /// </summary>
     public class GarbageCollectorCleanup : IInvocable
     {
-        public Task Invoke() => throw new NotImplementedException();
+        public Task Invoke()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return Task.CompletedTask;
+        }
     }
 }

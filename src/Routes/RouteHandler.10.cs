@@ -492,6 +492,31 @@ namespace TalroTix.Routes
             }
 
             /// <summary>
+            /// Registers an EtherNet/IP session with the Allen-Bradley PLC through a temporary
+            /// adapter and reports whether it succeeded. It never registers or starts the route.
+            /// </summary>
+            private static object TestAllenBradleyConnection(RouteProvider route)
+            {
+                try
+                {
+                    var config = AllenBradleyClient.GetAllenBradleyConfig(route);
+                    var adapter = new AllenBradleyAdapter(config, route.Name);
+                    var connectionInfo = new { ip = config.IP, port = config.Port, deviceFamily = config.DeviceFamily.ToString(), path = config.Path };
+                    if (adapter.ConnectAsync().Result)
+                    {
+                        adapter.DisconnectAsync().Wait();
+                        return new { success = true, routeName = route.Name, routeType = route.Type, message = $"Allen-Bradley connection successful: session registered with {config.DeviceFamily} PLC at {config.IP}:{config.Port}.", connectionInfo };
+                    }
+
+                    return new { success = false, routeName = route.Name, routeType = route.Type, message = $"Allen-Bradley connection failed: no EtherNet/IP session with {config.IP}:{config.Port}.", connectionInfo };
+                }
+                catch (Exception ex)
+                {
+                    return new { success = false, routeName = route.Name, routeType = route.Type, message = $"Allen-Bradley connection test failed: {ex.Message}", connectionInfo = new { } };
+                }
+            }
+
+            /// <summary>
             /// Same flow as the ADS route, for OMRON FINS, including registration before the
             /// mappings are read and errors being logged without a rethrow.
             /// </summary>

@@ -387,8 +387,7 @@ namespace TalroTix.Routes
                 try
                 {
                     // Every per-type validator first sets Success, because the result starts
-                    // unset. The MQTT_CLUSTER validator sets nothing, so for that type this check
-                    // sees whatever value Success had.
+                    // unset.
                     ValidateRouteConfiguration(route, result);
                     if (!result.Success)
                     {
@@ -479,6 +478,7 @@ namespace TalroTix.Routes
                 case "MYSQL":
                 case "MSSQL":
                 case "SQLSERVER":
+                case "SQL_DB":
                     ValidateSQLRouteConfiguration(route, result);
                     break;
                     
@@ -494,6 +494,8 @@ namespace TalroTix.Routes
                     
                 // MQTT Route Types
                 case "MQTT_BRIDGE":
+                case "MQTT_TO_KAFKA":
+                case "MQTT_TO_REST":
                     ValidateMqttBridgeRouteConfiguration(route, result);
                     break;
                     
@@ -685,6 +687,7 @@ namespace TalroTix.Routes
 
         private static void ValidateMqttClusterRouteConfiguration(LOT.RouteProvider route, Commands.CommandResult result)
         {
+            result.Success = true;
         }
 
         private static void ValidateFileStorageRouteConfiguration(LOT.RouteProvider route, Commands.CommandResult result)

@@ -213,7 +213,8 @@ namespace TalroTix.Routes
                 // The name is trimmed before lookup, and stored names are trimmed during
                 // comparison, so " Line1 " finds "line1". A null name takes the empty-name path
                 // rather than throwing.
-                var trimmedRouteName = routeName?.Trim();
+                // CLICommands passes "name Argument0", so only the first word is the name.
+                var trimmedRouteName = routeName?.Trim().Split(' ')[0];
 
                 if (string.IsNullOrWhiteSpace(trimmedRouteName))
                 {

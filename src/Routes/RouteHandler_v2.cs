@@ -23,7 +23,7 @@ namespace TalroTix.Routes
             try
             {
                 var status = _connectionManager.GetConnectionStatus();
-                if (status.Count == 0)
+                if (status.Count == 0 && _monitoredRoutes.IsEmpty)
                 {
                     result.Success = true;
                     result.Message = "No active connections found.";
@@ -43,7 +43,7 @@ namespace TalroTix.Routes
 
                     sb.AppendLine($"\nRoute: {routeName}");
                     sb.AppendLine($"  Connected: {info.IsConnected}");
-                    sb.AppendLine($"  Cache Size: {info.CacheSize}");
+                    sb.AppendLine($"  Cache Size: {info.CachedItems}");
                     sb.AppendLine($"  Total Failures: {info.TotalFailures}");
                     sb.AppendLine($"  Consecutive Failures: {info.ConsecutiveFailures}");
                     sb.AppendLine($"  Successful Recoveries: {info.SuccessfulRecoveries}");
@@ -51,7 +51,12 @@ namespace TalroTix.Routes
                     sb.AppendLine($"  Current Backoff: {info.CurrentBackoff}");
                     sb.AppendLine($"  Last Successful Connection: {info.LastSuccessfulConnection}");
                     sb.AppendLine($"  Last Health Check: {info.LastHealthCheck}");
+                    sb.AppendLine($"  Route Status: {GetRouteStatusJson(routeName)}");
                 }
+
+                // Routes without a managed connection report only the RouteStatus they keep.
+                foreach (var routeName in _monitoredRoutes.Keys.Except(status.Keys))
+                    sb.AppendLine($"\nRoute: {routeName}\n  Route Status: {GetRouteStatusJson(routeName)}");
 
                 result.Success = true;
                 result.Message = sb.ToString();

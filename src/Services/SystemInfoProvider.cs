@@ -15,10 +15,9 @@ namespace TalroTix.Services
     public static class SystemInfoProvider
     {
         /// <summary>
-        /// Declared here but not read anywhere in this class; the topic routing that answers status
-        /// queries has to use the same string.
+        /// The topic the SendSystemInfo job publishes the snapshot on.
         /// </summary>
-        private const string SYSTEM_INFO_TOPIC = "$SYS/os";
+        internal const string SYSTEM_INFO_TOPIC = "$SYS/os";
         
         // Thread safety
         private static readonly object _lock = new object();

@@ -413,18 +413,18 @@ namespace TalroTix.Station
 
         public static void SendCommandResponse(string commandResponse)
         {
-            onUpdateCommandStationConsoleTopic.Invoke(commandResponse);
+            onUpdateCommandStationConsoleTopic?.Invoke(commandResponse);
         }
 
         public static void SendCloudCommandResponse(string commandResponse, string baseTopic)
         {
-            onUpdateCommandCloudConsoleTopic.Invoke(commandResponse, baseTopic);
+            onUpdateCommandCloudConsoleTopic?.Invoke(commandResponse, baseTopic);
 
         }
 
         public static void SendTracePointData(string context , string topic)
         {
-            onUpdateLogTraceTopic.Invoke(context , topic);
+            onUpdateLogTraceTopic?.Invoke(context , topic);
         }
 
         public static void SendPublishOfTopic(string topic, string payload, string clientid, int qos = 0, bool retain = false)
@@ -968,7 +968,7 @@ namespace TalroTix.Station
         public static async void WriteToJsonFile<T>(string filePath, T objectToWrite, bool append = false) where T : new()
         {
             TextWriter writer = null;
-            string pathDestFolder = Path.GetPathRoot(filePath);
+            string pathDestFolder = Path.GetDirectoryName(filePath);
             string action = "WriteToJsonFile";
 
             try
@@ -996,7 +996,7 @@ namespace TalroTix.Station
                 catch (Exception ex)
                 {
                     feedback = "Failed managing writing file in " + pathDestFolder + ". Reason: " + ex.Message;
-                    Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Success, action, feedback, "Folder: {Folder}", pathDestFolder);
+                    Logger.LogActionAsync(Logger.Level.Error, Logger.Outcome.Fail, action, feedback, "Folder: {Folder}", pathDestFolder);
                 }
                 
             }

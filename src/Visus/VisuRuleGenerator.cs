@@ -63,20 +63,20 @@ public static class VisuRuleGenerator
                 {
                     // Only rule names use the escaped form; topics and conditions keep the raw
                     // group name. For example, group "Ops Team" gives rule "..._Ops_Team_View" and
-                    // topic "Visu/Groups/Ops Team/<panel>".
+                    // topic "$Visu/Groups/Ops Team/<panel>".
                     var safeGroup = EscapeName(group);
                     rules.Add(BuildRule(
                         $"Visu_{safeName}_{safeGroup}_View",
                         100,
                         "Subscribe",
-                        $"Visu/Groups/{group}/{panel.Name}",
+                        $"$Visu/Groups/{group}/{panel.Name}",
                         $"IF USER IN GROUP \"{group}\" THEN ALLOW ELSE DENY",
                         null));
                     rules.Add(BuildRule(
                         $"Visu_{safeName}_{safeGroup}_Interact",
                         100,
                         "Publish",
-                        $"Visu/Groups/{group}/{panel.Name}/Interact/+",
+                        $"$Visu/Groups/{group}/{panel.Name}/Interact/+",
                         $"IF USER IN GROUP \"{group}\" THEN ALLOW ELSE DENY",
                         null));
                 }
@@ -91,15 +91,15 @@ public static class VisuRuleGenerator
                         $"Visu_{safeName}_{safeUser}_View",
                         100,
                         "Subscribe",
-                        $"Visu/Users/{user}/{panel.Name}",
-                        $"IF USER EQUALS \"{user}\" THEN ALLOW ELSE DENY",
+                        $"$Visu/Users/{user}/{panel.Name}",
+                        $"IF USER IS \"{user}\" THEN ALLOW ELSE DENY",
                         null));
                     rules.Add(BuildRule(
                         $"Visu_{safeName}_{safeUser}_Interact",
                         100,
                         "Publish",
-                        $"Visu/Users/{user}/{panel.Name}/Interact/+",
-                        $"IF USER EQUALS \"{user}\" THEN ALLOW ELSE DENY",
+                        $"$Visu/Users/{user}/{panel.Name}/Interact/+",
+                        $"IF USER IS \"{user}\" THEN ALLOW ELSE DENY",
                         null));
                 }
                 break;
@@ -114,15 +114,15 @@ public static class VisuRuleGenerator
                         $"Visu_{safeName}_{safeUser}_View",
                         100,
                         "Subscribe",
-                        $"Visu/Users/{user}/{panel.Name}",
-                        $"IF USER EQUALS \"{user}\" THEN ALLOW ELSE DENY",
+                        $"$Visu/Users/{user}/{panel.Name}",
+                        $"IF USER IS \"{user}\" THEN ALLOW ELSE DENY",
                         null));
                     rules.Add(BuildRule(
                         $"Visu_{safeName}_{safeUser}_Interact",
                         100,
                         "Publish",
-                        $"Visu/Users/{user}/{panel.Name}/Interact/+",
-                        $"IF USER EQUALS \"{user}\" THEN ALLOW ELSE DENY",
+                        $"$Visu/Users/{user}/{panel.Name}/Interact/+",
+                        $"IF USER IS \"{user}\" THEN ALLOW ELSE DENY",
                         null));
                 }
                 break;

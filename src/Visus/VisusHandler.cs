@@ -38,6 +38,12 @@ public static class VisusHandler
         @"^(\s*)ADD\s+COMPONENT\b",
         RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
 
+    private static readonly Regex PanelStateClause = new(
+        @"WITH\s+STATE\s+(?:""[^""]*""|'[^']*'|\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly Regex PanelHeaderLine = new(
+        @"^\s*DEFINE\s+(?:VISU|PANEL)\b[^\r\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
+
     private static readonly Regex AgentPanelVisibilityNonPublic = new(
         @"WITH\s+VISIBILITY\s+(?!PUBLIC\b)(?:""[^""]*""|'[^']*'|\w+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -154,6 +160,7 @@ public static class VisusHandler
                     : "No panels were deployed successfully.";
                 result.Errors = errors;
                 result.Warnings = warnings;
+                result.EntityName = string.Join("\n", success);
                 return result;
             }
 
@@ -178,7 +185,7 @@ public static class VisusHandler
             {
                 result.Success = false;
                 result.Message = "Failed to parse the panel definition.";
-                result.Errors.Add("LoTV parse error. Ensure source starts with DEFINE PANEL <name>.");
+                result.Errors.AddRange(LoTVParser.Parse(visuText).Errors);
                 return result;
             }
 
@@ -223,6 +230,7 @@ public static class VisusHandler
 
             result.Success = true;
             result.Message = meta.Name;
+            result.EntityName = meta.Name;
             return result;
         }
         catch (Exception ex)
@@ -264,6 +272,7 @@ public static class VisusHandler
 
             result.Success = true;
             result.Message = visuName;
+            result.EntityName = meta.Name;
             return result;
         }
         catch (Exception ex)
@@ -334,6 +343,13 @@ public static class VisusHandler
             meta.State = newState;
             meta.Definition.State = newState;
             meta.LastUpdated = DateTime.UtcNow;
+            // The state is written into the source, so the file and a reload keep it: an existing
+            // WITH STATE clause is rewritten, otherwise one is added to the DEFINE line.
+            var stateClause = $"WITH STATE {newState.ToString().ToUpperInvariant()}";
+            meta.SourceText = PanelStateClause.IsMatch(meta.SourceText)
+                ? PanelStateClause.Replace(meta.SourceText, stateClause, 1)
+                : PanelHeaderLine.Replace(meta.SourceText, m => $"{m.Value} {stateClause}", 1);
+            StorePanelInMemory(meta);
 
             // Topics and rules change only on a transition into or out of Published. A change
             // between Draft and Archived only updates the stored state and the file.
@@ -353,6 +369,7 @@ public static class VisusHandler
 
             result.Success = true;
             result.Message = $"Panel '{visuName}' state updated to {newState}.";
+            result.EntityName = meta.Name;
             return result;
         }
         catch (Exception ex)
@@ -457,6 +474,7 @@ public static class VisusHandler
             result.Message = $"Refreshed {refreshed} panel(s), {skipped} skipped." +
                              (errors.Count > 0 ? $" Errors: {string.Join("; ", errors)}" : string.Empty);
             result.Errors = errors;
+            result.EntityName = string.Join("\n", CompiledPanels.Keys);
             return result;
         }
         catch (Exception ex)
@@ -558,6 +576,7 @@ public static class VisusHandler
                 ? $"Deployed {success.Count} panel(s): {string.Join(", ", success)}"
                 : "No panels were deployed successfully.";
             result.Errors = errors;
+            result.EntityName = string.Join("\n", success);
             return result;
         }
         catch (Exception ex)
@@ -801,12 +820,15 @@ public static class VisusHandler
         if (meta.Visibility == VisibilityMode.Public)
             return $"$Visu/Public/{meta.Name}";
 
-        var matchedGroup = meta.SharedGroups.FirstOrDefault(g =>
+        // Group topics are published for Shared panels only, and user topics under the
+        // SharedUsers spelling of the name.
+        var matchedGroup = meta.Visibility != VisibilityMode.Shared ? null : meta.SharedGroups.FirstOrDefault(g =>
             userGroups.Any(ug => string.Equals(ug, g, StringComparison.OrdinalIgnoreCase)));
         if (matchedGroup != null)
             return $"$Visu/Groups/{matchedGroup}/{meta.Name}";
 
-        return $"$Visu/Users/{username}/{meta.Name}";
+        var sharedUser = meta.SharedUsers.FirstOrDefault(u => string.Equals(u, username, StringComparison.OrdinalIgnoreCase));
+        return $"$Visu/Users/{sharedUser ?? username}/{meta.Name}";
     }
 
     /// <summary>

@@ -138,6 +138,7 @@ public static class ThemeHandler
             // Holds the name of the last block stored, so the success message names only that one
             // block.
             string? lastName = null;
+            var names = new List<string>();
             foreach (var block in blocks)
             {
                 var parsed = ThemeParser.Parse(block);
@@ -161,6 +162,7 @@ public static class ThemeHandler
                     StoreTheme(parsed.Theme!, publishToMqtt: true);
                     lastName = parsed.Theme!.Name;
                 }
+                names.Add(lastName);
             }
 
             // Unit: persist all themes and variants back to file
@@ -168,6 +170,7 @@ public static class ThemeHandler
 
             result.Success = true;
             result.Message = lastName ?? "ok";
+            result.EntityName = string.Join("\n", names);
         }
         catch (Exception e)
         {
@@ -212,6 +215,7 @@ public static class ThemeHandler
 
             result.Success = true;
             result.Message = themeName;
+            result.EntityName = themeName;
         }
         catch (Exception e)
         {

@@ -36,9 +36,10 @@ namespace TalroTix.Routes.AI
                 LogDebug("ExecuteToolCall", $">>> Dispatching tool: {functionName} | args: {(arguments?.Length > 500 ? arguments[..500] + "..." : arguments)}");
                 await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "AgentRoute", "ExecuteToolCall", $"Executing tool: {functionName} with arguments: {arguments}");
 
-                // Only names with exactly one dot pass. "a.b.c" and names with no dot are rejected
-                // here, so every later path can rely on a route part and a tool part.
-                var nameParts = functionName.Split('.');
+                // MCP tools are resolved first (see ResolveMcpToolName). Other names pass only
+                // with exactly one dot. "a.b.c" and names with no dot are rejected here, so every
+                // later path can rely on a route part and a tool part.
+                var nameParts = ResolveMcpToolName(functionName) ?? functionName.Split('.');
                 if (nameParts.Length != 2)
                 {
                     LogDebug("ExecuteToolCall", $"Invalid tool name format: '{functionName}' — expected 'RouteName.toolName'");
@@ -424,6 +425,29 @@ namespace TalroTix.Routes.AI
             }
 
             return tools;
+        }
+
+        /// <summary>
+        /// Finds the MCP route and tool behind a tool name the model called. MCP tools are offered
+        /// as "route__tool"; Ollama hands that name back as is, the other providers after
+        /// RestoreToolName turned every "__" into ".", and the tool's own name may hold "." or
+        /// "__". Both sides are therefore compared in that restored form. Returns null for a name
+        /// that is no MCP tool of this agent.
+        /// </summary>
+        private string[]? ResolveMcpToolName(string functionName)
+        {
+            var restored = RestoreToolName(functionName);
+            foreach (var routeName in _config.McpRoutes)
+            {
+                var prefix = RestoreToolName(routeName) + ".";
+                if (!restored.StartsWith(prefix, StringComparison.Ordinal)
+                    || !RouteHandler.TryGetStorableRoute(routeName, out var route) || route is not McpClientRoute mcpRoute)
+                    continue;
+                foreach (var toolName in mcpRoute.GetAvailableTools().Keys)
+                    if (RestoreToolName(SanitizeToolName(toolName)) == restored[prefix.Length..])
+                        return new[] { routeName, toolName };
+            }
+            return null;
         }
 
         /// <summary>

@@ -45,12 +45,17 @@ public partial class AgentRoute : IEventBasedRoute, IMonitoredRoute, ITriggerabl
 
         // Parse task input — may be JSON with {text, session_id} or plain text
         var actualTask = task;
+        var userContent = task;
         try
         {
             if (task.TrimStart().StartsWith("{"))
             {
                 var jInput = JObject.Parse(task);
                 actualTask = jInput["text"]?.ToString() ?? jInput["message"]?.ToString() ?? task;
+                // A payload with an image or PDF stays whole in the user message, where
+                // ConvertMessagesForProvider builds the provider's vision or document form.
+                if (jInput["image"] == null && jInput["pdf"] == null)
+                    userContent = actualTask;
                 if (jInput["session_id"] != null)
                     sessionId = jInput["session_id"].ToString()!;
 
@@ -110,7 +115,7 @@ public partial class AgentRoute : IEventBasedRoute, IMonitoredRoute, ITriggerabl
             }
 
             // Add current user task
-            messages.Add(new { role = "user", content = actualTask });
+            messages.Add(new { role = "user", content = userContent });
             LogDebug("ExecuteTaskAsync", $"Messages assembled: {messages.Count} total (system + history + user)");
 
             // Phase 2: Get available tools (MCP + non-MCP + ALL dynamic routes)

@@ -686,7 +686,7 @@ public partial class AgentRoute
                 if (role != "user" && role != "assistant") continue;
 
                 // Skip tool call messages for history
-                if (role == "assistant" && jObj["tool_calls"] != null) continue;
+                if (role == "assistant" && jObj["tool_calls"]?.HasValues == true) continue;
 
                 var agentMsg = new AgentMessage
                 {

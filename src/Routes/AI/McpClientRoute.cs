@@ -75,6 +75,10 @@ namespace TalroTix.Routes.AI
                 }
             }
 
+            // Disposing the client closes its session; for stdio this ends the server process.
+            if (_mcpClient is IAsyncDisposable disposableClient)
+                await disposableClient.DisposeAsync();
+            _mcpClient = null;
             _transport = null;
             _isConnected = false;
             Status.RecordDisconnected();
@@ -602,13 +606,13 @@ namespace TalroTix.Routes.AI
                                                         // so it stays valid after the source document is
                                                         // disposed. A null result falls back to a string
                                                         // item type.
-                                                        itemType = System.Text.Json.JsonSerializer.Deserialize<object>(itemsElement.GetRawText()) ?? new { type = "string" };
+                                                        itemType = JsonConvert.DeserializeObject(itemsElement.GetRawText()) ?? new { type = "string" };
                                                     }
-                                                    toolParameters[aparamName] = new { Type = paramType, Description = paramDesc, Items = itemType };
+                                                    toolParameters[aparamName] = new { type = paramType, description = paramDesc, items = itemType };
                                                 }
                                                 else
                                                 {
-                                                    toolParameters[aparamName] = new { Type = paramType, Description = paramDesc };
+                                                    toolParameters[aparamName] = new { type = paramType, description = paramDesc };
                                                 }
                                             }
                                             
@@ -644,7 +648,7 @@ namespace TalroTix.Routes.AI
                                 Name = toolName, 
                                 Description = toolDescription,
                                 Parameters = toolParameters,
-                                RequiredParameters = toolRequiredFields
+                                Required = toolRequiredFields
                             };
                         }
                     }
@@ -672,11 +676,11 @@ namespace TalroTix.Routes.AI
         /// parse as a JSON object is passed whole under the "data" key. A null or empty payload
         /// sends no arguments.
         /// </summary>
-        public async Task TriggerAsync(string targetName, string payload, string clientId)
+        public async Task TriggerAsync(string topic, string payload, string mappingName)
         {
             try
             {
-                // targetName is the tool name, payload contains parameters
+                // mappingName is the tool name, payload contains parameters
                 var arguments = new Dictionary<string, object>();
 
                 // Try to parse payload as JSON to extract parameters
@@ -702,9 +706,9 @@ namespace TalroTix.Routes.AI
 
                 // ExecuteToolAsync reports failures in its returned JSON rather than throwing, so
                 // the success recorded below does not mean the tool succeeded.
-                await ExecuteToolAsync(targetName, arguments);
+                await ExecuteToolAsync(mappingName, arguments);
                 Status.RecordSuccess();
-                await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, nameof(McpClientRoute), nameof(TriggerAsync), $"Successfully triggered tool '{targetName}'");
+                await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, nameof(McpClientRoute), nameof(TriggerAsync), $"Successfully triggered tool '{mappingName}'");
             }
             catch (Exception ex)
             {

@@ -205,10 +205,11 @@ namespace TalroTix.Routes.AI
                 }
                 catch { /* Not JSON, use as plain prompt */ }
 
-                // The reply JSON is discarded here. GenerateResponseAsync catches its own errors
-                // and returns success=false, so this path records success and logs success even
-                // when generation failed.
-                await GenerateResponseAsync(prompt, useHistory);
+                // The reply JSON is published like a STORE reply. GenerateResponseAsync catches its
+                // own errors and returns success=false, so this path records success and logs
+                // success even when generation failed.
+                var response = await GenerateResponseAsync(prompt, useHistory);
+                StationRuntime.SendPublishOfTopic($"{Name}/llm/response", response, "OllamaRoute", 0, false);
                 Status.RecordSuccess();
                 await LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, "OllamaRoute", "TriggerAsync", "Successfully generated response for route '" + Name + "'");
             }
@@ -233,7 +234,7 @@ namespace TalroTix.Routes.AI
 
             try
             {
-                var messages = new List<ChatMessage>();
+                var messages = new List<object>();
 
                 // An explicit null falls back to the configured prompt, but an empty string passed
                 // in suppresses the system message.
@@ -291,6 +292,25 @@ namespace TalroTix.Routes.AI
 
                 var responseJson = await response.Content.ReadAsStringAsync();
                 var result = JsonConvert.DeserializeObject<JObject>(responseJson);
+
+                // Tool calls of the reply run on their MCP routes; their results go back to the
+                // model in one more request, whose reply is the answer.
+                if (result?["message"]?["tool_calls"] is JArray toolCalls && toolCalls.Count > 0)
+                {
+                    messages.Add(result["message"]!);
+                    foreach (var toolCall in toolCalls)
+                    {
+                        var arguments = toolCall["function"]?["arguments"] is JObject argumentsObject
+                            ? argumentsObject.ToObject<Dictionary<string, object>>()!
+                            : new Dictionary<string, object>();
+                        messages.Add(new { role = "tool", content = await ExecuteMcpTool(toolCall["function"]?["name"]?.ToString() ?? "", arguments) });
+                    }
+
+                    json = JsonConvert.SerializeObject(requestData);
+                    response = await _httpClient.PostAsync("/api/chat", new StringContent(json, Encoding.UTF8, "application/json"));
+                    response.EnsureSuccessStatusCode();
+                    result = JsonConvert.DeserializeObject<JObject>(await response.Content.ReadAsStringAsync());
+                }
 
                 // A reply without message.content is treated as an empty string and still counts
                 // as a success.
@@ -446,13 +466,13 @@ namespace TalroTix.Routes.AI
         /// <summary>
         /// Executes an MCP tool (called by the LLM)
         /// </summary>
-        private async Task<string> ExecuteMcpTool(string toolCall)
+        private async Task<string> ExecuteMcpTool(string toolCall, Dictionary<string, object> arguments)
         {
             try
             {
-                var parts = toolCall.Split('.');
-                // Exactly one dot is required. Any other shape returns an error object rather than
-                // throwing.
+                var parts = toolCall.Split('.', 2);
+                // The route name ends at the first dot, and the tool name may hold more dots. A
+                // name without a dot returns an error object rather than throwing.
                 if (parts.Length != 2)
                 {
                     return JsonConvert.SerializeObject(new { error = "Invalid tool call format" });
@@ -463,8 +483,7 @@ namespace TalroTix.Routes.AI
 
                 if (RouteHandler.TryGetStorableRoute(mcpRouteName, out var route) && route is McpClientRoute mcpRoute)
                 {
-                    // The tool is always invoked with an empty argument set.
-                    var result = await mcpRoute.ExecuteToolAsync(toolName, new Dictionary<string, object>());
+                    var result = await mcpRoute.ExecuteToolAsync(toolName, arguments);
                     return result;
                 }
 

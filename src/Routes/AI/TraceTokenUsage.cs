@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+
 namespace TalroTix.Routes.AI
 {
     /// <summary>
@@ -5,8 +7,8 @@ namespace TalroTix.Routes.AI
     /// </summary>
     public class TraceTokenUsage
     {
-        public int Prompt { get; set; }
-        public int Completion { get; set; }
-        public int Total { get; set; }
+        [JsonProperty("prompt")] public int Prompt { get; set; }
+        [JsonProperty("completion")] public int Completion { get; set; }
+        [JsonProperty("total")] public int Total { get; set; }
     }
 }

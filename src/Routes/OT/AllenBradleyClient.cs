@@ -286,6 +286,25 @@ namespace TalroTix.Routes.OT
         }
 
         /// <summary>
+        /// Tag writes name the tag's data type to the adapter, which needs it for the CIP type
+        /// code, as the legacy path does.
+        /// </summary>
+        protected override string GetWriteParameterForAdapter(OTTag tag) => tag.DataType.ToString();
+
+        /// <summary>CIP values are little-endian, whatever byte order the tag names (reads ignore it too).</summary>
+        protected override byte[] ConvertValueToBytes(double value, OTTag tag)
+        {
+            var bytes = base.ConvertValueToBytes(value, tag);
+            if (tag.ByteOrder == ByteOrder.BigEndian && BitConverter.IsLittleEndian)
+                Array.Reverse(bytes);
+            return bytes;
+        }
+
+        /// <summary>STRING tags are written in the family's string layout, CHAR as one byte.</summary>
+        protected override byte[] ConvertStringToBytes(string value, OTTag tag) =>
+            ConvertValueToAllenBradleyBytes(value, tag.DataType.ToString());
+
+        /// <summary>
         /// Override StopAsync to clean up all continuous polling timers.
         /// </summary>
         public override async Task StopAsync()

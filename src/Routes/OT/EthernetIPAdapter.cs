@@ -358,56 +358,7 @@ namespace TalroTix.Routes.OT
                 // Build CIP Get Attribute Single request
                 var cipMessage = BuildReadRequest(classID, instanceID, attributeID, attributeIndex, length);
 
-                // Wrap in EtherNet/IP encapsulation
-                var encapsulatedMessage = EncapsulateMessage(cipMessage);
-
-                // Send request
-                await _stream.WriteAsync(encapsulatedMessage, 0, encapsulatedMessage.Length);
-                await _stream.FlushAsync(); // (TCP_NODELAY=false)
-
-                // Read response with proper loop to handle partial reads
-                // First read the encapsulation header (24 bytes minimum for Send RR Data with CPF)
-                var responseHeader = new byte[24];
-                int totalBytesRead = 0;
-
-                while (totalBytesRead < responseHeader.Length)
-                {
-                    int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead);
-                    // Zero bytes means the peer closed the socket; without this check the loop
-                    // would spin forever.
-                    if (bytesRead == 0)
-                    {
-                        throw new InvalidOperationException($"Incomplete response header received (got {totalBytesRead} bytes)");
-                    }
-                    totalBytesRead += bytesRead;
-                }
-
-                // Parse encapsulation status to check for errors
-                uint encapsStatus = BitConverter.ToUInt32(responseHeader, 8);
-                if (encapsStatus != 0)
-                {
-                    throw new InvalidOperationException($"EtherNet/IP encapsulation error: status 0x{encapsStatus:X8}");
-                }
-
-                // Get the data length from header
-                int dataLength = BitConverter.ToUInt16(responseHeader, 2);
-
-                // Now read the complete CIP response data
-                var responseData = new byte[dataLength];
-                totalBytesRead = 0;
-
-                while (totalBytesRead < responseData.Length)
-                {
-                    int bytesRead = await _stream.ReadAsync(responseData, totalBytesRead, responseData.Length - totalBytesRead);
-                    if (bytesRead == 0)
-                    {
-                        throw new InvalidOperationException($"Incomplete response data received (got {totalBytesRead} of {dataLength} bytes)");
-                    }
-                    totalBytesRead += bytesRead;
-                }
-
-                // Throws CipStatusException when the device reports a nonzero CIP status.
-                var extracted = ExtractDataFromResponse(responseData);
+                var extracted = await ExchangeAsync(cipMessage);
                 // If this address had been failing, announce the recovery once now that a good
                 // response came back.
                 if (_lastReadErrorLog.TryRemove(address, out _))
@@ -447,6 +398,98 @@ namespace TalroTix.Routes.OT
             finally
             {
                 // Released in finally so a throwing request never blocks later callers.
+                _streamLock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Sends one CIP request wrapped in Send RR Data and returns the reply data after the CIP
+        /// reply header. Callers hold the stream lock.
+        /// </summary>
+        private async Task<byte[]> ExchangeAsync(byte[] cipMessage)
+        {
+            // Wrap in EtherNet/IP encapsulation
+            var encapsulatedMessage = EncapsulateMessage(cipMessage);
+
+            // Send request
+            await _stream.WriteAsync(encapsulatedMessage, 0, encapsulatedMessage.Length);
+            await _stream.FlushAsync(); // (TCP_NODELAY=false)
+
+            // Read response with proper loop to handle partial reads
+            // First read the encapsulation header (24 bytes minimum for Send RR Data with CPF)
+            var responseHeader = new byte[24];
+            int totalBytesRead = 0;
+
+            while (totalBytesRead < responseHeader.Length)
+            {
+                int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead);
+                // Zero bytes means the peer closed the socket; without this check the loop
+                // would spin forever.
+                if (bytesRead == 0)
+                {
+                    throw new InvalidOperationException($"Incomplete response header received (got {totalBytesRead} bytes)");
+                }
+                totalBytesRead += bytesRead;
+            }
+
+            // Parse encapsulation status to check for errors
+            uint encapsStatus = BitConverter.ToUInt32(responseHeader, 8);
+            if (encapsStatus != 0)
+            {
+                throw new InvalidOperationException($"EtherNet/IP encapsulation error: status 0x{encapsStatus:X8}");
+            }
+
+            // Get the data length from header
+            int dataLength = BitConverter.ToUInt16(responseHeader, 2);
+
+            // Now read the complete CIP response data
+            var responseData = new byte[dataLength];
+            totalBytesRead = 0;
+
+            while (totalBytesRead < responseData.Length)
+            {
+                int bytesRead = await _stream.ReadAsync(responseData, totalBytesRead, responseData.Length - totalBytesRead);
+                if (bytesRead == 0)
+                {
+                    throw new InvalidOperationException($"Incomplete response data received (got {totalBytesRead} of {dataLength} bytes)");
+                }
+                totalBytesRead += bytesRead;
+            }
+
+            // Throws CipStatusException when the device reports a nonzero CIP status.
+            return ExtractDataFromResponse(responseData);
+        }
+
+        /// <summary>
+        /// Sends a CIP request built by another adapter on this session (connecting first if
+        /// needed) and returns the reply data. A CIP status error keeps the session; any other
+        /// failure marks it lost.
+        /// </summary>
+        internal async Task<byte[]> SendCipRequestAsync(byte[] cipMessage)
+        {
+            if (!_isConnected || _stream == null)
+            {
+                if (!await ConnectAsync())
+                {
+                    throw new InvalidOperationException("Not connected to EtherNet/IP device");
+                }
+            }
+
+            await _streamLock.WaitAsync();
+            try
+            {
+                return await ExchangeAsync(cipMessage);
+            }
+            catch (Exception ex) when (ex is not CipStatusException)
+            {
+                lock (_lock)
+                {
+                    _isConnected = false;
+                }
+                throw;
+            }
+            finally
+            {
                 _streamLock.Release();
             }
         }
@@ -747,15 +790,15 @@ namespace TalroTix.Routes.OT
             // - Bytes 4+: Data
 
             // Check general status
-            ushort generalStatus = BitConverter.ToUInt16(cipData, 2);
+            ushort generalStatus = cipData[2];
             if (generalStatus != 0)
             {
                 // Throw specific exception for CIP errors that don't indicate connection issues
                 throw new CipStatusException(generalStatus);
             }
 
-            // Extract data (skip 4-byte header)
-            int dataStart = 4; // Minimum header size
+            // Extract data (skip the 4-byte header and the extended status words)
+            int dataStart = 4 + cipData[3] * 2;
 
             int dataLength = cipData.Length - dataStart;
             if (dataLength <= 0)

@@ -1,0 +1,70 @@
+using System.Collections.Concurrent;
+using TalroTix.Actions;
+using TalroTix.LOT;
+using TalroTix.Routes;
+using TalroTix.Station;
+using Xunit;
+
+namespace Calrorel.Tests.Routes;
+
+/// <summary>
+/// FILE_STORAGE routes in a temporary folder, one per format the route offers.
+/// </summary>
+[Collection("Routes")]
+public class FileStorageRouteTests
+{
+    public FileStorageRouteTests()
+    {
+        StationRuntime.CFBasePath ??= Directory.CreateTempSubdirectory("calrorel-routes-").FullName;
+    }
+
+    [Theory]
+    [InlineData("JSON")]
+    [InlineData("CSV")]
+    public async Task FileRouteWritesPublishesAndPublishesWhatItReadsBack(string format)
+    {
+        var dir = Directory.CreateTempSubdirectory("calrorel-files-").FullName;
+        // The folder comes from an ENV: setting, resolved through EnvManager.
+        EnvManager.SetEnv("FILES_TEST_DIR", dir);
+        var published = new ConcurrentQueue<(string Topic, string Payload)>();
+        Action<string, string, string, int, bool> capture = (topic, payload, _, _, _) => published.Enqueue((topic, payload));
+        StationRuntime.onUpdateTopicFromScripts += capture;
+        try
+        {
+            var added = RouteHandler.AddRoute($$$"""
+                DEFINE ROUTE Files{{{format}}} WITH TYPE FILE_STORAGE
+                    ADD FILE_STORAGE_CONFIG
+                        WITH STORAGE_DIR GET ENV "FILES_TEST_DIR"
+                        WITH FORMAT "{{{format}}}"
+                    ADD MAPPING StoreReading
+                        WITH SOURCE_TOPIC "plant/+/temperature"
+                        WITH QUERY "CLEAN:{table: readings, data: {payload}}"
+                    ADD MAPPING LatestReadings
+                        WITH EVERY 1 SECONDS
+                        WITH QUERY "CLEAN:{table: readings}"
+                        WITH DESTINATION_TOPIC "plant/readings/latest"
+                """);
+            Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
+
+            await EventController.DispatchTopicEvent("plant/line1/temperature",
+                new Dictionary<string, string> { ["plant/line1/temperature"] = "{\"line\": \"line1\", \"value\": 21.5}" });
+            await new LOTGlobals("", null, "root", "").StoreDataByRouteAsync($"Files{format}", "readings", "{\"line\": \"line2\", \"value\": 19}");
+
+            var file = Assert.Single(Directory.GetFiles(dir));
+            Assert.EndsWith("readings." + format.ToLower(), file);
+            Assert.Contains("line1", File.ReadAllText(file));
+            Assert.Contains("line2", File.ReadAllText(file));
+
+            await Task.Delay(2100);
+            await EventController.DispatchTimeEvents();
+            var latest = Assert.Single(published, p => p.Topic == "plant/readings/latest");
+            Assert.Contains("line1", latest.Payload);
+            Assert.Contains("line2", latest.Payload);
+        }
+        finally
+        {
+            StationRuntime.onUpdateTopicFromScripts -= capture;
+            RouteHandler.RemoveRoute($"Files{format}");
+        }
+    }
+}
