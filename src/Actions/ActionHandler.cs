@@ -458,6 +458,7 @@ namespace TalroTix.Actions
 
                 result.Success = true;
                 result.Message = $"Action '{newActionName}' added successfully.";
+                result.EntityName = newActionName;
                 return result;
             }
             catch (Exception ex)
@@ -814,15 +815,35 @@ namespace TalroTix.Actions
                     return result;
                 }
                 var action = Actions.FirstOrDefault(a => string.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase));
-                if (action == null)
+                if (action == null || !CompiledActionScripts.TryGetValue(action.Name, out var compiledScript))
                 {
                     result.Success = false;
                     result.Message = $"Action '{actionName}' not found.";
                     return result;
                 }
-                // All actions are run through the custom event dispatch here,
-                // regardless of their trigger type
-                EventController.DispatchCustomEvent(actionName);
+                // The action's script runs here and now, whatever its trigger type; its outcome is
+                // the error LOTScript records for the action, or none.
+                var snapshot = LOT.ScriptManager.GetTopicSnapshot();
+                var guid = Helpers.Diagnostic.GenerateEventTrace(action.Name);
+                try
+                {
+                    var globals = new LOT.LOTGlobals("ActionScript", snapshot, null, action.Topic, action.Topic ?? "", action.Topic ?? "", guid);
+                    globals.TopicSnapshot = snapshot;
+                    compiledScript.RunModelOrAction(globals, false);
+                }
+                finally
+                {
+                    Helpers.Diagnostic.EndEventTrace(guid);
+                }
+                string error = Helpers.ActionTracer.GetLastError(action.Name);
+                result.EntityName = action.Name;
+                if (error != null)
+                {
+                    result.Success = false;
+                    result.Message = $"Action '{action.Name}' failed.";
+                    result.Errors.Add(System.Text.Json.JsonDocument.Parse(error).RootElement.GetProperty("error").GetString());
+                    return result;
+                }
                 result.Success = true;
                 result.Message = $"Action '{actionName}' was executed successfully.";
                 return result;
@@ -924,6 +945,7 @@ namespace TalroTix.Actions
                     result.Message = actionsToRemove.Count > 1
                         ? $"Action '{actionName}' removed successfully ({actionsToRemove.Count} duplicate definitions cleaned up)."
                         : $"Action '{actionName}' removed successfully.";
+                    result.EntityName = actionName;
                     return result;
                 }
                 else

@@ -570,7 +570,11 @@ namespace TalroTix.Actions
             return new DateTimeOffset(dateTime).ToUnixTimeSeconds();
         }
 
-        public static async Task DispatchTopicEvent(string topic, Dictionary<string, string> snapshot)
+        /// <summary>
+        /// ON CHANGE actions (TOPIC_PUBLISH_CHANGED) are skipped when <paramref name="changed"/> is
+        /// false, that is when the payload equals the topic's previous one.
+        /// </summary>
+        public static async Task DispatchTopicEvent(string topic, Dictionary<string, string> snapshot, bool changed = true)
         {
             var tasks = new List<Task>();
             // Actions are keyed by name plus trigger type, so an action matched by both the exact
@@ -583,6 +587,8 @@ namespace TalroTix.Actions
                 foreach (var action in exactActions)
                 {
                     string actionSignature = $"{action.Name}_{action.Trigger}";
+                    if (!changed && action.Trigger == triggerType.TOPIC_PUBLISH_CHANGED)
+                        continue;
                     if (!executedActions.Contains(actionSignature))
                     {
                         executedActions.Add(actionSignature);
@@ -619,6 +625,8 @@ namespace TalroTix.Actions
                     foreach (var action in actions)
                     {
                         string actionSignature = $"{action.Name}_{action.Trigger}";
+                        if (!changed && action.Trigger == triggerType.TOPIC_PUBLISH_CHANGED)
+                            continue;
                         if (!executedActions.Contains(actionSignature))
                         {
                             executedActions.Add(actionSignature);

@@ -20,13 +20,13 @@ namespace TalroTix.Commands
 {
     public class CLICommands
     {
-        [Option("-h|--help", Description = "Displays help information.")]
+        [Option("-help|--help", Description = "Displays help information.")]
         public bool isHelp { get; }
 
         [Option("-l|--list", Description = "Lists all assets.")]
         public bool isList { get; }
 
-        [Option("-L|--login", CommandOptionType.SingleValue, Description = "Logs in with specified credentials.")]
+        [Option("--login", CommandOptionType.SingleValue, Description = "Logs in with specified credentials.")]
         public string? isLogin { get; }
 
         [Option("-I|--install", CommandOptionType.SingleValue, Description = "Installs the specified asset.")]
@@ -415,19 +415,20 @@ namespace TalroTix.Commands
             // Filter out empty tokens again after joins
             args = args.Where(arg => !string.IsNullOrEmpty(arg)).ToArray();
 
-            // Append the existing args and add "-bt" and basetopic at the end
+            // Put "-bt" and basetopic before the existing args, so an option given without its
+            // value cannot take "-bt" as its value
             string[] modifiedArgs = new string[args.Length + 4];
-            Array.Copy(args, 0, modifiedArgs, 0, args.Length);
-            modifiedArgs[modifiedArgs.Length - 4] = "-bt";
-            modifiedArgs[modifiedArgs.Length - 3] = basetopic;
-            modifiedArgs[modifiedArgs.Length - 2] = "-requestUser";
-            modifiedArgs[modifiedArgs.Length - 1] = user;
+            Array.Copy(args, 0, modifiedArgs, 4, args.Length);
+            modifiedArgs[0] = "-bt";
+            modifiedArgs[1] = basetopic;
+            modifiedArgs[2] = "-requestUser";
+            modifiedArgs[3] = user;
 
             // Log faults of the command execution instead of leaving the task unobserved.
             CommandLineApplication.ExecuteAsync<CLICommands>(modifiedArgs).ContinueWith(t =>
             {
                 if (t.IsFaulted)
-                    Serilog.Log.Error(t.Exception?.GetBaseException(), "CLICommands execution failed for command: {Command}", modifiedArgs[0]);
+                    Serilog.Log.Error(t.Exception?.GetBaseException(), "CLICommands execution failed for command: {Command}", args.FirstOrDefault());
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
@@ -1545,8 +1546,8 @@ namespace TalroTix.Commands
         {
             var helpMessage = new System.Text.StringBuilder();
             helpMessage.AppendLine("Options:");
-            helpMessage.AppendLine("-h|--help    Displays help information.");
-            helpMessage.AppendLine("-L|--login <username> <password>    Log in with username and password.");
+            helpMessage.AppendLine("-help|--help    Displays help information.");
+            helpMessage.AppendLine("--login <username> <password>    Log in with username and password.");
             helpMessage.AppendLine("-I|--install <assetName>    Install the specified asset.");
             helpMessage.AppendLine("-It|--install-with-token <assetName>    Install the specified asset with a token.");
             helpMessage.AppendLine("-U|--uninstall <assetGuid|assetName>    Uninstall the specified asset.");

@@ -1139,10 +1139,13 @@ namespace TalroTix.LOT
                     }
                     else
                     {
-                        // Keys like SOURCE_TOPIC and DESTINATION_TOPIC are tokenized as their own
-                        // token types. Accept either the dedicated token or a plain IDENTIFIER here.
+                        // Keys like SOURCE_TOPIC, DESTINATION_TOPIC and the REST keys METHOD,
+                        // ENDPOINT, BODY and HEADERS are tokenized as their own token types. Accept
+                        // either the dedicated token or a plain IDENTIFIER here.
                         Token keyToken;
-                        if (CurrentToken.Type == TokenType.SOURCE_TOPIC || CurrentToken.Type == TokenType.DESTINATION_TOPIC)
+                        if (CurrentToken.Type == TokenType.SOURCE_TOPIC || CurrentToken.Type == TokenType.DESTINATION_TOPIC
+                            || CurrentToken.Type == TokenType.METHOD || CurrentToken.Type == TokenType.ENDPOINT
+                            || CurrentToken.Type == TokenType.BODY || CurrentToken.Type == TokenType.HEADERS)
                         {
                             keyToken = CurrentToken;
                             ConsumeToken();

@@ -403,7 +403,11 @@ public class CSharpGenerator
         _level++;
         Line($"var {values} = new Dictionary<string, object>();");
         foreach (var assignment in statement.Assignments)
-            Line($"{values}[{Str(assignment.Key)}] = {Obj(assignment.Value)};");
+        {
+            // A value takes the type of the model field it is assigned to.
+            var type = model.Fields.TryGetValue(assignment.Key, out var field) ? CastName(field.SpecificType.Type) : null;
+            Line($"{values}[{Str(assignment.Key)}] = {(type == null ? Obj(assignment.Value) : $"__As({Obj(assignment.Value)}, {Str(type)})")};");
+        }
         Line($"var {topic} = {(statement.Topic == null ? Str(model.BaseTopic ?? "") : AsString(statement.Topic))};");
         EmitModelOutput(model, values, topic, Str(model.MqttClientID ?? model.Name));
         _level--;

@@ -47,13 +47,14 @@ public static class ScriptManager
             return;
         }
 
+        var changed = !_topicPayloads.TryGetValue(topicText, out var previous) || previous != payloadText;
         _topicPayloads[topicText] = payloadText;
         _topicPayloadBytes[topicText] = payload.ToArray();
         _observedTopics.TryRemove(topicText, out _);
 
         RunModelsForTopic(topicText, clientId);
 
-        _ = EventController.DispatchTopicEvent(topicText, GetTopicSnapshot());
+        _ = EventController.DispatchTopicEvent(topicText, GetTopicSnapshot(), changed);
     }
 
     /// <summary>

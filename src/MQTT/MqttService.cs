@@ -101,8 +101,9 @@ namespace TalroTix.MQTT
                 ActionHandler.RunStartupActions();
                 if (!string.IsNullOrWhiteSpace(StationCommands.StartupProject))
                 {
+                    // A project added on an earlier start is already there under its folder name.
                     var added = ProjectManager.AddProject($"{StationCommands.StartupProject} {StationCommands.StartupBranch}".Trim());
-                    var loaded = added.Success ? ProjectManager.LoadProject(added.Message) : added;
+                    var loaded = ProjectManager.LoadProject(added.Success ? added.Message : Path.GetFileNameWithoutExtension(StationCommands.StartupProject.TrimEnd('/', '\\')));
                     Logger.LogEventAsync(loaded.Success ? Logger.Level.Information : Logger.Level.Error, loaded.Success ? Logger.Outcome.Success : Logger.Outcome.Fail,
                         "MqttService", "Startup project " + StationCommands.StartupProject, loaded.Message ?? "");
                 }
@@ -225,7 +226,7 @@ namespace TalroTix.MQTT
                 if (topic == CommandTopic)
                 {
                     // CLICommands.Main rejoins the parts it needs: option, first value, rest.
-                    CLICommands.Main(Encoding.UTF8.GetString(payload).Split(' ', 3), CommandTopic, user?.UserName ?? "");
+                    try { CLICommands.Main(Encoding.UTF8.GetString(payload).Split(' ', 3), CommandTopic, user?.UserName ?? ""); } catch (Exception ex) { Serilog.Log.Error(ex, "Command failed: {Topic}", topic); }
                 }
             }
 

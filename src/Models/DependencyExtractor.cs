@@ -19,7 +19,7 @@ namespace TalroTix.Models
 
             // Only the first DEFINE MODEL match is used; \w+ stops at the first non-word
             // character, so names are letters, digits and underscores.
-            var match = System.Text.RegularExpressions.Regex.Match(modelText, @"DEFINE\s+MODEL\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var match = System.Text.RegularExpressions.Regex.Match(modelText, @"DEFINE\s+MODEL\s+""?(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return match.Success ? match.Groups[1].Value : null;
         }
 
@@ -31,9 +31,9 @@ namespace TalroTix.Models
             if (string.IsNullOrWhiteSpace(modelText))
                 return null;
 
-            // Matches the first FROM anywhere in the text, not only one following the DEFINE MODEL
-            // header.
-            var match = System.Text.RegularExpressions.Regex.Match(modelText, @"\bFROM\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            // Matches the first FROM anywhere in the text other than FETCH FROM, not only one
+            // following the DEFINE MODEL header.
+            var match = System.Text.RegularExpressions.Regex.Match(modelText, @"(?<!FETCH\s+)\bFROM\s+""?(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return match.Success ? match.Groups[1].Value : null;
         }
 
@@ -45,7 +45,7 @@ namespace TalroTix.Models
             if (string.IsNullOrWhiteSpace(actionText))
                 return null;
 
-            var match = System.Text.RegularExpressions.Regex.Match(actionText, @"DEFINE\s+ACTION\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var match = System.Text.RegularExpressions.Regex.Match(actionText, @"DEFINE\s+ACTION\s+""?(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return match.Success ? match.Groups[1].Value : null;
         }
 
@@ -62,7 +62,7 @@ namespace TalroTix.Models
             var models = new HashSet<string>();
 
             // Match "PUBLISH MODEL {modelName}"
-            var publishMatches = System.Text.RegularExpressions.Regex.Matches(actionText, @"\bPUBLISH\s+MODEL\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var publishMatches = System.Text.RegularExpressions.Regex.Matches(actionText, @"\bPUBLISH\s+MODEL\s+""?(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             foreach (System.Text.RegularExpressions.Match match in publishMatches)
             {
                 if (match.Success && match.Groups.Count > 1)
@@ -72,7 +72,7 @@ namespace TalroTix.Models
             }
 
             // Match "GET MODEL {modelName}"
-            var getMatches = System.Text.RegularExpressions.Regex.Matches(actionText, @"\bGET\s+MODEL\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var getMatches = System.Text.RegularExpressions.Regex.Matches(actionText, @"\bGET\s+MODEL\s+""?(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             foreach (System.Text.RegularExpressions.Match match in getMatches)
             {
                 if (match.Success && match.Groups.Count > 1)
@@ -98,7 +98,7 @@ namespace TalroTix.Models
             // Duplicate calls differing only in case collapse to the spelling seen first.
             var callableActions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            var callMatches = System.Text.RegularExpressions.Regex.Matches(actionText, @"\bCALL\s+ACTION\s+(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var callMatches = System.Text.RegularExpressions.Regex.Matches(actionText, @"\bCALL\s+ACTION\s+""?(\w+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             foreach (System.Text.RegularExpressions.Match match in callMatches)
             {
                 if (match.Success && match.Groups.Count > 1)

@@ -271,6 +271,7 @@ namespace TalroTix.Models
                         // Like the model case, a duplicate name throws here after the action has
                         // already been added to Actions.
                         ActionHandler.CompiledActionScripts.Add(action.Name ?? "UnknownAction", script);
+                        ActionHandler.RegisterSingleActionToEvents(action);
                         
                         // The action is dequeued only once it has been added and its script
                         // stored.

@@ -568,7 +568,8 @@ namespace TalroTix.Models
                 return new CommandResult
                 {
                     Success = true,
-                    Message = $"Model '{modelName}' removed successfully."
+                    Message = $"Model '{modelName}' removed successfully.",
+                    EntityName = modelName
                 };
             }
 

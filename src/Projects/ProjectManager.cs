@@ -96,6 +96,7 @@ public static class ProjectManager
                 string actionJson = string.Join(Environment.NewLine + Environment.NewLine,
                     parseResult.Actions.Select(e => e.Content));
                 Actions.ActionHandler.ParseActions(actionJson);
+                Actions.ActionHandler.RegisterAllActionsToEvents();
                 loadedCount += Actions.ActionHandler.Actions.Count;
                 File.WriteAllText(StationRuntime.ConfigPathActions, actionJson);
             }

@@ -39,7 +39,27 @@ namespace TalroTix.Routes.Structural
 
         public void AddEvent(DatabaseEvent dbEvent)
         {
+            dbEvent.RestApiConfig ??= CreateRestApiEventConfigFromSettings(dbEvent);
             _events.Add(dbEvent);
+
+            // A METHOD mapping that no topic or schedule fires is an endpoint of the server: a
+            // request to it publishes on DESTINATION_TOPIC and waits for REPLY_TOPIC when set.
+            if (_config.EnableServer && dbEvent.RestApiConfig != null && string.IsNullOrEmpty(dbEvent.SourceTopic) && dbEvent.Type != EventType.Scheduled)
+            {
+                var endpoint = new RestApiEndpoint
+                {
+                    Path = "/" + dbEvent.RestApiConfig.Endpoint.TrimStart('/'),
+                    Method = dbEvent.RestApiConfig.Method.ToUpper(),
+                    DestinationTopic = dbEvent.DestinationTopic,
+                    ReplyTopic = dbEvent.Parameters.GetValueOrDefault("reply_topic"),
+                    ReplyTimeout = int.Parse(dbEvent.Parameters.GetValueOrDefault("reply_timeout", "30")),
+                    ResponseAction = dbEvent.Parameters.GetValueOrDefault("response_action"),
+                    AuthMode = dbEvent.Parameters.GetValueOrDefault("auth_mode"),
+                    EventName = dbEvent.Name
+                };
+                _endpoints[$"{endpoint.Method}:{endpoint.Path}"] = endpoint;
+                _server.RegisterEndpoint(endpoint);
+            }
         }
 
         public IEnumerable<DatabaseEvent> GetEvents()
@@ -681,7 +701,17 @@ namespace TalroTix.Routes.Structural
                 EnableCors = bool.Parse(config.Settings.GetValueOrDefault("ENABLE_CORS", "true")),
                 CorsOrigins = config.Settings.GetValueOrDefault("CORS_ORIGINS", "*"),
                 RequestTimeout = int.Parse(config.Settings.GetValueOrDefault("REQUEST_TIMEOUT", "30")),
-                MaxRequestBodySize = int.Parse(config.Settings.GetValueOrDefault("MAX_REQUEST_BODY_SIZE", "1048576"))
+                MaxRequestBodySize = int.Parse(config.Settings.GetValueOrDefault("MAX_REQUEST_BODY_SIZE", "1048576")),
+                AuthMode = config.Settings.GetValueOrDefault("AUTH_MODE"),
+                AuthHeader = config.Settings.GetValueOrDefault("AUTH_HEADER"),
+                AuthSecret = config.Settings.GetValueOrDefault("AUTH_SECRET"),
+                EnableOAuth = bool.Parse(config.Settings.GetValueOrDefault("ENABLE_OAUTH", "false")),
+                JwtSecret = config.Settings.GetValueOrDefault("JWT_SECRET"),
+                JwtIssuer = config.Settings.GetValueOrDefault("JWT_ISSUER"),
+                JwtAudience = config.Settings.GetValueOrDefault("JWT_AUDIENCE"),
+                JwtExpiry = int.Parse(config.Settings.GetValueOrDefault("JWT_EXPIRY", "3600")),
+                JwksUrl = config.Settings.GetValueOrDefault("JWKS_URL"),
+                OAuthClients = config.Settings.GetValueOrDefault("OAUTH_CLIENTS")
             };
 
             // Parse default headers

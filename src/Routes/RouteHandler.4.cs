@@ -561,6 +561,8 @@ namespace TalroTix.Routes
                 }
                 _mqttClusterClients[route.Name].Add(client);
                 RegisterMonitoredRoute(route.Name, client);
+                // A route added at run time needs the loop as well; a running loop is kept.
+                StartClusterProcessing();
                 Console.WriteLine($"[INFO] MQTT_CLUSTER route '{route.Name}' initialized.");
             }
             catch (Exception ex)
@@ -635,6 +637,7 @@ namespace TalroTix.Routes
                 {
                     var destinationTopic = mapping.DestinationTopic;
                     var message = Encoding.UTF8.GetString(payload);
+                    await kafkaClient.ProduceAsync(destinationTopic, message);
                 }
             };
 

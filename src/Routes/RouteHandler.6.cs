@@ -233,7 +233,8 @@ namespace TalroTix.Routes
                             SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
                             Type = mapping.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
                             Schedule = GetResolvedSetting(mapping.Settings, "EVERY", ""),
-                            Parameters = new Dictionary<string, string>(mapping.Settings)
+                            // GlobalRestApiRoute reads these in lower case; mappings give them in upper case.
+                            Parameters = new Dictionary<string, string>(mapping.Settings, StringComparer.OrdinalIgnoreCase)
                         };
 
                         // Validate scheduled events

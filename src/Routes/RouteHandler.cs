@@ -234,8 +234,55 @@ namespace TalroTix.Routes
             return false;
         }
 
+        private const string ClusterTopicPrefix = "$SYS/Calrorel/Routes/Cluster/";
+
+        /// <summary>
+        /// Messages this station republished from the cluster. Each comes back once through
+        /// EnqueueClusterMessage and is not sent to the cluster again, so two stations do not
+        /// pass a message back and forth.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, byte> _clusterEchoes = new();
+
+        private static string ClusterEchoKey(string topic, byte[] payload) =>
+            topic + "\n" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(payload));
+
+        /// <summary>
+        /// Unpacks the envelope MqttClusterClient.BuildClusterPayload writes (16-byte id, expiry
+        /// as UTC ticks, QoS, retain, then topic and payload each after a little-endian length)
+        /// and publishes the message on this station, unless it has expired.
+        /// </summary>
+        private static void RepublishClusterMessage(byte[] envelope)
+        {
+            var span = envelope.AsSpan();
+            if (DateTime.UtcNow.Ticks > System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(span.Slice(16, 8)))
+                return;
+            int topicLength = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(span.Slice(26, 4));
+            string topic = System.Text.Encoding.UTF8.GetString(span.Slice(30, topicLength));
+            int payloadLength = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(span.Slice(30 + topicLength, 4));
+            byte[] payload = span.Slice(34 + topicLength, payloadLength).ToArray();
+            _clusterEchoes[ClusterEchoKey(topic, payload)] = 0;
+            StationRuntime.SendPublishOfTopic(topic, payload, "route_cluster", span[24], span[25] == 1);
+        }
+
         public static void EnqueueClusterMessage(MqttApplicationMessage message)
         {
+            // A cluster envelope from another station is unpacked here and never forwarded.
+            if (message.Topic.StartsWith(ClusterTopicPrefix, StringComparison.Ordinal))
+            {
+                try
+                {
+                    if (Routes.Any(r => r.Type.Equals("MQTT_CLUSTER", StringComparison.OrdinalIgnoreCase)))
+                        RepublishClusterMessage(message.Payload.ToArray());
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[ERROR] Failed to decode cluster message on '{message.Topic}': {ex.Message}");
+                }
+                return;
+            }
+            if (!_clusterEchoes.IsEmpty && _clusterEchoes.TryRemove(ClusterEchoKey(message.Topic, message.Payload.ToArray()), out _))
+                return;
+
             // Each message is queued once per MQTT_CLUSTER route, so two cluster routes mean two
             // publishes. The bool returned by TryWrite is not checked.
             foreach (var route in Routes)
@@ -476,6 +523,34 @@ namespace TalroTix.Routes
             {
                 var emailClient = new EmailRouteClient(EmailRouteClient.GetEmailConfig(route), route.Name);
                 RouteEventController.RegisterRoute(route.Name, emailClient);
+
+                // Each mapping is one e-mail. SUBJECT, RECIPIENT, TEMPLATE_PATH and
+                // EMBEDDED_RESOURCES fill its EmailConfig; a mapping with a QUERY keeps the query form.
+                foreach (var mapping in route.Mappings)
+                {
+                    var emailEvent = new DatabaseEvent
+                    {
+                        Name = mapping.Name,
+                        Query = GetResolvedSetting(mapping.Settings, "QUERY", ""),
+                        DestinationTopic = GetResolvedSetting(mapping.Settings, "DESTINATION_TOPIC", ""),
+                        SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", ""),
+                        Type = mapping.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
+                        Schedule = GetResolvedSetting(mapping.Settings, "EVERY", ""),
+                        EmailConfig = mapping.Settings.ContainsKey("QUERY") ? null : new EmailEventConfig
+                        {
+                            Name = mapping.Name,
+                            Subject = GetResolvedSetting(mapping.Settings, "SUBJECT", ""),
+                            Recipient = GetResolvedSetting(mapping.Settings, "RECIPIENT", ""),
+                            TemplatePath = GetResolvedSetting(mapping.Settings, "TEMPLATE_PATH"),
+                            EmbeddedResources = mapping.Blocks.GetValueOrDefault("EMBEDDED_RESOURCES") ?? new List<string>()
+                        }
+                    };
+                    emailClient.AddEvent(emailEvent);
+                    if (emailEvent.Type == EventType.Scheduled)
+                        RouteEventController.RegisterTimeTriggeredRoute(route.Name, emailEvent.Name, emailEvent);
+                    else if (!string.IsNullOrEmpty(emailEvent.SourceTopic))
+                        RouteEventController.RegisterTopicTriggeredRoute(route.Name, emailEvent.Name, emailEvent);
+                }
                 // The casts throw InvalidCastException if the client lacks either interface. The
                 // catch below logs this, and any registrations made before the failed cast remain
                 // in place.

@@ -235,7 +235,7 @@ namespace TalroTix.Routes
                         WITH USE_TLS "true"
                     ADD MAPPING AlarmMail
                         WITH SOURCE_TOPIC "plant/+/alarm"
-                        WITH SUBJECT "Alarm on {source_topic}"
+                        WITH SUBJECT "Alarm: {payload}"
                         WITH RECIPIENT "operator@example.com"
                         WITH TEMPLATE_PATH "templates/alarm.html"
                 """,
@@ -285,33 +285,47 @@ namespace TalroTix.Routes
                 // ADD METADATA
                 //     WITH IMAGE ""
                 //     WITH STATUS "STABLE"
-                //     WITH DESCRIPTION "Hands the publishes on MQTT topics to Kafka topics."
+                //     WITH DESCRIPTION "Hands the publishes on an MQTT broker's topics to Kafka topics."
                 //     WITH DOCLINK ""
                 DEFINE ROUTE PlantKafka WITH TYPE MQTT_TO_KAFKA
                     ADD MQTT_CONFIG
-                        WITH BROKER "SELF"
+                        WITH BROKER_ADDRESS "localhost"
+                        WITH BROKER_PORT 1883
+                        WITH CLIENT_ID "calrorel-kafka"
+                        WITH USERNAME ""
+                        WITH PASSWORD ""
+                        WITH RECONNECTION_RETRIES 5
+                        WITH USE_TLS "false"
+                        WITH ALLOW_UNTRUSTED_CERTS "false"
                     ADD KAFKA_CONFIG
                         WITH BROKER_ADDRESS "localhost:9092"
                         WITH GROUP_ID "calrorel"
                         WITH USE_SSL "false"
                     ADD MAPPING Telemetry
-                        WITH SOURCE_TOPIC "plant/#"
+                        WITH SOURCE_TOPIC "plant/line1/temperature"
                         WITH DESTINATION_TOPIC "plant-telemetry"
                 """,
             ["MQTT_TO_REST"] = """
                 // ADD METADATA
                 //     WITH IMAGE ""
                 //     WITH STATUS "STABLE"
-                //     WITH DESCRIPTION "Sends the publishes on MQTT topics to REST endpoints."
+                //     WITH DESCRIPTION "Sends the publishes on an MQTT broker's topics to REST endpoints."
                 //     WITH DOCLINK ""
                 DEFINE ROUTE PlantRest WITH TYPE MQTT_TO_REST
                     ADD MQTT_CONFIG
-                        WITH BROKER "SELF"
+                        WITH BROKER_ADDRESS "localhost"
+                        WITH BROKER_PORT 1883
+                        WITH CLIENT_ID "calrorel-rest"
+                        WITH USERNAME ""
+                        WITH PASSWORD ""
+                        WITH RECONNECTION_RETRIES 5
+                        WITH USE_TLS "false"
+                        WITH ALLOW_UNTRUSTED_CERTS "false"
                     ADD REST_API_CONFIG
                         WITH BASE_ADDRESS "http://localhost:8081"
                         WITH USE_SSL "false"
                     ADD MAPPING Telemetry
-                        WITH SOURCE_TOPIC "plant/#"
+                        WITH SOURCE_TOPIC "plant/line1/temperature"
                         WITH DESTINATION_ENDPOINT "/telemetry"
                 """,
             ["VIDEO_INPUT"] = """

@@ -212,7 +212,7 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1 FOR ActionManagementRun
                     Lexer lexer = new Lexer();
                     ASTParser parser = new ASTParser(lexer.Tokenize(ruleText));
                     Script program = parser.Parse(ruleText, ParseType.Rule);
-                    if (count > TierLimits.RuleLimit)
+                    if (++count > TierLimits.RuleLimit)
                     {
                         Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, "ParseRules", $"Rules count exceeds the tier limit. Additional Rules are ignored." + @" Please contact Calrorel: <a href=""https://calrorel.example/contact"">Calrorel.example</a>",
                             "Excess Rules ignored");

@@ -57,7 +57,7 @@ namespace TalroTix.Station
         /// <summary>
         /// Query audit trail for a specific date with an optional filter
         /// Usage: -auditQuery <date>[|key=value]
-        /// Example: -auditQuery 20260320
+        /// Example: -auditQuery 2026-03-20
         /// </summary>
         public static CommandResult AuditQueryCommand(string argument)
         {
@@ -143,7 +143,7 @@ namespace TalroTix.Station
         /// <summary>
         /// Decrypt and export audit trail to JSON
         /// Usage: -auditDecrypt <date>[|output-path]
-        /// Example: -auditDecrypt 20260320|/tmp/audit-export.json
+        /// Example: -auditDecrypt 2026-03-20|/tmp/audit-export.json
         /// </summary>
         public static CommandResult DecryptAuditCommand(string argument)
         {

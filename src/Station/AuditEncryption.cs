@@ -225,7 +225,7 @@ namespace TalroTix.Station
 
             var files = Directory.GetFiles(dir, "audit-*.enc");
             // Substring(6) removes "audit-". Sorting is by ordinal string order, which matches
-            // newest-first only for fixed-width dates such as yyyyMMdd.
+            // newest-first only for fixed-width dates such as yyyy-MM-dd.
             return files.Select(f => Path.GetFileNameWithoutExtension(f).Substring(6)) // Skip "audit-"
                 .OrderByDescending(d => d)
                 .ToList();

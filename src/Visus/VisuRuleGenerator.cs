@@ -132,16 +132,15 @@ public static class VisuRuleGenerator
     }
 
     /// <summary>
-    /// The output is a header line, a FOR line, and one body line. When allowOrDeny is non-empty it
-    /// takes the place of condition. Every caller here passes null, so the condition is always what
+    /// The output is a header line ending in the FOR clause, and one body line. When allowOrDeny
+    /// is non-empty it takes the place of condition. Every caller here passes null, so the condition is always what
     /// gets written.
     /// </summary>
     private static string BuildRule(string name, int priority, string operation,
         string topicPattern, string condition, string? allowOrDeny)
     {
         var sb = new System.Text.StringBuilder();
-        sb.AppendLine($"DEFINE RULE {name} WITH PRIORITY {priority}");
-        sb.AppendLine($"    FOR {operation} TO TOPIC \"{topicPattern}\"");
+        sb.AppendLine($"DEFINE RULE {name} WITH PRIORITY {priority} FOR {operation} TO TOPIC \"{topicPattern}\"");
         if (!string.IsNullOrEmpty(allowOrDeny))
             sb.AppendLine($"    {allowOrDeny}");
         else if (!string.IsNullOrEmpty(condition))

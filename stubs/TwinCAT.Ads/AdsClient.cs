@@ -2,8 +2,9 @@
 // (src/Routes/OT/AdsAdapter.cs). The TwinCAT runtime and the ADS/AMS protocol are not rebuilt: the
 // target's memory is kept in this process, one store per AMS net id and port, so what the project
 // writes it reads back. Symbols are addressed by name through variable handles, raw memory by index
-// group and index offset; bytes never written read as zero, and the symbol upload index groups
-// hold no symbol table.
+// group and index offset; bytes never written read as zero. The symbol upload index groups list the
+// symbols written so far (0xF00B and 0xF008: count and size; 0xF00C: the entries), each typed by its
+// size (BYTE, INT, DINT, LINT, else STRING).
 using System.Collections.Concurrent;
 
 namespace TwinCAT.Ads
@@ -55,7 +56,38 @@ namespace TwinCAT.Ads
         public int Read(uint indexGroup, uint indexOffset, Memory<byte> readBuffer)
         {
             var target = GetTarget();
+            if (indexGroup is 0xF00B or 0xF008 or 0xF00C)
+            {
+                var table = SymbolTable(target, out var count);
+                return Copy(indexGroup == 0xF00C ? table : BitConverter.GetBytes(count).Concat(BitConverter.GetBytes(table.Length)).ToArray(), readBuffer);
+            }
             return Copy(target.Memory.GetValueOrDefault((indexGroup, indexOffset)), readBuffer);
+        }
+
+        /// <summary>
+        /// Entries of [entry size][index group][index offset][size][0][0][name, type and comment
+        /// lengths (2 bytes each)][name\0][type\0][comment\0].
+        /// </summary>
+        private static byte[] SymbolTable(Target target, out int count)
+        {
+            var table = new List<byte>();
+            var symbols = target.Symbols.ToArray();
+            count = symbols.Length;
+            foreach (var (name, value) in symbols)
+            {
+                var type = value.Length switch { 1 => "BYTE", 2 => "INT", 4 => "DINT", 8 => "LINT", _ => "STRING" };
+                var entry = new List<byte>();
+                foreach (var field in new uint[] { 0, 0x4040, 0, (uint)value.Length, 0, 0 })
+                    entry.AddRange(BitConverter.GetBytes(field));
+                entry.AddRange(BitConverter.GetBytes((ushort)name.Length));
+                entry.AddRange(BitConverter.GetBytes((ushort)type.Length));
+                entry.AddRange(BitConverter.GetBytes((ushort)0));
+                entry.AddRange(System.Text.Encoding.ASCII.GetBytes(name + "\0" + type + "\0\0"));
+                var bytes = entry.ToArray();
+                BitConverter.GetBytes(bytes.Length).CopyTo(bytes, 0);
+                table.AddRange(bytes);
+            }
+            return table.ToArray();
         }
 
         public void Write(uint variableHandle, ReadOnlyMemory<byte> writeBuffer) =>

@@ -102,7 +102,9 @@ public class EmailRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerableR
             EmailEventConfig emailConfig;
             if (dbEvent.EmailConfig != null)
             {
-                emailConfig = dbEvent.EmailConfig;
+                // A copy, since the subject and recipient are filled in below for this message only.
+                var mapped = dbEvent.EmailConfig;
+                emailConfig = new EmailEventConfig { Name = mapped.Name, TemplatePath = mapped.TemplatePath, Subject = mapped.Subject, Recipient = mapped.Recipient, EmbeddedResources = mapped.EmbeddedResources };
             }
             else
             {

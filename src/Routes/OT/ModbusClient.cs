@@ -414,9 +414,7 @@ namespace TalroTix.Routes.OT
 
                     case ModbusOperation.WRITE_SINGLE_REGISTER:
                         ushort regValue = ushort.Parse(operationData.GetValueOrDefault("value", "0").ToString());
-                        // GetBytes uses host order, unlike the explicit big-endian packing used
-                        // for multiple registers.
-                        var regBytes = BitConverter.GetBytes(regValue);
+                        var regBytes = ConvertRegistersToBytes(new[] { regValue });
                         await _modbusAdapter.WriteAsync(startAddress.ToString(), regBytes, addressType);
                         return FormatModbusWriteResponse(operationType, startAddress, 1, true);
 

@@ -271,6 +271,15 @@ namespace TalroTix.Routes.Structural
                     ? jt.ToString(Formatting.None)
                     : bodyText;
 
+                // The reply is registered before the request is published, so a device or action
+                // that answers at once is not missed. It is cleared in the finally below.
+                TaskCompletionSource<string>? tcs = null;
+                if (hasReply)
+                {
+                    tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    RestApiReplyRouter.RegisterPendingReply(replyTopic!, session, tcs);
+                }
+
                 if (!string.IsNullOrEmpty(destinationTopic))
                     StationRuntime.SendPublishOfTopic(destinationTopic, publishPayload, $"rest_api_server_{_routeName}");
 
@@ -292,12 +301,8 @@ namespace TalroTix.Routes.Structural
 
                 if (hasReply)
                 {
-                    // Register a pending TCS before we wait so the reply handler can resolve it
-                    var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-                    // The reply is registered before awaiting. It is cleared in finally on success
-                    // and on timeout alike, and removal is keyed by reply topic only.
-                    RestApiReplyRouter.RegisterPendingReply(replyTopic!, session, tcs);
-
+                    // The pending reply is cleared in finally on success and on timeout alike,
+                    // and removal is keyed by reply topic only.
                     try
                     {
                         // ReplyTimeout is in seconds; for example, 5 cancels the wait after 5000
@@ -306,9 +311,9 @@ namespace TalroTix.Routes.Structural
                         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(endpoint.ReplyTimeout));
                         // TrySetCanceled is a no-op if the reply has already completed the task,
                         // so a timeout racing a reply cannot throw.
-                        cts.Token.Register(() => tcs.TrySetCanceled(), useSynchronizationContext: false);
+                        cts.Token.Register(() => tcs!.TrySetCanceled(), useSynchronizationContext: false);
 
-                        var replyPayload = await tcs.Task.ConfigureAwait(false);
+                        var replyPayload = await tcs!.Task.ConfigureAwait(false);
 
                         _status.RecordSuccess();
                         await SendReplyResponse(response, replyPayload);

@@ -20,7 +20,7 @@ public class RouteCommandTests
     [Fact]
     public void EveryTemplateParsesAsTheRouteOfItsType()
     {
-        foreach (var type in RouteTemplates.GetSupportedTypes().Where(t => t != "REST_API"))
+        foreach (var type in RouteTemplates.GetSupportedTypes())
         {
             var template = RouteTemplates.GetTemplate(type);
             var route = (RouteProvider)new ASTParser(new Lexer().Tokenize(template)).Parse(template, ParseType.Route).RunActions;

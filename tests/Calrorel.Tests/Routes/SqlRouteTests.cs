@@ -8,32 +8,78 @@ using Xunit;
 namespace Calrorel.Tests.Routes;
 
 /// <summary>
-/// POSTGRESQL and CRATEDB routes against a throwaway PostgreSQL cluster (Debian's postgresql).
+/// POSTGRESQL and MARIADB routes against throwaway servers from Debian's postgresql and
+/// mariadb-server packages, and the route commands around them.
 /// </summary>
 [Collection("Routes")]
-public class SqlRouteTests : IClassFixture<PostgresServer>
+public class SqlRouteTests : IClassFixture<PostgresServer>, IClassFixture<MariaDbServer>
 {
     private readonly PostgresServer _pg;
-    public SqlRouteTests(PostgresServer pg)
+    private readonly MariaDbServer _maria;
+
+    public SqlRouteTests(PostgresServer pg, MariaDbServer maria)
     {
         _pg = pg;
+        _maria = maria;
         StationRuntime.CFBasePath ??= Directory.CreateTempSubdirectory("calrorel-routes-").FullName;
     }
 
     [Fact]
-    public async Task PostgresRouteStoresPublishesAsRowsAndPublishesQueryResults()
+    public Task PostgresRouteStoresPublishesAsRowsAndPublishesQueryResults() =>
+        SqlRouteJob("POSTGRESQL", _pg.Port, _pg.Execute, "CREATE TABLE readings (id serial PRIMARY KEY, topic text, value text)");
+
+    [Fact]
+    public Task MariaDbRouteStoresPublishesAsRowsAndPublishesQueryResults() =>
+        SqlRouteJob("MARIADB", _maria.Port, _maria.Execute, "CREATE TABLE readings (id int AUTO_INCREMENT PRIMARY KEY, topic text, value text)");
+
+    [Fact]
+    public async Task CrateDbRouteStoresModelDataInTheDocSchemaAndReadsItBack()
     {
-        _pg.Execute("CREATE TABLE readings (id serial PRIMARY KEY, topic text, value text)");
+        var added = RouteHandler.AddRoute($$"""
+            DEFINE ROUTE PlantCrate WITH TYPE CRATEDB
+                ADD CRATEDB_CONFIG
+                    WITH HOST "127.0.0.1"
+                    WITH PORT {{_pg.Port}}
+                    WITH DATABASE "plant"
+                    WITH USERNAME "calrorel"
+                    WITH PASSWORD "x"
+            """);
+        Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
+        try
+        {
+            Assert.Equal("CRATEDB", RouteHandler.GetRouteType("PlantCrate"));
+            Assert.True(RouteHandler.TryGetStorableRoute("PlantCrate", out var crate));
+            var fields = new Dictionary<string, ModelProvider.ModelField>
+            {
+                ["line"] = new() { Name = "line", SpecificType = new ExpressionVarHolder(ExpressionVarHolder.KeywordType.STRING, "") },
+                ["value"] = new() { Name = "value", SpecificType = new ExpressionVarHolder(ExpressionVarHolder.KeywordType.DOUBLE, "") }
+            };
+            await crate.StoreAsync("Readings", "{\"line\": \"line1\", \"value\": 21.5}", fields);
+
+            Assert.Equal(21.5, Convert.ToDouble(_pg.Execute("SELECT value FROM doc.readings WHERE line = 'line1'")));
+            Assert.Contains("line1", TalroTix.Routes.DB.CrateDBHandler.CrateDbRetrieve("PlantCrate", "Readings", "value > 20"));
+            Assert.Contains("Connected", RouteHandler.GetRouteStatusJson("PlantCrate"));
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute("PlantCrate");
+        }
+    }
+
+    private static async Task SqlRouteJob(string type, int port, Func<string, object?> execute, string createTable)
+    {
+        execute(createTable);
+        string name = "Sql" + type;
         var published = new ConcurrentQueue<(string Topic, string Payload)>();
         Action<string, string, string, int, bool> capture = (topic, payload, _, _, _) => published.Enqueue((topic, payload));
         StationRuntime.onUpdateTopicFromScripts += capture;
         try
         {
             var added = RouteHandler.AddRoute($$"""
-                DEFINE ROUTE PgPlant WITH TYPE POSTGRESQL
+                DEFINE ROUTE {{name}} WITH TYPE {{type}}
                     ADD SQL_CONFIG
                         WITH SERVER "127.0.0.1"
-                        WITH PORT {{PostgresServer.Port}}
+                        WITH PORT {{port}}
                         WITH DATABASE "plant"
                         WITH USERNAME "calrorel"
                         WITH PASSWORD "x"
@@ -46,27 +92,42 @@ public class SqlRouteTests : IClassFixture<PostgresServer>
                         WITH DESTINATION_TOPIC "plant/readings/latest"
                 """);
             Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
+            // Events wait for the connection manager's first probe of the server.
+            for (int i = 0; i < 50 && !RouteHandler.GetRouteStatusJson(name).Contains("\"Connected\""); i++)
+                await Task.Delay(100);
 
+            // A publish on the mapping's topic becomes a row, with its topic and payload in the query.
             await EventController.DispatchTopicEvent("plant/line1/temperature",
                 new Dictionary<string, string> { ["plant/line1/temperature"] = "21.5" });
-            Assert.Equal(1L, _pg.Execute("SELECT count(*) FROM readings WHERE topic = 'plant/line1/temperature' AND value = '21.5'"));
+            Assert.Equal(1L, Convert.ToInt64(execute("SELECT count(*) FROM readings WHERE topic = 'plant/line1/temperature' AND value = '21.5'")));
 
-            // STORE from an action goes through the connection manager to the same table.
-            await new LOTGlobals("", null, "root", "").StoreDataByRouteAsync("PgPlant", "readings", "{\"topic\": \"plant/line2/temperature\", \"value\": \"19\"}");
-            Assert.Equal(1L, _pg.Execute("SELECT count(*) FROM readings WHERE topic = 'plant/line2/temperature'"));
-            Assert.Contains("plant/line2/temperature", await new LOTGlobals("", null, "root", "").FetchDataByRouteAsync("PgPlant", "readings", "value = '19'"));
+            // STORE and FETCH from an action go through the route (STORE through the connection manager).
+            var globals = new LOTGlobals("", null, "root", "");
+            await globals.StoreDataByRouteAsync(name, "readings", "{\"topic\": \"plant/line2/temperature\", \"value\": \"19\"}");
+            Assert.Equal(1L, Convert.ToInt64(execute("SELECT count(*) FROM readings WHERE topic = 'plant/line2/temperature'")));
+            Assert.Contains("plant/line2/temperature", await globals.FetchDataByRouteAsync(name, "readings", "value = '19'"));
 
             // The EVERY mapping fires from the second-by-second time dispatch.
             await Task.Delay(2100);
             await EventController.DispatchTimeEvents();
             var latest = Assert.Single(published, p => p.Topic == "plant/readings/latest");
             Assert.Contains("plant/line1/temperature", latest.Payload);
-            Assert.Contains("Connected", RouteHandler.GetRouteStatusJson("PgPlant"));
+
+            Assert.Contains(name, RouteHandler.ListRoutes().Message);
+            var check = RouteHandler.CheckRouteConnection(name);
+            Assert.True(check.Success, check.Message);
+            var status = RouteHandler.GetConnectionStatus().Message;
+            Assert.Contains($"Route: {name}", status);
+            Assert.Contains("\"connectionState\":\"Connected\"", status);
+            Assert.Contains($"{name}: 2 events", RouteEventController.GetActionUsageReport().Message);
         }
         finally
         {
             StationRuntime.onUpdateTopicFromScripts -= capture;
-            RouteHandler.RemoveRoute("PgPlant");
+            // -removeRoute passes the name followed by the command's positional argument.
+            Assert.True(RouteHandler.RemoveRoute(name + " ").Success);
         }
+        Assert.DoesNotContain(name, RouteHandler.ListRoutes().Message);
+        Assert.DoesNotContain(name, RouteEventController.GetActionUsageReport().Message);
     }
 }

@@ -57,7 +57,8 @@ public sealed class StationFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Connects a client (root by default) over TCP, or over WebSocket at /mqtt.
+    /// Connects a client (root by default) over TCP, or over WebSocket at /mqtt; a refused
+    /// connect throws InvalidOperationException naming the reason code.
     /// </summary>
     public async Task<IMqttClient> ConnectAsync(string? user = RootUser, string? password = RootPassword, bool webSocket = false)
     {
@@ -68,7 +69,12 @@ public sealed class StationFixture : IAsyncLifetime
             : options.WithTcpServer("127.0.0.1", MqttPort);
         if (user != null)
             options = options.WithCredentials(user, password);
-        await client.ConnectAsync(options.Build());
+        var result = await client.ConnectAsync(options.Build());
+        if (result.ResultCode != MqttClientConnectResultCode.Success)
+        {
+            client.Dispose();
+            throw new InvalidOperationException($"Connect refused: {result.ResultCode}");
+        }
         return client;
     }
 
@@ -141,11 +147,13 @@ public sealed class StationFixture : IAsyncLifetime
 
     /// <summary>
     /// The broker settings the first start would write, with free ports on loopback, written with
-    /// the program's own config code before the start.
+    /// the program's own config code before the start, and an audit key.
     /// </summary>
     private void WriteBrokerConfig()
     {
         Directory.CreateDirectory(DataPath);
+        // The audit trail's own key, so -auditQuery and -decryptAudit can read it back.
+        File.WriteAllText(Path.Combine(DataPath, "audit.key"), Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)));
         var config = new MqttServiceConfiguration
         {
             Name = "Calrorel DataHub",

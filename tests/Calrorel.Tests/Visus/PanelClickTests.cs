@@ -22,7 +22,7 @@ public class PanelClickTests(VisusStation station)
     private static bool Publish(string user, string clientId, string topic, string payload)
     {
         var message = new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(payload).Build();
-        var args = new InterceptingPublishEventArgs(message, CancellationToken.None, clientId, user, new Dictionary<object, object>());
+        var args = new InterceptingPublishEventArgs(message, clientId, user, new Dictionary<object, object>(), CancellationToken.None);
         return VisuInteractionHandler.TryHandlePublish(args, MQTTUsers.Users.First(u => u.UserName == user));
     }
 

@@ -1,4 +1,5 @@
 using System.Text;
+using TalroTix.Rules;
 using TalroTix.Users;
 using TalroTix.Visus;
 using Xunit;
@@ -65,6 +66,9 @@ public class PanelCommandTests(VisusStation station)
 
         Assert.Contains("state updated to Published", await station.Command("root", "-updateVisuState", "boiler PUBLISHED"));
         Assert.Contains("surfaceUpdate", station.Last("$Visu/Groups/operators/boiler"));
+        // The panel's access rules are on the topics it is published on.
+        Assert.Contains(PermissionRules.RulesByOperation[OperationType.Subscribe], r => r.Name == "Visu_boiler_operators_View" && r.Topic == "$Visu/Groups/operators/boiler");
+        Assert.Contains(PermissionRules.RulesByOperation[OperationType.Publish], r => r.Name == "Visu_boiler_operators_Interact" && r.Topic == "$Visu/Groups/operators/boiler/Interact/+");
 
         VisusHandler.CompiledPanels.Clear();
         VisusHandler.Initialize();
@@ -105,10 +109,10 @@ public class PanelCommandTests(VisusStation station)
     {
         VisusHandler.RemoveAllVisus();
 
-        var reply = await station.Command("root", "-addPanel", "DEFINE PANEL \"broken\"\\n    ADD COMPONENT\\n");
+        var reply = await station.Command("root", "-addPanel", "DEFINE PANEL\\n    ADD COMPONENT \"t\" WITH TYPE \"gauge\"\\n");
 
         Assert.Contains("Failed to add Panel", reply);
-        Assert.Contains("ADD COMPONENT missing identifier.", reply);
+        Assert.Contains("Panel has no name after DEFINE PANEL.", reply);
         Assert.Empty(VisusHandler.CompiledPanels);
     }
 

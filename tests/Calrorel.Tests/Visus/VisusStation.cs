@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Text.RegularExpressions;
 using TalroTix.Commands;
+using TalroTix.Licensing;
 using TalroTix.Rules;
 using TalroTix.Station;
 using TalroTix.Users;
@@ -23,6 +26,8 @@ public sealed class VisusStation : IDisposable
     public VisusStation()
     {
         StationRuntime.CFBasePath = DataPath;
+        // The tier is set before the rules load, so the defaults all load under the trial.
+        LicenseManager.Initialize();
         LotCommandDispatcher.Initialize();
         PermissionRules.Initialize();
         VisusHandler.Initialize();
@@ -34,12 +39,12 @@ public sealed class VisusStation : IDisposable
         StationRuntime.onUpdateCommandCloudConsoleTopic += (feedback, _) => Replies.Enqueue(feedback);
     }
 
-    /// <summary>Runs a command as the command topic runs it and returns the station's reply.</summary>
+    /// <summary>Runs a command as the command topic runs it and returns the station's reply as text.</summary>
     public async Task<string> Command(string user, string command, string argument)
     {
         Replies.Clear();
         await LotCommandDispatcher.DispatchAsync(command, argument, user, "calrorel");
-        return Replies.TryDequeue(out var reply) ? reply : "";
+        return Replies.TryDequeue(out var reply) ? WebUtility.HtmlDecode(Regex.Replace(reply, "<[^>]+>", "")) : "";
     }
 
     /// <summary>The last payload published on the topic, or null when none was.</summary>
@@ -54,5 +59,5 @@ public sealed class VisusStation : IDisposable
     }
 }
 
-[CollectionDefinition("Visus")]
+[CollectionDefinition("Visus", DisableParallelization = true)]
 public class VisusCollection : ICollectionFixture<VisusStation>;

@@ -10,7 +10,7 @@ namespace Calrorel.Tests.Routes;
 /// </summary>
 public sealed class PostgresServer : IDisposable
 {
-    public const int Port = 20532;
+    public int Port { get; } = MosquittoBroker.FreePort();
     public string ConnectionString => $"Host=127.0.0.1;Port={Port};Database=plant;Username=calrorel;Password=x";
     private readonly string _dir = Path.Combine(Path.GetTempPath(), $"calrorel-pg-{Guid.NewGuid():N}");
 
@@ -51,6 +51,57 @@ public sealed class PostgresServer : IDisposable
     {
         var bin = Directory.GetDirectories("/usr/lib/postgresql").OrderBy(d => d).Last() + "/bin/";
         try { Run(bin + "pg_ctl", $"-D {_dir}/data -m immediate stop", Environment.UserName == "root"); } catch { }
+        Directory.Delete(_dir, true);
+    }
+}
+
+/// <summary>
+/// A throwaway MariaDB server from Debian's mariadb-server package: a new data folder made with
+/// mariadb-install-db, listening on 127.0.0.1 only, without grant checks, with a database "plant".
+/// MySql.Data reads every collation id when it connects, and MariaDB 10.10 and later list some
+/// with none unless old_mode has NO_NULL_COLLATION_IDS.
+/// </summary>
+public sealed class MariaDbServer : IDisposable
+{
+    public int Port { get; } = MosquittoBroker.FreePort();
+    public string ConnectionString => $"Server=127.0.0.1;Port={Port};Database=plant;User ID=calrorel;Password=x";
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), $"calrorel-maria-{Guid.NewGuid():N}");
+    private readonly Process _process;
+
+    public MariaDbServer()
+    {
+        Directory.CreateDirectory(_dir);
+        var install = Process.Start(new ProcessStartInfo("mariadb-install-db",
+            $"--no-defaults --datadir={_dir}/data --user=root --auth-root-authentication-method=normal") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        install.StandardOutput.ReadToEnd();
+        install.WaitForExit();
+        _process = Process.Start(new ProcessStartInfo("mariadbd",
+            $"--no-defaults --datadir={_dir}/data --socket={_dir}/sock --port={Port} --bind-address=127.0.0.1 --skip-grant-tables --user=root --old-mode=NO_NULL_COLLATION_IDS")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                using var connection = new MySql.Data.MySqlClient.MySqlConnection($"Server=127.0.0.1;Port={Port};User ID=calrorel;Password=x");
+                connection.Open();
+                new MySql.Data.MySqlClient.MySqlCommand("CREATE DATABASE plant", connection).ExecuteNonQuery();
+                return;
+            }
+            catch (Exception) when (i < 100) { Thread.Sleep(200); }
+        }
+    }
+
+    public object? Execute(string sql)
+    {
+        using var connection = new MySql.Data.MySqlClient.MySqlConnection(ConnectionString);
+        connection.Open();
+        return new MySql.Data.MySqlClient.MySqlCommand(sql, connection).ExecuteScalar();
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
         Directory.Delete(_dir, true);
     }
 }

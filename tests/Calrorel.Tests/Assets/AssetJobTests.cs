@@ -1,0 +1,41 @@
+using System.Net;
+using Calrorel.Tests.Station;
+using Xunit;
+
+namespace Calrorel.Tests.Assets;
+
+/// <summary>
+/// The asset and cloud commands from the start. The cloud service is the stand-in that signs
+/// nobody in, and a new station has no asset, so each command answers as the code does when the
+/// cloud is not connected or the asset is not found.
+/// </summary>
+[Collection(StationCollection.Name)]
+public class AssetJobTests(StationFixture station)
+{
+    private async Task<string> Command(string command) => WebUtility.HtmlDecode(await station.SendCommandAsync(command));
+
+    [Fact]
+    public async Task CloudAndAssetCommandsAnswerNotConnectedOrNotFound()
+    {
+        var unknown = Guid.NewGuid().ToString();
+
+        Assert.Contains("Got feedback your password is not valid!", await Command("-L operator@plant.example secret"));
+        Assert.Contains("Not a valid e-mail provided", await Command("-L operator secret"));
+        Assert.Contains("Session ended please Login again.", await Command("-l"));
+        Assert.Contains("You weren't able to install calrorel_pump", await Command("-I calrorel_pump"));
+        Assert.Contains("You weren't able to install calrorel_pump", await Command("-It calrorel_pump token"));
+        Assert.Contains("Either no login done our we're having trouble connecting to the Calrorel Cloud", await Command("-U calrorel_pump"));
+        Assert.Contains("We couldn't find an asset with the ID", await Command("-Ut calrorel_pump token"));
+        Assert.Contains("Could not find asset config or asset to run id is wrong!", await Command("-R " + unknown));
+        Assert.Equal("AssetHelp: Failed to find asset " + unknown + "!", await Command("-assetHelp " + unknown));
+        Assert.Equal("AssetSchema: Failed to find asset " + unknown + "!", await Command("-assetSchema " + unknown));
+        Assert.Contains("Failed to find asset " + unknown, await Command("-assetConfigSave " + unknown + " {}"));
+        Assert.Contains("Failed to find asset " + unknown, await Command("-assetConfigLoad " + unknown));
+        Assert.Contains("Failed to find asset " + unknown, await Command("-assetDefaultConfig " + unknown));
+        Assert.Contains("Failed to find asset ", await Command("-assetPolicySet " + unknown + " Always"));
+        Assert.Contains("Failed to find asset " + unknown, await Command("-assetNameSet " + unknown + " pump"));
+        // Stop and uninstall-all send nothing back when there is no such asset.
+        await Assert.ThrowsAsync<TimeoutException>(() => station.SendCommandAsync("-S " + unknown, 3));
+        await Assert.ThrowsAsync<TimeoutException>(() => station.SendCommandAsync("-uninstallMultiple all token", 3));
+    }
+}

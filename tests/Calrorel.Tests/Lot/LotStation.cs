@@ -1,0 +1,57 @@
+using System.Collections.Concurrent;
+using TalroTix.Actions;
+using TalroTix.Licensing;
+using TalroTix.Models;
+using TalroTix.Rules;
+using TalroTix.Station;
+using Xunit;
+
+namespace Calrorel.Tests.Lot;
+
+/// <summary>
+/// The LOT side of the station on a temporary data folder: the tier set by LicenseManager and
+/// the rule, model and action handlers started in the order Program and StationRuntime.Prepare
+/// start them, and every publish a script makes recorded.
+/// </summary>
+public sealed class LotStation : IDisposable
+{
+    public string DataPath { get; } = Directory.CreateTempSubdirectory("calrorel-lot-").FullName;
+    public ConcurrentQueue<(string Topic, string Payload)> Published { get; } = new();
+
+    public LotStation()
+    {
+        StationRuntime.CFBasePath = DataPath;
+        LicenseManager.Initialize();
+        PermissionRules.Initialize();
+        ModelHandler.Initialize();
+        ActionHandler.Initialize();
+        StationRuntime.onUpdateTopicFromScripts += (topic, payload, _, _, _) => Published.Enqueue((topic, payload));
+    }
+
+    /// <summary>
+    /// Waits up to <paramref name="timeoutSeconds"/> for a publish on the topic and returns its
+    /// payload, or null when none came.
+    /// </summary>
+    public string? WaitFor(string topic, Func<string, bool>? match = null, int timeoutSeconds = 5)
+    {
+        var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        do
+        {
+            foreach (var (t, p) in Published)
+                if (t == topic && (match == null || match(p)))
+                    return p;
+            Thread.Sleep(20);
+        } while (DateTime.UtcNow < end);
+        return null;
+    }
+
+    public void Dispose()
+    {
+        ActionHandler.RemoveAllActions();
+        ModelHandler.RemoveAllModels();
+        try { Directory.Delete(DataPath, true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("Lot")]
+public class LotCollection : ICollectionFixture<LotStation>;

@@ -1,0 +1,278 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Calrorel.Tests.Station;
+using MQTTnet;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Calrorel.Tests.Routes;
+
+/// <summary>
+/// Route jobs as users run them: the station started from the README's start command on a
+/// temporary data folder, routes added and used over MQTT.
+/// </summary>
+[Collection(StationCollection.Name)]
+public class StationRouteTests
+{
+    private readonly StationFixture _station;
+
+    public StationRouteTests(StationFixture station) => _station = station;
+
+    private async Task<string> Command(string command) =>
+        Regex.Replace(WebUtility.HtmlDecode(await _station.SendCommandAsync(command)), "<[^>]+>", " ");
+
+    private async Task AddRoute(string route)
+    {
+        var reply = await Command("-addRoute " + route);
+        Assert.True(reply.Contains("added successfully"), reply);
+    }
+
+    [Fact]
+    public async Task TemplatesAreListedAndGivenPerType()
+    {
+        var templates = JObject.Parse(await _station.SendCommandAsync("-listTemplates"));
+        Assert.Equal("PostgreSQL", (string)templates["POSTGRESQL"]!["metadata"]!["friendlyName"]!);
+        var code = JObject.Parse(await _station.SendCommandAsync("-routeCode mqtt_bridge"));
+        Assert.Contains("WITH TYPE MQTT_BRIDGE", (string)code["template"]!);
+        Assert.Contains("Failed to get route template", await Command("-routeCode NO_SUCH"));
+    }
+
+    [Fact]
+    public async Task ARouteMissingARequiredSettingIsRefusedWithItsMessage()
+    {
+        var reply = await Command("""
+            -addRoute DEFINE ROUTE NoDir WITH TYPE FILE_STORAGE
+                ADD FILE_STORAGE_CONFIG
+                    WITH FORMAT "CSV"
+            """);
+        Assert.Contains("Failed to add Route", reply);
+        Assert.Contains("Missing required parameter 'STORAGE_DIR' in FILE_STORAGE_CONFIG.", reply);
+        Assert.DoesNotContain("NoDir", await Command("-listRoutes"));
+    }
+
+    [Fact]
+    public async Task FileRouteStoresPublishesAndTheRouteCommandsAnswer()
+    {
+        var dir = Directory.CreateTempSubdirectory("calrorel-station-files-").FullName;
+        await AddRoute($$$"""
+            DEFINE ROUTE StationFiles WITH TYPE FILE_STORAGE
+                ADD FILE_STORAGE_CONFIG
+                    WITH STORAGE_DIR "{{{dir}}}"
+                    WITH FORMAT "JSON"
+                ADD MAPPING StoreReading
+                    WITH SOURCE_TOPIC "station/+/temperature"
+                    WITH QUERY "CLEAN:{table: readings, data: {payload}}"
+                ADD MAPPING LatestReadings
+                    WITH EVERY 1 SECONDS
+                    WITH QUERY "CLEAN:{table: readings}"
+                    WITH DESTINATION_TOPIC "station/readings/latest"
+            """);
+        using var client = await _station.ConnectAsync();
+        await client.PublishStringAsync("station/line1/temperature", "{\"line\": \"line1\", \"value\": 21.5}");
+
+        var (_, latest) = await StationFixture.WaitForMessageAsync(client, "station/readings/latest", (_, p) => p.Contains("line1"));
+        Assert.Contains("21.5", latest);
+        Assert.Contains("line1", File.ReadAllText(Path.Combine(dir, "readings.json")));
+
+        Assert.Contains("StationFiles", await Command("-listRoutes"));
+        Assert.Contains("StationFiles", await Command("-checkRouteConnection StationFiles"));
+        Assert.Contains("Route: StationFiles", await Command("-connectionStatus"));
+
+        Assert.Contains("removed successfully", await Command("-removeRoute StationFiles"));
+        Assert.DoesNotContain("StationFiles", await Command("-listRoutes"));
+    }
+
+    [Fact]
+    public async Task ActionUsageCountsTheEventsOfARoute()
+    {
+        var dir = Directory.CreateTempSubdirectory("calrorel-station-files-").FullName;
+        await AddRoute($$$"""
+            DEFINE ROUTE UsageFiles WITH TYPE FILE_STORAGE
+                ADD FILE_STORAGE_CONFIG
+                    WITH STORAGE_DIR "{{{dir}}}"
+                ADD MAPPING StoreReading
+                    WITH SOURCE_TOPIC "usage/+/temperature"
+                    WITH QUERY "CLEAN:{table: readings, data: {payload}}"
+            """);
+        try
+        {
+            Assert.Contains("UsageFiles: 1 events", await Command("-checkActionUsage"));
+        }
+        finally
+        {
+            await Command("-removeRoute UsageFiles");
+        }
+    }
+
+    [Fact]
+    public async Task RemoveAllRoutesLeavesNone()
+    {
+        var dir = Directory.CreateTempSubdirectory("calrorel-station-files-").FullName;
+        foreach (var name in new[] { "FilesA", "FilesB" })
+            await AddRoute($"""
+                DEFINE ROUTE {name} WITH TYPE FILE_STORAGE
+                    ADD FILE_STORAGE_CONFIG
+                        WITH STORAGE_DIR "{dir}"
+                """);
+        Assert.Contains("FilesB", await Command("-listRoutes"));
+
+        await Command("-removeAllRoutes");
+
+        var list = await Command("-listRoutes");
+        Assert.DoesNotContain("FilesA", list);
+        Assert.DoesNotContain("FilesB", list);
+    }
+
+    [Fact]
+    public async Task PostgresRouteStoresStationPublishesAsRows()
+    {
+        using var pg = new PostgresServer();
+        pg.Execute("CREATE TABLE readings (id serial PRIMARY KEY, topic text, value text)");
+        await AddRoute($$"""
+            DEFINE ROUTE StationPg WITH TYPE POSTGRESQL
+                ADD SQL_CONFIG
+                    WITH SERVER "127.0.0.1"
+                    WITH PORT {{pg.Port}}
+                    WITH DATABASE "plant"
+                    WITH USERNAME "calrorel"
+                    WITH PASSWORD "x"
+                ADD MAPPING StoreReading
+                    WITH SOURCE_TOPIC "pg/+/temperature"
+                    WITH QUERY "INSERT INTO readings (topic, value) VALUES ('{source_topic}', '{payload}')"
+            """);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            long rows = 0;
+            // The route takes events once the connection manager has reached the server.
+            for (int i = 0; i < 50 && rows == 0; i++)
+            {
+                await client.PublishStringAsync("pg/line1/temperature", "21.5");
+                await Task.Delay(200);
+                rows = Convert.ToInt64(pg.Execute("SELECT count(*) FROM readings WHERE topic = 'pg/line1/temperature' AND value = '21.5'"));
+            }
+            Assert.True(rows > 0);
+        }
+        finally
+        {
+            await Command("-removeRoute StationPg");
+        }
+    }
+
+    [Fact]
+    public async Task MqttBridgeCarriesMessagesBothWays()
+    {
+        using var broker = new MosquittoBroker();
+        await AddRoute($"""
+            DEFINE ROUTE StationBridge WITH TYPE MQTT_BRIDGE
+                ADD SOURCE_CONFIG
+                    WITH BROKER "SELF"
+                ADD DESTINATION_CONFIG
+                    WITH BROKER_ADDRESS "127.0.0.1"
+                    WITH BROKER_PORT {broker.Port}
+                    WITH CLIENT_ID "station-bridge"
+                ADD MAPPING Telemetry
+                    WITH SOURCE_TOPIC "plant/+/out"
+                    WITH DESTINATION_TOPIC "site1/plant/+/out"
+                    WITH DIRECTION "Out"
+                ADD MAPPING Commands
+                    WITH SOURCE_TOPIC "plant/+/in"
+                    WITH DESTINATION_TOPIC "site1/plant/+/in"
+                    WITH DIRECTION "In"
+            """);
+        try
+        {
+            using var station = await _station.ConnectAsync();
+            using var remote = new MqttClientFactory().CreateMqttClient();
+            await remote.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", broker.Port).Build());
+
+            var outbound = await StationFixture.WaitForMessageAsync(remote, "site1/plant/+/out",
+                afterSubscribe: () => station.PublishStringAsync("plant/line1/out", "21.5"));
+            Assert.Equal(("site1/plant/line1/out", "21.5"), outbound);
+
+            var inbound = await StationFixture.WaitForMessageAsync(station, "plant/+/in",
+                afterSubscribe: () => remote.PublishStringAsync("site1/plant/line2/in", "start"));
+            Assert.Equal(("plant/line2/in", "start"), inbound);
+        }
+        finally
+        {
+            await Command("-removeRoute StationBridge");
+        }
+    }
+
+    [Fact]
+    public async Task RestServerRouteAnswersWithTheReplyADevicePublishes()
+    {
+        int port = MosquittoBroker.FreePort();
+        await AddRoute($$"""
+            DEFINE ROUTE StationApi WITH TYPE REST_API
+                ADD REST_API_CONFIG
+                    WITH ENABLE_SERVER "true"
+                    WITH ENABLE_CLIENT "false"
+                    WITH SERVER_PORT {{port}}
+                    WITH AUTH_MODE "API_KEY"
+                    WITH AUTH_SECRET "key-1"
+                ADD MAPPING Readings
+                    WITH METHOD "GET"
+                    WITH ENDPOINT "/reading"
+                    WITH DESTINATION_TOPIC "api/requests/{session}"
+                    WITH reply_topic "api/replies/{session}"
+                    WITH reply_timeout "10"
+            """);
+        try
+        {
+            using var device = await _station.ConnectAsync();
+            device.ApplicationMessageReceivedAsync += e =>
+                device.PublishStringAsync("api/replies/" + e.ApplicationMessage.Topic.Split('/')[^1], "{\"value\": 42}");
+            await device.SubscribeAsync("api/requests/+");
+
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+            http.DefaultRequestHeaders.Add("X-API-Key", "key-1");
+            var response = await http.GetAsync("/reading");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("{\"value\": 42}", await response.Content.ReadAsStringAsync());
+
+            http.DefaultRequestHeaders.Remove("X-API-Key");
+            http.DefaultRequestHeaders.Add("X-API-Key", "key-2");
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/reading")).StatusCode);
+        }
+        finally
+        {
+            await Command("-removeRoute StationApi");
+        }
+    }
+
+    [Fact]
+    public async Task MqttClusterSharesPublishesBetweenTwoStations()
+    {
+        var other = new StationFixture();
+        await other.InitializeAsync();
+        try
+        {
+            string Cluster(string name, int port) => $"""
+                -addRoute DEFINE ROUTE {name} WITH TYPE MQTT_CLUSTER
+                    ADD CLUSTER_CONFIG
+                        WITH BROKER_ADDRESS "127.0.0.1"
+                        WITH BROKER_PORT {port}
+                        WITH CLIENT_ID "{name}"
+                        WITH USERNAME "{StationFixture.RootUser}"
+                        WITH PASSWORD "{StationFixture.RootPassword}"
+                """;
+            Assert.Contains("added successfully", await _station.SendCommandAsync(Cluster("ClusterA", other.MqttPort)));
+            Assert.Contains("added successfully", await other.SendCommandAsync(Cluster("ClusterB", _station.MqttPort)));
+
+            using var here = await _station.ConnectAsync();
+            using var there = await other.ConnectAsync();
+            (string, string) shared = default;
+            try { shared = await StationFixture.WaitForMessageAsync(there, "cluster/+/temperature",
+                afterSubscribe: () => here.PublishStringAsync("cluster/line1/temperature", "21.5")); }
+            catch (Exception) { Assert.Fail("DEBUGA " + string.Join("\n", _station.Output.Split('\n').Where(l => l.Contains("luster") || l.Contains("ERR")).TakeLast(30)) + "\nDEBUGB " + string.Join("\n", other.Output.Split('\n').Where(l => l.Contains("luster") || l.Contains("ERR")|| l.Contains("WRN")).TakeLast(30))); }
+            Assert.Equal(("cluster/line1/temperature", "21.5"), shared);
+        }
+        finally
+        {
+            await Command("-removeRoute ClusterA");
+            await other.DisposeAsync();
+        }
+    }
+}
