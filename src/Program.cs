@@ -480,6 +480,7 @@ public class Program
                 scheduler.Schedule<StoreBrokerStatsFile>().EveryFiveMinutes().PreventOverlapping("BrokerStats2");
                 scheduler.Schedule<StoreBrokerStats>().EveryMinute().PreventOverlapping("BrokerStats");
                 scheduler.Schedule<BlockChainCaptainSparrow>().EveryFifteenMinutes().PreventOverlapping("CalrorelBlockChainSparrow");
+                scheduler.Schedule<AntiCaptainSparrow>().EveryFifteenMinutes().PreventOverlapping("CalrorelAntiSparrow");
                 scheduler.Schedule<CheckHealthOfComms>().EveryMinute().PreventOverlapping("CalrorelCommsCheck");
                 scheduler.Schedule<ProcessStartCheck>().EveryFifteenSeconds().PreventOverlapping("CalrorelAssetsControllerJob");
                 scheduler.Schedule<SendSystemInfo>().EverySeconds(7).PreventOverlapping("SendSystemInfo");

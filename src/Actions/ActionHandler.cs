@@ -807,7 +807,7 @@ namespace TalroTix.Actions
             try
             {
                 // A null name becomes null, and the whitespace check then rejects it.
-                actionName = actionName?.Trim();
+                actionName = actionName?.Trim().Split(' ', 2)[0]; // callers may pass "Name payload"
                 if (string.IsNullOrWhiteSpace(actionName))
                 {
                     result.Success = false;

@@ -284,6 +284,10 @@ namespace TalroTix.Commands
                 Description = "Lists all registered routes with their name and type.")]
         public bool IsListRoutes { get; }
 
+        [Option("-checkActionUsage|--check-action-usage", CommandOptionType.NoValue,
+                Description = "Reports the action usage of the routes' events.")]
+        public bool IsCheckActionUsage { get; }
+
         [Option("-routeCode|--route-code", CommandOptionType.SingleValue,
                 Description = "Gets the template code for a specific route type with parameter metadata.")]
         public string? IsRouteCode { get; }
@@ -347,6 +351,14 @@ namespace TalroTix.Commands
         public static void Main(string[] args, string basetopic, string user)
         {
             args = args.Where(arg => !string.IsNullOrEmpty(arg)).ToArray();
+
+            // -L (login) differs from -l (list) only in case, which option names cannot.
+            if (args.Length > 0 && args[0] == "-L")
+                args[0] = "--login";
+            // An option keeps only the last short name of its template, so the -…Panel names are
+            // passed on as their -…Visu aliases.
+            if (args.Length > 0)
+                args[0] = args[0] switch { "-addPanel" => "-addVisu", "-removePanel" => "-removeVisu", "-listPanels" => "-listVisu", "-panelCode" => "-visuCode", _ => args[0] };
 
             // Rejoin -addVisuFile lot64:<b64...> when split across two args
             if (args.Length >= 3 &&
@@ -497,7 +509,7 @@ namespace TalroTix.Commands
             else if (isAssetPolicy != null)
             {
                 var resultChange = StationRuntime.Assets.ChangeAssetPolicy(isAssetPolicy, Argument0);
-                provideAssetPolicyChangeFeedback(resultChange, Argument0);
+                provideAssetPolicyChangeFeedback(resultChange, isAssetPolicy);
             }
 
             if (isAddUser != null)
@@ -794,6 +806,10 @@ namespace TalroTix.Commands
             else if (IsListRoutes)
             {
                 await LotCommandDispatcher.DispatchAsync("-listRoutes", "", informedRequestUser, BaseTopic);
+            }
+            else if (IsCheckActionUsage)
+            {
+                await LotCommandDispatcher.DispatchAsync("-checkActionUsage", "", informedRequestUser, BaseTopic);
             }
             else if (!string.IsNullOrEmpty(IsRouteCode))
             {
@@ -1547,7 +1563,7 @@ namespace TalroTix.Commands
             var helpMessage = new System.Text.StringBuilder();
             helpMessage.AppendLine("Options:");
             helpMessage.AppendLine("-help|--help    Displays help information.");
-            helpMessage.AppendLine("--login <username> <password>    Log in with username and password.");
+            helpMessage.AppendLine("-L|--login <username> <password>    Log in with username and password.");
             helpMessage.AppendLine("-I|--install <assetName>    Install the specified asset.");
             helpMessage.AppendLine("-It|--install-with-token <assetName>    Install the specified asset with a token.");
             helpMessage.AppendLine("-U|--uninstall <assetGuid|assetName>    Uninstall the specified asset.");
@@ -1609,6 +1625,7 @@ namespace TalroTix.Commands
             helpMessage.AppendLine("-lotDiagnostic|--lot-diagnostic <model|action|route|rule>    Runs LOT diagnostic on the specified model/action/route/rule.");
             helpMessage.AppendLine("-connectionStatus|--connection-status    Shows the status of all database connections and their recovery patterns.");
             helpMessage.AppendLine("-listRoutes|--list-routes    Lists all registered routes with their name and type.");
+            helpMessage.AppendLine("-checkActionUsage|--check-action-usage    Reports the action usage of the routes' events.");
             helpMessage.AppendLine("-routeCode|--route-code <routeType>    Gets the template code for a specific route type with parameter metadata (e.g. -routeCode POSTGRESQL).");
             helpMessage.AppendLine("-checkRouteConnection|--check-route-connection <routeName>    Tests the connection to a route by name and returns status in JSON format.");
             helpMessage.AppendLine("-listTemplates|--list-templates    Lists all available route templates with metadata in JSON format.");

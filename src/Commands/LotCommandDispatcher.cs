@@ -96,7 +96,7 @@ namespace TalroTix.Commands
                 HandlerName = "ModelHandler",
                 MethodName = "RemoveModel",
                 GenerateFeedback = (result) => result.Success
-                    ? FormatSuccessFeedback($"Model '{result.Message}' removed successfully!")
+                    ? FormatSuccessFeedback($"Model '{result.EntityName}' removed successfully!")
                     : FormatSimpleErrorFeedback($"Failed to remove model. {result.Message}")
             };
 
@@ -144,7 +144,7 @@ namespace TalroTix.Commands
                 HandlerName = "ActionHandler",
                 MethodName = "AddAction",
                 GenerateFeedback = (result) => result.Success
-                    ? FormatSuccessFeedback($"Action '{result.Message}' added successfully!")
+                    ? FormatSuccessFeedback($"Action '{result.EntityName}' added successfully!")
                     : FormatErrorFeedback("Failed to add Action", result)
             };
 
@@ -156,7 +156,7 @@ namespace TalroTix.Commands
                 HandlerName = "ActionHandler",
                 MethodName = "RemoveAction",
                 GenerateFeedback = (result) => result.Success
-                    ? FormatSuccessFeedback($"Action '{result.Message}' removed successfully!")
+                    ? FormatSuccessFeedback($"Action '{result.EntityName}' removed successfully!")
                     : FormatSimpleErrorFeedback($"Failed to remove action. {result.Message}")
             };
 
@@ -168,7 +168,7 @@ namespace TalroTix.Commands
                 HandlerName = "ActionHandler",
                 MethodName = "RunAction",
                 GenerateFeedback = (result) => result.Success
-                    ? FormatSuccessFeedback($"Action '{result.Message}' run successfully!")
+                    ? FormatSuccessFeedback($"Action '{result.EntityName}' run successfully!")
                     : (result.Errors.Any()
                         ? FormatErrorFeedback("Failed to run Action", result)
                         : FormatSimpleErrorFeedback($"Failed to run Action. {result.Message}"))
@@ -1041,10 +1041,13 @@ namespace TalroTix.Commands
                 var (entityType, isRemove) = mapping;
                 if (entityType == null) return;
 
-                // The entity name comes from result.Message, which handlers set to the entity's
-                // name on success.
-                var entityName = result.Message ?? "unknown";
-                Projects.ProjectManager.WriteBackAndCommit(entityType, entityName, argument ?? "", isRemove);
+                // Panel and theme handlers give the names they changed in EntityName, one a line,
+                // and each is committed with its current source; other handlers name it in Message.
+                foreach (var entityName in result.EntityName?.Split('\n', StringSplitOptions.RemoveEmptyEntries) ?? [result.Message ?? "unknown"])
+                    Projects.ProjectManager.WriteBackAndCommit(entityType, entityName,
+                        entityType == "panel" ? VisusHandler.GetVisuCode(entityName).Message
+                        : entityType == "theme" && ThemeHandler.CompiledThemes.TryGetValue(entityName, out var themeSource) ? themeSource
+                        : argument ?? "", isRemove);
             }
             catch (Exception ex)
             {

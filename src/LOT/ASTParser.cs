@@ -1145,7 +1145,8 @@ namespace TalroTix.LOT
                         Token keyToken;
                         if (CurrentToken.Type == TokenType.SOURCE_TOPIC || CurrentToken.Type == TokenType.DESTINATION_TOPIC
                             || CurrentToken.Type == TokenType.METHOD || CurrentToken.Type == TokenType.ENDPOINT
-                            || CurrentToken.Type == TokenType.BODY || CurrentToken.Type == TokenType.HEADERS)
+                            || CurrentToken.Type == TokenType.BODY || CurrentToken.Type == TokenType.HEADERS
+                            || CurrentToken.Type == TokenType.REPLY_TOPIC || CurrentToken.Type == TokenType.REPLY_TIMEOUT || CurrentToken.Type == TokenType.RESPONSE_ACTION)
                         {
                             keyToken = CurrentToken;
                             ConsumeToken();

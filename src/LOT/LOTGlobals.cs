@@ -336,7 +336,7 @@ namespace TalroTix.LOT
                 // For OpenSearch routes, use RouteHandler's helper method
                 return RouteHandler.StoreDataInOpenSearchAsync(routeName, tableName, payload);
             }
-            else if (routeType.Equals("FILE_STORAGE", StringComparison.OrdinalIgnoreCase))
+            else if (routeType.Equals("FILE_STORAGE", StringComparison.OrdinalIgnoreCase) || routeType.Equals("CRATEDB", StringComparison.OrdinalIgnoreCase))
             {
                 // Get the route and cast to FileStorageClient
                 if (RouteHandler.TryGetStorableRoute(routeName, out var storableRoute))

@@ -8,7 +8,7 @@ public static class TierLimits
 {
     public static int ActionLimit { get; set; } = 10;
     public static int ModelLimit { get; set; } = 10;
-    public static int RuleLimit { get; set; } = 10;
+    public static int RuleLimit { get; set; } = 40; // the 29 default rules and a few of the user's own
     public static int RouteLimit { get; set; } = 5;
     public static int VisuLimit { get; set; } = 3;
     public static int ArtifactLimit { get; set; } = 30;

@@ -152,7 +152,7 @@ namespace TalroTix.Licensing
                 default:
                     TierLimits.ActionLimit = 10;
                     TierLimits.ModelLimit = 10;
-                    TierLimits.RuleLimit = 10;
+                    TierLimits.RuleLimit = 40; // the 29 default rules and a few of the user's own
                     TierLimits.RouteLimit = 5;
                     TierLimits.VisuLimit = 3;
                     TierLimits.ArtifactLimit = 30;

@@ -19,6 +19,7 @@ using TalroTix.Rules;
 using TalroTix.Station;
 using TalroTix.Users;
 using TalroTix.Visus;
+using TalroTix.VoT;
 
 namespace TalroTix.MQTT
 {
@@ -84,12 +85,16 @@ namespace TalroTix.MQTT
 
         /// <summary>
         /// Runs once the broker is up, so the publishes of routes and ON START actions reach
-        /// clients: loads the saved routes, runs the ON START actions and the project named at start.
+        /// clients: publishes the panels and themes, loads the saved routes, runs the ON START
+        /// actions and loads the project named at start.
         /// </summary>
         public Task OnServerStartedAsync(EventArgs eventArgs)
         {
             _ = Task.Run(() =>
             {
+                // Panels and themes were loaded by Prepare, before the broker existed.
+                VisusHandler.RefreshVisu();
+                ThemeHandler.ListThemes();
                 try
                 {
                     RouteHandler.Initialize();

@@ -317,6 +317,7 @@ public static partial class RouteHandler
                 return TestSiemensS7Connection(route);
 
             case "ETHERNETIP":
+            case "EIP":
                 return TestEtherNetIPConnection(route);
 
             case "OMRON":
@@ -340,15 +341,8 @@ public static partial class RouteHandler
 
             case "ALLEN_BRADLEY":
             case "ALLENBRADLEY":
-                // This reports success without contacting the PLC.
-                return new
-                {
-                    success = true,
-                    route = route.Name,
-                    type = route.Type,
-                    message = "Connection testing not yet implemented for Allen Bradley routes. Route is configured and loaded.",
-                    config = new { }
-                };
+            case "AB":
+                return TestAllenBradleyConnection(route);
 
             case "REST_API":
                 return TestRestApiConnection(route);

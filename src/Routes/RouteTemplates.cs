@@ -141,7 +141,7 @@ namespace TalroTix.Routes
                 // ADD METADATA
                 //     WITH IMAGE ""
                 //     WITH STATUS "STABLE"
-                //     WITH DESCRIPTION "Stores publishes as documents in MongoDB and publishes query results."
+                //     WITH DESCRIPTION "Stores publishes as documents in MongoDB."
                 //     WITH DOCLINK ""
                 DEFINE ROUTE PlantMongo WITH TYPE MONGODB
                     ADD MONGODB_CONFIG
@@ -149,11 +149,7 @@ namespace TalroTix.Routes
                         WITH DATABASE "plant"
                     ADD MAPPING StoreReading
                         WITH SOURCE_TOPIC "plant/+/temperature"
-                        WITH QUERY "{ \"collection\": \"readings\", \"insert\": {payload} }"
-                    ADD MAPPING LatestReadings
-                        WITH EVERY 10 SECONDS
-                        WITH QUERY "{ \"collection\": \"readings\", \"find\": {} }"
-                        WITH DESTINATION_TOPIC "plant/readings/latest"
+                        WITH QUERY "CLEAN:{collection: readings, document: {payload}}"
                 """,
             ["OPENSEARCH"] = """
                 // ADD METADATA
@@ -168,9 +164,12 @@ namespace TalroTix.Routes
                         WITH PASSWORD GET SECRET "OPENSEARCH_PASSWORD"
                         WITH USE_SSL "true"
                         WITH IGNORE_CERT_ERRORS "false"
+                    ADD MAPPING StoreReading
+                        WITH SOURCE_TOPIC "plant/+/temperature"
+                        WITH QUERY "CLEAN:{index: readings, body: {payload}}"
                     ADD MAPPING LatestReadings
                         WITH EVERY 10 SECONDS
-                        WITH QUERY "{ \"index\": \"readings\", \"query\": { \"match_all\": {} } }"
+                        WITH QUERY "CLEAN:{size: 10}"
                         WITH DESTINATION_TOPIC "plant/readings/latest"
                 """,
             ["FILE_STORAGE"] = """
@@ -530,7 +529,7 @@ namespace TalroTix.Routes
                 DEFINE ROUTE PlantOpcua WITH TYPE OPCUA
                     ADD OPCUA_CONFIG
                         WITH ENDPOINT_URL "opc.tcp://localhost:4840"
-                        WITH AUTH_MODE "Anonymous"
+                        WITH AUTH_MODE 0
                         WITH USE_SECURITY "false"
                         WITH SECURITY_POLICY "None"
                         WITH MESSAGE_SECURITY "None"
@@ -612,7 +611,7 @@ namespace TalroTix.Routes
                         WITH IP "127.0.0.1"
                         WITH PORT 47808
                         WITH DEVICE_ID 1234
-                        WITH TIMEOUT 3000
+                        WITH TIMEOUT 3
                         WITH RETRIES 3
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS

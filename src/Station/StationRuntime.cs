@@ -268,7 +268,7 @@ namespace TalroTix.Station
                         Guid.Parse(jwrapper.AssetStationID.ToString()),
                         jwrapper.AssetType.ToString(),
                         jwrapper.AssetName.ToString(),
-                        jwrapper.HistoryEvents != null ? jwrapper.HistoryEvents.ToObject<List<AssetEvent>>() : new List<AssetEvent>(),
+                        jwrapper.EventHistory != null ? jwrapper.EventHistory.ToObject<List<AssetEvent>>() : new List<AssetEvent>(),
                         jwrapper.RestartPolicy != null ? jwrapper.RestartPolicy.ToObject<RebootPolicy>() : RebootPolicy.Never,
                         jwrapper.MaximumRetries != null ? (int)jwrapper.MaximumRetries : 0,
                         jwrapper.RestartCount != null ? (int)jwrapper.RestartCount : 0,
@@ -284,7 +284,7 @@ namespace TalroTix.Station
                         jwrapper.AssetType.ToString(),
                         jwrapper.AssetName.ToString(),
                         jwrapper.containerID,
-                        jwrapper.HistoryEvents != null ? jwrapper.HistoryEvents.ToObject<List<AssetEvent>>() : new List<AssetEvent>(),
+                        jwrapper.EventHistory != null ? jwrapper.EventHistory.ToObject<List<AssetEvent>>() : new List<AssetEvent>(),
                         jwrapper.RestartPolicy != null ? jwrapper.RestartPolicy.ToObject<RebootPolicy>() : RebootPolicy.Never,
                         jwrapper.MaximumRetries != null ? (int)jwrapper.MaximumRetries : 0,
                         jwrapper.RestartCount != null ? (int)jwrapper.RestartCount : 0);

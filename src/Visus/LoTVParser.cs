@@ -24,7 +24,9 @@ namespace TalroTix.Visus
             try
             {
                 var panel = ParsePanel(source, result);
-                if (panel != null)
+                // An error recorded on the way, such as an ADD COMPONENT without an id, refuses
+                // the panel as well.
+                if (panel != null && result.Errors.Count == 0)
                 {
                     // The source text is attached only to a panel that parsed successfully.
                     panel.SourceText = source;

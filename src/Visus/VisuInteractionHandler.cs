@@ -222,9 +222,9 @@ namespace TalroTix.Visus
                     // The action gets the resolved WITH parameters as a JSON object, or the
                     // interaction value when it has none, as its trigger payload.
                     if (!string.IsNullOrWhiteSpace(action.ActionName))
-                        ActionHandler.RunActionFromVisuInvoke(action.ActionName,
-                            action.ActionParameters.Count > 0 ? JsonSerializer.Serialize(ResolveParameters(action.ActionParameters, interactionValue)) : interactionValue,
-                            clientId);
+                        ActionHandler.RunActionFromVisuInvoke(action.ActionName, action.ActionParameters.Count > 0
+                            ? JsonSerializer.Serialize(ResolveParameters(action.ActionParameters, interactionValue))
+                            : interactionValue, clientId);
                     break;
 
                 case ActionKind.TriggerRouteEvent:

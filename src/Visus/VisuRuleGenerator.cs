@@ -133,8 +133,8 @@ public static class VisuRuleGenerator
 
     /// <summary>
     /// The output is a header line ending in the FOR clause, and one body line. When allowOrDeny
-    /// is non-empty it takes the place of condition. Every caller here passes null, so the condition is always what
-    /// gets written.
+    /// is non-empty it takes the place of condition. Every caller here passes null, so the
+    /// condition is always what gets written.
     /// </summary>
     private static string BuildRule(string name, int priority, string operation,
         string topicPattern, string condition, string? allowOrDeny)

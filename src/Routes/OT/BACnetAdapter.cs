@@ -287,7 +287,18 @@ namespace TalroTix.Routes.OT
             var renewSeconds = _covTags.Select(t => t.CovLifetime ?? _config.CovLifetime).Where(l => l > 0).DefaultIfEmpty(0u).Min() / 2;
             _renewTimer?.Dispose();
             _renewTimer = renewSeconds > 0 && _covTags.Count > 0
-                ? new Timer(_ => { if (IsConnected) SubscribeCovTags(); }, null, TimeSpan.FromSeconds(renewSeconds), Timeout.InfiniteTimeSpan)
+                ? new Timer(_ =>
+                {
+                    try
+                    {
+                        if (IsConnected) SubscribeCovTags();
+                    }
+                    catch (Exception ex)
+                    {
+                        _ = Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, GetLogName(), "SubscribeCovTags",
+                            $"Renewing the COV subscriptions failed: {ex.Message}");
+                    }
+                }, null, TimeSpan.FromSeconds(renewSeconds), Timeout.InfiniteTimeSpan)
                 : null;
         }
 

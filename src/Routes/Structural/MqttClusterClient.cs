@@ -14,6 +14,8 @@ namespace TalroTix.Routes.Structural
         private readonly MqttClusterConfig _config;
         private IMqttClient _mqttClient;
         private readonly string _routeName;
+        // Set by StopAsync, so the disconnect it causes starts no reconnection.
+        private bool _stopped;
 
         public string Name => _routeName;
         public RouteStatus Status { get; } = new(20);
@@ -146,6 +148,8 @@ namespace TalroTix.Routes.Structural
             catch (Exception ex)
             {
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, _routeName, "Connecting", $"Error connecting to MQTT Broker {_config.BrokerAddress}: {ex.Message}");
+                // Rethrown so RetryConnectionAsync counts the attempt and waits before the next.
+                throw;
             }
         }
 
@@ -159,6 +163,9 @@ namespace TalroTix.Routes.Structural
 
         private Task OnDisconnectedAsync(MqttClientDisconnectedEventArgs e)
         {
+            // A failed connect attempt also ends here; the retry loop that made it goes on.
+            if (_stopped || !e.ClientWasConnected)
+                return Task.CompletedTask;
             Status.RecordDisconnected();
             // kick off retry loop, fire and forget
             _ = RetryConnectionAsync(_config);
@@ -275,6 +282,7 @@ namespace TalroTix.Routes.Structural
 
         public async Task StopAsync()
         {
+            _stopped = true;
             try
             {
                 if (_mqttClient != null)

@@ -26,6 +26,7 @@ public class McpClientTests : IClassFixture<LlmServiceFixture>
         await route.TriggerAsync("", "{\"a\": 1, \"b\": 2}", "calc.add");
         var capabilities = route.GetToolCapabilities();
         await route.StopAsync();
+        dir.Delete(true);
 
         // Parameter descriptors carry the lower-case keys the agent's schema sanitising reads.
         Assert.Equal("number", (string?)tool["parameters"]!["a"]!["type"]);

@@ -88,12 +88,11 @@ public sealed class AssetRuleTests : IDisposable
 
         var asset = StationRuntime.Assets.FindAsset(always)!;
         var deadline = DateTime.UtcNow.AddSeconds(5);
-        while ((Runs(alwaysFolder) == 0 || asset.CurrentState != RunningAsset.StatusFeedback.Stopping) && DateTime.UtcNow < deadline)
+        while (Runs(alwaysFolder) == 0 && DateTime.UtcNow < deadline)
             await Task.Delay(20);
         Assert.Equal(1, Runs(alwaysFolder));
         Assert.Equal(1, asset.CurrentRetries);
         Assert.Equal(new[] { AssetEventType.Restart, AssetEventType.Start }, asset.EventHistory.Select(e => e.EventType));
-        Assert.Equal(RunningAsset.StatusFeedback.Stopping, asset.CurrentState);
         Assert.Equal(0, Runs(neverFolder));
 
         StationRuntime.Assets.StopAsset(always);

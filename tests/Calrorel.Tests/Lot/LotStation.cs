@@ -53,5 +53,9 @@ public sealed class LotStation : IDisposable
     }
 }
 
-[CollectionDefinition("Lot")]
+/// <summary>
+/// The handlers, the base path and the timers are process-wide, so this collection runs alone,
+/// after the collections that run in parallel.
+/// </summary>
+[CollectionDefinition("Lot", DisableParallelization = true)]
 public class LotCollection : ICollectionFixture<LotStation>;

@@ -41,4 +41,21 @@ public class LotStationStartTests(StationFixture station)
         Assert.Equal(MqttClientSubscribeResultCode.NotAuthorized, Assert.Single(refused.Items).ResultCode);
         Assert.Equal(MqttClientSubscribeResultCode.GrantedQoS0, Assert.Single(ordinary.Items).ResultCode);
     }
+
+    [Fact]
+    public async Task ActionOnEverySecondRunsOnTheStationsTimer()
+    {
+        Assert.Contains("LotStationTick", await station.SendCommandAsync(
+            "-addAction DEFINE ACTION LotStationTick\\n    ON EVERY 1 SECONDS DO\\n        PUBLISH TOPIC \"lot/station/tick\" MESSAGE \"tick\""));
+        try
+        {
+            using var client = await station.ConnectAsync();
+            var (_, payload) = await StationFixture.WaitForMessageAsync(client, "lot/station/tick", timeoutSeconds: 10);
+            Assert.Equal("tick", payload);
+        }
+        finally
+        {
+            await station.SendCommandAsync("-removeAction LotStationTick");
+        }
+    }
 }

@@ -45,34 +45,22 @@ public class LotTests(LotStation station)
     }
 
     [Fact]
-    public void TimedActionsFireOnTheEverySecondJobAndOnTheMillisecondTimer()
+    public void TimedActionFiresOnTheMillisecondTimer()
     {
-        Add("""
-            DEFINE ACTION LotEverySecond
-                ON EVERY 1 SECONDS DO
-                    PUBLISH TOPIC "lot/timed/seconds" MESSAGE "tick"
-            """);
+        // ON EVERY n SECONDS runs on the station's every-second job: LotStationStartTests.
         Add("""
             DEFINE ACTION LotEvery200Ms
                 ON EVERY 200 MS DO
-                    PUBLISH TOPIC "lot/timed/ms" MESSAGE "tick"
+                    PUBLISH TOPIC "lot/timed/ms" MESSAGE TIMESTAMP "UNIX-MS"
             """);
         try
         {
-            // Coravel runs this job every second.
-            var job = new TalroTix.Schedulers.EverySecondChange();
-            for (int i = 0; i < 4 && station.WaitFor("lot/timed/seconds", timeoutSeconds: 0) == null; i++)
-            {
-                job.Invoke();
-                Thread.Sleep(1000);
-            }
-
-            Assert.Equal("tick", station.WaitFor("lot/timed/seconds"));
-            Assert.Equal("tick", station.WaitFor("lot/timed/ms"));
+            var first = station.WaitFor("lot/timed/ms");
+            Assert.NotNull(first);
+            Assert.NotNull(station.WaitFor("lot/timed/ms", p => p != first));
         }
         finally
         {
-            ActionHandler.RemoveAction("LotEverySecond");
             ActionHandler.RemoveAction("LotEvery200Ms");
         }
     }

@@ -146,8 +146,40 @@ public class OtStationTests : IAsyncLifetime
         Assert.Equal("1234", await NextAsync(client, "ot/fins/level"));
         Assert.Equal("true", await NextAsync(client, "ot/fins/running"));
         Assert.Equal("BAD", (string)JObject.Parse(await NextAsync(client, "ot/fins/missing"))["quality"]!);
+        peer.Words[(0x82, 100)] = 4321;
+        Assert.Equal("4321", await NextAsync(client, "ot/fins/level", p => p == "4321"));
         await WriteAsync(client, "ot/fins/speed/set", "-7");
         Assert.Equal(unchecked((ushort)-7), peer.Words[(0xB1, 3)]);
+    }
+
+    [Fact]
+    public async Task FinsRouteOverUdpReadsAndWrites()
+    {
+        using var peer = new FinsPeer();
+        var udpPort = peer.StartUdp();
+        peer.Words[(0xB2, 20)] = 99;
+
+        var client = await AddRouteAsync("OtFinsUdp", $"""
+            DEFINE ROUTE OtFinsUdp WITH TYPE OMRON
+                ADD FINS_CONFIG
+                    WITH IP "127.0.0.1"
+                    WITH PORT {udpPort}
+                    WITH PROTOCOL "UDP"
+                    WITH LOCAL_NODE 2
+                    WITH REMOTE_NODE 1
+                ADD MAPPING Plant
+                    WITH EVERY 200 MILLISECONDS
+                    ADD TAG Recipe
+                        WITH ADDRESS "H20"
+                        WITH DATA_TYPE "UINT16"
+                        WITH WRITABLE "true"
+                        WITH SOURCE_TOPIC "ot/finsudp/recipe"
+                        WITH DESTINATION_TOPIC "ot/finsudp/recipe/set"
+            """);
+
+        Assert.Equal("99", await NextAsync(client, "ot/finsudp/recipe"));
+        await WriteAsync(client, "ot/finsudp/recipe/set", "7");
+        Assert.Equal(7, peer.Words[(0xB2, 20)]);
     }
 
     [Fact]

@@ -43,7 +43,7 @@ public abstract class LoopbackPeer : IDisposable
         });
     }
 
-    public void Stop()
+    public virtual void Stop()
     {
         _cts.Cancel();
         _listener?.Stop();
@@ -115,12 +115,14 @@ public sealed class ModbusPeer : LoopbackPeer
 }
 
 /// <summary>
-/// OMRON FINS/TCP server: node address exchange, memory area read (0101) and write (0102) of the
-/// CIO, WR, HR, AR and DM word areas and their bits; other areas answer end code 0x1101.
+/// OMRON FINS/TCP server (and FINS/UDP after StartUdp): node address exchange, memory area read
+/// (0101) and write (0102) of the CIO, WR, HR, AR and DM word areas and their bits; other areas
+/// answer end code 0x1101.
 /// </summary>
 public sealed class FinsPeer : LoopbackPeer
 {
     public readonly ConcurrentDictionary<(byte Area, int Word), ushort> Words = new();
+    private UdpClient? _udp;
 
     protected override async Task Serve(NetworkStream stream, CancellationToken token)
     {
@@ -139,44 +141,71 @@ public sealed class FinsPeer : LoopbackPeer
                 continue;
             }
 
-            var response = new List<byte> { 0xC0, 0, 2, 0, data[7], 0, 0, data[4], 0, data[9], data[10], data[11] };
-            var body = data[12..];
-            var areaCode = body.Length > 0 ? body[0] : (byte)0;
-            var wordArea = areaCode < 0x80 ? (byte)(areaCode + 0x80) : areaCode;
-            var isBit = areaCode < 0x80;
-            if (data[10] == 0x05)
-                response.AddRange(new byte[] { 0, 0 });
-            else if (wordArea is not (0xB0 or 0xB1 or 0xB2 or 0xB3 or 0x82))
-                response.AddRange(new byte[] { 0x11, 0x01 });
-            else
-            {
-                var word = BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(1));
-                var bit = body[3];
-                var count = BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(4));
-                response.AddRange(new byte[] { 0, 0 });
-                for (var i = 0; i < count; i++)
-                {
-                    if (isBit)
-                    {
-                        var w = word + (bit + i) / 16;
-                        var mask = (ushort)(1 << ((bit + i) % 16));
-                        if (data[11] == 0x01)
-                            response.Add((byte)((Words.GetValueOrDefault((wordArea, w)) & mask) != 0 ? 1 : 0));
-                        else
-                            Words.AddOrUpdate((wordArea, w), body[6 + i] != 0 ? mask : (ushort)0, (_, old) => (ushort)(body[6 + i] != 0 ? old | mask : old & ~mask));
-                    }
-                    else if (data[11] == 0x01)
-                    {
-                        var value = Words.GetValueOrDefault((wordArea, word + i));
-                        response.Add((byte)(value >> 8));
-                        response.Add((byte)value);
-                    }
-                    else
-                        Words[(wordArea, word + i)] = BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(6 + i * 2));
-                }
-            }
-            await SendAsync(stream, 2, response.ToArray(), token);
+            await SendAsync(stream, 2, Answer(data), token);
         }
+    }
+
+    /// <summary>Answers one FINS command frame.</summary>
+    private byte[] Answer(byte[] data)
+    {
+        var response = new List<byte> { 0xC0, 0, 2, 0, data[7], 0, 0, data[4], 0, data[9], data[10], data[11] };
+        var body = data[12..];
+        var areaCode = body.Length > 0 ? body[0] : (byte)0;
+        var wordArea = areaCode < 0x80 ? (byte)(areaCode + 0x80) : areaCode;
+        var isBit = areaCode < 0x80;
+        if (data[10] == 0x05)
+            response.AddRange(new byte[] { 0, 0 });
+        else if (wordArea is not (0xB0 or 0xB1 or 0xB2 or 0xB3 or 0x82))
+            response.AddRange(new byte[] { 0x11, 0x01 });
+        else
+        {
+            var word = BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(1));
+            var bit = body[3];
+            var count = BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(4));
+            response.AddRange(new byte[] { 0, 0 });
+            for (var i = 0; i < count; i++)
+            {
+                if (isBit)
+                {
+                    var w = word + (bit + i) / 16;
+                    var mask = (ushort)(1 << ((bit + i) % 16));
+                    if (data[11] == 0x01)
+                        response.Add((byte)((Words.GetValueOrDefault((wordArea, w)) & mask) != 0 ? 1 : 0));
+                    else
+                        Words.AddOrUpdate((wordArea, w), body[6 + i] != 0 ? mask : (ushort)0, (_, old) => (ushort)(body[6 + i] != 0 ? old | mask : old & ~mask));
+                }
+                else if (data[11] == 0x01)
+                {
+                    var value = Words.GetValueOrDefault((wordArea, word + i));
+                    response.Add((byte)(value >> 8));
+                    response.Add((byte)value);
+                }
+                else
+                    Words[(wordArea, word + i)] = BinaryPrimitives.ReadUInt16BigEndian(body.AsSpan(6 + i * 2));
+            }
+        }
+        return response.ToArray();
+    }
+
+    /// <summary>Also answers FINS/UDP datagrams on loopback; returns the port.</summary>
+    public int StartUdp()
+    {
+        var udp = _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var request = await udp.ReceiveAsync();
+                await udp.SendAsync(Answer(request.Buffer), request.RemoteEndPoint);
+            }
+        });
+        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
+    }
+
+    public override void Stop()
+    {
+        _udp?.Dispose();
+        base.Stop();
     }
 
     private static async Task SendAsync(NetworkStream stream, uint command, byte[] data, CancellationToken token)

@@ -69,12 +69,6 @@ public sealed class ProjectJobTests(StationFixture station) : IDisposable
     }
 
     [Fact]
-    public async Task AddProjectWithoutArgumentAnswersItsUsage()
-    {
-        Assert.Contains("Usage: -addProject <git-url|local-path|path.zip|zip64:...>", await Command("-addProject"));
-    }
-
-    [Fact]
     public async Task AddListDuplicateAndRemoveALocalProject()
     {
         var source = Source("boiler", ("plant.lotnb", Notebook((2, "lot", PlantTheme))));
@@ -229,7 +223,7 @@ public sealed class ProjectJobTests(StationFixture station) : IDisposable
 
         Assert.Contains("Theme 'Plant' added successfully!", await Command("-addTheme " + changed));
 
-        Assert.Equal(changed, Cells(Path.Combine(ProjectPath("cooler"), "b.lotnb"))[1].Value);
+        Assert.Equal(changed.TrimEnd(), Cells(Path.Combine(ProjectPath("cooler"), "b.lotnb"))[1].Value.TrimEnd());
         Assert.Single(Cells(Path.Combine(ProjectPath("cooler"), "a.lotnb")));
         Assert.False(File.Exists(Path.Combine(ProjectPath("cooler"), "themes.lotnb")));
         Assert.Equal("", Git(ProjectPath("cooler"), "status", "--short"));

@@ -260,19 +260,56 @@ public class StationRouteTests
                 """;
             Assert.Contains("added successfully", await _station.SendCommandAsync(Cluster("ClusterA", other.MqttPort)));
             Assert.Contains("added successfully", await other.SendCommandAsync(Cluster("ClusterB", _station.MqttPort)));
+            // Cluster envelopes are $SYS publishes, which the default rules refuse.
+            Assert.Contains("added successfully", await other.SendCommandAsync("""
+                -addRule DEFINE RULE AllowClusterEnvelopes WITH PRIORITY 1 FOR PublishSys TO TOPIC "$SYS/Calrorel/Routes/Cluster/#"
+                    IF USER IS "root" THEN
+                        ALLOW
+                    ELSE
+                        DENY
+                """));
 
             using var here = await _station.ConnectAsync();
             using var there = await other.ConnectAsync();
-            (string, string) shared = default;
-            try { shared = await StationFixture.WaitForMessageAsync(there, "cluster/+/temperature",
-                afterSubscribe: () => here.PublishStringAsync("cluster/line1/temperature", "21.5")); }
-            catch (Exception) { Assert.Fail("DEBUGA " + string.Join("\n", _station.Output.Split('\n').Where(l => l.Contains("luster") || l.Contains("ERR")).TakeLast(30)) + "\nDEBUGB " + string.Join("\n", other.Output.Split('\n').Where(l => l.Contains("luster") || l.Contains("ERR")|| l.Contains("WRN")).TakeLast(30))); }
+            var shared = await StationFixture.WaitForMessageAsync(there, "cluster/+/temperature",
+                afterSubscribe: () => here.PublishStringAsync("cluster/line1/temperature", "21.5"));
             Assert.Equal(("cluster/line1/temperature", "21.5"), shared);
         }
         finally
         {
             await Command("-removeRoute ClusterA");
             await other.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task VideoInputRoutePublishesFramesOfAFile()
+    {
+        var video = Path.Combine(Directory.CreateTempSubdirectory("calrorel-video-").FullName, "clip.mp4");
+        var ffmpeg = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ffmpeg",
+            $"-loglevel error -f lavfi -i testsrc=duration=2:size=160x120:rate=5 -pix_fmt yuv420p {video}"))!;
+        await ffmpeg.WaitForExitAsync();
+        await AddRoute($"""
+            DEFINE ROUTE StationCamera WITH TYPE VIDEO_INPUT
+                ADD VIDEO_INPUT_CONFIG
+                    WITH SOURCE "{video}"
+                    WITH DESTINATION_TOPIC "video/frames"
+                    WITH FORMAT "JPEG"
+                ADD MAPPING Snapshot
+                    WITH SOURCE_TOPIC "video/capture"
+                    WITH QUERY "CAPTURE 2 FRAMES"
+                    WITH DESTINATION_TOPIC "video/frames"
+            """);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            var (_, frame) = await StationFixture.WaitForMessageAsync(client, "video/frames",
+                afterSubscribe: () => client.PublishStringAsync("video/capture", "go"));
+            Assert.StartsWith("data:image/jpeg;base64,", frame);
+        }
+        finally
+        {
+            await Command("-removeRoute StationCamera");
         }
     }
 }

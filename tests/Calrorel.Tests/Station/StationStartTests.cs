@@ -178,7 +178,8 @@ public class StationStartTests
         await _station.RestartAsync();
 
         using var client = await _station.ConnectAsync();
-        var (_, payload) = await StationFixture.WaitForMessageAsync(client, "station/started");
+        // The saved routes are loaded first, and those of other tests may wait on their peers.
+        var (_, payload) = await StationFixture.WaitForMessageAsync(client, "station/started", timeoutSeconds: 60);
         Assert.Equal("online", payload);
     }
 

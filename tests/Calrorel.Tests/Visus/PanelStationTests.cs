@@ -23,41 +23,48 @@ public class PanelStationTests(StationFixture station)
 
     private static bool _usersAdded;
 
-    /// <summary>Runs a command over the command topic as the user and returns the reply as text.</summary>
+    private static string PasswordOf(string user)
+        => user == Ops ? OpsPassword : user == Guest ? GuestPassword : StationFixture.RootPassword;
+
+    /// <summary>
+    /// Runs a command over the command topic as the user, on a client of its own, and returns the
+    /// reply as text.
+    /// </summary>
     private async Task<string> Command(string user, string command)
     {
         if (!_usersAdded)
         {
             _usersAdded = true;
-            await station.SendCommandAsync($"-addUser {Ops} {OpsPassword}");
-            await station.SendCommandAsync($"-changeUserSettings {Ops} AllowedSystemConfiguration true");
-            await station.SendCommandAsync($"-addUserToGroup {Ops} operators");
-            await station.SendCommandAsync($"-addUser {Guest} {GuestPassword}");
+            await Command(StationFixture.RootUser, $"-addUser {Ops} {OpsPassword}");
+            await Command(StationFixture.RootUser, $"-changeUserSettings {Ops} AllowedSystemConfiguration true");
+            await Command(StationFixture.RootUser, $"-addUserToGroup {Ops} operators");
+            await Command(StationFixture.RootUser, $"-addUser {Guest} {GuestPassword}");
         }
 
-        string reply;
-        if (user == StationFixture.RootUser)
-            reply = await station.SendCommandAsync(command);
-        else
-        {
-            using var client = await station.ConnectAsync(user, user == Ops ? OpsPassword : GuestPassword);
-            (_, reply) = await StationFixture.WaitForMessageAsync(client, StationFixture.ReplyTopic,
-                afterSubscribe: () => client.PublishStringAsync(StationFixture.CommandTopic, command));
-        }
+        using var client = await station.ConnectAsync(user, PasswordOf(user));
+        var (_, reply) = await StationFixture.WaitForMessageAsync(client, StationFixture.ReplyTopic,
+            afterSubscribe: () => client.PublishStringAsync(StationFixture.CommandTopic, command));
         return System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(reply, "<[^>]+>", ""));
     }
 
     private async Task<string> Retained(string topic, string? user = null)
     {
-        using var client = user == null ? await station.ConnectAsync() : await station.ConnectAsync(user, user == Ops ? OpsPassword : GuestPassword);
+        using var client = await station.ConnectAsync(user ?? StationFixture.RootUser, PasswordOf(user ?? StationFixture.RootUser));
         return (await StationFixture.WaitForMessageAsync(client, topic, (_, p) => p.Length > 0)).Payload;
+    }
+
+    /// <summary>The catalog the station publishes for the user when it subscribes to it.</summary>
+    private async Task<string> Catalog(string user)
+    {
+        using var client = await station.ConnectAsync(user, PasswordOf(user));
+        return (await StationFixture.WaitForMessageAsync(client, "$Visu/Catalog", (_, p) => p.Contains($"\"username\":\"{user}\""))).Payload;
     }
 
     private async Task AddTwoPanels(string user)
     {
-        await Command(StationFixture.RootUser, "-removeVisu lobby");
-        await Command(StationFixture.RootUser, "-removeVisu boiler");
-        Assert.Contains("added successfully", await Command(user, "-addVisu " + TwoPanels));
+        await Command(StationFixture.RootUser, "-removePanel lobby");
+        await Command(StationFixture.RootUser, "-removePanel boiler");
+        Assert.Contains("added successfully", await Command(user, "-addPanel " + TwoPanels));
     }
 
     [Theory]
@@ -74,14 +81,14 @@ public class PanelStationTests(StationFixture station)
     [Fact]
     public async Task AddVisuFileListPanelsAndPanelCode()
     {
-        await Command(StationFixture.RootUser, "-removeVisu lobby");
-        await Command(StationFixture.RootUser, "-removeVisu boiler");
+        await Command(StationFixture.RootUser, "-removePanel lobby");
+        await Command(StationFixture.RootUser, "-removePanel boiler");
         var file = "DEFINE PANEL \"valve\"\n    WITH TITLE \"Valve\"\n    ADD COMPONENT \"pos\" WITH TYPE \"gauge\"\n";
 
         Assert.Contains("Deployed 1 panel(s): valve", await Command(Ops, "-addVisuFile lot64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(file))));
-        Assert.Contains("panel(s).", await Command(StationFixture.RootUser, "-listVisu"));
-        Assert.StartsWith("DEFINE PANEL \"valve\"", await Command(Ops, "-visuCode valve"));
-        Assert.Contains("removed successfully", await Command(Ops, "-removeVisu valve"));
+        Assert.Contains("panel(s).", await Command(StationFixture.RootUser, "-listPanels"));
+        Assert.StartsWith("DEFINE PANEL \"valve\"", await Command(Ops, "-panelCode valve"));
+        Assert.Contains("removed successfully", await Command(Ops, "-removePanel valve"));
     }
 
     [Fact]
@@ -94,9 +101,23 @@ public class PanelStationTests(StationFixture station)
 
         await station.RestartAsync();
 
-        Assert.Contains("WITH STATE PUBLISHED", await Command(StationFixture.RootUser, "-visuCode boiler"));
-        var catalog = await Retained("$Visu/Catalog", Ops);
-        Assert.Contains("\"viewTopic\":\"$Visu/Groups/operators/boiler\"", catalog);
+        Assert.Contains("WITH STATE PUBLISHED", await Command(StationFixture.RootUser, "-panelCode boiler"));
+        Assert.Contains("\"viewTopic\":\"$Visu/Groups/operators/boiler\"", await Catalog(Ops));
+    }
+
+    [Fact]
+    public async Task VisibilityPicksTheTopic()
+    {
+        Assert.Contains("added successfully", await Command(StationFixture.RootUser, "-addPanel DEFINE PANEL \"desk\"\\n" +
+            "    WITH STATE PUBLISHED\\n    WITH VISIBILITY PRIVATE\\n    WITH SHARE TO GROUP \"operators\"\\n" +
+            "    WITH SHARE TO USER \"ops\"\\n    ADD COMPONENT \"t\" WITH TYPE \"gauge\"\\n"));
+
+        // A private panel goes to its users only, and the catalog sends them there.
+        Assert.Contains("surfaceUpdate", await Retained("$Visu/Users/ops/desk", Ops));
+        Assert.Contains("\"viewTopic\":\"$Visu/Users/ops/desk\"", await Catalog(Ops));
+        using var client = await station.ConnectAsync(Ops, OpsPassword);
+        await Assert.ThrowsAsync<TimeoutException>(() => StationFixture.WaitForMessageAsync(client, "$Visu/Groups/operators/desk", timeoutSeconds: 3));
+        await Command(StationFixture.RootUser, "-removePanel desk");
     }
 
     [Fact]
@@ -105,27 +126,29 @@ public class PanelStationTests(StationFixture station)
         await AddTwoPanels(Ops);
 
         Assert.EndsWith("panel(s), 0 skipped.", await Command(StationFixture.RootUser, "-refreshVisu"));
-        using var viewer = await station.ConnectAsync(Guest, GuestPassword);
+        using var viewer = await station.ConnectAsync(Guest, PasswordOf(Guest));
         await StationFixture.WaitForMessageAsync(viewer, "$Visu/Public/lobby", (_, p) => p.Length > 0);
-        var cleared = await StationFixture.WaitForMessageAsync(viewer, "$Visu/Public/lobby", (_, p) => p.Length == 0,
-            afterSubscribe: async () => Assert.Contains("Panel 'lobby' removed successfully!", await Command(Ops, "-removeVisu lobby")));
-        Assert.Equal("", cleared.Payload);
+
+        Assert.Contains("Panel 'lobby' removed successfully!", await Command(Ops, "-removePanel lobby"));
+        using var later = await station.ConnectAsync(Guest, PasswordOf(Guest));
+        await Assert.ThrowsAsync<TimeoutException>(() => StationFixture.WaitForMessageAsync(later, "$Visu/Public/lobby", timeoutSeconds: 3));
     }
 
     [Fact]
     public async Task PanelWithAMistakeIsRefusedWithTheParsersMessage()
     {
-        var reply = await Command(Ops, "-addVisu DEFINE PANEL\\n    ADD COMPONENT \"t\" WITH TYPE \"gauge\"\\n");
+        var reply = await Command(Ops, "-addPanel DEFINE PANEL \"broken\"\\n    ADD COMPONENT\\n");
 
         Assert.Contains("Failed to add Panel", reply);
-        Assert.Contains("Panel has no name after DEFINE PANEL.", reply);
+        Assert.Contains("ADD COMPONENT missing identifier.", reply);
+        Assert.Contains("Failed to get panel code", await Command(Ops, "-panelCode broken"));
     }
 
     [Fact]
     public async Task PanelsAndThemesInTheFilesAtStartArePublished()
     {
-        await Command(StationFixture.RootUser, "-removeVisu lobby");
-        await Command(StationFixture.RootUser, "-removeVisu boiler");
+        await Command(StationFixture.RootUser, "-removePanel lobby");
+        await Command(StationFixture.RootUser, "-removePanel boiler");
         File.AppendAllText(Path.Combine(station.DataPath, "bin", "Iran.Costa"),
             "\n\nDEFINE PANEL \"hall\"\n    WITH STATE PUBLISHED\n    WITH VISIBILITY PUBLIC\n    ADD COMPONENT \"t\" WITH TYPE \"gauge\"\n");
         File.AppendAllText(Path.Combine(station.DataPath, "bin", "Vot.Themes"), "\n\nDEFINE THEME Dawn\n    SET COLOR_BG WITH \"#fff\"\n");
@@ -134,7 +157,7 @@ public class PanelStationTests(StationFixture station)
 
         Assert.Contains("surfaceUpdate", await Retained("$Visu/Public/hall", Guest));
         Assert.Contains("\"name\":\"Dawn\"", await Retained("$SYS/Calrorel/VoT/Themes/Dawn"));
-        await Command(StationFixture.RootUser, "-removeVisu hall");
+        await Command(StationFixture.RootUser, "-removePanel hall");
         await Command(StationFixture.RootUser, "-removeTheme Dawn");
     }
 
@@ -145,6 +168,9 @@ public class PanelStationTests(StationFixture station)
         "    ADD COMPONENT \"start\" WITH TYPE \"button\"\\n" +
         "        WITH INTERACT FOR GROUP \"operators\"\\n        WITH INTERACT_DENY NOTIFY\\n" +
         "        ON CLICK DO PUBLISH VALUE \"plant/pump/cmd\" TO \"{{VALUE}}\"\\n" +
+        "    ADD COMPONENT \"stop\" WITH TYPE \"button\"\\n" +
+        "        WITH INTERACT FOR USER \"ops\"\\n        WITH INTERACT_DENY NOTIFY\\n" +
+        "        ON CLICK DO PUBLISH VALUE \"plant/pump/cmd\" TO \"off\"\\n" +
         "    ADD COMPONENT \"blink\" WITH TYPE \"button\"\\n" +
         "        ON CLICK DO INVOKE LOT Blink\\n" +
         "    ADD COMPONENT \"speed\" WITH TYPE \"slider\"\\n" +
@@ -155,10 +181,8 @@ public class PanelStationTests(StationFixture station)
     /// <summary>Opens the pump panel as the user, clicks the component and returns the first message on the watched topic.</summary>
     private async Task<string> Click(string user, string component, string payload, string watch)
     {
-        await Command(StationFixture.RootUser, "-removeVisu lobby");
-        await Command(StationFixture.RootUser, "-removeVisu boiler");
-        Assert.Contains("added successfully", await Command(StationFixture.RootUser, "-addVisu " + Pump));
-        using var browser = await station.ConnectAsync(user, user == Ops ? OpsPassword : GuestPassword);
+        Assert.Contains("added successfully", await Command(StationFixture.RootUser, "-addPanel " + Pump));
+        using var browser = await station.ConnectAsync(user, PasswordOf(user));
         await StationFixture.WaitForMessageAsync(browser, "$Visu/Public/pump", (_, p) => p.Length > 0);
         return (await StationFixture.WaitForMessageAsync(browser, watch, afterSubscribe: () =>
             browser.PublishStringAsync($"$Visu/Public/pump/Interact/{component}", payload))).Payload;
@@ -174,6 +198,13 @@ public class PanelStationTests(StationFixture station)
     public async Task ClickByAUserOutsideTheInteractScopeGetsTheDenyAck()
     {
         Assert.Contains("no_permission", await Click(Guest, "start", "{\"action\":\"click\",\"value\":\"on\",\"session\":\"s2\"}", "$Visu/Session/s2/Denied"));
+    }
+
+    [Fact]
+    public async Task InteractScopeByUserLetsOnlyThatUserClick()
+    {
+        Assert.Equal("off", await Click(Ops, "stop", "{\"action\":\"click\",\"session\":\"s3\"}", "plant/pump/cmd"));
+        Assert.Contains("\"componentId\":\"stop\"", await Click(StationFixture.RootUser, "stop", "{\"action\":\"click\",\"session\":\"s4\"}", "$Visu/Session/s4/Denied"));
     }
 
     [Fact]
@@ -259,5 +290,18 @@ public class PanelStationTests(StationFixture station)
         Assert.Contains("theme(s)", await Command(user, "-listThemes"));
         Assert.Contains("Theme 'Night' removed successfully!", await Command(user, "-removeTheme Night"));
         Assert.Contains("All themes removed successfully!", await Command(user, "-removeAllThemes"));
+    }
+
+    [Fact]
+    public async Task ThemeExtendsCycleIsCut()
+    {
+        Assert.Contains("added successfully", await Command(Ops, "-addTheme DEFINE THEME Ying EXTENDS Yang\\n    SET COLOR_BG WITH \"#000\"\\n\\n" +
+            "DEFINE THEME Yang EXTENDS Ying\\n    SET COLOR_TEXT WITH \"#fff\"\\n"));
+
+        var yang = await Retained("$SYS/Calrorel/VoT/Themes/Yang");
+        Assert.Contains("\"colorBg\":\"#000\"", yang);
+        Assert.Contains("\"colorText\":\"#fff\"", yang);
+        Assert.Contains("Published", await Command(Ops, "-listThemes"));
+        await Command(Ops, "-removeAllThemes");
     }
 }
