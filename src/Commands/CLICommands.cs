@@ -426,6 +426,8 @@ namespace TalroTix.Commands
 
             // Filter out empty tokens again after joins
             args = args.Where(arg => !string.IsNullOrEmpty(arg)).ToArray();
+            // A bare -addProject gets an empty value, so its usage line is answered.
+            if (args.Length == 1 && args[0] == "-addProject") args = new[] { args[0], "" };
 
             // Put "-bt" and basetopic before the existing args, so an option given without its
             // value cannot take "-bt" as its value
@@ -732,7 +734,7 @@ namespace TalroTix.Commands
                 await LotCommandDispatcher.DispatchAsync("-refreshVisu", "", informedRequestUser, BaseTopic);
                 return;
             }
-            else if (!string.IsNullOrEmpty(isAddProject))
+            else if (isAddProject != null)
             {
                 string projectArgs = isAddProject + (Argument0 != null ? " " + Argument0 : "");
                 await LotCommandDispatcher.DispatchAsync("-addProject", projectArgs, informedRequestUser, BaseTopic);

@@ -69,6 +69,12 @@ public sealed class ProjectJobTests(StationFixture station) : IDisposable
     }
 
     [Fact]
+    public async Task AddProjectWithoutArgumentAnswersItsUsage()
+    {
+        Assert.Contains("Usage: -addProject <git-url|local-path|path.zip|zip64:...>", await Command("-addProject"));
+    }
+
+    [Fact]
     public async Task AddListDuplicateAndRemoveALocalProject()
     {
         var source = Source("boiler", ("plant.lotnb", Notebook((2, "lot", PlantTheme))));
