@@ -215,9 +215,9 @@ namespace TalroTix.Routes
                     return;
             }
 
-            // With no bridge routes registered, no mapping handler can apply, so the topic match
-            // is skipped.
-            if (_mqttBridgeRoutes.Any()) {
+            // With no mapping handler registered (bridges, video outputs), the topic match is
+            // skipped.
+            if (!MappingHandler.IsEmpty) {
                 HandleMessage(applicationMessageTopic, applicationMessagePayload);
             }
         }

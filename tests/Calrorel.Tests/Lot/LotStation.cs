@@ -18,6 +18,8 @@ public sealed class LotStation : IDisposable
     public string DataPath { get; } = Directory.CreateTempSubdirectory("calrorel-lot-").FullName;
     public ConcurrentQueue<(string Topic, string Payload)> Published { get; } = new();
 
+    private readonly string _previousBasePath = StationRuntime.CFBasePath;
+
     public LotStation()
     {
         StationRuntime.CFBasePath = DataPath;
@@ -50,6 +52,7 @@ public sealed class LotStation : IDisposable
         ActionHandler.RemoveAllActions();
         ModelHandler.RemoveAllModels();
         try { Directory.Delete(DataPath, true); } catch (IOException) { }
+        StationRuntime.CFBasePath = _previousBasePath;
     }
 }
 

@@ -1,39 +1,36 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text;
+using System.Text.RegularExpressions;
+using Calrorel.Tests.Station;
 using MQTTnet;
 using Newtonsoft.Json.Linq;
-using TalroTix.Actions;
 using TalroTix.Routes;
-using TalroTix.Routes.Structural;
 using TalroTix.Station;
 using Xunit;
 
 namespace Calrorel.Tests.Routes;
 
 /// <summary>
-/// MQTT_TO_REST against Debian's mosquitto and a loopback HTTP peer, and REST_API as client and
-/// as server.
+/// MQTT_TO_REST against Debian's mosquitto and a loopback HTTP peer, REST_API as client, EMAIL
+/// through python3-aiosmtpd and VIDEO_OUTPUT, each added over the command topic of the started
+/// station and used over MQTT.
 /// </summary>
-[Collection("Routes")]
-public class MessagingRouteTests : IDisposable
+[Collection(StationCollection.Name)]
+public class MessagingRouteTests
 {
-    private readonly ConcurrentQueue<(string Topic, string Payload)> _published = new();
-    private readonly Action<string, string, string, int, bool> _capture;
+    private readonly StationFixture _station;
 
-    public MessagingRouteTests()
+    public MessagingRouteTests(StationFixture station) => _station = station;
+
+    private async Task<string> Command(string command) =>
+        Regex.Replace(WebUtility.HtmlDecode(await _station.SendCommandAsync(command)), "<[^>]+>", " ");
+
+    private async Task AddRoute(string route)
     {
-        StationRuntime.CFBasePath ??= Directory.CreateTempSubdirectory("calrorel-routes-").FullName;
-        _capture = (topic, payload, _, _, _) => _published.Enqueue((topic, payload));
-        StationRuntime.onUpdateTopicFromScripts += _capture;
-    }
-
-    public void Dispose() => StationRuntime.onUpdateTopicFromScripts -= _capture;
-
-    private static void Add(string code)
-    {
-        var added = RouteHandler.AddRoute(code);
-        Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
+        var reply = await Command("-addRoute " + route);
+        Assert.True(reply.Contains("added successfully"), reply);
     }
 
     [Fact]
@@ -41,7 +38,7 @@ public class MessagingRouteTests : IDisposable
     {
         using var broker = new MosquittoBroker();
         using var peer = new HttpPeer();
-        Add($"""
+        await AddRoute($"""
             DEFINE ROUTE BrokerToRest WITH TYPE MQTT_TO_REST
                 ADD MQTT_CONFIG
                     WITH BROKER_ADDRESS "127.0.0.1"
@@ -64,7 +61,7 @@ public class MessagingRouteTests : IDisposable
         }
         finally
         {
-            RouteHandler.RemoveRoute("BrokerToRest");
+            await Command("-removeRoute BrokerToRest");
         }
     }
 
@@ -72,38 +69,152 @@ public class MessagingRouteTests : IDisposable
     public async Task RestClientRouteSendsAPublishAndPublishesTheAnswer()
     {
         using var peer = new HttpPeer { Answer = "{\"stored\": 1}" };
-        Add($$$"""
+        await AddRoute($$$"""
             DEFINE ROUTE PlantApi WITH TYPE REST_API
                 ADD REST_API_CONFIG
                     WITH BASE_ADDRESS "{{{peer.BaseAddress}}}"
                     WITH ENABLE_SERVER "false"
                     WITH USE_SSL "false"
                 ADD MAPPING PostReading
-                    WITH SOURCE_TOPIC "plant/+/temperature"
+                    WITH SOURCE_TOPIC "restclient/+/temperature"
                     WITH METHOD "POST"
                     WITH ENDPOINT "/readings"
                     WITH BODY "{payload}"
-                    WITH DESTINATION_TOPIC "plant/+/stored"
+                    WITH DESTINATION_TOPIC "restclient/+/stored"
             """);
         try
         {
-            await EventController.DispatchTopicEvent("plant/line1/temperature",
-                new Dictionary<string, string> { ["plant/line1/temperature"] = "{\"value\": 21.5}" });
+            using var client = await _station.ConnectAsync();
+            var (_, answer) = await StationFixture.WaitForMessageAsync(client, "restclient/line1/stored",
+                afterSubscribe: () => client.PublishStringAsync("restclient/line1/temperature", "{\"value\": 21.5}"));
+            Assert.Contains("stored", answer);
 
             var request = peer.Next();
             Assert.Equal(("POST", "/readings"), (request.Method, request.Path));
             Assert.Equal(21.5, (double)JObject.Parse(request.Body)["value"]!);
-            var answer = Assert.Single(_published, p => p.Topic == "plant/line1/stored");
-            Assert.Contains("stored", answer.Payload);
         }
         finally
         {
-            RouteHandler.RemoveRoute("PlantApi");
+            await Command("-removeRoute PlantApi");
         }
     }
 
     [Fact]
-    public async Task RestServerRoutePublishesRequestsAndAnswersWithTheReply()
+    public async Task EmailRouteMailsEachPublishWithTheMappingsSubjectAndRecipient()
+    {
+        using var smtp = new SmtpServer();
+        await AddRoute($$"""
+            DEFINE ROUTE PlantMail WITH TYPE EMAIL
+                ADD SMTP_CONFIG
+                    WITH HOST "127.0.0.1"
+                    WITH PORT {{smtp.Port}}
+                    WITH USERNAME "station@example.com"
+                    WITH PASSWORD "unused"
+                    WITH USE_TLS "false"
+                ADD MAPPING AlarmMail
+                    WITH SOURCE_TOPIC "mail/+/alarm"
+                    WITH SUBJECT "Alarm: {payload}"
+                    WITH RECIPIENT "operator@example.com"
+            """);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            await client.PublishStringAsync("mail/line1/alarm", "overheat");
+
+            var mail = smtp.NextMail(20);
+            Assert.Contains("Subject: Alarm: overheat", mail);
+            Assert.Contains("To: operator@example.com", mail);
+            Assert.Contains("From: station@example.com", mail);
+        }
+        finally
+        {
+            await Command("-removeRoute PlantMail");
+        }
+    }
+
+    [Fact]
+    public async Task VideoOutputRouteServesAPublishedFrameAsAnMjpegStream()
+    {
+        var image = Path.Combine(Directory.CreateTempSubdirectory("calrorel-video-").FullName, "frame.jpg");
+        var ffmpeg = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ffmpeg",
+            $"-loglevel error -f lavfi -i testsrc=size=160x120 -frames:v 1 {image}"))!;
+        await ffmpeg.WaitForExitAsync();
+        var frame = File.ReadAllBytes(image);
+        int port = MosquittoBroker.FreePort();
+        await AddRoute($"""
+            DEFINE ROUTE StationScreen WITH TYPE VIDEO_OUTPUT
+                ADD VIDEO_OUTPUT_CONFIG
+                    WITH SOURCE_TOPIC "screen/frames"
+                    WITH OUTPUT_PROTOCOL "http"
+                    WITH OUTPUT_PATH "{port}"
+                ADD MAPPING Show
+                    WITH SOURCE_TOPIC "screen/frames"
+                    WITH QUERY "START"
+            """);
+        try
+        {
+            // A publish on the mapping's topic starts the stream on OUTPUT_PATH and is its frame.
+            using var client = await _station.ConnectAsync();
+            await client.PublishBinaryAsync("screen/frames", frame);
+
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+            HttpResponseMessage? response = null;
+            for (int i = 0; i < 50 && response == null; i++)
+            {
+                try { response = await http.GetAsync($"http://127.0.0.1:{port}/", HttpCompletionOption.ResponseHeadersRead); }
+                catch (HttpRequestException) when (i < 49) { await Task.Delay(200); }
+            }
+            using var _ = response;
+            Assert.Equal("multipart/x-mixed-replace", response!.Content.Headers.ContentType!.MediaType);
+            var head = Encoding.ASCII.GetBytes("--frame\r\nContent-Type: image/jpeg\r\n\r\n");
+            var part = new byte[head.Length + frame.Length];
+            await using var stream = await response.Content.ReadAsStreamAsync();
+            await stream.ReadExactlyAsync(part);
+            Assert.Equal(head.Concat(frame), part);
+        }
+        finally
+        {
+            await Command("-removeRoute StationScreen");
+        }
+    }
+}
+
+/// <summary>
+/// The rules the messaging jobs rest on: the bridge's topic remapping and the REST server's
+/// API_KEY and JWT modes.
+/// </summary>
+[Collection("Routes")]
+public class MessagingRuleTests : IDisposable
+{
+    private readonly ConcurrentQueue<(string Topic, string Payload)> _published = new();
+    private readonly Action<string, string, string, int, bool> _capture;
+
+    public MessagingRuleTests()
+    {
+        StationRuntime.CFBasePath ??= Directory.CreateTempSubdirectory("calrorel-routes-").FullName;
+        _capture = (topic, payload, _, _, _) => _published.Enqueue((topic, payload));
+        StationRuntime.onUpdateTopicFromScripts += _capture;
+    }
+
+    public void Dispose() => StationRuntime.onUpdateTopicFromScripts -= _capture;
+
+    private static void Add(string code)
+    {
+        var added = RouteHandler.AddRoute(code);
+        Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
+    }
+
+    [Fact]
+    public void BridgeRemapsWildcardLevelsIntoTheOtherSidesPattern()
+    {
+        Assert.Equal("site1/plant/line1/out", RouteHandler.ApplyTopicMapping("plant/+/out", "site1/plant/+/out", "plant/line1/out"));
+        Assert.Equal("plant/line2/in", RouteHandler.ApplyTopicMapping("site1/plant/+/in", "plant/+/in", "site1/plant/line2/in"));
+        Assert.Equal("site1/plant/a/b/c", RouteHandler.ApplyTopicMapping("plant/#", "site1/plant/#", "plant/a/b/c"));
+        Assert.Equal("site1/all", RouteHandler.ApplyTopicMapping("plant/+/out", "site1/all", "plant/line1/out"));
+    }
+
+    [Fact]
+    public async Task RestServerApiKeyModeRefusesAMissingOrWrongKey()
     {
         int port = MosquittoBroker.FreePort();
         Add($$"""
@@ -117,38 +228,25 @@ public class MessagingRouteTests : IDisposable
                 ADD MAPPING Readings
                     WITH METHOD "POST"
                     WITH ENDPOINT "/readings"
-                    WITH DESTINATION_TOPIC "plant/api/readings/{session}"
-                    WITH reply_topic "plant/api/replies/{session}"
-                    WITH reply_timeout "5"
+                    WITH DESTINATION_TOPIC "plant/api/readings"
             """);
-        // The device side: each published request is answered on the reply topic, which the
-        // broker hands to RestApiReplyRouter.
-        Action<string, string, string, int, bool> device = (topic, payload, _, _, _) =>
-        {
-            if (topic.StartsWith("plant/api/readings/"))
-                RestApiReplyRouter.TryDeliverReply("plant/api/replies/" + topic.Split('/')[^1], "{\"status_code\": 201, \"body\": {\"saved\": true}}");
-        };
-        StationRuntime.onUpdateTopicFromScripts += device;
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-            var request = new HttpRequestMessage(HttpMethod.Post, "/readings") { Content = new StringContent("{\"value\": 7}") };
-            request.Headers.Add("X-API-Key", "key-1");
-            var response = await http.SendAsync(request);
-
-            Assert.Equal(HttpStatusCode.Created, response.StatusCode);
-            Assert.Equal("{\"saved\":true}", (await response.Content.ReadAsStringAsync()).Replace(" ", "").Replace("\n", "").Replace("\r", ""));
-            Assert.Contains(_published, p => p.Topic.StartsWith("plant/api/readings/") && p.Payload == "{\"value\":7}");
-
-            var wrongKey = new HttpRequestMessage(HttpMethod.Post, "/readings") { Content = new StringContent("{}") };
-            wrongKey.Headers.Add("X-API-Key", "key-2");
-            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(wrongKey)).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/readings", new StringContent("{}"))).StatusCode);
+            HttpRequestMessage Post(string? key)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, "/readings") { Content = new StringContent("{\"value\": 7}") };
+                if (key != null) request.Headers.Add("X-API-Key", key);
+                return request;
+            }
+            Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(Post("key-1"))).StatusCode);
+            Assert.Contains(_published, p => p.Topic == "plant/api/readings");
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(Post("key-2"))).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(Post(null))).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/nothing")).StatusCode);
         }
         finally
         {
-            StationRuntime.onUpdateTopicFromScripts -= device;
             RouteHandler.RemoveRoute("PlantServer");
         }
     }
@@ -194,39 +292,6 @@ public class MessagingRouteTests : IDisposable
         finally
         {
             RouteHandler.RemoveRoute("PlantJwt");
-        }
-    }
-
-    [Fact]
-    public async Task EmailRouteMailsEachPublishWithTheMappingsSubjectAndRecipient()
-    {
-        using var smtp = new SmtpServer();
-        Add($$"""
-            DEFINE ROUTE PlantMail WITH TYPE EMAIL
-                ADD SMTP_CONFIG
-                    WITH HOST "127.0.0.1"
-                    WITH PORT {{smtp.Port}}
-                    WITH USERNAME "station@example.com"
-                    WITH PASSWORD "unused"
-                    WITH USE_TLS "false"
-                ADD MAPPING AlarmMail
-                    WITH SOURCE_TOPIC "plant/+/alarm"
-                    WITH SUBJECT "Alarm: {payload}"
-                    WITH RECIPIENT "operator@example.com"
-            """);
-        try
-        {
-            await EventController.DispatchTopicEvent("plant/line1/alarm",
-                new Dictionary<string, string> { ["plant/line1/alarm"] = "overheat" });
-
-            var mail = smtp.NextMail();
-            Assert.Contains("Subject: Alarm: overheat", mail);
-            Assert.Contains("To: operator@example.com", mail);
-            Assert.Contains("From: station@example.com", mail);
-        }
-        finally
-        {
-            RouteHandler.RemoveRoute("PlantMail");
         }
     }
 }

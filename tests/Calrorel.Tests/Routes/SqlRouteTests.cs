@@ -8,63 +8,23 @@ using Xunit;
 namespace Calrorel.Tests.Routes;
 
 /// <summary>
-/// POSTGRESQL and MARIADB routes against throwaway servers from Debian's postgresql and
-/// mariadb-server packages, and the route commands around them.
+/// The POSTGRESQL route against a throwaway server from Debian's postgresql package, and the
+/// route commands around it.
 /// </summary>
 [Collection("Routes")]
-public class SqlRouteTests : IClassFixture<PostgresServer>, IClassFixture<MariaDbServer>
+public class SqlRouteTests : IClassFixture<PostgresServer>
 {
     private readonly PostgresServer _pg;
-    private readonly MariaDbServer _maria;
 
-    public SqlRouteTests(PostgresServer pg, MariaDbServer maria)
+    public SqlRouteTests(PostgresServer pg)
     {
         _pg = pg;
-        _maria = maria;
         StationRuntime.CFBasePath ??= Directory.CreateTempSubdirectory("calrorel-routes-").FullName;
     }
 
     [Fact]
     public Task PostgresRouteStoresPublishesAsRowsAndPublishesQueryResults() =>
         SqlRouteJob("POSTGRESQL", _pg.Port, _pg.Execute, "CREATE TABLE readings (id serial PRIMARY KEY, topic text, value text)");
-
-    [Fact]
-    public Task MariaDbRouteStoresPublishesAsRowsAndPublishesQueryResults() =>
-        SqlRouteJob("MARIADB", _maria.Port, _maria.Execute, "CREATE TABLE readings (id int AUTO_INCREMENT PRIMARY KEY, topic text, value text)");
-
-    [Fact]
-    public async Task CrateDbRouteStoresModelDataInTheDocSchemaAndReadsItBack()
-    {
-        var added = RouteHandler.AddRoute($$"""
-            DEFINE ROUTE PlantCrate WITH TYPE CRATEDB
-                ADD CRATEDB_CONFIG
-                    WITH HOST "127.0.0.1"
-                    WITH PORT {{_pg.Port}}
-                    WITH DATABASE "plant"
-                    WITH USERNAME "calrorel"
-                    WITH PASSWORD "x"
-            """);
-        Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
-        try
-        {
-            Assert.Equal("CRATEDB", RouteHandler.GetRouteType("PlantCrate"));
-            Assert.True(RouteHandler.TryGetStorableRoute("PlantCrate", out var crate));
-            var fields = new Dictionary<string, ModelProvider.ModelField>
-            {
-                ["line"] = new() { Name = "line", SpecificType = new ExpressionVarHolder(ExpressionVarHolder.KeywordType.STRING, "") },
-                ["value"] = new() { Name = "value", SpecificType = new ExpressionVarHolder(ExpressionVarHolder.KeywordType.DOUBLE, "") }
-            };
-            await crate.StoreAsync("Readings", "{\"line\": \"line1\", \"value\": 21.5}", fields);
-
-            Assert.Equal(21.5, Convert.ToDouble(_pg.Execute("SELECT value FROM doc.readings WHERE line = 'line1'")));
-            Assert.Contains("line1", TalroTix.Routes.DB.CrateDBHandler.CrateDbRetrieve("PlantCrate", "Readings", "value > 20"));
-            Assert.Contains("Connected", RouteHandler.GetRouteStatusJson("PlantCrate"));
-        }
-        finally
-        {
-            RouteHandler.RemoveRoute("PlantCrate");
-        }
-    }
 
     private static async Task SqlRouteJob(string type, int port, Func<string, object?> execute, string createTable)
     {

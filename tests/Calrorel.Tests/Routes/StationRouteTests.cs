@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Calrorel.Stubs;
 using Calrorel.Tests.Station;
 using MQTTnet;
 using Newtonsoft.Json.Linq;
@@ -156,6 +157,132 @@ public class StationRouteTests
         finally
         {
             await Command("-removeRoute StationPg");
+        }
+    }
+
+    [Fact]
+    public async Task MariaDbRouteStoresStationPublishesAsRowsAndPublishesQueryResults()
+    {
+        using var maria = new MariaDbServer();
+        maria.Execute("CREATE TABLE readings (id int AUTO_INCREMENT PRIMARY KEY, topic text, value text)");
+        await AddRoute($$"""
+            DEFINE ROUTE StationMaria WITH TYPE MARIADB
+                ADD SQL_CONFIG
+                    WITH SERVER "127.0.0.1"
+                    WITH PORT {{maria.Port}}
+                    WITH DATABASE "plant"
+                    WITH USERNAME "calrorel"
+                    WITH PASSWORD "x"
+                ADD MAPPING StoreReading
+                    WITH SOURCE_TOPIC "maria/+/temperature"
+                    WITH QUERY "INSERT INTO readings (topic, value) VALUES ('{source_topic}', '{payload}')"
+                ADD MAPPING LatestReadings
+                    WITH EVERY 1 SECONDS
+                    WITH QUERY "SELECT topic, value FROM readings ORDER BY id"
+                    WITH DESTINATION_TOPIC "maria/readings/latest"
+            """);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            long rows = 0;
+            // The route takes events once the connection manager has reached the server.
+            for (int i = 0; i < 50 && rows == 0; i++)
+            {
+                await client.PublishStringAsync("maria/line1/temperature", "21.5");
+                await Task.Delay(200);
+                rows = Convert.ToInt64(maria.Execute("SELECT count(*) FROM readings WHERE topic = 'maria/line1/temperature' AND value = '21.5'"));
+            }
+            Assert.True(rows > 0);
+
+            var (_, latest) = await StationFixture.WaitForMessageAsync(client, "maria/readings/latest", (_, p) => p.Contains("maria/line1/temperature"));
+            Assert.Contains("21.5", latest);
+        }
+        finally
+        {
+            await Command("-removeRoute StationMaria");
+        }
+    }
+
+    [Fact]
+    public async Task CrateDbRouteStoresAModelInTheDocSchema()
+    {
+        using var pg = new PostgresServer();
+        await AddRoute($$"""
+            DEFINE ROUTE StationCrate WITH TYPE CRATEDB
+                ADD CRATEDB_CONFIG
+                    WITH HOST "127.0.0.1"
+                    WITH PORT {{pg.Port}}
+                    WITH DATABASE "plant"
+                    WITH USERNAME "calrorel"
+                    WITH PASSWORD "x"
+            """);
+        var model = await Command("""
+            -addModel DEFINE MODEL CrateReadings WITH TOPIC "crate/readings"
+                ADD STRING "line" WITH VALUE "line1"
+                ADD DOUBLE "value" WITH TOPIC "crate/line1/value" AS TRIGGER
+                STORE TO StationCrate TO TABLE "Readings"
+            """);
+        Assert.True(model.Contains("added successfully"), model);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            object? stored = null;
+            for (int i = 0; i < 50 && stored == null; i++)
+            {
+                await client.PublishStringAsync("crate/line1/value", "21.5");
+                await Task.Delay(200);
+                try { stored = pg.Execute("SELECT value FROM doc.readings WHERE line = 'line1'"); }
+                catch (Npgsql.PostgresException) { }
+            }
+            Assert.Equal(21.5, Convert.ToDouble(stored));
+            Assert.Contains("Connected", await Command("-connectionStatus"));
+        }
+        finally
+        {
+            await Command("-removeModel CrateReadings");
+            await Command("-removeRoute StationCrate");
+        }
+    }
+
+    [Fact]
+    public async Task OpenSearchRouteIndexesStationPublishesAndPublishesSearchResults()
+    {
+        int port = MosquittoBroker.FreePort();
+        var server = new OpenSearchServer("admin", "pw");
+        server.Start(port);
+        await AddRoute($$$"""
+            DEFINE ROUTE StationSearch WITH TYPE OPENSEARCH
+                ADD OPENSEARCH_CONFIG
+                    WITH BASE_URL "http://127.0.0.1:{{{port}}}"
+                    WITH USERNAME "admin"
+                    WITH PASSWORD "pw"
+                    WITH USE_SSL "false"
+                ADD MAPPING StoreReading
+                    WITH SOURCE_TOPIC "search/+/temperature"
+                    WITH QUERY "CLEAN:{index: readings, body: {payload}}"
+                ADD MAPPING LatestReadings
+                    WITH EVERY 1 SECONDS
+                    WITH QUERY "CLEAN:{size: 10}"
+                    WITH DESTINATION_TOPIC "search/readings/search"
+            """);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            for (int i = 0; i < 50 && !server.Indices.ContainsKey("readings"); i++)
+            {
+                await client.PublishStringAsync("search/line1/temperature", "{\"line\": \"line1\", \"value\": 21.5}");
+                await Task.Delay(200);
+            }
+            Assert.True(server.Indices.ContainsKey("readings"));
+
+            var (_, search) = await StationFixture.WaitForMessageAsync(client, "search/readings/search", (_, p) => p.Contains("line1"));
+            Assert.Contains("21.5", search);
+            Assert.Contains("StationSearch", await Command("-checkRouteConnection StationSearch"));
+        }
+        finally
+        {
+            await Command("-removeRoute StationSearch");
+            server.Stop();
         }
     }
 
