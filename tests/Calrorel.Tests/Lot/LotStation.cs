@@ -51,7 +51,7 @@ public sealed class LotStation : IDisposable
     {
         ActionHandler.RemoveAllActions();
         ModelHandler.RemoveAllModels();
-        try { Directory.Delete(DataPath, true); } catch (IOException) { }
+        // The folder stays: RouteHandler keeps the routes file path it was initialized with.
         StationRuntime.CFBasePath = _previousBasePath;
     }
 }
