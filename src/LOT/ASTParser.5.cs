@@ -43,7 +43,20 @@ namespace TalroTix.LOT
                     ConsumeToken();
                     ExpectToken(TokenType.TO);
                     ConsumeToken();
-                    return new SetStatement { VariableName = variableName, Value = ParseExpression() };
+                    var setValue = ParseExpression();
+                    // A trailing AS types the whole value: the cast its last operand took moves up.
+                    if (_tokens[_position - 2].Type == TokenType.AS)
+                    {
+                        var parent = setValue as BinaryExpression;
+                        while (parent?.Right is BinaryExpression right)
+                            parent = right;
+                        if (parent?.Right is CastExpression cast)
+                        {
+                            parent.Right = cast.Operand;
+                            setValue = new CastExpression { Operand = setValue, TargetType = cast.TargetType };
+                        }
+                    }
+                    return new SetStatement { VariableName = variableName, Value = setValue };
 
                 case TokenType.PUBLISH:
                     ConsumeToken();

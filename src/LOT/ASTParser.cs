@@ -544,6 +544,11 @@ namespace TalroTix.LOT
                     ConsumeToken();
                     transformations.Add(ParseTransformationStep());
                 }
+                else if (CurrentToken.Type == TokenType.TO)
+                {
+                    ConsumeToken();
+                    ExpectToken(TokenType.TOPIC, TokenType.VALUE);
+                }
                 else
                 {
                     ExpectToken(TokenType.TO, TokenType.WHEN, TokenType.DESCRIPTION, TokenType.AND_THEN);

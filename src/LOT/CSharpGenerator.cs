@@ -589,7 +589,7 @@ public class CSharpGenerator
             case KeywordExpression keyword:
                 switch (keyword.Keyword)
                 {
-                    case TokenType.PAYLOAD: return ("globals.GetTopicPayload(globals.TriggeredTopic, true)", Kind.Text);
+                    case TokenType.PAYLOAD: return ("globals.TopicSnapshot.GetValueOrDefault(globals.TriggeredTopic ?? \"\")", Kind.Text);
                     case TokenType.CLIENTID: return ("globals.GetClientId()", Kind.Text);
                     case TokenType.POSITION: return ($"globals.GetTopicPosition(globals.TriggeredTopic, (int){AsNumber(keyword.Argument!)})", Kind.Text);
                     default: return ("__result", Kind.Object);

@@ -350,7 +350,6 @@ namespace TalroTix.Models
                 var matching = allModelTexts.FirstOrDefault(mText => 
                     string.Equals(GetModelName(mText), newModelName, StringComparison.OrdinalIgnoreCase));
 
-                bool flag = matching != null;
                 if (matching != null)
                 {
                     // The old block is removed here and the new text is appended at the end, so a
@@ -396,13 +395,8 @@ namespace TalroTix.Models
                 // Process any pending items that might now be satisfied
                 DependencyManager.ProcessPendingItems();
                 
-                // Dependent actions are reloaded only when an entry with this name already existed
-                // in the file.
-                if (flag)
-                {
-                    // Reload dependent actions to pick up updated model fields
-                    ActionHandler.ReloadDependentActions(newModelName);
-                }
+                // Reload dependent actions to pick up the new or updated model fields
+                ActionHandler.ReloadDependentActions(newModelName);
         
                 result.Success = true;
                 // On success the message carries only the model name.

@@ -58,4 +58,59 @@ public class LotStationStartTests(StationFixture station)
             await station.SendCommandAsync("-removeAction LotStationTick");
         }
     }
+
+    [Fact]
+    public async Task ModelWithATypoAfterToIsRefusedWithItsLineAndColumn()
+    {
+        var reply = await station.SendCommandAsync(
+            "-addModel DEFINE MODEL LotTypo WITH TOPIC \"lot/station/typo\"\\n    ADD DOUBLE \"t\" WITH TOPC \"x\"");
+        Assert.Contains("Failed to add Model", reply);
+        Assert.Contains("at line 2, column 25", reply);
+    }
+
+    [Fact]
+    public async Task EachRunOfANewActionComputesFromItsOwnMessage()
+    {
+        Assert.Contains("LotSnapshot", await station.SendCommandAsync(
+            "-addAction DEFINE ACTION LotSnapshot\\n    ON TOPIC \"lot/station/snap/in\" DO\\n        PUBLISH TOPIC \"lot/station/snap/out\" MESSAGE PAYLOAD * 2"));
+        using var client = await station.ConnectAsync();
+        using var other = await station.ConnectAsync();
+        var results = new List<string>();
+        await StationFixture.WaitForMessageAsync(client, "lot/station/snap/out", (_, p) => { results.Add(p); return results.Count == 2; },
+            afterSubscribe: async () =>
+            {
+                await client.PublishStringAsync("lot/station/snap/in", "1");
+                await Task.Delay(300);
+                await other.PublishStringAsync("lot/station/snap/in", "2");
+            });
+        Assert.Equal(["2", "4"], results.Order());
+        await station.SendCommandAsync("-removeAction LotSnapshot");
+    }
+
+    [Fact]
+    public async Task TrailingAsOfASetCastsTheWholeValue()
+    {
+        Assert.Contains("LotSetCast", await station.SendCommandAsync(
+            "-addAction DEFINE ACTION LotSetCast\\n    ON TOPIC \"lot/station/cast/in\" DO\\n        SET a TO PAYLOAD AS DOUBLE\\n        SET x TO {a} + 1 AS INT\\n        PUBLISH TOPIC \"lot/station/cast/out\" MESSAGE {x}"));
+        using var client = await station.ConnectAsync();
+        var (_, payload) = await StationFixture.WaitForMessageAsync(client, "lot/station/cast/out",
+            afterSubscribe: () => client.PublishStringAsync("lot/station/cast/in", "2.7"));
+        Assert.Equal("3", payload);
+        await station.SendCommandAsync("-removeAction LotSetCast");
+    }
+
+    [Fact]
+    public async Task ActionAddedBeforeItsModelPublishesItOnceTheModelComes()
+    {
+        Assert.Contains("LotEarlyPublisher", await station.SendCommandAsync(
+            "-addAction DEFINE ACTION LotEarlyPublisher\\n    ON TOPIC \"lot/station/early/in\" DO\\n        PUBLISH MODEL \"LotEarly\" WITH\\n            level = PAYLOAD"));
+        Assert.Contains("Model 'LotEarly' added successfully!", await station.SendCommandAsync(
+            "-addModel DEFINE MODEL LotEarly WITH TOPIC \"lot/station/early\"\\n    ADD DOUBLE \"level\""));
+        using var client = await station.ConnectAsync();
+        var (_, json) = await StationFixture.WaitForMessageAsync(client, "lot/station/early",
+            afterSubscribe: () => client.PublishStringAsync("lot/station/early/in", "5"));
+        Assert.Contains("\"level\"", json);
+        await station.SendCommandAsync("-removeAction LotEarlyPublisher");
+        await station.SendCommandAsync("-removeModel LotEarly");
+    }
 }
