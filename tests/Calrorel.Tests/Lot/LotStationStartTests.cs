@@ -80,7 +80,7 @@ public class LotStationStartTests(StationFixture station)
             afterSubscribe: async () =>
             {
                 await client.PublishStringAsync("lot/station/snap/in", "1");
-                await Task.Delay(300);
+                await Task.Delay(100);
                 await other.PublishStringAsync("lot/station/snap/in", "2");
             });
         Assert.Equal(["2", "4"], results.Order());
