@@ -163,8 +163,8 @@ namespace TalroTix.Assets
         /// <summary>
         /// Runs the program once in a mode that prints and exits, and returns its output and error
         /// lines joined in order. Warning and Fatal lines are not kept. Any exception ends the
-        /// call, its message is appended to the output, and the state goes back to Waiting either
-        /// way.
+        /// call and its message is appended to the output. The mode run is a process of its own,
+        /// so the asset's running process and its state are left as they are.
         /// </summary>
         private string RunWithMode(Func<ProcessStartInfoBuilder, ProcessStartInfo> buildMode)
         {
@@ -175,10 +175,8 @@ namespace TalroTix.Assets
                 // Only the builder's internal start info is replaced; PrepareRun must come first
                 // so processInfo carries the executable path the mode copies.
                 buildMode(this.processStartInfoBuilder);
-                AssetProcess = CreateSystemProcess(true);
-                // This handler is added after the one from CreateSystemProcess, so output is also
-                // forwarded to Log. A reused process keeps handlers from earlier calls.
-                AssetProcess.Log += (LogType, data) =>
+                var modeProcess = new SystemProcess(this.processStartInfoBuilder);
+                modeProcess.Log += (LogType, data) =>
                 {
                     switch (LogType)
                     {
@@ -190,17 +188,15 @@ namespace TalroTix.Assets
                             break;
                     }
                 };
-                AssetProcess.Run();
+                modeProcess.Run();
                 // Blocks the caller until the program exits, so a mode that never exits keeps this
                 // call waiting.
-                AssetProcess.WaitForExit();
-                this.CurrentState = StatusFeedback.Waiting;
+                modeProcess.WaitForExit();
                 return feedback;
             }
             catch (Exception ex)
             {
                 feedback += ex.Message;
-                this.CurrentState = StatusFeedback.Waiting;
 
                 return feedback;
             }

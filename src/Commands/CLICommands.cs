@@ -510,6 +510,12 @@ namespace TalroTix.Commands
             }
             else if (isAssetPolicy != null)
             {
+                var user = MQTTUsers.Users.FirstOrDefault(u => u.UserName == this.informedRequestUser);
+                if (user == null || !PermissionRules.CheckPermission(OperationType.AssetManagementPolicySet, user))
+                {
+                    ProvidePermissionDeniedFeedback("Set Asset Policy", isAssetPolicy);
+                    return;
+                }
                 var resultChange = StationRuntime.Assets.ChangeAssetPolicy(isAssetPolicy, Argument0);
                 provideAssetPolicyChangeFeedback(resultChange, isAssetPolicy);
             }
@@ -1234,11 +1240,30 @@ namespace TalroTix.Commands
                 result = "Failed to start the asset. Reason: " + ex.Message;
                 _ = global::TalroTix.Station.Logger.LogActionAsync(global::TalroTix.Station.Logger.Level.Error, TalroTix.Station.Logger.Outcome.Fail, context, result, "Failed to start the asset. Reason: {Reason}", ex.Message);
             }
+            StationRuntime.SendCloudCommandResponse(result, BaseTopic);
         }
 
         private void StopAsset()
         {
-            StationRuntime.Assets.StopAsset(isStop);
+            var user = MQTTUsers.Users.FirstOrDefault(u => u.UserName == this.informedRequestUser);
+
+            if (user == null || !PermissionRules.CheckPermission(OperationType.AssetManagementStop, user))
+            {
+                ProvidePermissionDeniedFeedback("Stop Asset", isStop);
+                return;
+            }
+
+            string result;
+            try
+            {
+                StationRuntime.Assets.StopAsset(isStop);
+                result = "Asset was successfully stopped";
+            }
+            catch (Exception ex)
+            {
+                result = "Failed to stop the asset. Reason: " + ex.Message;
+            }
+            StationRuntime.SendCloudCommandResponse(result, BaseTopic);
         }
 
         private void processAddTrace()

@@ -108,11 +108,11 @@ public static class ProjectManager
                 else loadErrors.Add($"Route '{route.Name}': {r.Message}");
             }
 
-            if (parseResult.Rules.Count > 0)
+            foreach (var rule in parseResult.Rules)
             {
-                string combinedRules = string.Join(Environment.NewLine + Environment.NewLine,
-                    parseResult.Rules.Select(e => e.Content));
-                Rules.PermissionRules.ParseRules(combinedRules);
+                var r = Rules.PermissionRules.AddRule(rule.Content);
+                if (r.Success) loadedCount++;
+                else loadErrors.Add($"Rule '{rule.Name}': {r.Message}");
             }
 
             foreach (var script in parseResult.PythonScripts)

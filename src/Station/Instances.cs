@@ -76,11 +76,14 @@ namespace TalroTix.Station
 
         /// <summary>
         /// Writes the asset's settings (the stored JSON) and starts it. A restart by the restart
-        /// policy counts one more retry. An unknown asset or a failed start throws to the caller.
+        /// policy counts one more retry. An unknown asset, one already running or a failed start
+        /// throws to the caller.
         /// </summary>
         public void RunAsset(string assetId, string json, bool isRestart)
         {
             var asset = FindAsset(assetId) ?? throw new ArgumentException($"Asset {assetId} not found.");
+            if (asset.CurrentState == RunningAsset.StatusFeedback.Running)
+                throw new InvalidOperationException($"Asset {assetId} is already running.");
             asset.MakeConfig(JsonConvert.DeserializeObject(json), RunConfigName);
             asset.WasStoppedManually = false;
             if (isRestart)
@@ -95,7 +98,7 @@ namespace TalroTix.Station
 
         public void StopAsset(string assetId)
         {
-            FindAsset(assetId)?.Stop();
+            (FindAsset(assetId) ?? throw new ArgumentException($"Asset {assetId} not found.")).Stop();
         }
 
         /// <summary>

@@ -238,6 +238,7 @@ namespace TalroTix.Station
             ThemeHandler.Initialize();
             ProjectManager.Initialize();
             PrepareStation();
+            dockerClient = new DockerClientConfiguration().CreateClient();
             if (!File.Exists(ConfigAssetsData))
             {
                 Assets = new Instances();
