@@ -1,5 +1,6 @@
 using System.Net;
 using Calrorel.Tests.Station;
+using MQTTnet;
 using Xunit;
 
 namespace Calrorel.Tests.Assets;
@@ -34,8 +35,25 @@ public class AssetJobTests(StationFixture station)
         Assert.Contains("Failed to find asset " + unknown, await Command("-assetDefaultConfig " + unknown));
         Assert.Contains("Failed to find asset ", await Command("-assetPolicySet " + unknown + " Always"));
         Assert.Contains("Failed to find asset " + unknown, await Command("-assetNameSet " + unknown + " pump"));
-        // Stop and uninstall-all send nothing back when there is no such asset.
-        await Assert.ThrowsAsync<TimeoutException>(() => station.SendCommandAsync("-S " + unknown, 3));
+        Assert.Equal($"Failed to stop the asset. Reason: Asset {unknown} not found.", await Command("-S " + unknown));
+        // Uninstall-all sends nothing back when there is no such asset.
         await Assert.ThrowsAsync<TimeoutException>(() => station.SendCommandAsync("-uninstallMultiple all token", 3));
+    }
+
+    [Fact]
+    public async Task AUserWithoutAssetRightsIsRefusedStartStopAndPolicy()
+    {
+        await station.SendCommandAsync("-addUser erin erin-pass");
+        // erin may use the command channel (log management) but not handle assets.
+        await station.SendCommandAsync("-changeUserSettings erin AllowedLogManagement true");
+        using var erin = await station.ConnectAsync("erin", "erin-pass");
+        using var root = await station.ConnectAsync();
+
+        foreach (var (command, operation) in new[] { ("-R pump", "Start Asset"), ("-S pump", "Stop Asset"), ("-assetPolicySet pump Always", "Set Asset Policy") })
+        {
+            var (_, reply) = await StationFixture.WaitForMessageAsync(root, StationFixture.ReplyTopic,
+                afterSubscribe: () => erin.PublishStringAsync(StationFixture.CommandTopic, command));
+            Assert.Equal($"Permission denied: You are not allowed to {operation} 'pump'.", WebUtility.HtmlDecode(reply));
+        }
     }
 }

@@ -1,3 +1,4 @@
+using Calrorel.Tests.Station;
 using TalroTix.Assets;
 using TalroTix.Requirements;
 using TalroTix.Station;
@@ -26,6 +27,14 @@ public sealed class AssetRuleTests : IDisposable
         "  -r) echo run >> \"$(dirname \"$0\")/runs.txt\"; exit 1 ;;\n" +
         "esac\n";
 
+    /// <summary>Answers help; in run mode notes its process id and runs until it is stopped.</summary>
+    private const string Service =
+        "#!/bin/sh\n" +
+        "case \"$1\" in\n" +
+        "  -h) echo \"pump: runs the pump\" ;;\n" +
+        "  -r) echo $$ >> \"$(dirname \"$0\")/runs.txt\"; exec sleep 600 ;;\n" +
+        "esac\n";
+
     private readonly string _previousBasePath = StationRuntime.CFBasePath;
     private readonly Instances _previousAssets = StationRuntime.Assets;
     private readonly string _dataPath = Directory.CreateTempSubdirectory("calrorel-assets-").FullName;
@@ -38,11 +47,11 @@ public sealed class AssetRuleTests : IDisposable
     }
 
     /// <summary>Installs the program as a process asset the way an install from the store does.</summary>
-    private (string Key, string Folder) InstallPump()
+    private (string Key, string Folder) InstallPump(string program = Program)
     {
         var folder = Directory.CreateDirectory(Path.Combine(_dataPath, "data", Guid.NewGuid().ToString("N"))).FullName;
         var file = Path.Combine(folder, "pump");
-        File.WriteAllText(file, Program);
+        File.WriteAllText(file, program);
         File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var key = Guid.NewGuid();
         StationRuntime.InstallAsset("calrorel_pump", folder, "pump", key);
@@ -98,6 +107,29 @@ public sealed class AssetRuleTests : IDisposable
         StationRuntime.Assets.StopAsset(always);
         Assert.True(asset.WasStoppedManually);
         Assert.False(asset.HandleRestartPolicy());
+    }
+
+    [Fact]
+    public async Task RunningAssetAnswersRunAndStopAndIsStoppedAfterAHelpRun()
+    {
+        var station = new StationFixture();
+        StationRuntime.CFBasePath = station.DataPath;
+        var (key, folder) = InstallPump(Service);
+        await station.InitializeAsync();
+        try
+        {
+            await station.SendCommandAsync($"-assetConfigSave {key} {{}}");
+            Assert.Equal("Asset was successfully started", await station.SendCommandAsync("-R " + key));
+            Assert.Equal($"Failed to start the asset. Reason: Asset {key} is already running.", await station.SendCommandAsync("-R " + key));
+            Assert.Equal("AssetHelp: pump: runs the pump", await station.SendCommandAsync("-assetHelp " + key));
+            Assert.Equal("Asset was successfully stopped", await station.SendCommandAsync("-S " + key));
+            var pid = int.Parse(File.ReadAllLines(Path.Combine(folder, "runs.txt")).Single());
+            Assert.Throws<ArgumentException>(() => System.Diagnostics.Process.GetProcessById(pid));
+        }
+        finally
+        {
+            await station.DisposeAsync();
+        }
     }
 
     public void Dispose()

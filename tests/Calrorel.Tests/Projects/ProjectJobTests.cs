@@ -170,6 +170,17 @@ public sealed class ProjectJobTests(StationFixture station) : IDisposable
     }
 
     [Fact]
+    public async Task ProjectRuleIsAddedNextToTheStationRules()
+    {
+        await Command("-addProject " + Source("oven", ("rules.lotnb", Notebook((2, "lot",
+            "DEFINE RULE OvenSys WITH PRIORITY 1 FOR PublishSys TO TOPIC \"$SYS/Calrorel/Oven/#\"\n    IF USER IS \"root\" THEN\n        ALLOW\n    ELSE\n        DENY\n")))));
+
+        Assert.Contains("Project 'oven' loaded: 1 entities loaded successfully.", await Command("-loadProject oven"));
+        // Root's commands still pass the station's rules.
+        Assert.Contains("Project 'oven' unloaded.", await Command("-unloadProject"));
+    }
+
+    [Fact]
     public async Task PythonScriptIsAddedCalledByAnActionListedAndRemoved()
     {
         Assert.Contains("Script name comment not found", await Command("-addPython def orphan():\n    return 1\n"));
