@@ -8,8 +8,8 @@ namespace Calrorel.Tests.Assets;
 
 /// <summary>
 /// The rules the asset commands rest on, with a real process asset (a small shell program) in the
-/// station's asset list on a temporary data folder. The asset list and base path are global, so
-/// these run alone.
+/// station's asset list on a temporary data folder (or a started station's). The asset list and
+/// base path are global, so these run alone.
 /// </summary>
 [Collection("Assets")]
 public sealed class AssetRuleTests : IDisposable
