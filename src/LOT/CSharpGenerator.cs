@@ -458,6 +458,18 @@ public class CSharpGenerator
         EmitPrelude();
         EmitModelFields(model.Fields, "__values");
 
+        // A FETCH clause reads through its route as ModelHandler builds the call (its definitions
+        // are registered first); the first row gives the model's fields of the same names.
+        TalroTix.Models.ModelHandler.RegisterModelFetchDefinitions(model.Name, model.FetchClauses);
+        foreach (var fetch in model.FetchClauses)
+        {
+            var fetchCall = TalroTix.Models.ModelHandler.GenerateFetchFunctionCode(model.Name, fetch.ConnectionName, (fetch.Condition ?? "").Replace('"', '\''));
+            Line($"foreach (var __fetched in JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(((Func<System.Threading.Tasks.Task<string>>)(async () => {fetchCall}))().Result).Take(1).SelectMany(row => row))");
+            _level++;
+            Line("if (__values.ContainsKey(__fetched.Key)) __values[__fetched.Key] = __fetched.Value;");
+            _level--;
+        }
+
         foreach (var field in model.Fields.Values.Where(f => f.TriggerCondition != null))
             Line($"if (!{AsBool(field.TriggerCondition)}) return;");
 

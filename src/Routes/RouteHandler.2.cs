@@ -436,7 +436,7 @@ namespace TalroTix.Routes
 
                     // Initialisation runs after the route is added and written, so the topic map
                     // rebuild and topic registration below include it.
-                    InitializeRoute(route);
+                    InitializeRoute(route, true);
                     LOT.ScriptManager.RebuildTopicRoutingMap();
                     LOT.ScriptManager.RegisterTopics();
 
@@ -447,10 +447,10 @@ namespace TalroTix.Routes
                 }
                 catch (Exception scriptEx)
                 {
-                    // Remove route if initialization failed
-                    Routes.Remove(route);
+                    // Remove route, its registrations and its text if initialization failed
+                    RemoveRoute(route.Name);
                     result.Success = false;
-                    result.Message = $"Route added but initialization failed: {scriptEx.Message}";
+                    result.Message = $"Route initialization failed: {scriptEx.Message}";
                     result.Errors.Add($"Initialization error: {scriptEx.Message}");
                     return result;
                 }

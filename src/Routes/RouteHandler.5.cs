@@ -590,6 +590,9 @@ namespace TalroTix.Routes
                 // has been accepted.
                 _storableRoutes[route.Name] = fileClient;
                 RegisterMonitoredRoute(route.Name, fileClient);
+                // The folder is ready once the client is made; StartAsync, which would also record
+                // this, would start the EVERY timers a second time beside the event engine's.
+                fileClient.Status.RecordConnected();
             }
             catch (Exception ex)
             {

@@ -424,15 +424,15 @@ public static partial class RouteHandler
             {
                 if (client is SQLClient sqlClient)
                 {
-                    // The wait is capped at 10 seconds; an exception thrown by the test surfaces
-                    // here and is reported by the catch below.
-                    sqlClient.TestConnectionAsync().Wait(TimeSpan.FromSeconds(10));
+                    // The wait is capped at 10 seconds; a test still running then counts as failed.
+                    var test = sqlClient.TestConnectionAsync();
+                    bool connected = test.Wait(TimeSpan.FromSeconds(10)) && test.Result;
                     return new
                     {
-                        success = true,
+                        success = connected,
                         route = route.Name,
                         type = route.Type,
-                        message = "Database connection successful.",
+                        message = connected ? "Database connection successful." : "Database connection failed.",
                         config = new { server, port, database, username }
                     };
                 }

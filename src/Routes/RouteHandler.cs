@@ -374,7 +374,7 @@ namespace TalroTix.Routes
             return warnings;
         }
 
-        private static void InitializeRoute(RouteProvider route)
+        private static void InitializeRoute(RouteProvider route, bool rethrow = false)
         {
             ResolveAllRouteSettings(route);
 
@@ -514,6 +514,8 @@ namespace TalroTix.Routes
             {
                 Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail,
                     "RouteHandler", $"Failed to initialize route '{route.Name}'", e.Message).Wait();
+                // AddRoute refuses a route that fails to start; a start from the file goes on.
+                if (rethrow) throw;
             }
         }
 

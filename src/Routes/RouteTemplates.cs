@@ -15,7 +15,7 @@ namespace TalroTix.Routes
         /// </summary>
         private static readonly Dictionary<string, string> Aliases = new(StringComparer.OrdinalIgnoreCase)
         {
-            { "SQLSERVER", "MSSQL" }, { "SQL_DB", "POSTGRESQL" }, { "S7", "SIEMENS_S7" }, { "EIP", "ETHERNETIP" },
+            { "SQLSERVER", "MSSQL" }, { "SQL_DB", "MSSQL" }, { "S7", "SIEMENS_S7" }, { "EIP", "ETHERNETIP" },
             { "OPC_UA", "OPCUA" }, { "ALLENBRADLEY", "ALLEN_BRADLEY" }, { "AB", "ALLEN_BRADLEY" },
             { "TWINCAT", "ADS" }, { "BECKHOFF", "ADS" }, { "OMRON", "FINS" }, { "OMRONFINS", "FINS" },
             { "BACNET_IP", "BACNET" }, { "BACNET_MSTP", "BACNET" }

@@ -188,19 +188,20 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             
             try
             {
+                // Add timestamp if configured and not already in fields, as a column of its own
+                bool hasTimestampField = fields != null && fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase));
+                if (_config.IncludeTimestamp && !hasTimestampField && !flattenedData.ContainsKey("timestamp"))
+                {
+                    flattenedData["timestamp"] = DateTime.UtcNow.ToString(_config.DateFormat);
+                    headers.Add("timestamp");
+                }
+                
                 // Check if we need to write headers
                 bool writeHeaders = !File.Exists(filePath) || new FileInfo(filePath).Length == 0;
                 
                 if (writeHeaders)
                 {
                     csvContent.AppendLine(string.Join(_config.CsvDelimiter, headers));
-                }
-                
-                // Add timestamp if configured and not already in fields
-                bool hasTimestampField = fields != null && fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase));
-                if (_config.IncludeTimestamp && !hasTimestampField && !flattenedData.ContainsKey("timestamp"))
-                {
-                    flattenedData["timestamp"] = DateTime.UtcNow.ToString(_config.DateFormat);
                 }
                 
                 List<string> values = headers.Select(header =>
@@ -397,7 +398,9 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 // Process data rows (skip header row)
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    string[] values = lines[i].Split(_config.CsvDelimiter);
+                    // A quoted value is read back without its quotes and with doubled quotes undone.
+                    string[] values = lines[i].Split(_config.CsvDelimiter)
+                        .Select(v => v.Length > 1 && v[0] == '"' && v[^1] == '"' ? v[1..^1].Replace("\"\"", "\"") : v).ToArray();
                     
                     if (values.Length == headers.Length)
                     {
@@ -1003,7 +1006,8 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             if (value == null)
                 return "";
                 
-            string text = value.ToString(Formatting.None);
+            // A string is written as its text, not as a JSON string literal.
+            string text = value.Type == JTokenType.String ? (string)value : value.ToString(Formatting.None);
             
             // Handle special characters by quoting the value if needed
             if (text.Contains(_config.CsvDelimiter) || 

@@ -369,9 +369,8 @@ namespace TalroTix.Routes.DB
         }
 
         /// <summary>
-        /// Never throws to the caller. Any failure, including a connection failure or bad query
-        /// JSON, is logged and returns "[]", so an empty array can mean either no matches or an
-        /// error.
+        /// Any failure, including a connection failure or bad query JSON, is logged and thrown,
+        /// so "[]" means no matches.
         /// </summary>
         public async Task<string> QueryAsync(string collectionName, string queryJson)
         {
@@ -462,7 +461,7 @@ namespace TalroTix.Routes.DB
             catch (Exception ex)
             {
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MongoDB Query", "Failure", $"Error querying MongoDB for route '{Name}': {ex.Message}", ex.ToString());
-                return "[]";
+                throw;
             }
         }
 
@@ -507,9 +506,10 @@ namespace TalroTix.Routes.DB
                 }
 
                 // Check if this is an insert operation from storage
+                string properQuery = query.StartsWith("CLEAN:") ? ParameterReplacer.ConvertCleanJsonToProperJson(query) : query;
                 var queryObj = query.Contains("collection:") && query.Contains("document:") ? 
                     await ExecuteInsertOperationAsync(query) : 
-                    await QueryAsync("", query); // Query operation
+                    await QueryAsync(JObject.Parse(properQuery)["collection"]?.ToString(), properQuery); // Query operation
 
                 // Publish result to destination topic if specified
                 if (!string.IsNullOrEmpty(dbEvent.DestinationTopic))

@@ -888,7 +888,8 @@ namespace TalroTix.Routes.DB
 
             var config = new SQLConfig
             {
-                DatabaseType = route.Type,
+                // SQL_DB is the legacy name of a SQL Server route.
+                DatabaseType = route.Type.Equals("SQL_DB", StringComparison.OrdinalIgnoreCase) ? "MSSQL" : route.Type,
                 ConnectionString = RouteHandler.GetResolvedSetting(sqlRouteConfig.Settings, "CONNECTION_STRING")
             };
 
