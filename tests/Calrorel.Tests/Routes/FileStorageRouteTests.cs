@@ -58,8 +58,10 @@ public class FileStorageRouteTests
             await Task.Delay(2100);
             await EventController.DispatchTimeEvents();
             var latest = Assert.Single(published, p => p.Topic == "plant/readings/latest");
-            Assert.Contains("line1", latest.Payload);
+            // Values read back as written, with the time they were stored.
+            Assert.Contains("\"line\":\"line1\"", latest.Payload);
             Assert.Contains("line2", latest.Payload);
+            Assert.Contains("\"timestamp\":", latest.Payload);
         }
         finally
         {

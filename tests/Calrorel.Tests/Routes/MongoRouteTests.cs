@@ -30,6 +30,10 @@ public class MongoRouteTests
                 ADD MAPPING StoreReading
                     WITH SOURCE_TOPIC "mongo/+/temperature"
                     WITH QUERY "CLEAN:{collection: readings, document: {payload}}"
+                ADD MAPPING LatestReadings
+                    WITH EVERY 1 SECONDS
+                    WITH QUERY "CLEAN:{collection: readings}"
+                    WITH DESTINATION_TOPIC "mongo/readings/latest"
             """);
         Assert.Contains("added successfully", reply);
         try
@@ -43,6 +47,10 @@ public class MongoRouteTests
             Assert.Equal("line1", document["line"].AsString);
             Assert.Equal(21.5, document["value"].AsDouble);
             Assert.True(document.Contains("timestamp"));
+
+            // The query event publishes the stored documents.
+            var (_, latest) = await StationFixture.WaitForMessageAsync(client, "mongo/readings/latest", (_, p) => p.Contains("line1"));
+            Assert.Contains("21.5", latest);
         }
         finally
         {

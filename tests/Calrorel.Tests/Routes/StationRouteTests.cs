@@ -52,6 +52,23 @@ public class StationRouteTests
     }
 
     [Fact]
+    public async Task ARouteWhoseStartFailsIsRefusedWithTheError()
+    {
+        var dir = Directory.CreateTempSubdirectory("calrorel-station-files-").FullName;
+        var reply = await Command($$$"""
+            -addRoute DEFINE ROUTE NoDestination WITH TYPE FILE_STORAGE
+                ADD FILE_STORAGE_CONFIG
+                    WITH STORAGE_DIR "{{{dir}}}"
+                ADD MAPPING LatestReadings
+                    WITH EVERY 1 SECONDS
+                    WITH QUERY "CLEAN:{table: readings}"
+            """);
+        Assert.Contains("Failed to add Route", reply);
+        Assert.Contains("Scheduled event 'LatestReadings' must have a DESTINATION_TOPIC", reply);
+        Assert.DoesNotContain("NoDestination", await Command("-listRoutes"));
+    }
+
+    [Fact]
     public async Task FileRouteStoresPublishesAndTheRouteCommandsAnswer()
     {
         var dir = Directory.CreateTempSubdirectory("calrorel-station-files-").FullName;
@@ -77,7 +94,7 @@ public class StationRouteTests
 
         Assert.Contains("StationFiles", await Command("-listRoutes"));
         Assert.Contains("StationFiles", await Command("-checkRouteConnection StationFiles"));
-        Assert.Contains("Route: StationFiles", await Command("-connectionStatus"));
+        Assert.Matches("Route: StationFiles\\s+Route Status: [^\\n]*\"connectionState\":\"Connected\"", await Command("-connectionStatus"));
 
         Assert.Contains("removed successfully", await Command("-removeRoute StationFiles"));
         Assert.DoesNotContain("StationFiles", await Command("-listRoutes"));
@@ -157,6 +174,68 @@ public class StationRouteTests
         finally
         {
             await Command("-removeRoute StationPg");
+        }
+    }
+
+    [Theory]
+    [InlineData("POSTGRESQL")]
+    [InlineData("SQL_DB")]
+    public async Task SqlRouteWhoseServerIsDownStartsAndFailsTheConnectionCheck(string type)
+    {
+        await AddRoute($$"""
+            DEFINE ROUTE StationDown{{type}} WITH TYPE {{type}}
+                ADD SQL_CONFIG
+                    WITH SERVER "127.0.0.1"
+                    WITH PORT {{MosquittoBroker.FreePort()}}
+                    WITH DATABASE "plant"
+                    WITH USERNAME "calrorel"
+                    WITH PASSWORD "x"
+            """);
+        try
+        {
+            var check = await Command("-checkRouteConnection StationDown" + type);
+            Assert.Contains("Database connection failed.", check);
+        }
+        finally
+        {
+            await Command("-removeRoute StationDown" + type);
+        }
+    }
+
+    [Fact]
+    public async Task ModelFetchesItsValuesFromAPostgresRoute()
+    {
+        using var pg = new PostgresServer();
+        pg.Execute("CREATE TABLE readings (line text, reading double precision); INSERT INTO readings VALUES ('line1', 21.5), ('line2', 19)");
+        await AddRoute($$"""
+            DEFINE ROUTE StationFetchPg WITH TYPE POSTGRESQL
+                ADD SQL_CONFIG
+                    WITH SERVER "127.0.0.1"
+                    WITH PORT {{pg.Port}}
+                    WITH DATABASE "plant"
+                    WITH USERNAME "calrorel"
+                    WITH PASSWORD "x"
+            """);
+        var model = await Command("""
+            -addModel DEFINE MODEL FetchedReading WITH TOPIC "fetch/reading"
+                ADD STRING "request" WITH TOPIC "fetch/request" AS TRIGGER
+                ADD STRING "line"
+                ADD DOUBLE "reading"
+                FETCH FROM StationFetchPg TO TABLE "readings" WHEN line = "line2"
+            """);
+        Assert.True(model.Contains("added successfully"), model);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            var (_, reading) = await StationFixture.WaitForMessageAsync(client, "fetch/reading",
+                afterSubscribe: () => client.PublishStringAsync("fetch/request", "now"));
+            Assert.Contains("\"line\":\"line2\"", reading);
+            Assert.Contains("\"reading\":19", reading);
+        }
+        finally
+        {
+            await Command("-removeModel FetchedReading");
+            await Command("-removeRoute StationFetchPg");
         }
     }
 
