@@ -459,7 +459,8 @@ public class CSharpGenerator
         EmitModelFields(model.Fields, "__values");
 
         // A FETCH clause reads through its route as ModelHandler builds the call (its definitions
-        // are registered first); the first row gives the model's fields of the same names.
+        // are registered first, and the condition's LOT strings become SQL strings); the first
+        // row gives the model's fields of the same names.
         TalroTix.Models.ModelHandler.RegisterModelFetchDefinitions(model.Name, model.FetchClauses);
         foreach (var fetch in model.FetchClauses)
         {
