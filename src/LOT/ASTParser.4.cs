@@ -428,6 +428,8 @@ namespace TalroTix.LOT
                     case TokenType.FINS_CONFIG:
                     case TokenType.BACNET_CONFIG:
                     case TokenType.CRATEDB_CONFIG:
+                    case TokenType.MCP_SERVER_CONFIG:
+                    case TokenType.SNOWFLAKE_CONFIG:
                         suggestions.Add("Expected: indented block with WITH <setting> <value> entries");
                         // The examples show the WITH setting shape only; the same server and port
                         // lines are shown whichever configuration block was opened.

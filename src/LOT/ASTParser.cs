@@ -26,7 +26,7 @@ namespace TalroTix.LOT
             TokenType.MONGODB_CONFIG, TokenType.MCP_CONFIG, TokenType.LLM_CONFIG, TokenType.AGENT_CONFIG,
             TokenType.MODBUS_CONFIG, TokenType.S7_CONFIG, TokenType.ETHERNETIP_CONFIG, TokenType.OPCUA_CONFIG,
             TokenType.ALLEN_BRADLEY_CONFIG, TokenType.ADS_CONFIG, TokenType.FINS_CONFIG, TokenType.BACNET_CONFIG,
-            TokenType.CRATEDB_CONFIG, TokenType.EVENT
+            TokenType.CRATEDB_CONFIG, TokenType.MCP_SERVER_CONFIG, TokenType.SNOWFLAKE_CONFIG, TokenType.EVENT
         };
 
         public ASTParser(List<Token> tokens)

@@ -205,6 +205,8 @@ public enum TokenType
     FINS_CONFIG,
     BACNET_CONFIG,
     CRATEDB_CONFIG,
+    MCP_SERVER_CONFIG,
+    SNOWFLAKE_CONFIG,
     EVENT,
     CALL,
     CHANGE,

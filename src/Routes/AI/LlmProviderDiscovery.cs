@@ -59,13 +59,14 @@ public static class LlmProviderDiscovery
             }
         }
 
-        // A value from the argument wins, then the secret store, then the environment variable. A
-        // missing key becomes the empty string, which the probes report as "not configured"
-        // without making a request.
-        ollamaUrl    ??= EnvManager.GetEnv("OLLAMA_HOST") ?? "http://localhost:11434";
-        openaiKey    ??= EnvManager.GetSecret("OPENAI_API_KEY")    ?? EnvManager.GetEnv("OPENAI_API_KEY")    ?? "";
-        mistralKey   ??= EnvManager.GetSecret("MISTRAL_API_KEY")   ?? EnvManager.GetEnv("MISTRAL_API_KEY")   ?? "";
-        anthropicKey ??= EnvManager.GetSecret("ANTHROPIC_API_KEY") ?? EnvManager.GetEnv("ANTHROPIC_API_KEY") ?? "";
+        // A value from the argument wins, then the secret store, then the environment variable
+        // (both return "" for an unset name, which counts as unset). A missing key becomes the
+        // empty string, which the probes report as "not configured" without making a request.
+        static string? Set(string value) => string.IsNullOrEmpty(value) ? null : value;
+        ollamaUrl    ??= Set(EnvManager.GetSecret("OLLAMA_HOST"))       ?? Set(EnvManager.GetEnv("OLLAMA_HOST"))       ?? "http://localhost:11434";
+        openaiKey    ??= Set(EnvManager.GetSecret("OPENAI_API_KEY"))    ?? Set(EnvManager.GetEnv("OPENAI_API_KEY"))    ?? "";
+        mistralKey   ??= Set(EnvManager.GetSecret("MISTRAL_API_KEY"))   ?? Set(EnvManager.GetEnv("MISTRAL_API_KEY"))   ?? "";
+        anthropicKey ??= Set(EnvManager.GetSecret("ANTHROPIC_API_KEY")) ?? Set(EnvManager.GetEnv("ANTHROPIC_API_KEY")) ?? "";
 
         // The probes run in sequence on the calling thread. Each one catches its own exceptions,
         // so one failing backend never stops the others from being probed.

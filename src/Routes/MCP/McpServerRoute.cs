@@ -116,6 +116,7 @@ namespace TalroTix.Routes.MCP
                 })
                 .WithHttpTransport()
                 .WithToolsFromAssembly(typeof(McpServerTools).Assembly);
+            ServeEnabledToolsOnly(builder.Services);
 
             var dynamicTools = DynamicActionToolProvider.CreateActionTools().ToList();
             if (dynamicTools.Any())
@@ -205,6 +206,7 @@ namespace TalroTix.Routes.MCP
                 })
                 .WithStdioServerTransport()
                 .WithToolsFromAssembly(typeof(McpServerTools).Assembly);
+            ServeEnabledToolsOnly(builder.Services);
 
             var dynamicTools = DynamicActionToolProvider.CreateActionTools().ToList();
             if (dynamicTools.Any())
@@ -361,12 +363,30 @@ namespace TalroTix.Routes.MCP
 
         private int GetAvailableToolCount()
         {
-            return LotCommandDispatcher.GetCommandSpecs().Count;
+            return GetAvailableToolNames().Length;
         }
 
         private string[] GetAvailableToolNames()
         {
+            if (!_config.EnableAllTools)
+                return _config.EnabledTools.ToArray();
             return LotCommandDispatcher.GetCommandSpecs().Values.Select(s => s.CommandName).ToArray();
+        }
+
+        /// <summary>
+        /// With ENABLE_ALL_TOOLS false, drops every registered tool not named in ENABLED_TOOLS, so
+        /// it is neither listed nor callable.
+        /// </summary>
+        private void ServeEnabledToolsOnly(IServiceCollection services)
+        {
+            if (_config.EnableAllTools)
+                return;
+            services.PostConfigure<McpServerOptions>(options =>
+            {
+                foreach (var tool in options.ToolCollection?.ToArray() ?? Array.Empty<McpServerTool>())
+                    if (!_config.EnabledTools.Contains(tool.ProtocolTool.Name))
+                        options.ToolCollection!.Remove(tool);
+            });
         }
 
         public async Task TriggerAsync(string targetName, string payload, string clientId)
