@@ -1,5 +1,6 @@
 using System.Text;
 using Calrorel.Tests.Station;
+using ModelContextProtocol;
 using ModelContextProtocol.Client;
 using MQTTnet;
 using Newtonsoft.Json.Linq;
@@ -380,6 +381,83 @@ for line in sys.stdin:
         Assert.Equal("echoed", (await echoed).Payload);
         Assert.False((bool)denied["success"]!);
         Assert.Contains("Permission denied", (string?)denied["message"]);
+    }
+
+    [Fact]
+    public async Task AnMcpServerConfigBlockServesOnlyItsEnabledTools()
+    {
+        // A station of its own: the MCP server's tool settings are shared by every MCP_SERVER route.
+        var other = new StationFixture();
+        await other.InitializeAsync();
+        try
+        {
+            var port = LlmServiceFixture.FreePort();
+            Assert.Contains("successfully", await other.SendCommandAsync($$"""
+                -addRoute DEFINE ROUTE aiNarrow WITH TYPE MCP_SERVER
+                    ADD MCP_SERVER_CONFIG
+                        WITH TRANSPORT_TYPE "http"
+                        WITH HTTP_HOST "127.0.0.1"
+                        WITH HTTP_PORT {{port}}
+                        WITH ENABLE_ALL_TOOLS "false"
+                        WITH ENABLED_TOOLS "list_routes,get_broker_info"
+                """, timeoutSeconds: 60));
+            await using var mcp = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
+            {
+                Endpoint = new Uri($"http://127.0.0.1:{port}/")
+            }));
+            using var http = new HttpClient();
+
+            var tools = (await mcp.ListToolsAsync()).Select(t => t.Name).Order().ToArray();
+            var info = JObject.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/info"));
+
+            Assert.Equal(new[] { "get_broker_info", "list_routes" }, tools);
+            Assert.Equal(new[] { "list_routes", "get_broker_info" }, info["tools"]!.ToObject<string[]>());
+            await Assert.ThrowsAnyAsync<McpException>(() => mcp.CallToolAsync("list_env", new Dictionary<string, object?>()).AsTask());
+        }
+        finally
+        {
+            await other.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task DiscoveryReadsOllamaHostFromASecret()
+    {
+        using var client = await _station.ConnectAsync();
+        await CommandAsync($"-setSecret OLLAMA_HOST={_fx.Llm.BaseUrl}");
+
+        await _station.SendCommandAsync("""-discoverAIProviders {"openaiKey":"","mistralKey":"","anthropicKey":""}""");
+        var providers = JObject.Parse(await RetainedAsync(client, "$SYS/Calrorel/AI/Providers"))["providers"]!;
+
+        Assert.Equal(new[] { "stand-in" }, providers["ollama"]!["models"]!.ToObject<string[]>());
+    }
+
+    [Fact]
+    public async Task ACancelOnTheAgentsSysTopicEndsASessionOnceARuleAllowsIt()
+    {
+        await SetUpAsync();
+        await CommandAsync("""
+            -addRule DEFINE RULE AllowAgentTopics WITH PRIORITY 1 FOR PublishSys TO TOPIC "$SYS/Calrorel/Agents/#"
+                IF USER IS "root" THEN
+                    ALLOW
+                ELSE
+                    DENY
+            """);
+        using var client = await _station.ConnectAsync();
+        _fx.Llm.DelayMs = 10000;
+        try
+        {
+            var response = StationFixture.WaitForMessageAsync(client, "ai/agent/k2/response", timeoutSeconds: 8);
+            await StationFixture.WaitForMessageAsync(client, "ai/agent/k2/stream", (_, p) => p.Contains("\"thinking\""),
+                afterSubscribe: () => client.PublishStringAsync("ai/agent/k2/ask", "a long question"));
+            await client.PublishStringAsync("$SYS/Calrorel/Agents/aiAgent/cancel/k2", "");
+
+            Assert.True((bool)JObject.Parse((await response).Payload)["cancelled"]!);
+        }
+        finally
+        {
+            _fx.Llm.DelayMs = 0;
+        }
     }
 
     private static async Task<JObject> CallAsync(McpClient mcp, string tool, Dictionary<string, object?> arguments)
