@@ -488,6 +488,8 @@ public class Program
             });
 
 
+            // At the stop running assets are ended and the audit trail writes the day's checksum.
+            app.Lifetime.ApplicationStopped.Register(() => { StationRuntime.KillAllAssets(); AuditLogger.Shutdown(); });
             try
             {
                 // This blocks until the host shuts down. Binding failures come out of this call.

@@ -98,7 +98,7 @@ namespace TalroTix.Commands
         [Option("-updateData|--update-data", CommandOptionType.NoValue, Description = "Updates data (no parameters needed).")]
         public bool isUpdateData { get; }
 
-        [Option("-addTraceLog|--add-trace-log", CommandOptionType.SingleValue, Description = "Adds a trace log point. Format: level=<Level>, expires=<Expiration>, messageContains=<Substring>")]
+        [Option("-addTraceLog|--add-trace-log", CommandOptionType.SingleValue, Description = "Adds a trace log point. Format: topic=<Topic>,level=<Level>,lifetime=<Seconds>,messageContains=<Substring>,format=<Format>")]
         public string? AddTraceLog { get; }
 
         [Option("-listTraceLogs|--list-trace-logs", CommandOptionType.NoValue, Description = "Lists all active trace points.")]
@@ -426,8 +426,9 @@ namespace TalroTix.Commands
 
             // Filter out empty tokens again after joins
             args = args.Where(arg => !string.IsNullOrEmpty(arg)).ToArray();
-            // A bare -addProject gets an empty value, so its usage line is answered.
-            if (args.Length == 1 && args[0] == "-addProject") args = new[] { args[0], "" };
+            // A bare -addProject gets an empty value, so its usage line is answered; a bare
+            // -discoverAIProviders runs without its optional JSON.
+            if (args.Length == 1 && (args[0] == "-addProject" || args[0] == "-discoverAIProviders")) args = new[] { args[0], "" };
 
             // Put "-bt" and basetopic before the existing args, so an option given without its
             // value cannot take "-bt" as its value
@@ -438,10 +439,15 @@ namespace TalroTix.Commands
             modifiedArgs[2] = "-requestUser";
             modifiedArgs[3] = user;
 
-            // Log faults of the command execution instead of leaving the task unobserved.
-            CommandLineApplication.ExecuteAsync<CLICommands>(modifiedArgs).ContinueWith(t =>
+            // A command line the parser refuses is answered with the parser's message; other
+            // faults of the command execution are logged instead of leaving the task unobserved.
+            var app = new CommandLineApplication<CLICommands>();
+            app.Conventions.UseDefaultConventions();
+            app.ExecuteAsync(modifiedArgs).ContinueWith(t =>
             {
-                if (t.IsFaulted)
+                if (t.Exception?.GetBaseException() is CommandParsingException parseError)
+                    StationRuntime.SendCloudCommandResponse(parseError.Message, basetopic);
+                else if (t.IsFaulted)
                     Serilog.Log.Error(t.Exception?.GetBaseException(), "CLICommands execution failed for command: {Command}", args.FirstOrDefault());
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
@@ -835,7 +841,7 @@ namespace TalroTix.Commands
             }
             else if (!string.IsNullOrEmpty(IsSetEnv))
             {
-                await LotCommandDispatcher.DispatchAsync("-setEnv", IsSetEnv, informedRequestUser, BaseTopic);
+                await LotCommandDispatcher.DispatchAsync("-setEnv", IsSetEnv + (Argument0 != null ? " " + Argument0 : ""), informedRequestUser, BaseTopic);
             }
             else if (!string.IsNullOrEmpty(IsRemoveEnv))
             {
@@ -847,7 +853,7 @@ namespace TalroTix.Commands
             }
             else if (!string.IsNullOrEmpty(IsSetSecret))
             {
-                await LotCommandDispatcher.DispatchAsync("-setSecret", IsSetSecret, informedRequestUser, BaseTopic);
+                await LotCommandDispatcher.DispatchAsync("-setSecret", IsSetSecret + (Argument0 != null ? " " + Argument0 : ""), informedRequestUser, BaseTopic);
             }
             else if (!string.IsNullOrEmpty(IsRemoveSecret))
             {
@@ -1586,7 +1592,7 @@ namespace TalroTix.Commands
             helpMessage.AppendLine("-removeUserFromGroup|--remove-user-from-group <userName> <groupName>    Removes a user from a named group.");
             helpMessage.AppendLine("-listUserGroups|--list-user-groups <userName>    Lists all groups the user belongs to.");
             helpMessage.AppendLine("-updateData|--update-data    Updates data (no parameters needed).");
-            helpMessage.AppendLine("-addTraceLog|--add-trace-log <level=<Level>,expires=<Expiration>,messageContains=<Substring>>    Adds a trace log point.");
+            helpMessage.AppendLine("-addTraceLog|--add-trace-log <topic=<Topic>,level=<Level>,lifetime=<Seconds>,messageContains=<Substring>,format=<Format>>    Adds a trace log point.");
             helpMessage.AppendLine("-listTraceLogs|--list-trace-logs    Lists all active trace points.");
             helpMessage.AppendLine("-removeTraceLog|--remove-trace-log <topic>    Remove a specific trace point by its topic.");
             helpMessage.AppendLine("-removeAllTraceLogs|--remove-all-trace-logs    Removes all active trace log points.");

@@ -558,8 +558,6 @@ namespace TalroTix.LOT
                         suggestions.Add(LOTDocReference.FormatInlineSuggestion(LOTDocReference.Get("ALLOW_DENY")));
                         break;
 
-                    // The hint states that a higher priority number is evaluated first; this text
-                    // is not checked here against how rules are ordered.
                     case TokenType.PRIORITY:
                         suggestions.Add("Expected: a number for the rule's priority level (higher = evaluated first)");
                         suggestions.Add("Example: WITH PRIORITY 1");

@@ -22,8 +22,8 @@ public class CSharpGenerator
     private readonly HashSet<string> _inlinedActions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// A rule: its statements with ALLOW and DENY as the return value; a rule that reaches
-    /// neither denies.
+    /// A rule: its statements with ALLOW and DENY as the return value; a rule that does not cover
+    /// the topic or reaches neither returns null and does not decide.
     /// </summary>
     public string Generate(Script script)
     {
@@ -34,9 +34,9 @@ public class CSharpGenerator
         _entityName = rule.Name;
         EmitPrelude();
         if (!string.IsNullOrEmpty(rule.Topic) && rule.Topic != "#")
-            Line($"if (!globals.CheckTopicRule({Str(rule.Topic)})) return false;");
+            Line($"if (!globals.CheckTopicRule({Str(rule.Topic)})) return null;");
         EmitStatements(rule.Body);
-        Line("return false;");
+        Line("return null;");
         return _code.ToString();
     }
 

@@ -25,7 +25,7 @@ namespace TalroTix.LOT
         }
 
         // Execute Rule
-        public bool RunRule(LOTGlobals globals)
+        public bool? RunRule(LOTGlobals globals)
         {
             try
             {
@@ -34,7 +34,7 @@ namespace TalroTix.LOT
                 if (!ScriptCache.TryGetValue(cacheKey, out var compiledDelegate))
                 {
                     // The user code is pasted as the body of Execute, so it must itself return a
-                    // bool on every path; the finally flushes globals even when the script throws.
+                    // bool? on every path; the finally flushes globals even when the script throws.
                     string finalCode = @"
 using TalroTix.LOT;
 using Newtonsoft.Json;
@@ -45,7 +45,7 @@ using System.Text.Json;
 
 public class Script {
                
-        public bool Execute(LOTGlobals globals)
+        public bool? Execute(LOTGlobals globals)
         {
             try
             {

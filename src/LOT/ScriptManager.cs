@@ -339,15 +339,16 @@ public static class ScriptManager
     }
 
     /// <summary>
-    /// Runs the rules in the order given (ascending priority): the first rule that allows grants
-    /// the operation; when none allows, it is denied.
+    /// Runs the rules in the order given (descending priority): the first rule that reaches ALLOW
+    /// or DENY decides; when none decides, the operation is denied.
     /// </summary>
     public static bool RunRulesSequentially(Span<LOTScript> rules, LOTGlobals globals)
     {
         foreach (var rule in rules)
         {
-            if (rule != null && rule.RunRule(globals))
-                return true;
+            var decision = rule?.RunRule(globals);
+            if (decision.HasValue)
+                return decision.Value;
         }
         return false;
     }

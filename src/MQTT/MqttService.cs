@@ -161,7 +161,7 @@ namespace TalroTix.MQTT
             }
 
             var feedback = MQTTUsers.SubscribeTopic(string.IsNullOrEmpty(eventArgs.UserName) ? null : eventArgs.UserName, topic, topic.StartsWith("$SYS"));
-            bool allowed = feedback == TopicRule.Feedback.Ok;
+            bool allowed = feedback == TopicRule.Feedback.Ok && (!connectedUsers.TryGetValue(eventArgs.ClientId, out var user) || user.CheckIfTopicAcessible(topic));
             AuditLogger.LogOperation("Subscribe", "MqttSubscribe", "MQTT", UserNameOf(eventArgs.UserName), GetEndpoint(eventArgs.ClientId), allowed, $"Topic: {topic}");
 
             if (!allowed)
@@ -218,7 +218,7 @@ namespace TalroTix.MQTT
                     return Task.CompletedTask;
                 }
 
-                bool allowed = PermissionRules.CheckPermission(topic.StartsWith("$SYS") ? OperationType.PublishSys : OperationType.Publish,
+                bool allowed = (user == null || user.CheckIfTopicAcessible(topic)) && PermissionRules.CheckPermission(topic.StartsWith("$SYS") ? OperationType.PublishSys : OperationType.Publish,
                     permissionUser, topic, eventArgs.ClientId);
                 AuditLogger.LogOperation("Publish", "MqttPublish", "MQTT", UserNameOf(eventArgs.UserName), GetEndpoint(eventArgs.ClientId), allowed, $"Topic: {topic}");
                 if (!allowed)

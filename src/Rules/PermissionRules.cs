@@ -259,13 +259,13 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1 FOR ActionManagementRun
                 }
             }
 
-            // Sort rules by ascending priority
+            // Sort rules by descending priority: higher priority rules are evaluated first
             foreach (var rules_ in RulesByOperation.Values)
             {
                 // List.Sort is not stable, so rules with equal priority, like all the defaults,
                 // may not keep file order. Sorting must finish before the routing map is rebuilt
                 // below.
-                rules_.Sort((x, y) => x.Priority.CompareTo(y.Priority));
+                rules_.Sort((x, y) => y.Priority.CompareTo(x.Priority));
             }
 
             // Build topic-bucketed routing map once after all rules are compiled
@@ -323,8 +323,8 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1 FOR ActionManagementRun
                 RulesByOperation[rule.Operation] = rulesForOperation;
             }
             rulesForOperation.Add(rule);
-            // Re-sorting after each add keeps the list in ascending priority for CheckPermission.
-            rulesForOperation.Sort((x, y) => x.Priority.CompareTo(y.Priority));
+            // Re-sorting after each add keeps the list in descending priority for CheckPermission.
+            rulesForOperation.Sort((x, y) => y.Priority.CompareTo(x.Priority));
 
             // Store compiled script
             CompiledScripts[parsedRule.Name] = lotScript;
@@ -586,8 +586,8 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1 FOR ActionManagementRun
         }
         /// <summary>
         /// Defaults to deny. Returns false when no rule exists for the operation or none survives
-        /// the topic filter. Otherwise the result comes from running the matching scripts in
-        /// priority order.
+        /// the topic filter. Otherwise the first matching script in priority order that reaches
+        /// ALLOW or DENY decides; none deciding denies.
         /// </summary>
         public static bool CheckPermission(OperationType operation, MQTTUser user, string topic = null, string clientId = null)
         {
@@ -610,7 +610,8 @@ DEFINE RULE AllowActionRun WITH PRIORITY 1 FOR ActionManagementRun
                 if (operation == OperationType.Publish || operation == OperationType.PublishSys)
                 {
                     // Only Publish and PublishSys are narrowed by topic here. Other operations run
-                    // all their rules and get the topic through the globals.
+                    // all their rules and get the topic through the globals; a rule whose topic
+                    // does not cover it returns no decision.
                     for (int i = 0; i < rules.Count; i++)
                         if (Helpers.Helpers.IsAllowedTopic(rules[i].Topic, topic))
                             localRules[localCount++] = rules[i];

@@ -1139,10 +1139,12 @@ namespace TalroTix.Station
                 return MQTTUser.UserChangeFeedback.PermissionDenied;
             }
 
+            var oldPassword = user.Password;
             user.Password = newPassword;
 
             if (user.IsValidUserSettings() != "OK!")
             {
+                user.Password = oldPassword;
                 return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
             }
             

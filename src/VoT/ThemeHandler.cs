@@ -168,8 +168,8 @@ public static class ThemeHandler
             // Unit: persist all themes and variants back to file
             PersistAll();
 
-            result.Success = true;
-            result.Message = lastName ?? "ok";
+            result.Success = lastName != null;
+            result.Message = lastName ?? "";
             result.EntityName = string.Join("\n", names);
         }
         catch (Exception e)
