@@ -86,6 +86,56 @@ public class StationStartTests
     }
 
     [Fact]
+    public async Task ACommandLineTheParserRefusesIsAnswered()
+    {
+        Assert.Contains("Unrecognized option '-fooBar'", await _station.SendCommandAsync("-fooBar"));
+        Assert.Contains("Missing value for option 'runAction'", await _station.SendCommandAsync("-runAction"));
+    }
+
+    [Fact]
+    public async Task ADenyRuleOfHigherPriorityRefusesOneUsersPublish()
+    {
+        await _station.SendCommandAsync("-addUser bob bob-pass");
+        await _station.SendCommandAsync("-addUser eve eve-pass");
+        Assert.Contains("added successfully", await _station.SendCommandAsync(
+            "-addRule DEFINE RULE DenyBobSecret WITH PRIORITY 10 FOR Publish TO TOPIC \"secret/#\"\\n    IF USER IS \"bob\" THEN DENY ELSE ALLOW"));
+        try
+        {
+            using var bob = await _station.ConnectAsync("bob", "bob-pass");
+            using var eve = await _station.ConnectAsync("eve", "eve-pass");
+            Assert.Equal(MqttClientPublishReasonCode.NotAuthorized, (await bob.PublishStringAsync("secret/x", "1", MqttQualityOfServiceLevel.AtLeastOnce)).ReasonCode);
+            Assert.True((await eve.PublishStringAsync("secret/x", "1", MqttQualityOfServiceLevel.AtLeastOnce)).IsSuccess);
+            Assert.True((await bob.PublishStringAsync("open/x", "1", MqttQualityOfServiceLevel.AtLeastOnce)).IsSuccess);
+        }
+        finally
+        {
+            await _station.SendCommandAsync("-removeRule DenyBobSecret");
+        }
+    }
+
+    [Fact]
+    public async Task AUserKeptToABaseTopicPublishesAndSubscribesOnlyUnderIt()
+    {
+        await _station.SendCommandAsync("-addUser frank frank-pass");
+        Assert.Contains("changed successfully", await _station.SendCommandAsync("-changeUserSettings frank AllowedBaseTopic plant/"));
+        using var frank = await _station.ConnectAsync("frank", "frank-pass");
+
+        Assert.True((await frank.PublishStringAsync("plant/line1", "1", MqttQualityOfServiceLevel.AtLeastOnce)).IsSuccess);
+        Assert.Equal(MqttClientPublishReasonCode.NotAuthorized, (await frank.PublishStringAsync("office/line1", "1", MqttQualityOfServiceLevel.AtLeastOnce)).ReasonCode);
+        Assert.Equal(MqttClientSubscribeResultCode.NotAuthorized, Assert.Single((await frank.SubscribeAsync("office/#")).Items).ResultCode);
+    }
+
+    [Fact]
+    public async Task ARefusedPasswordChangeKeepsTheOldPassword()
+    {
+        await _station.SendCommandAsync("-addUser erin erin-pass");
+        Assert.Contains("Failed", await _station.SendCommandAsync("-changeUserPassword erin"));
+
+        using var erin = await _station.ConnectAsync("erin", "erin-pass");
+        Assert.True(erin.IsConnected);
+    }
+
+    [Fact]
     public async Task AnEmptyUserNameIsAnswered()
     {
         var reply = await _station.SendCommandAsync("-addUser= some-pass");

@@ -106,6 +106,18 @@ public class PanelStationTests(StationFixture station)
     }
 
     [Fact]
+    public async Task ASharedPanelsRuleKeepsANonMemberOffItsTopic()
+    {
+        await AddTwoPanels(StationFixture.RootUser);
+        await Command(StationFixture.RootUser, "-updateVisuState boiler PUBLISHED");
+
+        using var guest = await station.ConnectAsync(Guest, GuestPassword);
+        using var ops = await station.ConnectAsync(Ops, OpsPassword);
+        Assert.Equal(MqttClientSubscribeResultCode.NotAuthorized, Assert.Single((await guest.SubscribeAsync("$Visu/Groups/operators/boiler")).Items).ResultCode);
+        Assert.Equal(MqttClientSubscribeResultCode.GrantedQoS0, Assert.Single((await ops.SubscribeAsync("$Visu/Groups/operators/boiler")).Items).ResultCode);
+    }
+
+    [Fact]
     public async Task VisibilityPicksTheTopic()
     {
         Assert.Contains("added successfully", await Command(StationFixture.RootUser, "-addPanel DEFINE PANEL \"desk\"\\n" +
