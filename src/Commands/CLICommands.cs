@@ -417,9 +417,10 @@ namespace TalroTix.Commands
                     args[2] = ""; // mark as empty; will be filtered out later
                 }
 
-                if (args[1].Equals("DEFINE"))
+                // A definition may begin with comment lines, as the -routeCode templates do.
+                if (args[1].Equals("DEFINE") || args[1].StartsWith("//"))
                 {
-                    args[1] = "DEFINE" + " " + args[2];
+                    args[1] = args[1] + " " + args[2];
                     args[2] = ""; // mark as empty; will be filtered out later
                 }
             }

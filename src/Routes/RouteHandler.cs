@@ -103,6 +103,20 @@ namespace TalroTix.Routes
             // Disconnect any existing MQTT client connections before initializing
             StopAllMqttBridgeClients();
 
+            // The routes started before are stopped and unregistered, as RemoveAllRoutes does, so
+            // a reload does not run them twice.
+            foreach (var route in Routes)
+            {
+                _connectionManager.UnregisterConnection(route.Name);
+                UnregisterMonitoredRoute(route.Name);
+                if (_triggerableRoutes.TryGetValue(route.Name, out var triggerableRoute) && triggerableRoute is IEventBasedRoute eventBasedRoute)
+                    _ = Task.Run(eventBasedRoute.StopAsync);
+                RouteEventController.UnregisterRoute(route.Name);
+            }
+            _triggerableRoutes.Clear();
+            _storableRoutes.Clear();
+            _queryableRoutes.Clear();
+
             // The routes file is reloaded on every call, after the MQTT bridge clients are
             // stopped, so that re-initialising replaces any earlier bridge connections.
             routesFilePath = StationRuntime.ConfigPathRoutes;

@@ -352,8 +352,11 @@ namespace TalroTix.Routes
                 DEFINE ROUTE PlantRecorder WITH TYPE VIDEO_OUTPUT
                     ADD VIDEO_OUTPUT_CONFIG
                         WITH SOURCE_TOPIC "plant/camera1/frame"
-                        WITH OUTPUT_PROTOCOL "file"
-                        WITH OUTPUT_PATH "data/video/camera1.mp4"
+                        WITH OUTPUT_PROTOCOL "http"
+                        WITH OUTPUT_PATH "8090"
+                    ADD MAPPING Show
+                        WITH SOURCE_TOPIC "plant/camera1/frame"
+                        WITH QUERY "START"
                 """,
             ["BARCODE"] = """
                 // ADD METADATA
@@ -396,7 +399,7 @@ namespace TalroTix.Routes
                         WITH HTTP_PORT 6278
                         WITH SSE_ENDPOINT "/sse"
                         WITH MESSAGE_ENDPOINT "/message"
-                        WITH DEFAULT_USER "admin"
+                        WITH DEFAULT_USER "root"
                         WITH ENABLE_ALL_TOOLS "true"
                 """,
             ["LLM"] = """
@@ -452,10 +455,11 @@ namespace TalroTix.Routes
                         WITH RETRY_DELAY 100
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
-                            WITH ADDRESS "40001"
+                            WITH ADDRESS "0"
+                            WITH ADDRESS_TYPE "HOLDING_REGISTER"
                             WITH DATA_TYPE "FLOAT"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["MODBUS_SERIAL"] = """
                 // ADD METADATA
@@ -474,10 +478,11 @@ namespace TalroTix.Routes
                         WITH SLAVE_ID 1
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
-                            WITH ADDRESS "40001"
+                            WITH ADDRESS "0"
+                            WITH ADDRESS_TYPE "HOLDING_REGISTER"
                             WITH DATA_TYPE "FLOAT"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["SIEMENS_S7"] = """
                 // ADD METADATA
@@ -493,10 +498,10 @@ namespace TalroTix.Routes
                         WITH SLOT 1
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
                             WITH ADDRESS "DB1.DBD0"
                             WITH DATA_TYPE "FLOAT"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["ETHERNETIP"] = """
                 // ADD METADATA
@@ -515,10 +520,10 @@ namespace TalroTix.Routes
                         WITH RETRY_TIME_SECONDS 5
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
-                            WITH ADDRESS "Temperature"
+                            WITH ADDRESS "4.100.3.0"
                             WITH DATA_TYPE "FLOAT"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["OPCUA"] = """
                 // ADD METADATA
@@ -531,15 +536,15 @@ namespace TalroTix.Routes
                         WITH ENDPOINT_URL "opc.tcp://localhost:4840"
                         WITH AUTH_MODE 0
                         WITH USE_SECURITY "false"
-                        WITH SECURITY_POLICY "None"
-                        WITH MESSAGE_SECURITY "None"
+                        WITH SECURITY_POLICY 0
+                        WITH MESSAGE_SECURITY 0
                         WITH AUTO_ACCEPT_UNTRUSTED_CERTIFICATES "false"
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
                             WITH ADDRESS "ns=2;s=Temperature"
                             WITH DATA_TYPE "FLOAT"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["ALLEN_BRADLEY"] = """
                 // ADD METADATA
@@ -556,10 +561,10 @@ namespace TalroTix.Routes
                         WITH TIMEOUT 5000
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
                             WITH ADDRESS "Temperature"
                             WITH DATA_TYPE "REAL"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["ADS"] = """
                 // ADD METADATA
@@ -577,10 +582,11 @@ namespace TalroTix.Routes
                         WITH AUTO_DISCOVERY "false"
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
                             WITH ADDRESS "MAIN.Temperature"
+                            WITH ADDRESS_TYPE "SYMBOL"
                             WITH DATA_TYPE "REAL"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["FINS"] = """
                 // ADD METADATA
@@ -594,10 +600,10 @@ namespace TalroTix.Routes
                         WITH PORT 9600
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
                             WITH ADDRESS "D100"
                             WITH DATA_TYPE "FLOAT"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
             ["BACNET"] = """
                 // ADD METADATA
@@ -615,10 +621,10 @@ namespace TalroTix.Routes
                         WITH RETRIES 3
                     ADD MAPPING ReadValues
                         WITH EVERY 1 SECONDS
-                        WITH DESTINATION_TOPIC "plant/line1/values"
                         ADD TAG Temperature
                             WITH ADDRESS "analog-input:1"
                             WITH DATA_TYPE "REAL"
+                            WITH SOURCE_TOPIC "plant/line1/temperature"
                 """,
         };
 

@@ -340,6 +340,35 @@ public class OtStationTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RouteReloadedByRemoveAllModelsPollsOnceAndStopsWhenRemoved()
+    {
+        var client = await AddRouteAsync("OtReload", """
+            DEFINE ROUTE OtReload WITH TYPE SIEMENS_S7
+                ADD S7_CONFIG
+                    WITH IP "reload.ot-station-test"
+                    WITH CPU_TYPE "S7-1500"
+                ADD MAPPING Plant
+                    WITH EVERY 500 MILLISECONDS
+                    ADD TAG Speed
+                        WITH ADDRESS "DB1.DBD0"
+                        WITH DATA_TYPE "REAL"
+                        WITH SOURCE_TOPIC "ot/reload/speed"
+            """);
+        await _station.SendCommandAsync("-removeAllModels");
+        int polls = 0;
+        client.ApplicationMessageReceivedAsync += e => { Interlocked.Increment(ref polls); return Task.CompletedTask; };
+        await client.SubscribeAsync("ot/reload/speed");
+        await Task.Delay(4000);
+        Assert.InRange(polls, 5, 11);
+
+        await _station.SendCommandAsync("-removeRoute OtReload");
+        await Task.Delay(1000);
+        var afterRemoval = polls;
+        await Task.Delay(2000);
+        Assert.Equal(afterRemoval, polls);
+    }
+
+    [Fact]
     public async Task OpcUaRouteWritesAndReadsBack()
     {
         var client = await AddRouteAsync("OtOpcUa", """

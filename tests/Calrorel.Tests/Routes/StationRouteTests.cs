@@ -39,6 +39,21 @@ public class StationRouteTests
     }
 
     [Fact]
+    public async Task EveryTemplateIsAcceptedAsGiven()
+    {
+        var refused = new List<string>();
+        foreach (var (type, _) in JObject.Parse(await _station.SendCommandAsync("-listTemplates")))
+        {
+            var template = (string)JObject.Parse(await _station.SendCommandAsync("-routeCode " + type))["template"]!;
+            var reply = await Command("-addRoute " + template);
+            if (!reply.Contains("added successfully"))
+                refused.Add(type + ": " + reply);
+            await Command("-removeRoute " + Regex.Match(template, @"DEFINE ROUTE (\w+)").Groups[1].Value);
+        }
+        Assert.True(refused.Count == 0, string.Join("\n", refused));
+    }
+
+    [Fact]
     public async Task ARouteMissingARequiredSettingIsRefusedWithItsMessage()
     {
         var reply = await Command("""
