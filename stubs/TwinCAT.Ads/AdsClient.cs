@@ -3,8 +3,9 @@
 // target's memory is kept in this process, one store per AMS net id and port, so what the project
 // writes it reads back. Symbols are addressed by name through variable handles, raw memory by index
 // group and index offset; bytes never written read as zero. The symbol upload index groups list the
-// symbols written so far (0xF00B and 0xF008: count and size; 0xF00C: the entries), each typed by its
-// size (BYTE, INT, DINT, LINT, else STRING).
+// symbols written so far (0xF00B and 0xF008: count and size; 0xF00C: the entries), each with the
+// type of the value it was written with (WriteAny), else typed by its size (BYTE, INT, DINT, LINT,
+// else STRING).
 using System.Collections.Concurrent;
 
 namespace TwinCAT.Ads
@@ -15,6 +16,7 @@ namespace TwinCAT.Ads
         {
             public readonly ConcurrentDictionary<string, byte[]> Symbols = new(StringComparer.OrdinalIgnoreCase);
             public readonly ConcurrentDictionary<(uint, uint), byte[]> Memory = new();
+            public readonly ConcurrentDictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase);
         }
 
         private static readonly ConcurrentDictionary<string, Target> Targets = new();
@@ -75,7 +77,7 @@ namespace TwinCAT.Ads
             count = symbols.Length;
             foreach (var (name, value) in symbols)
             {
-                var type = value.Length switch { 1 => "BYTE", 2 => "INT", 4 => "DINT", 8 => "LINT", _ => "STRING" };
+                var type = target.Types.GetValueOrDefault(name) ?? value.Length switch { 1 => "BYTE", 2 => "INT", 4 => "DINT", 8 => "LINT", _ => "STRING" };
                 var entry = new List<byte>();
                 foreach (var field in new uint[] { 0, 0x4040, 0, (uint)value.Length, 0, 0 })
                     entry.AddRange(BitConverter.GetBytes(field));
@@ -92,6 +94,22 @@ namespace TwinCAT.Ads
 
         public void Write(uint variableHandle, ReadOnlyMemory<byte> writeBuffer) =>
             GetTarget().Symbols[Symbol(variableHandle)] = writeBuffer.ToArray();
+
+        /// <summary>Writes a typed value; the symbol keeps the ADS type of the value.</summary>
+        public void WriteAny(uint variableHandle, object value)
+        {
+            var (type, bytes) = value switch
+            {
+                bool v => ("BOOL", BitConverter.GetBytes(v)), sbyte v => ("SINT", new[] { (byte)v }), byte v => ("USINT", new[] { v }),
+                short v => ("INT", BitConverter.GetBytes(v)), ushort v => ("UINT", BitConverter.GetBytes(v)),
+                int v => ("DINT", BitConverter.GetBytes(v)), uint v => ("UDINT", BitConverter.GetBytes(v)),
+                long v => ("LINT", BitConverter.GetBytes(v)), ulong v => ("ULINT", BitConverter.GetBytes(v)),
+                float v => ("REAL", BitConverter.GetBytes(v)), double v => ("LREAL", BitConverter.GetBytes(v)),
+                _ => throw new ArgumentException($"Unsupported value type {value.GetType().Name}")
+            };
+            Write(variableHandle, bytes);
+            GetTarget().Types[Symbol(variableHandle)] = type;
+        }
 
         public void Write(uint indexGroup, uint indexOffset, ReadOnlyMemory<byte> writeBuffer) =>
             GetTarget().Memory[(indexGroup, indexOffset)] = writeBuffer.ToArray();

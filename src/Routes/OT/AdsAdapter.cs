@@ -190,6 +190,10 @@ namespace TalroTix.Routes.OT
                 throw new InvalidOperationException("ADS client is not connected");
             }
 
+            // A tag write names its data type after the address type ("SYMBOL:FLOAT").
+            var dataType = addressType.Split(':').ElementAtOrDefault(1);
+            addressType = addressType.Split(':')[0];
+
             var writeTask = Task.Run(() =>
             {
                 try
@@ -200,7 +204,20 @@ namespace TalroTix.Routes.OT
                         var symbolHandle = _adsClient.CreateVariableHandle(address);
                         try
                         {
-                            _adsClient.Write(symbolHandle, data);
+                            // A number is written as a typed value, so the target keeps the symbol's type.
+                            object? value = dataType switch
+                            {
+                                "BOOL" => data[0] != 0, "INT8" => (sbyte)data[0], "UINT8" => data[0],
+                                "INT16" => BitConverter.ToInt16(data), "UINT16" => BitConverter.ToUInt16(data),
+                                "INT32" => BitConverter.ToInt32(data), "UINT32" => BitConverter.ToUInt32(data),
+                                "INT64" => BitConverter.ToInt64(data), "UINT64" => BitConverter.ToUInt64(data),
+                                "FLOAT" => BitConverter.ToSingle(data), "DOUBLE" => BitConverter.ToDouble(data),
+                                _ => null
+                            };
+                            if (value != null)
+                                _adsClient.WriteAny(symbolHandle, value);
+                            else
+                                _adsClient.Write(symbolHandle, data);
                         }
                         finally
                         {

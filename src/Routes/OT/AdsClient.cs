@@ -49,6 +49,12 @@ namespace TalroTix.Routes.OT
             }
         }
 
+        /// <summary>
+        /// The adapter gets the tag's data type after its address type ("SYMBOL:FLOAT"), so it
+        /// writes the value typed.
+        /// </summary>
+        protected override string GetWriteParameterForAdapter(OTTag tag) => $"{tag.AddressType}:{tag.DataType}";
+
         protected override int GetTagSizeInAddressUnits(OTTag tag)
         {
             // Total bytes that go into the buffer and are available after scan

@@ -319,9 +319,16 @@ public class OtStationTests : IAsyncLifetime
                         WITH WRITABLE "true"
                         WITH SOURCE_TOPIC "ot/ads/speed"
                         WITH DESTINATION_TOPIC "ot/ads/speed/set"
+                    ADD TAG Temperature
+                        WITH ADDRESS "MAIN.Temperature"
+                        WITH ADDRESS_TYPE "SYMBOL"
+                        WITH DATA_TYPE "REAL"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "ot/ads/temperature/set"
             """);
 
         await WriteAsync(client, "ot/ads/speed/set", "1500");
+        await WriteAsync(client, "ot/ads/temperature/set", "21.5");
         Assert.Equal("1500", await NextAsync(client, "ot/ads/speed", p => p == "1500"));
 
         // A second route on the same target finds MAIN.Speed in the symbol table and polls it.
@@ -337,6 +344,7 @@ public class OtStationTests : IAsyncLifetime
                     WITH DISCOVERY_DEFAULT_CYCLE 200
             """);
         Assert.Equal("1500", await NextAsync(client, "ot/ads/discovered/MAIN/Speed"));
+        Assert.Equal("21.5", await NextAsync(client, "ot/ads/discovered/MAIN/Temperature"));
     }
 
     [Fact]
