@@ -590,6 +590,9 @@ namespace TalroTix.Routes
                 case "BACNET":
                     result.Success = true;
                     break;
+                case "SNOWFLAKE":
+                    result.Success = true;
+                    break;
                     
                 default:
                     result.Success = false;

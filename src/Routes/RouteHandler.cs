@@ -445,6 +445,9 @@ namespace TalroTix.Routes
                     case "SQLSERVER":       // Legacy alias
                         InitializeSQLRoute(route);
                         break;
+                    case "SNOWFLAKE":
+                        InitializeSnowflakeRoute(route);
+                        break;
                     case "MONGODB":
                         InitializeMongoDbRoute(route);
                         break;

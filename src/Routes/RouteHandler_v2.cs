@@ -178,5 +178,33 @@ namespace TalroTix.Routes
             }
         }
 
+        /// <summary>
+        /// Builds the Snowflake client of a route and attaches every mapping that has a QUERY as an
+        /// event, as InitializeSQLRoute does, then registers the client as storable and monitored.
+        /// </summary>
+        private static void InitializeSnowflakeRoute(RouteProvider route)
+        {
+            var snowflakeClient = new SnowflakeClient(SnowflakeClient.GetSnowflakeConfig(route), route.Name);
+            RouteEventController.RegisterRoute(route.Name, snowflakeClient);
+            foreach (var mapping in route.Mappings.Where(m => m.Settings.ContainsKey("QUERY")))
+            {
+                var eventConfig = new DatabaseEvent
+                {
+                    Name = mapping.Name,
+                    Query = ResolveConfigValue(mapping.Settings["QUERY"]),
+                    DestinationTopic = GetResolvedSetting(mapping.Settings, "DESTINATION_TOPIC", string.Empty),
+                    SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", string.Empty),
+                    Type = mapping.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
+                    Schedule = GetResolvedSetting(mapping.Settings, "EVERY", string.Empty)
+                };
+                snowflakeClient.AddEvent(eventConfig);
+                if (eventConfig.Type == EventType.Scheduled)
+                    RouteEventController.RegisterTimeTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
+                else if (!string.IsNullOrEmpty(eventConfig.SourceTopic))
+                    RouteEventController.RegisterTopicTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
+            }
+            _storableRoutes[route.Name] = snowflakeClient;
+            RegisterMonitoredRoute(route.Name, snowflakeClient);
+        }
     }
 }

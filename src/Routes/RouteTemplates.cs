@@ -137,6 +137,20 @@ namespace TalroTix.Routes
                         WITH USERNAME "crate"
                         WITH PASSWORD GET SECRET "CRATE_PASSWORD"
                 """,
+            ["SNOWFLAKE"] = """
+                // ADD METADATA
+                //     WITH IMAGE ""
+                //     WITH STATUS "STABLE"
+                //     WITH DESCRIPTION "Stores publishes as rows in Snowflake and publishes query results."
+                //     WITH DOCLINK ""
+                DEFINE ROUTE PlantSnowflake WITH TYPE SNOWFLAKE
+                    ADD SNOWFLAKE_CONFIG
+                        WITH CONNECTION_STRING "account=myaccount;user=calrorel;password=;db=PLANT;schema=PUBLIC;warehouse=COMPUTE_WH"
+                        WITH QUERY_TIMEOUT 60
+                    ADD MAPPING StoreReading
+                        WITH SOURCE_TOPIC "plant/+/temperature"
+                        WITH QUERY "INSERT INTO readings (topic, value) VALUES ('{source_topic}', '{payload}')"
+                """,
             ["MONGODB"] = """
                 // ADD METADATA
                 //     WITH IMAGE ""
