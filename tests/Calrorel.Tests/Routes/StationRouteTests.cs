@@ -41,6 +41,8 @@ public class StationRouteTests
     [Fact]
     public async Task EveryTemplateIsAcceptedAsGiven()
     {
+        // The SQL templates take their password from this secret; without it they fail to start.
+        await Command("-setSecret DB_PASSWORD=calrorel");
         var refused = new List<string>();
         foreach (var (type, _) in JObject.Parse(await _station.SendCommandAsync("-listTemplates")))
         {
