@@ -104,13 +104,14 @@ namespace TalroTix.Routes
             StopAllMqttBridgeClients();
 
             // The routes started before are stopped and unregistered, as RemoveAllRoutes does, so
-            // a reload does not run them twice.
+            // a reload does not run them twice. Each stop is waited for, so a route that listens on
+            // a port has freed it before it starts again.
             foreach (var route in Routes)
             {
                 _connectionManager.UnregisterConnection(route.Name);
                 UnregisterMonitoredRoute(route.Name);
                 if (_triggerableRoutes.TryGetValue(route.Name, out var triggerableRoute) && triggerableRoute is IEventBasedRoute eventBasedRoute)
-                    _ = Task.Run(eventBasedRoute.StopAsync);
+                    try { eventBasedRoute.StopAsync().Wait(); } catch { }
                 RouteEventController.UnregisterRoute(route.Name);
             }
             _triggerableRoutes.Clear();

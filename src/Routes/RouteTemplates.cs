@@ -361,7 +361,7 @@ namespace TalroTix.Routes
                 // ADD METADATA
                 //     WITH IMAGE ""
                 //     WITH STATUS "STABLE"
-                //     WITH DESCRIPTION "Writes the frames published on a topic to a stream or file with ffmpeg."
+                //     WITH DESCRIPTION "Serves the frames published on a topic as an MJPEG stream over HTTP."
                 //     WITH DOCLINK ""
                 DEFINE ROUTE PlantRecorder WITH TYPE VIDEO_OUTPUT
                     ADD VIDEO_OUTPUT_CONFIG
