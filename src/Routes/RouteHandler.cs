@@ -103,6 +103,21 @@ namespace TalroTix.Routes
             // Disconnect any existing MQTT client connections before initializing
             StopAllMqttBridgeClients();
 
+            // The routes started before are stopped and unregistered, as RemoveAllRoutes does, so
+            // a reload does not run them twice. Each stop is waited for, so a route that listens on
+            // a port has freed it before it starts again.
+            foreach (var route in Routes)
+            {
+                _connectionManager.UnregisterConnection(route.Name);
+                UnregisterMonitoredRoute(route.Name);
+                if (_triggerableRoutes.TryGetValue(route.Name, out var triggerableRoute) && triggerableRoute is IEventBasedRoute eventBasedRoute)
+                    try { eventBasedRoute.StopAsync().Wait(); } catch { }
+                RouteEventController.UnregisterRoute(route.Name);
+            }
+            _triggerableRoutes.Clear();
+            _storableRoutes.Clear();
+            _queryableRoutes.Clear();
+
             // The routes file is reloaded on every call, after the MQTT bridge clients are
             // stopped, so that re-initialising replaces any earlier bridge connections.
             routesFilePath = StationRuntime.ConfigPathRoutes;
@@ -430,6 +445,9 @@ namespace TalroTix.Routes
                     case "SQL_DB":          // Legacy support
                     case "SQLSERVER":       // Legacy alias
                         InitializeSQLRoute(route);
+                        break;
+                    case "SNOWFLAKE":
+                        InitializeSnowflakeRoute(route);
                         break;
                     case "MONGODB":
                         InitializeMongoDbRoute(route);

@@ -319,9 +319,16 @@ public class OtStationTests : IAsyncLifetime
                         WITH WRITABLE "true"
                         WITH SOURCE_TOPIC "ot/ads/speed"
                         WITH DESTINATION_TOPIC "ot/ads/speed/set"
+                    ADD TAG Temperature
+                        WITH ADDRESS "MAIN.Temperature"
+                        WITH ADDRESS_TYPE "SYMBOL"
+                        WITH DATA_TYPE "REAL"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "ot/ads/temperature/set"
             """);
 
         await WriteAsync(client, "ot/ads/speed/set", "1500");
+        await WriteAsync(client, "ot/ads/temperature/set", "21.5");
         Assert.Equal("1500", await NextAsync(client, "ot/ads/speed", p => p == "1500"));
 
         // A second route on the same target finds MAIN.Speed in the symbol table and polls it.
@@ -337,6 +344,36 @@ public class OtStationTests : IAsyncLifetime
                     WITH DISCOVERY_DEFAULT_CYCLE 200
             """);
         Assert.Equal("1500", await NextAsync(client, "ot/ads/discovered/MAIN/Speed"));
+        Assert.Equal("21.5", await NextAsync(client, "ot/ads/discovered/MAIN/Temperature"));
+    }
+
+    [Fact]
+    public async Task RouteReloadedByRemoveAllModelsPollsOnceAndStopsWhenRemoved()
+    {
+        var client = await AddRouteAsync("OtReload", """
+            DEFINE ROUTE OtReload WITH TYPE SIEMENS_S7
+                ADD S7_CONFIG
+                    WITH IP "reload.ot-station-test"
+                    WITH CPU_TYPE "S7-1500"
+                ADD MAPPING Plant
+                    WITH EVERY 500 MILLISECONDS
+                    ADD TAG Speed
+                        WITH ADDRESS "DB1.DBD0"
+                        WITH DATA_TYPE "REAL"
+                        WITH SOURCE_TOPIC "ot/reload/speed"
+            """);
+        await _station.SendCommandAsync("-removeAllModels");
+        int polls = 0;
+        client.ApplicationMessageReceivedAsync += e => { Interlocked.Increment(ref polls); return Task.CompletedTask; };
+        await client.SubscribeAsync("ot/reload/speed");
+        await Task.Delay(4000);
+        Assert.InRange(polls, 5, 11);
+
+        await _station.SendCommandAsync("-removeRoute OtReload");
+        await Task.Delay(1000);
+        var afterRemoval = polls;
+        await Task.Delay(2000);
+        Assert.Equal(afterRemoval, polls);
     }
 
     [Fact]
