@@ -28,6 +28,8 @@ namespace TalroTix.Routes
         /// </summary>
         private bool _isRetryingConnection = false;
         private bool _isConnected = false;
+        // Set by StopAsync, so the disconnect it causes starts no reconnection.
+        private bool _stopped;
         public string Name => _config.ClientId;
         public RouteStatus Status { get; } = new RouteStatus(20);
         public MqttBridgeClient(MqttConfig config, List<TopicMapping> mappings, bool isSourceBroker)
@@ -63,7 +65,7 @@ namespace TalroTix.Routes
 
             // The handler runs on the client that raised the event. Because StartAsync replaces
             // _mqttClient, this check reads the newest client instead.
-            if (!_isRetryingConnection && !_mqttClient.IsConnected)
+            if (!_stopped && !_isRetryingConnection && !_mqttClient.IsConnected)
             {
 
                 RetryConnectionAsync();
@@ -80,7 +82,7 @@ namespace TalroTix.Routes
             // The retry count is fixed here and ignores MqttConfig.ReconnectionRetries. Each
             // attempt waits 5 seconds after a failure.
             int maxRetries = 2;
-            while (retryCount < maxRetries)
+            while (retryCount < maxRetries && !_stopped)
             {
                 try
                 {
@@ -281,6 +283,7 @@ namespace TalroTix.Routes
         }
         public async Task StopAsync()
         {
+            _stopped = true;
             try
             {
                 if (_isConnected)

@@ -163,6 +163,8 @@ namespace TalroTix.Routes
                 // and empties their three maps before the other client maps are cleared.
                 StopAllMqttBridgeClients();
                 MappingHandler.Clear();
+                foreach (var kafkaClient in _kafkaClients.Values.SelectMany(clients => clients))
+                    kafkaClient.StopAsync().Wait();
                 _kafkaClients.Clear();
                 _restApiClients.Clear();
                 _openSearchConnections.Clear();
@@ -319,6 +321,8 @@ namespace TalroTix.Routes
                     _mqttBridgeClients.Remove(route.Name);
                 }
 
+                if (_kafkaClients.TryGetValue(route.Name, out var kafkaClients))
+                    kafkaClients.ForEach(kafkaClient => kafkaClient.StopAsync().Wait());
                 _kafkaClients.Remove(route.Name);
                 _restApiClients.Remove(route.Name);
                 _openSearchConnections.Remove(route.Name);
@@ -326,6 +330,7 @@ namespace TalroTix.Routes
                 _mongoDbClients.Remove(route.Name);
                 _restApiDbClients.Remove(route.Name);
 
+                RemoveHandlersForRoute(route);
                 if (_mqttBridgeRoutes.ContainsKey(route.Name))
                 {
                     StopMqttClient(route.Name);
@@ -632,12 +637,18 @@ namespace TalroTix.Routes
 
             mqttClient.OnMessageReceived += async (topic, payload) =>
             {
-                var mapping = mappings.FirstOrDefault(m => m.SourceTopic == topic);
+                var mapping = mappings.FirstOrDefault(m => TalroTix.Helpers.Helpers.IsAllowedTopic(m.SourceTopic, topic));
                 if (mapping != null)
                 {
                     var destinationTopic = mapping.DestinationTopic;
                     var message = Encoding.UTF8.GetString(payload);
-                    await kafkaClient.ProduceAsync(destinationTopic, message);
+                    // ProduceAsync counts the failure in the route status; it is logged here, as
+                    // an exception would end the station from this async void handler.
+                    try { await kafkaClient.ProduceAsync(destinationTopic, message); }
+                    catch (Exception ex)
+                    {
+                        await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, "MqttToKafka", $"Delivery failed on route '{route.Name}'", ex.Message);
+                    }
                 }
             };
 
@@ -685,6 +696,7 @@ namespace TalroTix.Routes
                 _restApiClients[route.Name] = new List<RestApiClient>();
             }
             _restApiClients[route.Name].Add(restApiClient);
+            RegisterMonitoredRoute(route.Name, mqttClient);
 
             mqttClient.OnMessageReceived += async (topic, payload) =>
             {
@@ -697,7 +709,7 @@ namespace TalroTix.Routes
                     return;
                 }
 
-                var mapping = mappings.FirstOrDefault(m => m.SourceTopic == topic);
+                var mapping = mappings.FirstOrDefault(m => TalroTix.Helpers.Helpers.IsAllowedTopic(m.SourceTopic, topic));
                 if (mapping != null)
                 {
                     // The method defaults to POST when the mapping does not give one. The payload
@@ -710,9 +722,14 @@ namespace TalroTix.Routes
                         ContentType = "application/json"
                     };
                     
-                    // Because this handler is async void, an exception from the request is not
-                    // seen by this method.
-                    await restApiClient.SendRequestAsync(request);
+                    // SendRequestAsync logs a failed request; it is counted here, as an exception
+                    // would end the station from this async void handler.
+                    try
+                    {
+                        await restApiClient.SendRequestAsync(request);
+                        mqttClient.Status.RecordSuccess();
+                    }
+                    catch { mqttClient.Status.RecordError(); }
                 }
             };
 

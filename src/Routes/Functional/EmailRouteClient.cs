@@ -390,6 +390,7 @@ public class EmailRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerableR
     {
         if (string.IsNullOrEmpty(template)) return string.Empty;
 
+        var processed = template;
         try
         {
             // First apply standard ParameterReplacer
@@ -401,7 +402,7 @@ public class EmailRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerableR
                 ["value"] = json
             };
             
-            var processed = ParameterReplacer.ReplaceParameters(template, replacements);
+            processed = ParameterReplacer.ReplaceParameters(template, replacements);
             
             // Then resolve remaining {value...} placeholders against the parsed payload
             var parsed = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
@@ -431,7 +432,8 @@ public class EmailRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerableR
         }
         catch
         {
-            return template;
+            // A payload that is not a JSON object leaves the standard parameters filled in.
+            return processed;
         }
     }
 

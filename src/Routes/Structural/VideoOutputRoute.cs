@@ -107,6 +107,8 @@ public class VideoOutputRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableR
         switch (query)
         {
             case "START":
+                // A running stream is kept: frames on the mapping topic trigger START again.
+                if (_httpListeners.Count > 0) break;
                 await StopAllStreamsAsync();
                 await StartHttpStreamAsync(dbEvent);
                 break;
@@ -140,7 +142,7 @@ public class VideoOutputRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableR
 
         foreach (var config in _configs)
         {
-            var sourceTopic = dbEvent.SourceTopic ?? config.SourceTopic;
+            var sourceTopic = config.SourceTopic ?? dbEvent.SourceTopic;
             if (!string.IsNullOrEmpty(sourceTopic))
             {
                 // Replacing the queue drops frames left over from a previous START for this topic.
