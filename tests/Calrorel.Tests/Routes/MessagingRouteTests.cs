@@ -47,7 +47,7 @@ public class MessagingRouteTests
                 ADD REST_API_CONFIG
                     WITH BASE_ADDRESS "{peer.BaseAddress}"
                 ADD MAPPING Telemetry
-                    WITH SOURCE_TOPIC "plant/line1/temperature"
+                    WITH SOURCE_TOPIC "plant/+/temperature"
                     WITH DESTINATION_ENDPOINT "/telemetry"
             """);
         try
@@ -62,6 +62,42 @@ public class MessagingRouteTests
         finally
         {
             await Command("-removeRoute BrokerToRest");
+        }
+    }
+
+    [Fact]
+    public async Task MqttToRestRouteWithItsPeerDownCountsTheFailureAndTheStationGoesOn()
+    {
+        using var broker = new MosquittoBroker();
+        await AddRoute($"""
+            DEFINE ROUTE DownRest WITH TYPE MQTT_TO_REST
+                ADD MQTT_CONFIG
+                    WITH BROKER_ADDRESS "127.0.0.1"
+                    WITH BROKER_PORT {broker.Port}
+                    WITH CLIENT_ID "calrorel-to-down-rest"
+                ADD REST_API_CONFIG
+                    WITH BASE_ADDRESS "http://127.0.0.1:{MosquittoBroker.FreePort()}"
+                ADD MAPPING Telemetry
+                    WITH SOURCE_TOPIC "plant/line1/temperature"
+                    WITH DESTINATION_ENDPOINT "/telemetry"
+            """);
+        try
+        {
+            using var device = new MqttClientFactory().CreateMqttClient();
+            await device.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", broker.Port).Build());
+            await device.PublishStringAsync("plant/line1/temperature", "{\"value\": 21.5}");
+
+            var status = "";
+            for (int i = 0; i < 50 && !Regex.IsMatch(status, "\"route\":\"DownRest\"[^}]*\"errorCount\":1"); i++)
+            {
+                await Task.Delay(200);
+                status = await Command("-connectionStatus");
+            }
+            Assert.Matches("\"route\":\"DownRest\"[^}]*\"errorCount\":1", status);
+        }
+        finally
+        {
+            await Command("-removeRoute DownRest");
         }
     }
 
@@ -100,9 +136,11 @@ public class MessagingRouteTests
     }
 
     [Fact]
-    public async Task EmailRouteMailsEachPublishWithTheMappingsSubjectAndRecipient()
+    public async Task EmailRouteMailsEachPublishWithTheMappingsSubjectRecipientAndTemplate()
     {
         using var smtp = new SmtpServer();
+        var template = Path.Combine(Directory.CreateTempSubdirectory("calrorel-mail-").FullName, "alarm.html");
+        File.WriteAllText(template, "<p>Alarm level {payload}</p>");
         await AddRoute($$"""
             DEFINE ROUTE PlantMail WITH TYPE EMAIL
                 ADD SMTP_CONFIG
@@ -115,14 +153,16 @@ public class MessagingRouteTests
                     WITH SOURCE_TOPIC "mail/+/alarm"
                     WITH SUBJECT "Alarm: {payload}"
                     WITH RECIPIENT "operator@example.com"
+                    WITH TEMPLATE_PATH "{{template}}"
             """);
         try
         {
             using var client = await _station.ConnectAsync();
-            await client.PublishStringAsync("mail/line1/alarm", "overheat");
+            await client.PublishStringAsync("mail/line1/alarm", "99");
 
             var mail = smtp.NextMail(20);
-            Assert.Contains("Subject: Alarm: overheat", mail);
+            Assert.Contains("Subject: Alarm: 99", mail);
+            Assert.Equal("<p>Alarm level 99</p>", Encoding.UTF8.GetString(Convert.FromBase64String(mail[(mail.IndexOf("\n\n") + 2)..])));
             Assert.Contains("To: operator@example.com", mail);
             Assert.Contains("From: station@example.com", mail);
         }
@@ -133,13 +173,13 @@ public class MessagingRouteTests
     }
 
     [Fact]
-    public async Task VideoOutputRouteServesAPublishedFrameAsAnMjpegStream()
+    public async Task VideoOutputRouteServesEachPublishedFrameToAnOpenViewer()
     {
-        var image = Path.Combine(Directory.CreateTempSubdirectory("calrorel-video-").FullName, "frame.jpg");
+        var dir = Directory.CreateTempSubdirectory("calrorel-video-").FullName;
         var ffmpeg = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ffmpeg",
-            $"-loglevel error -f lavfi -i testsrc=size=160x120 -frames:v 1 {image}"))!;
+            $"-loglevel error -f lavfi -i testsrc=size=160x120 -frames:v 2 {dir}/frame%d.jpg"))!;
         await ffmpeg.WaitForExitAsync();
-        var frame = File.ReadAllBytes(image);
+        var frames = new[] { File.ReadAllBytes($"{dir}/frame1.jpg"), File.ReadAllBytes($"{dir}/frame2.jpg") };
         int port = MosquittoBroker.FreePort();
         await AddRoute($"""
             DEFINE ROUTE StationScreen WITH TYPE VIDEO_OUTPUT
@@ -147,30 +187,39 @@ public class MessagingRouteTests
                     WITH SOURCE_TOPIC "screen/frames"
                     WITH OUTPUT_PROTOCOL "http"
                     WITH OUTPUT_PATH "{port}"
+                ADD MAPPING Start
+                    WITH SOURCE_TOPIC "screen/control"
+                    WITH QUERY "START"
                 ADD MAPPING Show
                     WITH SOURCE_TOPIC "screen/frames"
                     WITH QUERY "START"
             """);
         try
         {
-            // A publish on the mapping's topic starts the stream on OUTPUT_PATH and is its frame.
+            // START on the control topic opens the stream on OUTPUT_PATH for the frames topic;
+            // frames also trigger START through the mapping on their topic.
             using var client = await _station.ConnectAsync();
-            await client.PublishBinaryAsync("screen/frames", frame);
+            await client.PublishStringAsync("screen/control", "START");
+            for (int i = 0; ; i++)
+            {
+                try { using var probe = new System.Net.Sockets.TcpClient("127.0.0.1", port); break; }
+                catch (System.Net.Sockets.SocketException) when (i < 49) { await Task.Delay(200); }
+            }
+            await client.PublishBinaryAsync("screen/frames", frames[0]);
 
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-            HttpResponseMessage? response = null;
-            for (int i = 0; i < 50 && response == null; i++)
-            {
-                try { response = await http.GetAsync($"http://127.0.0.1:{port}/", HttpCompletionOption.ResponseHeadersRead); }
-                catch (HttpRequestException) when (i < 49) { await Task.Delay(200); }
-            }
-            using var _ = response;
-            Assert.Equal("multipart/x-mixed-replace", response!.Content.Headers.ContentType!.MediaType);
-            var head = Encoding.ASCII.GetBytes("--frame\r\nContent-Type: image/jpeg\r\n\r\n");
-            var part = new byte[head.Length + frame.Length];
+            using var response = await http.GetAsync($"http://127.0.0.1:{port}/", HttpCompletionOption.ResponseHeadersRead);
+            Assert.Equal("multipart/x-mixed-replace", response.Content.Headers.ContentType!.MediaType);
             await using var stream = await response.Content.ReadAsStreamAsync();
-            await stream.ReadExactlyAsync(part);
-            Assert.Equal(head.Concat(frame), part);
+            var head = Encoding.ASCII.GetBytes("--frame\r\nContent-Type: image/jpeg\r\n\r\n");
+            for (int f = 0; f < frames.Length; f++)
+            {
+                if (f > 0)
+                    await client.PublishBinaryAsync("screen/frames", frames[f]);
+                var part = new byte[head.Length + frames[f].Length + 2];
+                await stream.ReadExactlyAsync(part);
+                Assert.Equal(head.Concat(frames[f]).Concat("\r\n"u8.ToArray()), part);
+            }
         }
         finally
         {

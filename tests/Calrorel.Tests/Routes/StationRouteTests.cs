@@ -287,7 +287,7 @@ public class StationRouteTests
     }
 
     [Fact]
-    public async Task MqttBridgeCarriesMessagesBothWays()
+    public async Task MqttBridgeCarriesMessagesBothWaysUntilRemoved()
     {
         using var broker = new MosquittoBroker();
         await AddRoute($"""
@@ -320,6 +320,12 @@ public class StationRouteTests
             var inbound = await StationFixture.WaitForMessageAsync(station, "plant/+/in",
                 afterSubscribe: () => remote.PublishStringAsync("site1/plant/line2/in", "start"));
             Assert.Equal(("plant/line2/in", "start"), inbound);
+
+            Assert.Contains("removed successfully", await Command("-removeRoute StationBridge"));
+            await Assert.ThrowsAsync<TimeoutException>(() => StationFixture.WaitForMessageAsync(remote, "site1/plant/+/out",
+                timeoutSeconds: 3, afterSubscribe: () => station.PublishStringAsync("plant/line1/out", "22.5")));
+            await Assert.ThrowsAsync<TimeoutException>(() => StationFixture.WaitForMessageAsync(station, "plant/+/in",
+                timeoutSeconds: 3, afterSubscribe: () => remote.PublishStringAsync("site1/plant/line2/in", "stop")));
         }
         finally
         {
@@ -437,6 +443,49 @@ public class StationRouteTests
         finally
         {
             await Command("-removeRoute StationCamera");
+        }
+    }
+
+    [Fact]
+    public async Task BarcodeRouteDecodesAnEan13ImageAndEncodesANumber()
+    {
+        await AddRoute("""
+            DEFINE ROUTE StationBarcode WITH TYPE BARCODE
+                ADD BARCODE_CONFIG
+                    WITH SUPPORTED_FORMATS "EAN_13"
+                ADD MAPPING ReadCode
+                    WITH SOURCE_TOPIC "barcode/image"
+                    WITH MODE "DECODE"
+                    WITH DESTINATION_TOPIC "barcode/code"
+                ADD MAPPING MakeCode
+                    WITH SOURCE_TOPIC "barcode/number"
+                    WITH MODE "ENCODE"
+                    WITH DESTINATION_TOPIC "barcode/made"
+            """);
+        try
+        {
+            // GDI+ on Linux, as the program's runtimeconfig switches it on.
+            AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
+            using var drawn = new ZXing.BarcodeWriter<System.Drawing.Bitmap>
+                { Format = ZXing.BarcodeFormat.EAN_13, Renderer = new ZXing.Windows.Compatibility.BitmapRenderer(),
+                  Options = new ZXing.Common.EncodingOptions { Width = 300, Height = 120, Margin = 10 } }.Write("5901234123457");
+            using var png = new MemoryStream();
+            drawn.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+
+            using var client = await _station.ConnectAsync();
+            var (_, made) = await StationFixture.WaitForMessageAsync(client, "barcode/made", afterSubscribe: () =>
+                client.PublishStringAsync("barcode/number", "{\"text\": \"4006381333931\", \"format\": \"EAN_13\", \"height\": 120, \"margin\": 10}"));
+            var images = new[] { "data:image/png;base64," + Convert.ToBase64String(png.ToArray()), (string)JObject.Parse(made)["content"]! };
+            foreach (var (image, number) in images.Zip(new[] { "5901234123457", "4006381333931" }))
+            {
+                var (_, code) = await StationFixture.WaitForMessageAsync(client, "barcode/code",
+                    afterSubscribe: () => client.PublishStringAsync("barcode/image", image));
+                Assert.Equal((number, "EAN_13"), ((string)JObject.Parse(code)["text"]!, (string)JObject.Parse(code)["format"]!));
+            }
+        }
+        finally
+        {
+            await Command("-removeRoute StationBarcode");
         }
     }
 }
