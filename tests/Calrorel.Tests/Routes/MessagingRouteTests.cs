@@ -217,7 +217,7 @@ public class MessagingRouteTests
                 if (f > 0)
                     await client.PublishBinaryAsync("screen/frames", frames[f]);
                 var part = new byte[head.Length + frames[f].Length + 2];
-                await stream.ReadExactlyAsync(part);
+                await stream.ReadExactlyAsync(part, new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
                 Assert.Equal(head.Concat(frames[f]).Concat("\r\n"u8.ToArray()), part);
             }
         }
