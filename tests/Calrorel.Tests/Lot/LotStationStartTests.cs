@@ -111,6 +111,6 @@ public class LotStationStartTests(StationFixture station)
             afterSubscribe: () => client.PublishStringAsync("lot/station/early/in", "5"));
         Assert.Contains("\"level\"", json);
         await station.SendCommandAsync("-removeAction LotEarlyPublisher");
-        await station.SendCommandAsync("-removeModel LotEarly");
+        await station.SendCommandAsync("-removeModel LotEarly", StationFixture.ReloadSeconds);
     }
 }

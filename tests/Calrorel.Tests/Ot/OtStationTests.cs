@@ -362,7 +362,7 @@ public class OtStationTests : IAsyncLifetime
                         WITH DATA_TYPE "REAL"
                         WITH SOURCE_TOPIC "ot/reload/speed"
             """);
-        await _station.SendCommandAsync("-removeAllModels");
+        await _station.SendCommandAsync("-removeAllModels", StationFixture.ReloadSeconds);
         int polls = 0;
         client.ApplicationMessageReceivedAsync += e => { Interlocked.Increment(ref polls); return Task.CompletedTask; };
         await client.SubscribeAsync("ot/reload/speed");

@@ -52,6 +52,7 @@ public class StationRouteTests
                 refused.Add(type + ": " + reply);
             await Command("-removeRoute " + Regex.Match(template, @"DEFINE ROUTE (\w+)").Groups[1].Value);
         }
+        await Command("-removeSecret DB_PASSWORD");
         Assert.True(refused.Count == 0, string.Join("\n", refused));
     }
 
@@ -251,7 +252,7 @@ public class StationRouteTests
         }
         finally
         {
-            await Command("-removeModel FetchedReading");
+            await _station.SendCommandAsync("-removeModel FetchedReading", StationFixture.ReloadSeconds);
             await Command("-removeRoute StationFetchPg");
         }
     }
@@ -335,7 +336,7 @@ public class StationRouteTests
         }
         finally
         {
-            await Command("-removeModel CrateReadings");
+            await _station.SendCommandAsync("-removeModel CrateReadings", StationFixture.ReloadSeconds);
             await Command("-removeRoute StationCrate");
         }
     }

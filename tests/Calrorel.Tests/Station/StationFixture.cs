@@ -82,6 +82,12 @@ public sealed class StationFixture : IAsyncLifetime
     /// Publishes <paramref name="command"/> on $SYS/Calrorel/Command as root and returns the next
     /// reply on $SYS/Calrorel/Command/Response.
     /// </summary>
+    /// <summary>
+    /// The wait for a command that reloads the actions (-removeModel, -removeAllModels): it starts
+    /// every route again, and each MCP client route waits 10 s for its server.
+    /// </summary>
+    public const int ReloadSeconds = 90;
+
     public async Task<string> SendCommandAsync(string command, int timeoutSeconds = 20)
     {
         await _commandLock.WaitAsync();
