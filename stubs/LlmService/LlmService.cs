@@ -48,6 +48,7 @@ namespace Calrorel.Stubs
             BaseUrl = $"http://127.0.0.1:{port}";
             _listener = new HttpListener();
             _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Prefixes.Add($"http://localhost:{port}/");
             _listener.Start();
             var listener = _listener;
             _loop = Task.Run(async () =>

@@ -30,6 +30,7 @@ namespace Calrorel.Stubs
         {
             _listener = new HttpListener();
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Prefixes.Add($"http://localhost:{port}/");
             _listener.Start();
             _ = Task.Run(async () =>
             {
