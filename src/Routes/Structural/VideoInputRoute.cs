@@ -366,14 +366,17 @@ public class VideoInputRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableRo
 
         try
         {
-            while (!ffmpegProcess.HasExited && !cancellationToken.IsCancellationRequested)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 // Read data from the stream
                 var bytesRead = await stream.ReadAsync(readBuffer, 0, readBuffer.Length, cancellationToken);
-                // A zero-byte read normally means stdout closed; the short delay keeps the loop
-                // from spinning until HasExited turns true.
+                // A zero-byte read normally means stdout closed; the loop ends once ffmpeg has
+                // exited, so frames it wrote before a quick exit are still read, and the short
+                // delay keeps the loop from spinning until HasExited turns true.
                 if (bytesRead == 0)
                 {
+                    if (ffmpegProcess.HasExited)
+                        break;
                     // No data read, wait a bit before reading again
                     await Task.Delay(10, cancellationToken);
                     continue;
