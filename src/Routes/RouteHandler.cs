@@ -117,6 +117,10 @@ namespace TalroTix.Routes
             _triggerableRoutes.Clear();
             _storableRoutes.Clear();
             _queryableRoutes.Clear();
+            foreach (var kafkaClient in _kafkaClients.Values.SelectMany(clients => clients))
+                kafkaClient.StopAsync().Wait();
+            _kafkaClients.Clear();
+            _restApiClients.Clear();
 
             // The routes file is reloaded on every call, after the MQTT bridge clients are
             // stopped, so that re-initialising replaces any earlier bridge connections.
