@@ -1,10 +1,5 @@
-using System.Collections.Concurrent;
 using System.Text;
-using Newtonsoft.Json;
 using TalroTix.LOT;
-using TalroTix.Routes.Base;
-using TalroTix.Station;
-using static TalroTix.Station.Logger;
 
 namespace TalroTix.Routes.OT
 {
@@ -13,14 +8,13 @@ namespace TalroTix.Routes.OT
     /// for a bit address); words are big-endian and the tag's word order says which word of a
     /// 32- or 64-bit value comes first.
     /// </summary>
-    public class FinsClient : OTRouteBase
+    public class FinsClient : OTJsonQueryRoute
     {
         private readonly FinsConfig _config;
         private readonly FinsAdapter _finsAdapter;
-        private readonly ConcurrentDictionary<string, Timer> _continuousPollingTimers = new();
 
         public FinsClient(FinsConfig config, string name)
-            : base(new FinsAdapter(config, name), name)
+            : base(new FinsAdapter(config, name), name, "OMRON FINS")
         {
             _config = config ?? throw new ArgumentNullException(nameof(config));
             _finsAdapter = (FinsAdapter)_adapter;
@@ -73,107 +67,7 @@ namespace TalroTix.Routes.OT
         protected override object ParseTagValue(byte[] data, OTTag tag) =>
             tag.DataType == OTDataType.STRING ? Encoding.ASCII.GetString(data).TrimEnd('\0') : base.ParseTagValue(data, tag);
 
-        public override async Task StopAsync()
-        {
-            foreach (var timer in _continuousPollingTimers.Values)
-                timer.Dispose();
-            _continuousPollingTimers.Clear();
-            await base.StopAsync();
-        }
-
-        /// <summary>
-        /// Legacy polling: runs the JSON query every intervalMs (at 100 ms or less in a loop, else
-        /// on a timer) and publishes its result on destinationTopic.
-        /// </summary>
-        public void StartContinuousPolling(string mappingName, string query, string destinationTopic, int intervalMs)
-        {
-            if (intervalMs <= 100)
-            {
-                _fastPollingTasks[mappingName] = Task.Run(async () =>
-                {
-                    try
-                    {
-                        while (!_isRunning && !_cancellationTokenSource.Token.IsCancellationRequested)
-                            await Task.Delay(100, _cancellationTokenSource.Token);
-                        while (_isRunning && !_cancellationTokenSource.Token.IsCancellationRequested)
-                        {
-                            await PollLegacyQuery(mappingName, query, destinationTopic);
-                            await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
-                        }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        // Expected during shutdown
-                    }
-                }, _cancellationTokenSource.Token);
-            }
-            else
-            {
-                _continuousPollingTimers[mappingName] = new Timer(async _ =>
-                {
-                    if (_isRunning) await PollLegacyQuery(mappingName, query, destinationTopic);
-                }, null, 0, intervalMs);
-            }
-        }
-
-        private async Task PollLegacyQuery(string mappingName, string query, string destinationTopic)
-        {
-            try
-            {
-                StationRuntime.SendPublishOfTopic(destinationTopic, await ExecuteFinsOperationAsync(query), Name, 0, false);
-            }
-            catch (Exception ex)
-            {
-                await Logger.LogEventAsync(Level.Error, Outcome.Fail, nameof(FinsClient), "ContinuousPolling",
-                    $"Error polling mapping '{mappingName}': {ex.Message}");
-            }
-        }
-
-        protected override async Task ExecuteLegacyQuery(DatabaseEvent dbEvent, Dictionary<string, object>? parameters = null)
-        {
-            var query = parameters != null ? ParameterReplacer.ReplaceParameters(dbEvent.Query, parameters) : dbEvent.Query;
-            var result = await ExecuteFinsOperationAsync(query);
-            if (!string.IsNullOrEmpty(dbEvent.DestinationTopic))
-                StationRuntime.SendPublishOfTopic(dbEvent.DestinationTopic, result, Name, 0, false);
-        }
-
-        protected override Task ExecuteLegacyQuery(string payload) => ExecuteFinsOperationAsync(payload);
-
-        /// <summary>
-        /// Runs {"operation":"READ"|"WRITE","address":"D100","data_type":"INT16","length":1,
-        /// "value":...}: a read returns the value as JSON, a write writes the value (no scaling).
-        /// </summary>
-        private async Task<string> ExecuteFinsOperationAsync(string operationJson)
-        {
-            var query = JsonConvert.DeserializeObject<Dictionary<string, object>>(operationJson.Replace("\\\"", "\""))
-                        ?? throw new ArgumentException("Invalid query format");
-            var operation = query.GetValueOrDefault("operation", "READ")?.ToString()?.ToUpperInvariant();
-            var tag = new OTTag
-            {
-                Name = "query",
-                Address = query.GetValueOrDefault("address")?.ToString() ?? throw new ArgumentException("address is required"),
-                DataType = Enum.Parse<OTDataType>(query.GetValueOrDefault("data_type", "INT16")?.ToString() ?? "INT16", true),
-                Length = int.Parse(query.GetValueOrDefault("length", "1")?.ToString() ?? "1")
-            };
-
-            if (operation == "WRITE")
-            {
-                var value = ParseIncomingValue(query.GetValueOrDefault("value")?.ToString() ?? "", tag.DataType);
-                var bytes = value is string text ? ConvertStringToBytes(text, tag) : ConvertValueToBytes(Convert.ToDouble(value), tag);
-                await _finsAdapter.WriteAsync(tag.Address, bytes, tag.AddressType);
-                return JsonConvert.SerializeObject(new { address = tag.Address, status = "success", timestamp = DateTime.UtcNow.ToString("o") });
-            }
-            if (operation != "READ")
-                throw new NotSupportedException($"Unsupported OMRON FINS operation: {operation}");
-
-            var raw = await _finsAdapter.ReadAsync(tag.Address, GetTagSizeInAddressUnits(tag), tag.AddressType);
-            return JsonConvert.SerializeObject(new
-            {
-                address = tag.Address,
-                value = ParseTagValue(ExtractTagData(raw, tag, new TagBatch()), tag),
-                data_type = tag.DataType.ToString(),
-                timestamp = DateTime.UtcNow.ToString("o")
-            });
-        }
+        protected override async Task<object> ReadOperationValueAsync(OTTag tag) =>
+            ParseTagValue(ExtractTagData(await _finsAdapter.ReadAsync(tag.Address, GetTagSizeInAddressUnits(tag), tag.AddressType), tag, new TagBatch()), tag);
     }
 }

@@ -1,12 +1,7 @@
-using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
 using S7.Net;
 using TalroTix.LOT;
-using TalroTix.Routes.Base;
-using TalroTix.Station;
-using static TalroTix.Station.Logger;
 
 namespace TalroTix.Routes.OT
 {
@@ -16,17 +11,16 @@ namespace TalroTix.Routes.OT
     /// one area (DB1, M, I, Q) are read together from a byte address, and a bit tag (DBX0.3, M0.3)
     /// takes its bit from its byte.
     /// </summary>
-    public class SiemensS7Client : OTRouteBase
+    public class SiemensS7Client : OTJsonQueryRoute
     {
         private readonly SiemensS7Config _config;
         private readonly SiemensS7Adapter _s7Adapter;
-        private readonly ConcurrentDictionary<string, Timer> _continuousPollingTimers = new();
 
         private static readonly Regex DbAddress = new(@"^(DB\d+)\.DB([XBWD])(\d+)(?:\.([0-7]))?$", RegexOptions.Compiled);
         private static readonly Regex AreaAddress = new(@"^([MIQ])([BWD]?)(\d+)(?:\.([0-7]))?$", RegexOptions.Compiled);
 
         public SiemensS7Client(SiemensS7Config config, string name)
-            : base(new SiemensS7Adapter(config, name), name)
+            : base(new SiemensS7Adapter(config, name), name, "Siemens S7")
         {
             _config = config ?? throw new ArgumentNullException(nameof(config));
             _s7Adapter = (SiemensS7Adapter)_adapter;
@@ -181,108 +175,11 @@ namespace TalroTix.Routes.OT
             return new byte[] { (byte)(value != 0 ? current | (1 << bit) : current & ~(1 << bit)) };
         }
 
-        public override async Task StopAsync()
+        protected override async Task<object> ReadOperationValueAsync(OTTag tag)
         {
-            foreach (var timer in _continuousPollingTimers.Values)
-                timer.Dispose();
-            _continuousPollingTimers.Clear();
-            await base.StopAsync();
-        }
-
-        /// <summary>
-        /// Legacy polling: runs the JSON query every intervalMs (at 100 ms or less in a loop, else
-        /// on a timer) and publishes its result on destinationTopic.
-        /// </summary>
-        public void StartContinuousPolling(string mappingName, string query, string destinationTopic, int intervalMs)
-        {
-            if (intervalMs <= 100)
-            {
-                _fastPollingTasks[mappingName] = Task.Run(async () =>
-                {
-                    try
-                    {
-                        while (!_isRunning && !_cancellationTokenSource.Token.IsCancellationRequested)
-                            await Task.Delay(100, _cancellationTokenSource.Token);
-                        while (_isRunning && !_cancellationTokenSource.Token.IsCancellationRequested)
-                        {
-                            await PollLegacyQuery(mappingName, query, destinationTopic);
-                            await Task.Delay(Math.Max(10, intervalMs), _cancellationTokenSource.Token);
-                        }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        // Expected during shutdown
-                    }
-                }, _cancellationTokenSource.Token);
-            }
-            else
-            {
-                _continuousPollingTimers[mappingName] = new Timer(async _ =>
-                {
-                    if (_isRunning) await PollLegacyQuery(mappingName, query, destinationTopic);
-                }, null, 0, intervalMs);
-            }
-        }
-
-        private async Task PollLegacyQuery(string mappingName, string query, string destinationTopic)
-        {
-            try
-            {
-                StationRuntime.SendPublishOfTopic(destinationTopic, await ExecuteS7OperationAsync(query), Name, 0, false);
-            }
-            catch (Exception ex)
-            {
-                await Logger.LogEventAsync(Level.Error, Outcome.Fail, nameof(SiemensS7Client), "ContinuousPolling",
-                    $"Error polling mapping '{mappingName}': {ex.Message}");
-            }
-        }
-
-        protected override async Task ExecuteLegacyQuery(DatabaseEvent dbEvent, Dictionary<string, object>? parameters = null)
-        {
-            var query = parameters != null ? ParameterReplacer.ReplaceParameters(dbEvent.Query, parameters) : dbEvent.Query;
-            var result = await ExecuteS7OperationAsync(query);
-            if (!string.IsNullOrEmpty(dbEvent.DestinationTopic))
-                StationRuntime.SendPublishOfTopic(dbEvent.DestinationTopic, result, Name, 0, false);
-        }
-
-        protected override Task ExecuteLegacyQuery(string payload) => ExecuteS7OperationAsync(payload);
-
-        /// <summary>
-        /// Runs {"operation":"READ"|"WRITE","address":"DB1.DBW0","data_type":"INT16","length":1,
-        /// "value":...}: a read returns the value as JSON, a write writes the value (no scaling).
-        /// </summary>
-        private async Task<string> ExecuteS7OperationAsync(string operationJson)
-        {
-            var query = JsonConvert.DeserializeObject<Dictionary<string, object>>(operationJson.Replace("\\\"", "\""))
-                        ?? throw new ArgumentException("Invalid query format");
-            var operation = query.GetValueOrDefault("operation", "READ")?.ToString()?.ToUpperInvariant();
-            var tag = new OTTag
-            {
-                Name = "query",
-                Address = query.GetValueOrDefault("address")?.ToString() ?? throw new ArgumentException("address is required"),
-                DataType = Enum.Parse<OTDataType>(query.GetValueOrDefault("data_type", "INT16")?.ToString() ?? "INT16", true),
-                Length = int.Parse(query.GetValueOrDefault("length", "1")?.ToString() ?? "1")
-            };
-
-            if (operation == "WRITE")
-            {
-                var value = ParseIncomingValue(query.GetValueOrDefault("value")?.ToString() ?? "", tag.DataType);
-                var bytes = value is string text ? ConvertStringToBytes(text, tag) : ConvertValueToBytes(Convert.ToDouble(value), tag);
-                await _s7Adapter.WriteAsync(tag.Address, bytes, tag.AddressType);
-                return JsonConvert.SerializeObject(new { address = tag.Address, status = "success", timestamp = DateTime.UtcNow.ToString("o") });
-            }
-            if (operation != "READ")
-                throw new NotSupportedException($"Unsupported Siemens S7 operation: {operation}");
-
             var raw = await _s7Adapter.ReadRawBytesAsync(tag.Address, GetTagSizeInAddressUnits(tag), tag.AddressType);
             var batch = new TagBatch { StartAddressNumeric = ParseAddressNumeric(tag.Address) };
-            return JsonConvert.SerializeObject(new
-            {
-                address = tag.Address,
-                value = ParseTagValue(ExtractTagData(raw, tag, batch), tag),
-                data_type = tag.DataType.ToString(),
-                timestamp = DateTime.UtcNow.ToString("o")
-            });
+            return ParseTagValue(ExtractTagData(raw, tag, batch), tag);
         }
     }
 }
