@@ -104,51 +104,7 @@ namespace TalroTix.Routes
                 // Register in the event controller
                 RouteEventController.RegisterRoute(route.Name, dbClient);
                 
-                // Parse events from mappings
-                foreach (var mapping in route.Mappings)
-                {
-                    if (mapping.Settings.ContainsKey("QUERY"))
-                    {
-                        var eventConfig = new DatabaseEvent
-                        {
-                            Name = mapping.Name,
-                            Query = ResolveConfigValue(mapping.Settings["QUERY"]),
-                            DestinationTopic = GetResolvedSetting(mapping.Settings, "DESTINATION_TOPIC", string.Empty),
-                            SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", string.Empty),
-                            Type = mapping.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
-                            Schedule = GetResolvedSetting(mapping.Settings, "EVERY", string.Empty)
-                        };
-
-                        // EVERY alone decides the type, so a mapping with an empty EVERY value is
-                        // still Scheduled and is rejected here rather than falling back to
-                        // Triggered.
-                        if (eventConfig.Type == EventType.Scheduled)
-                        {
-                            if (string.IsNullOrEmpty(eventConfig.Schedule))
-                            {
-                                throw new Exception($"Scheduled event '{eventConfig.Name}' must have an EVERY clause");
-                            }
-                            if (string.IsNullOrEmpty(eventConfig.DestinationTopic))
-                            {
-                                throw new Exception($"Scheduled event '{eventConfig.Name}' must have a DESTINATION_TOPIC");
-                            }
-                        }
-                        
-                         // The event is added to the client even for a Triggered event without
-                         // SOURCE_TOPIC; such an event gets no trigger registration below.
-                         dbClient.AddEvent(eventConfig);
-                         
-                         // Register event based on type
-                         if (eventConfig.Type == EventType.Scheduled)
-                         {
-                             RouteEventController.RegisterTimeTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
-                         }
-                         else if (!string.IsNullOrEmpty(eventConfig.SourceTopic))
-                         {
-                             RouteEventController.RegisterTopicTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
-                         }
-                    }
-                }
+                AttachQueryEvents(route, dbClient.AddEvent);
 
                 // Register handlers
                 _storableRoutes[route.Name] = dbClient;
@@ -179,6 +135,59 @@ namespace TalroTix.Routes
         }
 
         /// <summary>
+        /// Attaches every mapping of a database route that has a QUERY as an event of its client
+        /// (addEvent) and registers its trigger: EVERY makes it scheduled, SOURCE_TOPIC
+        /// topic-triggered. A scheduled event without EVERY or DESTINATION_TOPIC throws.
+        /// </summary>
+        private static void AttachQueryEvents(RouteProvider route, Action<DatabaseEvent> addEvent)
+        {
+            foreach (var mapping in route.Mappings)
+            {
+                if (mapping.Settings.ContainsKey("QUERY"))
+                {
+                    var eventConfig = new DatabaseEvent
+                    {
+                        Name = mapping.Name,
+                        Query = ResolveConfigValue(mapping.Settings["QUERY"]),
+                        DestinationTopic = GetResolvedSetting(mapping.Settings, "DESTINATION_TOPIC", string.Empty),
+                        SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", string.Empty),
+                        Type = mapping.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
+                        Schedule = GetResolvedSetting(mapping.Settings, "EVERY", string.Empty)
+                    };
+
+                    // EVERY alone decides the type, so a mapping with an empty EVERY value is
+                    // still Scheduled and is rejected here rather than falling back to
+                    // Triggered.
+                    if (eventConfig.Type == EventType.Scheduled)
+                    {
+                        if (string.IsNullOrEmpty(eventConfig.Schedule))
+                        {
+                            throw new Exception($"Scheduled event '{eventConfig.Name}' must have an EVERY clause");
+                        }
+                        if (string.IsNullOrEmpty(eventConfig.DestinationTopic))
+                        {
+                            throw new Exception($"Scheduled event '{eventConfig.Name}' must have a DESTINATION_TOPIC");
+                        }
+                    }
+                
+                     // The event is added to the client even for a Triggered event without
+                     // SOURCE_TOPIC; such an event gets no trigger registration below.
+                     addEvent(eventConfig);
+                 
+                     // Register event based on type
+                     if (eventConfig.Type == EventType.Scheduled)
+                     {
+                         RouteEventController.RegisterTimeTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
+                     }
+                     else if (!string.IsNullOrEmpty(eventConfig.SourceTopic))
+                     {
+                         RouteEventController.RegisterTopicTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
+                     }
+                }
+            }
+        }
+
+        /// <summary>
         /// Builds the Snowflake client of a route and attaches every mapping that has a QUERY as an
         /// event, as InitializeSQLRoute does, then registers the client as storable and monitored.
         /// </summary>
@@ -186,23 +195,7 @@ namespace TalroTix.Routes
         {
             var snowflakeClient = new SnowflakeClient(SnowflakeClient.GetSnowflakeConfig(route), route.Name);
             RouteEventController.RegisterRoute(route.Name, snowflakeClient);
-            foreach (var mapping in route.Mappings.Where(m => m.Settings.ContainsKey("QUERY")))
-            {
-                var eventConfig = new DatabaseEvent
-                {
-                    Name = mapping.Name,
-                    Query = ResolveConfigValue(mapping.Settings["QUERY"]),
-                    DestinationTopic = GetResolvedSetting(mapping.Settings, "DESTINATION_TOPIC", string.Empty),
-                    SourceTopic = GetResolvedSetting(mapping.Settings, "SOURCE_TOPIC", string.Empty),
-                    Type = mapping.Settings.ContainsKey("EVERY") ? EventType.Scheduled : EventType.Triggered,
-                    Schedule = GetResolvedSetting(mapping.Settings, "EVERY", string.Empty)
-                };
-                snowflakeClient.AddEvent(eventConfig);
-                if (eventConfig.Type == EventType.Scheduled)
-                    RouteEventController.RegisterTimeTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
-                else if (!string.IsNullOrEmpty(eventConfig.SourceTopic))
-                    RouteEventController.RegisterTopicTriggeredRoute(route.Name, eventConfig.Name, eventConfig);
-            }
+            AttachQueryEvents(route, snowflakeClient.AddEvent);
             _storableRoutes[route.Name] = snowflakeClient;
             RegisterMonitoredRoute(route.Name, snowflakeClient);
         }
