@@ -344,7 +344,17 @@ namespace TalroTix.Actions
                 }
             }
 
-            customEventActions.TryRemove(actionName, out _);
+            foreach (var customKvp in customEventActions.Keys.ToList())
+            {
+                if (customEventActions.TryGetValue(customKvp, out var actions))
+                {
+                    var updated = new ConcurrentBag<ActionNode>(actions.Where(a => !string.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase)));
+                    if (updated.IsEmpty)
+                        customEventActions.TryRemove(customKvp, out _);
+                    else
+                        customEventActions[customKvp] = updated;
+                }
+            }
         }
 
         public static void ClearAllEvents()
@@ -422,7 +432,7 @@ namespace TalroTix.Actions
                 // ROUTE_TIME_TRIGGER uses the same CYCLIC schedule format (N SECOND etc.)
                 triggerType.ROUTE_TIME_TRIGGER => CalculateNextForCyclicCondition(action.TriggerCondition, lastExecution).ToUnixTimestamp(),
                 // ROUTE_QUERY_TRIGGER is query driven; no periodic re-scheduling
-                triggerType.ROUTE_QUERY_TRIGGER => DateTime.MaxValue.ToUnixTimestamp(),
+                triggerType.ROUTE_QUERY_TRIGGER => DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc).ToUnixTimestamp(),
                 _ => throw new Exception($"Unsupported trigger type: {action.Trigger}")
             };
         }
@@ -463,7 +473,7 @@ namespace TalroTix.Actions
                 if (specificDateTime <= lastExecution)
                 {
                     // Already executed, don't schedule again
-                    return DateTime.MaxValue;
+                    return DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
                 }
                 // This is reached only when the date lies after lastExecution, so the first
                 // dispatch at or past that second triggers it.
