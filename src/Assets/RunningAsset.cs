@@ -128,10 +128,11 @@ namespace TalroTix.Assets
             // EventHistory must be non-null; the constructor takes it from the caller.
             EventHistory.Add(assetEvent);
 
-            // Each Start makes a new timer without stopping the one before it, so an earlier timer
-            // can still fire and clear the flag.
+            // Each Start stops and disposes the timer before it, then makes a new one.
             if (eventType == AssetEventType.Start)
             {
+                _resetRetriesTimer?.Stop();
+                _resetRetriesTimer?.Dispose();
                 // Start a timer to reset restart count after 1 minute
                 _resetRetriesTimer = new System.Timers.Timer(60000); // 60000ms = 1 minute
                 // Runs on a thread-pool thread, so CurrentRetries and _timerRunning change at the
@@ -139,7 +140,7 @@ namespace TalroTix.Assets
                 _resetRetriesTimer.Elapsed += (sender, e) =>
                 {
                     this.CurrentRetries = 0;
-                    _resetRetriesTimer.Stop();
+                    ((System.Timers.Timer)sender).Stop();
                     _timerRunning = false;
                 };
                 _resetRetriesTimer.Start();
