@@ -63,11 +63,11 @@ namespace TalroTix.Commands
                     : FormatErrorFeedback("Failed to add Route", result)
             };
 
-            // This requires ModelManagementRemove, not a route permission.
+            // This requires RouteManagementRemove, the same permission as removing a single route.
             commandSpecs["-removeAllRoutes"] = new CommandSpec
             {
                 CommandName = "RemoveAllRoutes",
-                RequiredPermission = OperationType.ModelManagementRemove,
+                RequiredPermission = OperationType.RouteManagementRemove,
                 Namespace = "TalroTix.Routes",
                 HandlerName = "RouteHandler",
                 MethodName = "RemoveAllRoutes",
