@@ -366,7 +366,7 @@ ConcurrentBag<ActionNode> _;
             // Check if it's a specific date (one-time execution)
             if (DateTime.TryParseExact(cleanCondition, "dd-MM-yyyy HH:mm:ss", 
                 System.Globalization.CultureInfo.InvariantCulture, 
-                System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime specificDate))
+                System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime specificDate))
             {
                 // One-time execution - return max value if already passed
                 return specificDate <= lastExecution ? DateTime.MaxValue : specificDate;
@@ -424,6 +424,8 @@ ConcurrentBag<ActionNode> _;
         /// </summary>
         public static long ToUnixTimestamp(this DateTime dateTime)
         {
+            if (dateTime == DateTime.MaxValue)
+                return DateTimeOffset.MaxValue.ToUnixTimeSeconds();
             return new DateTimeOffset(dateTime).ToUnixTimeSeconds();
         }
 
