@@ -54,7 +54,8 @@ namespace TalroTix.Helpers
         {
             // Trace-all takes precedence; a per-action entry is checked only when trace-all is off
             // or expired.
-            if (_traceAllExpiry.HasValue && DateTime.UtcNow < _traceAllExpiry.Value)
+            var traceAllExpiry = _traceAllExpiry;
+            if (traceAllExpiry.HasValue && DateTime.UtcNow < traceAllExpiry.Value)
                 return true;
 
             // Action names match case-sensitively here, unlike "all", "off" and "remove", which
