@@ -24,9 +24,10 @@ namespace TalroTix.Helpers
             _stopwatch.Stop();
             // Span-based output — no string concat
             double ms = _stopwatch.Elapsed.TotalMilliseconds;
-            // The 128-character buffer holds the fixed text, the action name and the formatted
-            // number. A long action name overflows it and throws.
-            Span<char> output = stackalloc char[128];
+            // The buffer holds the fixed text, the action name and the formatted
+            // number. It is sized from the action name, so long names fit.
+            int outputSize = 128 + _action.Length;
+            Span<char> output = outputSize <= 512 ? stackalloc char[outputSize] : new char[outputSize];
             int len = 0;
             var p1 = "[DEBUG] Action '";
             p1.AsSpan().CopyTo(output.Slice(len)); len += p1.Length;
