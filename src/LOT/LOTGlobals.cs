@@ -604,7 +604,7 @@ namespace TalroTix.LOT
                         }
                     }
                 }
-                else if (routeType.Equals("FILESTORAGE", StringComparison.OrdinalIgnoreCase))
+                else if (routeType.Equals("FILE_STORAGE", StringComparison.OrdinalIgnoreCase))
                 {
                     if (RouteHandler.TryGetStorableRoute(routeName, out var storableRoute))
                     {
@@ -1231,6 +1231,13 @@ namespace TalroTix.LOT
                         // sub-fields are only read below an index that has its own value.
                         if (string.IsNullOrEmpty(scalarVal)) break;
 
+                        if (field.Value.Fields == null || field.Value.Fields.Count == 0)
+                        {
+                            arrayList.Add(scalarVal);
+                            i++;
+                            continue;
+                        }
+
                         var itemDict = new Dictionary<string, object?>();
                         foreach (var subField in field.Value.Fields)
                         {
@@ -1301,9 +1308,9 @@ namespace TalroTix.LOT
                     case ExpressionVarHolder.KeywordType.DOUBLE:
                     case ExpressionVarHolder.KeywordType.TIME_DOUBLE_MILISECONDS:
                     case ExpressionVarHolder.KeywordType.TIME_DOUBLE_SECONDS:
-                        // This parse uses the current culture, so the decimal separator depends on
-                        // the host settings.
-                        if (double.TryParse(payload, out double doubleValue))
+                        // This parse uses the invariant culture, so a dot is the decimal separator
+                        // whatever the host settings.
+                        if (double.TryParse(payload, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double doubleValue))
                         {
                             return doubleValue;
                         }
