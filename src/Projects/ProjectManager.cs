@@ -467,7 +467,7 @@ public static class ProjectManager
     }
 
     /// <summary>
-    /// Splits the text after <c>zip64:</c> into the maximal Base64 prefix that decodes to a ZIP and an optional
+    /// Splits the text after <c>zip64:</c> into the shortest Base64 prefix that decodes to a complete ZIP and an optional
     /// trailing folder name / load flag.
     /// </summary>
     private static bool TrySplitZip64PayloadAndTail(string fullArgument, out string base64Payload, out string? tail)
@@ -482,12 +482,12 @@ public static class ProjectManager
             return false;
 
         var parts = afterPrefix.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-        for (var take = parts.Length; take >= 1; take--)
+        for (var take = 1; take <= parts.Length; take++)
         {
             var candidate = string.Join(" ", parts.Take(take));
             if (!TryDecodeZip64Base64(candidate, out var raw, out _))
                 continue;
-            if (raw.Length >= 4 && raw[0] == 0x50 && raw[1] == 0x4B)
+            if (raw.Length >= 4 && raw[0] == 0x50 && raw[1] == 0x4B && ZipBytesHaveEndOfCentralDirectory(raw))
             {
                 base64Payload = candidate;
                 tail = take < parts.Length ? string.Join(" ", parts.Skip(take)) : null;
