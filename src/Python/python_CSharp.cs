@@ -323,10 +323,9 @@ namespace TalroTix.Python
                 }
                 else // Linux
                 {
-                    // Unlike the availability check, this pattern has no trailing wildcard, so a
-                    // folder with only versioned .so files is reported available here yet falls
-                    // back to the fixed name.
-                    var soFiles = Directory.GetFiles(pythonDir, "libpython*.so", SearchOption.AllDirectories);
+                    // Like the availability check, this pattern has a trailing wildcard, so a
+                    // folder with only versioned .so files yields one of those files here.
+                    var soFiles = Directory.GetFiles(pythonDir, "libpython*.so*", SearchOption.AllDirectories);
                     return soFiles.Length > 0 ? soFiles[0] : Path.Combine(pythonDir, "lib", "libpython3.9.so");
                 }
             }
