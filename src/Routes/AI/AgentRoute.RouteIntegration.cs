@@ -154,7 +154,7 @@ public partial class AgentRoute
             }
 
             // Fuzzy fallback: check if LLM returned something close
-            match = events.FirstOrDefault(e =>
+            match = string.IsNullOrWhiteSpace(resolved) ? null : events.FirstOrDefault(e =>
                 e.Name.Contains(resolved, StringComparison.OrdinalIgnoreCase) ||
                 resolved.Contains(e.Name, StringComparison.OrdinalIgnoreCase));
 
