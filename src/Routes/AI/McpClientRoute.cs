@@ -39,14 +39,22 @@ namespace TalroTix.Routes.AI
 
         public async Task StartAsync()
         {
-            // Guards against double start. The flag is set before connecting, so a failed connect
-            // still counts as running.
+            // Guards against double start. The flag is set before connecting and cleared again
+            // if the connect fails, so a later start can retry.
             if (_isRunning) return;
 
             _isRunning = true;
 
             // Connect to MCP server to discover tools
-            await ConnectToMcpServerAsync();
+            try
+            {
+                await ConnectToMcpServerAsync();
+            }
+            catch
+            {
+                _isRunning = false;
+                throw;
+            }
 
             await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, nameof(McpClientRoute), nameof(StartAsync), $"MCP route '{Name}' started with {_availableTools.Count} available tools");
         }
@@ -114,8 +122,8 @@ namespace TalroTix.Routes.AI
             {
                 Status.RecordError();
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, nameof(McpClientRoute), nameof(ConnectToMcpServerAsync), $"Failed to connect to MCP server for route '{Name}': {ex.Message}");
-                // Rethrown so StartAsync fails. _isRunning is already true at that point, so a
-                // repeated StartAsync call returns early.
+                // Rethrown so StartAsync fails. StartAsync then clears _isRunning, so a
+                // repeated StartAsync call retries the connect.
                 throw;
             }
         }
@@ -688,7 +696,7 @@ namespace TalroTix.Routes.AI
                 {
                     try
                     {
-                        var parsedPayload = JsonConvert.DeserializeObject<Dictionary<string, object>>(payload);
+                        var parsedPayload = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(payload);
                         if (parsedPayload != null)
                         {
                             foreach (var kvp in parsedPayload)
