@@ -9,6 +9,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -42,7 +43,7 @@ namespace TalroTix.Routes.AI
 
         private readonly OllamaConfig _config;
         private bool _isRunning;
-        private readonly HttpClient _httpClient;
+        private HttpClient _httpClient;
         private const int MaxHistoryMessages = 20;
 
         // Registered events by name
@@ -91,6 +92,8 @@ namespace TalroTix.Routes.AI
             // server is unreachable. A second call is a no-op.
             if (_isRunning) return;
             _isRunning = true;
+            if (_httpClient == null)
+                _httpClient = new HttpClient { BaseAddress = new Uri(_config.BaseUrl), Timeout = TimeSpan.FromMinutes(5) };
             Status.RecordConnected();
 
             var (isAvailable, modelFound, availableModels) = await CheckOllamaAvailabilityAsync();
@@ -129,9 +132,9 @@ namespace TalroTix.Routes.AI
             _isRunning = false;
             Status.RecordDisconnected();
 
-            // The HttpClient is created only in the constructor, so after a stop the route cannot
-            // make requests again on this instance.
+            // The HttpClient is released here and created again on the next start.
             _httpClient?.Dispose();
+            _httpClient = null;
             // Stopping drops every session's history, so chats resumed after a restart start
             // empty.
             _conversationHistories.Clear();
@@ -732,8 +735,8 @@ namespace TalroTix.Routes.AI
             };
 
             // A TEMPERATURE or MAX_TOKENS value that does not parse leaves the default in place.
-            // The double is parsed with the current culture's number format.
-            if (llmBlock.Settings.TryGetValue("TEMPERATURE", out var tempStr) && double.TryParse(RouteHandler.ResolveConfigValue(tempStr), out double temp))
+            // The double is parsed with the invariant culture's number format.
+            if (llmBlock.Settings.TryGetValue("TEMPERATURE", out var tempStr) && double.TryParse(RouteHandler.ResolveConfigValue(tempStr), NumberStyles.Float, CultureInfo.InvariantCulture, out double temp))
                 config.Temperature = temp;
 
             if (llmBlock.Settings.TryGetValue("MAX_TOKENS", out var maxTokensStr) && int.TryParse(RouteHandler.ResolveConfigValue(maxTokensStr), out int maxTokens))
