@@ -164,6 +164,10 @@ namespace TalroTix.Routes
                     state.TotalFailures = 0;
                     _consecutiveFailures[routeName] = 0;
                     _currentBackoff[routeName] = TimeSpan.FromMilliseconds(MinBackoffMs);
+                    if (_retryTimers.Remove(routeName, out var retryTimer))
+                    {
+                        retryTimer.Dispose();
+                    }
 
                     // Update recovery statistics
                     if (state.SuccessfulRecoveries > 0)
