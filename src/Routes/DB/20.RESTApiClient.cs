@@ -229,8 +229,12 @@ namespace TalroTix.Routes.DB
 
                         request.Content = new StringContent(
                             processType,
-                            System.Text.Encoding.UTF8,
-                            contentType);
+                            System.Text.Encoding.UTF8);
+                        if (!string.IsNullOrEmpty(contentType))
+                        {
+                            request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
+                            request.Content.Headers.ContentType.CharSet ??= "utf-8";
+                        }
                     }
                 }
 
