@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -120,7 +121,7 @@ namespace TalroTix.Routes.DB
                 return;
             }
 
-            CrateDbStoreAsync(tableName, payload, fields).Wait();
+            CrateDbStoreAsync(tableName, payload.StartsWith("CLEAN:") ? ParameterReplacer.ConvertCleanJsonToProperJson(payload) : payload, fields).Wait();
         }
         //*****************************
         //
@@ -178,7 +179,7 @@ namespace TalroTix.Routes.DB
                     {
                         return value switch
                         {
-                            int or long or double or float or decimal => value.ToString(),
+                            int or long or double or float or decimal => Convert.ToString(value, CultureInfo.InvariantCulture),
                             string s => $"'{s.Replace("'", "''")}'",
                             DateTime dt => $"'{dt:yyyy-MM-dd HH:mm:ss}'",
                             bool b => b ? "TRUE" : "FALSE",
