@@ -433,7 +433,7 @@ public class OpenSearchClient : IStorableRoute, IEventBasedRoute, IMonitoredRout
         }
         else
         {
-            // No prefix: escape unescaped quotes, keep existing escape sequences
+            // No prefix: keep quotes and existing escape sequences as written
             var result = new System.Text.StringBuilder();
             bool escapeNext = false;
             
@@ -457,7 +457,7 @@ public class OpenSearchClient : IStorableRoute, IEventBasedRoute, IMonitoredRout
                 
                 if (c == '"')
                 {
-                    result.Append("\\\"");
+                    result.Append(c);
                 }
                 else
                 {
