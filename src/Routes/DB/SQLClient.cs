@@ -148,7 +148,7 @@ namespace TalroTix.Routes.DB
                 }
                 else
                 {
-                    parts.Add("SSL Mode=Prefer");
+                    parts.Add("SSL Mode=VerifyFull");
                     parts.Add("Trust Server Certificate=false");
                 }
             }
@@ -205,7 +205,7 @@ namespace TalroTix.Routes.DB
             // SSL configuration
             if (config.UseSsl)
             {
-                parts.Add("SslMode=Required");
+                parts.Add(config.TrustServerCertificate ? "SslMode=Required" : "SslMode=VerifyFull");
                 if (config.TrustServerCertificate)
                 {
                     parts.Add("SslCa="); // Empty CA to trust any certificate
@@ -233,7 +233,7 @@ namespace TalroTix.Routes.DB
                     (ex.Message.Contains("relation") && ex.Message.Contains("already exists")))
                 {
                     // Mark table as existing and try to insert data without re-creating
-                    _tableExistenceCache.TryAdd(tableName, true);
+                    _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
 
                     using var fallbackConnection = _factory.CreateConnection();
                     fallbackConnection.ConnectionString = _config.ConnectionString;
@@ -329,7 +329,7 @@ namespace TalroTix.Routes.DB
                     (ex.Message.Contains("relation") && ex.Message.Contains("already exists")))
                 {
                     // Mark table as existing and try to insert data without re-creating
-                    _tableExistenceCache.TryAdd(tableName, true);
+                    _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
 
                     using var fallbackConnection = _factory.CreateConnection();
                     fallbackConnection.ConnectionString = _config.ConnectionString;
@@ -544,7 +544,8 @@ namespace TalroTix.Routes.DB
             connection.ConnectionString = _config.ConnectionString;
             await connection.OpenAsync();
 
-            var selectedColumns = columns == null || !columns.Any() ? "*" : string.Join(", ", columns.Select(c => $"\"{c}\""));
+            var quote = _config.DatabaseType?.ToUpper() is "MARIADB" or "MYSQL" ? "`" : "\"";
+            var selectedColumns = columns == null || !columns.Any() ? "*" : string.Join(", ", columns.Select(c => $"{quote}{c}{quote}"));
             var query = $"SELECT {selectedColumns} FROM {targetName}";
             if (!string.IsNullOrWhiteSpace(whereClause))
             {
@@ -584,7 +585,7 @@ namespace TalroTix.Routes.DB
         private async Task EnsureTableExistsAsync(string tableName, Dictionary<string, ModelField> fields, DbConnection connection)
         {
             // Check cache first to avoid unnecessary database checks
-            if (_tableExistenceCache.ContainsKey(tableName))
+            if (_tableExistenceCache.ContainsKey(TableCacheKey(tableName)))
             {
                 return; // Table exists, skip database check
             }
@@ -601,7 +602,7 @@ namespace TalroTix.Routes.DB
                 }
 
                 // Cache the result to avoid future checks
-                _tableExistenceCache.TryAdd(tableName, true);
+                _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
             }
             catch (Exception ex)
             {
@@ -615,7 +616,7 @@ namespace TalroTix.Routes.DB
                     // Try to create the table - database will give us proper error if permission denied
                     await CreateTableAsync(tableName, fields, connection);
                     // Cache the result
-                    _tableExistenceCache.TryAdd(tableName, true);
+                    _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
                 }
                 else
                 {
@@ -628,7 +629,7 @@ namespace TalroTix.Routes.DB
         private void EnsureTableExists(string tableName, Dictionary<string, ModelField> fields, DbConnection connection)
         {
             // Check cache first to avoid unnecessary database checks
-            if (_tableExistenceCache.ContainsKey(tableName))
+            if (_tableExistenceCache.ContainsKey(TableCacheKey(tableName)))
             {
                 return; // Table exists, skip database check
             }
@@ -645,7 +646,7 @@ namespace TalroTix.Routes.DB
                 }
 
                 // Cache the result to avoid future checks
-                _tableExistenceCache.TryAdd(tableName, true);
+                _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
             }
             catch (Exception ex)
             {
@@ -659,7 +660,7 @@ namespace TalroTix.Routes.DB
                     // Try to create the table - database will give us proper error if permission denied
                     CreateTable(tableName, fields, connection);
                     // Cache the result
-                    _tableExistenceCache.TryAdd(tableName, true);
+                    _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
                 }
                 else
                 {
@@ -673,10 +674,10 @@ namespace TalroTix.Routes.DB
             return _config.DatabaseType?.ToUpper() switch
             {
                 "POSTGRESQL" => "SELECT COUNT(*) FROM information_schema.tables WHERE table_name = @tableName AND table_schema = 'public'",
-                // For MariaDB, don't specify TABLE_SCHEMA = DATABASE() since we want any accessible table in the connected database
-                // regardless of what schema/database it belongs to (vs SQL Server which was failing with this specification)
-                "MARIADB" => "SELECT COUNT(*) FROM information_schema.tables WHERE table_name = @tableName",
-                "MYSQL" => "SELECT COUNT(*) FROM information_schema.tables WHERE table_name = @tableName",
+                // For MariaDB/MySQL, restrict to TABLE_SCHEMA = DATABASE() so only tables in the connected database count
+                // (SQL Server does not use this specification)
+                "MARIADB" => "SELECT COUNT(*) FROM information_schema.tables WHERE table_name = @tableName AND table_schema = DATABASE()",
+                "MYSQL" => "SELECT COUNT(*) FROM information_schema.tables WHERE table_name = @tableName AND table_schema = DATABASE()",
                 "SQLSERVER" => "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @tableName",
                 "MSSQL" => "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @tableName",
                 _ => throw new ArgumentException($"Unsupported database type: {_config.DatabaseType}")
@@ -738,7 +739,7 @@ namespace TalroTix.Routes.DB
                     if (result > 0)
                     {
                         // Table exists, mark as cached
-                        _tableExistenceCache.TryAdd(tableName, true);
+                        _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
                         return; // Success
                     }
                 }
@@ -804,7 +805,7 @@ namespace TalroTix.Routes.DB
                     if (result > 0)
                     {
                         // Table exists, mark as cached
-                        _tableExistenceCache.TryAdd(tableName, true);
+                        _tableExistenceCache.TryAdd(TableCacheKey(tableName), true);
                         return; // Success
                     }
                 }
@@ -977,8 +978,13 @@ namespace TalroTix.Routes.DB
         // Method to clear cache for a specific table
         public static void ClearTableExistenceCache(string tableName)
         {
-            _tableExistenceCache.TryRemove(tableName, out _);
+            foreach (var key in _tableExistenceCache.Keys.Where(k => k.EndsWith(":" + tableName)))
+            {
+                _tableExistenceCache.TryRemove(key, out _);
+            }
         }
+
+        private string TableCacheKey(string tableName) => $"{_config.ConnectionString.GetHashCode():X8}:{tableName}";
 
         // Method to get cache status for debugging
         public static Dictionary<string, bool> GetTableExistenceCacheStatus()
@@ -1162,7 +1168,11 @@ namespace TalroTix.Routes.DB
             }
 
             var interval = ParseScheduleInterval(dbEvent.Schedule);
-            var timer = new Timer(async _ => await ExecuteEventAsync(dbEvent.Name), null, interval, interval);
+            var timer = new Timer(async _ =>
+            {
+                try { await ExecuteEventAsync(dbEvent.Name); }
+                catch (ArgumentException) { } // Event no longer registered
+            }, null, interval, interval);
             _scheduledTimers[dbEvent.Name] = timer;
         }
 
