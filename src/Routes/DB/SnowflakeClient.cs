@@ -48,7 +48,12 @@ namespace TalroTix.Routes.DB
 
         private SnowflakeDbConnection CreateConnection()
         {
-            var conn = new SnowflakeDbConnection { ConnectionString = _config.ConnectionString };
+            var connectionString = _config.ConnectionString.TrimEnd(';');
+            if (!string.IsNullOrEmpty(_config.Warehouse)) connectionString += $";warehouse={_config.Warehouse}";
+            if (!string.IsNullOrEmpty(_config.Database)) connectionString += $";db={_config.Database}";
+            if (!string.IsNullOrEmpty(_config.Schema)) connectionString += $";schema={_config.Schema}";
+            if (!string.IsNullOrEmpty(_config.Role)) connectionString += $";role={_config.Role}";
+            var conn = new SnowflakeDbConnection { ConnectionString = connectionString };
             conn.Open();
             Status.RecordConnected();
             return conn;
@@ -155,7 +160,7 @@ namespace TalroTix.Routes.DB
             catch (Exception ex)
             {
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail, nameof(SnowflakeClient), nameof(QueryAsync), $"Error querying Snowflake for route '{Name}': {ex.Message}");
-                return "[]";
+                throw;
             }
         }
 
