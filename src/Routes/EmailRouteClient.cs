@@ -112,8 +112,8 @@ namespace TalroTix.Routes
                 };
 
                 // Replace parameters in configuration values
-                emailConfig.Subject = ParameterReplacer.ReplaceParameters(emailConfig.Subject, sqlParameters);
-                emailConfig.Recipient = ParameterReplacer.ReplaceParameters(emailConfig.Recipient, sqlParameters);
+                var subject = ParameterReplacer.ReplaceParameters(emailConfig.Subject, sqlParameters);
+                var recipient = ParameterReplacer.ReplaceParameters(emailConfig.Recipient, sqlParameters);
 
                 // Handle template processing
                 string emailWriting;
@@ -130,7 +130,7 @@ namespace TalroTix.Routes
                 }
 
                 // Send email
-                await SendEmail(emailConfig.Recipient, emailConfig.Subject, emailWriting, emailConfig.EmbeddedResources);
+                await SendEmail(recipient, subject, emailWriting, emailConfig.EmbeddedResources);
 
                 // Publish to destination topic if configured
                 if (!string.IsNullOrEmpty(dbEvent.DestinationTopic))
@@ -145,8 +145,8 @@ namespace TalroTix.Routes
                     {
                         success = true,
                         eventName = eventName,
-                        recipient = emailConfig.Recipient,
-                        subject = emailConfig.Subject,
+                        recipient = recipient,
+                        subject = subject,
                         timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
                     });
 
@@ -193,7 +193,11 @@ namespace TalroTix.Routes
                     var intervalSeconds = ParseScheduleToSeconds(eventConfig.Schedule);
                     if (intervalSeconds > 0)
                     {
-                        var timer = new Timer(async _ => await ExecuteEventAsync(eventName), 
+                        var timer = new Timer(async _ =>
+                            {
+                                try { await ExecuteEventAsync(eventName); }
+                                catch { /* already logged in ExecuteEventAsync */ }
+                            }, 
                             null, 
                             TimeSpan.Zero, 
                             TimeSpan.FromSeconds(intervalSeconds));
@@ -268,12 +272,6 @@ namespace TalroTix.Routes
                 config.Subject = ParameterReplacer.ReplaceParameters(config.Subject, sqlParameters);
                 config.Recipient = ParameterReplacer.ReplaceParameters(config.Recipient, sqlParameters);
 
-                if (!string.IsNullOrEmpty(config.TemplatePath) && File.Exists(config.TemplatePath))
-                {
-                    var template = File.ReadAllText(config.TemplatePath);
-                    config.TemplatePath = ReplacePlaceholders(template, payload);
-                }
-
                 return config;
             }
             catch (Exception ex)
@@ -332,6 +330,7 @@ namespace TalroTix.Routes
             if (string.IsNullOrEmpty(template))
                 return string.Empty;
 
+            string replaced = template;
             try
             {
                 var contextData = new Dictionary<string, object>
@@ -342,7 +341,7 @@ namespace TalroTix.Routes
                     ["value"] = json
                 };
 
-                string replaced = ParameterReplacer.ReplaceParameters(template, contextData);
+                replaced = ParameterReplacer.ReplaceParameters(template, contextData);
 
                 // Proceed with JSON parsing for placeholders like {value.json.field}
                 var parsed = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
@@ -361,6 +360,8 @@ namespace TalroTix.Routes
                     {
                         if (current is Dictionary<string, object> dict && dict.TryGetValue(part, out var next))
                             current = next;
+                        else if (current is JObject jobj && jobj.TryGetValue(part, out var token))
+                            current = token;
                         else
                             return string.Empty;
                     }
@@ -370,7 +371,7 @@ namespace TalroTix.Routes
             }
             catch
             {
-                return template;
+                return replaced;
             }
         }
 
