@@ -638,7 +638,7 @@ namespace TalroTix.Routes.Functional
 
                 // Calculate image size to fit on page
                 double maxWidth = encodeData.PdfOptions.PageWidth - (encodeData.PdfOptions.XPosition * 2);
-                double maxHeight = encodeData.PdfOptions.PageHeight - (encodeData.PdfOptions.YPosition * 2);
+                double maxHeight = encodeData.PdfOptions.PageHeight - encodeData.PdfOptions.YPosition;
 
                 // Scale maintaining aspect ratio
                 double drawWidth = pdfImage.PixelWidth;
