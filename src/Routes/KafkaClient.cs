@@ -24,7 +24,7 @@ namespace TalroTix.Routes
                 SslCaLocation = config.SslCaLocation,
                 SslCertificateLocation = config.SslCertificateLocation,
                 SslKeyLocation = config.SslKeyLocation,
-                SslKeystorePassword = config.SslKeystorePassword
+                SslKeyPassword = config.SslKeystorePassword
             };
 
             _consumerConfig = new ConsumerConfig
@@ -36,7 +36,7 @@ namespace TalroTix.Routes
                 SslCaLocation = config.SslCaLocation,
                 SslCertificateLocation = config.SslCertificateLocation,
                 SslKeyLocation = config.SslKeyLocation,
-                SslKeystorePassword = config.SslKeystorePassword
+                SslKeyPassword = config.SslKeystorePassword
             };
 
             _producer = new ProducerBuilder<Null, string>(_producerConfig).Build();
