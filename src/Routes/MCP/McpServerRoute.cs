@@ -132,7 +132,10 @@ namespace TalroTix.Routes.MCP
 
             _sseWebApp = builder.Build();
 
-            _sseWebApp.UseCors(policy => policy.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader());
+            _sseWebApp.UseCors(policy => policy
+                .SetIsOriginAllowed(origin => Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback)
+                .AllowAnyMethod()
+                .AllowAnyHeader());
             _sseWebApp.MapMcp("");
             
             _sseWebApp.MapGet("/health", () => new 
