@@ -113,11 +113,11 @@ namespace TalroTix.Routes
                 var document = BsonDocument.Parse(payload);
 
                 // Add a timestamp if not already included in the fields
-                if (fields == null || !fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase)))
+                if ((fields == null || !fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase))) && !document.Contains("timestamp"))
                 {
-                    // Only the key names in fields are checked, not the payload, so a payload that
-                    // already has "timestamp" while fields lacks it gets a duplicate element
-                    // added. Without this step stored messages would carry no time at all.
+                    // Both the key names in fields and the payload are checked, so a payload that
+                    // already has "timestamp" keeps it. Without this step stored messages would
+                    // carry no time at all.
                     document.Add("timestamp", DateTime.UtcNow);
                 }
 
@@ -367,7 +367,7 @@ namespace TalroTix.Routes
                     {
                         // Without parameters, or without a "source_topic" entry, an empty source
                         // topic is passed to the mapper.
-                        var mappedTopic = TopicMapper.MapTopicWithMultipleWildcards(dbEvent.SourceTopic, dbEvent.DestinationTopic, parameters?["source_topic"]?.ToString() ?? "");
+                        var mappedTopic = TopicMapper.MapTopicWithMultipleWildcards(dbEvent.SourceTopic, dbEvent.DestinationTopic, parameters?.GetValueOrDefault("source_topic")?.ToString() ?? "");
                         await PublishToTopic(mappedTopic, result);
                     }
                 }
@@ -379,7 +379,7 @@ namespace TalroTix.Routes
                     // Publish result to destination topic if configured
                     if (!string.IsNullOrEmpty(dbEvent.DestinationTopic))
                     {
-                        var mappedTopic = TopicMapper.MapTopicWithMultipleWildcards(dbEvent.SourceTopic, dbEvent.DestinationTopic, parameters?["source_topic"]?.ToString() ?? "");
+                        var mappedTopic = TopicMapper.MapTopicWithMultipleWildcards(dbEvent.SourceTopic, dbEvent.DestinationTopic, parameters?.GetValueOrDefault("source_topic")?.ToString() ?? "");
                         await PublishToTopic(mappedTopic, result);
                     }
                 }
@@ -417,10 +417,10 @@ namespace TalroTix.Routes
                     if (intervalSeconds > 0)
                     {
                         // A due time of zero runs each scheduled event at once. The callback is
-                        // async void, so an exception from ExecuteEventAsync is not caught by the
-                        // timer; runs can also overlap if one takes longer than the interval.
+                        // async void, so exceptions from ExecuteEventAsync are caught inside it;
+                        // runs can also overlap if one takes longer than the interval.
                         var timer = new System.Threading.Timer(
-                            async _ => await ExecuteEventAsync(eventName),
+                            async _ => { try { await ExecuteEventAsync(eventName); } catch (Exception) { } },
                             null,
                             TimeSpan.Zero,
                             TimeSpan.FromSeconds(intervalSeconds)
@@ -546,7 +546,7 @@ namespace TalroTix.Routes
                 properJson = properJson.Replace(", source_topic:", ", \"source_topic\":");
                 
                 // Convert all simple values to string format
-                var generalValuePattern = @":\s*([a-zA-Z_][a-zA-Z0-9_]*)(?=\s*,|\s*})";
+                var generalValuePattern = @":\s*(?!(?:true|false|null)\b)([a-zA-Z_][a-zA-Z0-9_]*)(?=\s*,|\s*})";
                 properJson = System.Text.RegularExpressions.Regex.Replace(
                     properJson,
                     generalValuePattern,
