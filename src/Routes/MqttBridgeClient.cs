@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using TalroTix.Station;
 using TalroTix.Routes.Base;
 using System.Net.Sockets;
+using System.Net.Security;
 
 namespace TalroTix.Routes
 {
@@ -252,6 +253,12 @@ namespace TalroTix.Routes
                         tls.WithCertificateValidationHandler(context =>
                         {
                             // Custom certificate validation logic.
+                            if ((context.SslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                            {
+                                Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail,
+                                    "Certificate Validation", "Name error", "Certificate name does not match the broker host.");
+                                return false;
+                            }
                             var chain = new X509Chain();
                             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
