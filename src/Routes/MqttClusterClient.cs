@@ -3,6 +3,7 @@ using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 using System.Buffers.Binary;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
@@ -81,6 +82,10 @@ namespace TalroTix.Routes
                             // certificates rather than at the machine store. An empty list means
                             // no chain can build and every server is rejected.
                             chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                            if ((context.SslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                            {
+                                return false;
+                            }
                             var certificate = new X509Certificate2(context.Certificate);
                             var isValid = chain.Build(certificate);
                             if (!isValid)
@@ -155,7 +160,7 @@ namespace TalroTix.Routes
             catch (Exception ex)
             {
                 // Failures are logged and swallowed rather than rethrown, so a caller such as
-                // RetryConnectionAsync sees success even when the connect fails.
+                // RetryConnectionAsync must check the connection state to see whether it failed.
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail,
                     _routeName, "Connecting",
                     $"Error connecting to MQTT Broker {_config.BrokerAddress}: {ex.Message}");
@@ -168,7 +173,10 @@ namespace TalroTix.Routes
         private Task OnDisconnectedAsync(MqttClientDisconnectedEventArgs e)
         {
             // This is fire and forget. The disconnect event returns at once while reconnection
-            // runs in the background with no guard against overlapping attempts.
+            // runs in the background with no guard against overlapping attempts. A failed connect
+            // attempt also ends here; the retry loop that made it goes on.
+            if (!e.ClientWasConnected)
+                return Task.CompletedTask;
             RetryConnectionAsync(_config);
             return Task.CompletedTask;
         }
@@ -183,7 +191,12 @@ namespace TalroTix.Routes
                 try
                 {
                     await StartAsync();
-                    break;
+                    if (_mqttClient != null && _mqttClient.IsConnected)
+                    {
+                        break;
+                    }
+                    retryCount++;
+                    await Task.Delay(TimeSpan.FromSeconds(5));
                 }
                 catch (Exception ex)
                 {
@@ -191,8 +204,8 @@ namespace TalroTix.Routes
                     await Task.Delay(TimeSpan.FromSeconds(5));
                 }
             }
-            // Because StartAsync swallows its own errors, the loop usually ends after one pass. In
-            // that case this failure log is reached only when maxRetries is zero or less.
+            // The loop ends early only when a connection is established; otherwise this failure
+            // log is reached after maxRetries attempts.
             if (retryCount >= maxRetries)
             {
                 await Logger.LogEventAsync(Logger.Level.Error, Logger.Outcome.Fail,
@@ -296,6 +309,7 @@ namespace TalroTix.Routes
             {
                 if (_mqttClient != null)
                 {
+                    _mqttClient.DisconnectedAsync -= OnDisconnectedAsync;
                     await _mqttClient.DisconnectAsync();
                     // After Dispose this instance cannot reconnect, because StartAsync creates a
                     // new client only on the next call.
