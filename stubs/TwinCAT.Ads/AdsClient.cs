@@ -3,7 +3,7 @@
 // target's memory is kept in this process, one store per AMS net id and port, so what the project
 // writes it reads back. Symbols are addressed by name through variable handles, raw memory by index
 // group and index offset; bytes never written read as zero. The symbol upload index groups list the
-// symbols written so far (0xF00B and 0xF008: count and size; 0xF00C: the entries), each with the
+// symbols written so far (0xF00C and 0xF008: count and size; 0xF00B: the entries), each with the
 // type of the value it was written with (WriteAny), else typed by its size (BYTE, INT, DINT, LINT,
 // else STRING).
 using System.Collections.Concurrent;
@@ -61,7 +61,7 @@ namespace TwinCAT.Ads
             if (indexGroup is 0xF00B or 0xF008 or 0xF00C)
             {
                 var table = SymbolTable(target, out var count);
-                return Copy(indexGroup == 0xF00C ? table : BitConverter.GetBytes(count).Concat(BitConverter.GetBytes(table.Length)).ToArray(), readBuffer);
+                return Copy(indexGroup == 0xF00B ? table : BitConverter.GetBytes(count).Concat(BitConverter.GetBytes(table.Length)).ToArray(), readBuffer);
             }
             return Copy(target.Memory.GetValueOrDefault((indexGroup, indexOffset)), readBuffer);
         }

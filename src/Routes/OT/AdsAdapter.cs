@@ -263,7 +263,7 @@ namespace TalroTix.Routes.OT
 
         /// <summary>
         /// Reads all symbols from TwinCAT symbol table
-        /// Queries symbol count and size via 0xF00B or 0xF008, reads the symbol data from 0xF00C
+        /// Queries symbol count and size via 0xF00C or 0xF008, reads the symbol data from 0xF00B
         /// </summary>
         public async Task<List<AdsSymbolInfo>> GetSymbolsAsync()
         {
@@ -289,7 +289,7 @@ namespace TalroTix.Routes.OT
                         try
                         {
                             // Try index groups for symbol upload info
-                            var symbolIndexGroups = new uint[] { 0x0000F00B, 0x0000F008 };
+                            var symbolIndexGroups = new uint[] { 0x0000F00C, 0x0000F008 };
                             
                             foreach (var indexGroup in symbolIndexGroups)
                             {
@@ -319,9 +319,9 @@ namespace TalroTix.Routes.OT
                                             {
                                                 _ = LogEventAsync(Level.Information, Outcome.Success, GetLogName(), nameof(GetSymbolsAsync), $"Valid symbol info found! Reading {symbolSize} bytes of symbol data...");
                                                 
-                                                // Read symbols from index group 0xF00C
+                                                // Read symbols from index group 0xF00B
                                                 byte[] symbolData = new byte[symbolSize];
-                                                bytesRead = _adsClient.Read(0x0000F00C, 0, symbolData);
+                                                bytesRead = _adsClient.Read(0x0000F00B, 0, symbolData);
                                                 
                                                 _ = LogEventAsync(Level.Information, Outcome.Success, GetLogName(), nameof(GetSymbolsAsync), $"Symbol data read: {bytesRead} bytes");
                                                 
