@@ -104,6 +104,8 @@ namespace TalroTix.Routes.OT
                         elementSize = 1;
                         break;
                 }
+                if (tag.ArrayElementLength > 1)
+                    elementSize = tag.ArrayElementLength;
                 return elementSize * tag.ArraySize;
             }
 
@@ -121,12 +123,16 @@ namespace TalroTix.Routes.OT
                 case OTDataType.INT16:
                 case OTDataType.UINT16:
                 case OTDataType.WORD:
+                case OTDataType.WCHAR:
                     tagSizeInBytes = 2;
                     break;
                 case OTDataType.INT32:
                 case OTDataType.UINT32:
                 case OTDataType.FLOAT:
                 case OTDataType.DWORD:
+                case OTDataType.TIME:
+                case OTDataType.DATE:
+                case OTDataType.TOD:
                     tagSizeInBytes = 4;
                     break;
                 case OTDataType.INT64:
@@ -254,6 +260,13 @@ namespace TalroTix.Routes.OT
                     return 0; // Return dummy value - actual string is retrieved in PublishTag
                 }
 
+                // Handle wide character as string
+                if (tag.DataType == OTDataType.WCHAR)
+                {
+                    _stringValueCache[tag.Name] = data.Length < 2 ? "" : Encoding.Unicode.GetString(data, 0, 2);
+                    return 0; // Return dummy value - actual string is retrieved in PublishTag
+                }
+
                 // Handle standard ADS string type with TwinCAT length prefix
                 if (tag.DataType == OTDataType.STRING)
                 {
@@ -284,18 +297,24 @@ namespace TalroTix.Routes.OT
                         return data.Length < 2 ? 0 : BitConverter.ToInt16(data, 0);
 
                     case OTDataType.UINT16:
+                    case OTDataType.WORD:
                         return data.Length < 2 ? 0 : BitConverter.ToUInt16(data, 0);
 
                     case OTDataType.INT32:
                         return data.Length >= 4 ? BitConverter.ToInt32(data, 0) : 0;
 
                     case OTDataType.UINT32:
+                    case OTDataType.DWORD:
+                    case OTDataType.TIME:
+                    case OTDataType.DATE:
+                    case OTDataType.TOD:
                         return data.Length >= 4 ? BitConverter.ToUInt32(data, 0) : 0;
 
                     case OTDataType.INT64:
                         return data.Length >= 8 ? BitConverter.ToInt64(data, 0) : 0L;
 
                     case OTDataType.UINT64:
+                    case OTDataType.LWORD:
                         // The 0L fallback is boxed as long, not ulong, so consumers see a
                         // different runtime type for a short buffer.
                         return data.Length >= 8 ? BitConverter.ToUInt64(data, 0) : 0L;
@@ -574,7 +593,7 @@ namespace TalroTix.Routes.OT
         protected override void PublishTag(OTTag tag, object value)
         {
             // For complex types (arrays, structures, strings), retrieve the actual value from cache
-            if (tag.DataType == OTDataType.STRING || tag.DataType == OTDataType.ARRAY || tag.DataType == OTDataType.STRUCT)
+            if (tag.DataType == OTDataType.STRING || tag.DataType == OTDataType.ARRAY || tag.DataType == OTDataType.STRUCT || tag.DataType == OTDataType.CHAR || tag.DataType == OTDataType.WCHAR)
             {
                 // If no cached entry exists (parse threw before caching, or a previous publish
                 // already removed it), the placeholder value passed in is published instead.
@@ -645,7 +664,7 @@ namespace TalroTix.Routes.OT
                             string placeholder = $"{{topic[{i}]}}";
                             if (query.Contains(placeholder))
                             {
-                                query = query.Replace(placeholder, messageParts[i]);
+                                query = query.Replace(placeholder, EscapeJsonText(messageParts[i]));
                             }
                         }
 
@@ -658,7 +677,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Only the first '+' level is used, and Replace substitutes
                                     // every {+} with that one value.
-                                    query = query.Replace("{+}", messageParts[i]);
+                                    query = query.Replace("{+}", EscapeJsonText(messageParts[i]));
                                     break;
                                 }
                             }
@@ -697,6 +716,12 @@ namespace TalroTix.Routes.OT
         protected override async Task ExecuteLegacyQuery(string payload)
         {
             await ExecuteAdsOperationAsync(payload);
+        }
+
+        private static string EscapeJsonText(string text)
+        {
+            string quoted = JsonConvert.ToString(text ?? "");
+            return quoted.Substring(1, quoted.Length - 2);
         }
 
         // Execute ADS Operation
@@ -820,7 +845,7 @@ namespace TalroTix.Routes.OT
                     result[0] = BitConverter.ToUInt32(data, 0);
                     break;
 
-                case "DINT":
+                case "DINT" or "INT32":
                     result[0] = BitConverter.ToInt32(data, 0);
                     break;
 
@@ -905,7 +930,7 @@ namespace TalroTix.Routes.OT
                 "WORD" or "UINT" => BitConverter.GetBytes(ushort.Parse(value)),
                 "INT" => BitConverter.GetBytes(short.Parse(value)),
                 "DWORD" or "UDINT" => BitConverter.GetBytes(uint.Parse(value)),
-                "DINT" => BitConverter.GetBytes(int.Parse(value)),
+                "DINT" or "INT32" => BitConverter.GetBytes(int.Parse(value)),
                 "LWORD" or "ULINT" => BitConverter.GetBytes(ulong.Parse(value)),
                 "LINT" => BitConverter.GetBytes(long.Parse(value)),
                 "REAL" => BitConverter.GetBytes(float.Parse(value, System.Globalization.CultureInfo.InvariantCulture)),
