@@ -316,7 +316,9 @@ public static class BACnetAlarmHelper
         var stateName = NormalizeEventStateShort(
             json["event_state_to_ack"]?.ToString()
             ?? json["to_state_short"]?.ToString());
-        if (string.IsNullOrEmpty(stateName))
+        if (string.IsNullOrEmpty(json["event_state_to_ack"]?.ToString())
+            && string.IsNullOrEmpty(json["to_state_short"]?.ToString())
+            && !string.IsNullOrEmpty(json["to_state"]?.ToString()))
             stateName = DeriveEventStateToAck(json["to_state"]?.ToString());
 
         if (string.IsNullOrEmpty(stateName))
