@@ -683,8 +683,8 @@ namespace TalroTix.Routes.OT
 
             var parts = schedule.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // Exactly two space-separated tokens are required; "5minutes" or "every 5 minutes"
-            // yields 0. The product is not range-checked, and 25 days (2,160,000,000 ms) exceeds
-            // int.MaxValue.
+            // yields 0. The product is capped to the int range, since 25 days (2,160,000,000 ms)
+            // exceeds int.MaxValue.
             if (parts.Length != 2 || !int.TryParse(parts[0], out var interval))
                 return 0;
 
@@ -693,10 +693,10 @@ namespace TalroTix.Routes.OT
             return parts[1].ToLowerInvariant() switch
             {
                 "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => interval,
-                "second" or "seconds" => interval * 1000,
-                "minute" or "minutes" => interval * 60 * 1000,
-                "hour" or "hours" => interval * 3600 * 1000,
-                "days" or "day" => interval * 86400 * 1000,
+                "second" or "seconds" => (int)Math.Clamp((long)interval * 1000, int.MinValue, int.MaxValue),
+                "minute" or "minutes" => (int)Math.Clamp((long)interval * 60 * 1000, int.MinValue, int.MaxValue),
+                "hour" or "hours" => (int)Math.Clamp((long)interval * 3600 * 1000, int.MinValue, int.MaxValue),
+                "days" or "day" => (int)Math.Clamp((long)interval * 86400 * 1000, int.MinValue, int.MaxValue),
                 _ => 0
             };
         }
@@ -829,10 +829,9 @@ namespace TalroTix.Routes.OT
                             {
                                 var result = await ExecuteBACnetOperationAsync(query).ConfigureAwait(false);
                                 PublishToTopic(destinationTopic, result);
-                                // The loop delays a fixed 10 ms after each publish regardless of
-                                // intervalMs, so the effective period is the operation time plus
-                                // 10 ms.
-                                await Task.Delay(10, _cancellationTokenSource.Token).ConfigureAwait(false);
+                                // The loop delays intervalMs (at least 10 ms) after each publish,
+                                // so the effective period is the operation time plus that delay.
+                                await Task.Delay(Math.Max(intervalMs, 10), _cancellationTokenSource.Token).ConfigureAwait(false);
                             }
                             catch (OperationCanceledException)
                             {
