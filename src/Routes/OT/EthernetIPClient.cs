@@ -63,8 +63,9 @@ namespace TalroTix.Routes.OT
                     OTDataType.STRUCT => tag.ArrayElementLength > 0 ? tag.ArrayElementLength : 256,
                     _ => 1
                 };
-                // Total bytes for the whole array, e.g. 10 INT32 elements give 4 * 10 = 40 bytes.
-                return elementSize * tag.ArraySize;
+                // Total bytes for the start offset plus the whole array, e.g. offset 0 and 10 INT32
+                // elements give 4 * 10 = 40 bytes.
+                return tag.ArrayStartOffset + elementSize * tag.ArraySize;
             }
 
             return tag.DataType switch
@@ -575,7 +576,7 @@ namespace TalroTix.Routes.OT
                             var topicPattern = $"{{topic[{i}]}}";
                             if (query.Contains(topicPattern))
                             {
-                                query = query.Replace(topicPattern, actualTopicParts[i]);
+                                query = query.Replace(topicPattern, EscapeTopicSegment(actualTopicParts[i]));
                             }
                         }
 
@@ -588,7 +589,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Only the first "+" segment is used, but string.Replace
                                     // substitutes every {+} in the query with that one segment.
-                                    query = query.Replace("{+}", actualTopicParts[i]);
+                                    query = query.Replace("{+}", EscapeTopicSegment(actualTopicParts[i]));
                                     break; // Only replace first {+}
                                 }
                             }
@@ -642,6 +643,14 @@ namespace TalroTix.Routes.OT
                 // Errors are logged and rethrown so the caller still sees the failure.
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Encodes backslashes and quotes in a topic segment as JSON unicode escapes.
+        /// </summary>
+        private static string EscapeTopicSegment(string segment)
+        {
+            return segment.Replace("\\", "\\u005c").Replace("\"", "\\u0022");
         }
 
         /// <summary>
