@@ -220,6 +220,7 @@ namespace TalroTix.Routes.OT
                 // responses arrive next, causing mismatched slave-ID echoes. We hold
                 // the lock only for the actual master.Read*() call, so other async
                 // work in the route continues to flow freely between polls.
+                var releaseDeferred = false;
                 await _serialSemaphore.WaitAsync();
                 try
                 {
@@ -229,15 +230,20 @@ namespace TalroTix.Routes.OT
                     // 6000) = 6000 ms.
                     var safetyTimeout = Math.Max(_config.ReadTimeout + 1000, _config.ReadTimeout * 3 / 2);
                     if (await Task.WhenAny(readTask, Task.Delay(safetyTimeout)) != readTask)
+                    {
+                        releaseDeferred = true;
+                        _ = readTask.ContinueWith(_ => _serialSemaphore.Release(), TaskScheduler.Default);
                         throw new TimeoutException($"MODBUS read operation timed out after {safetyTimeout}ms");
+                    }
                     // Awaiting the finished task rethrows any exception from ReadCore unchanged.
                     return await readTask;
                 }
                 finally
                 {
-                    // Released in finally, so a timeout or a device error never leaves the serial
-                    // line locked for later requests.
-                    _serialSemaphore.Release();
+                    // Released in finally, or when a timed-out read finally ends, so a timeout or
+                    // a device error never leaves the serial line locked for later requests.
+                    if (!releaseDeferred)
+                        _serialSemaphore.Release();
                 }
             }
 
@@ -256,6 +262,7 @@ namespace TalroTix.Routes.OT
 
             if (_config.ConnectionType == ModbusConnectionType.SERIAL)
             {
+                var releaseDeferred = false;
                 await _serialSemaphore.WaitAsync();
                 try
                 {
@@ -302,12 +309,17 @@ namespace TalroTix.Routes.OT
                     // 1000 gives 2000 ms.
                     var safetyTimeout = Math.Max(_config.WriteTimeout + 1000, _config.WriteTimeout * 3 / 2);
                     if (await Task.WhenAny(writeTask, Task.Delay(safetyTimeout)) != writeTask)
+                    {
+                        releaseDeferred = true;
+                        _ = writeTask.ContinueWith(_ => _serialSemaphore.Release(), TaskScheduler.Default);
                         throw new TimeoutException($"MODBUS write operation timed out after {safetyTimeout}ms");
+                    }
                     await writeTask;
                 }
                 finally
                 {
-                    _serialSemaphore.Release();
+                    if (!releaseDeferred)
+                        _serialSemaphore.Release();
                 }
             }
             else
