@@ -250,6 +250,14 @@ namespace TalroTix.Routes.OT
                             _ = Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, GetLogName(), "ConnectAsync",
                                 $"Attempting to connect to Siemens S7 PLC at {_config.IP} (CPU: {_config.CpuType}, Rack: {_config.Rack}, Slot: {_config.Slot})");
 
+                            // Any previous instance is closed first so its socket is released.
+                            try { _plc?.Close(); }
+                            catch (Exception closeEx)
+                            {
+                                _ = Logger.LogEventAsync(Logger.Level.Warning, Logger.Outcome.Fail, GetLogName(), "ConnectAsync",
+                                    $"Error closing previous PLC connection: {closeEx.Message}");
+                            }
+
                             // A new Plc is made on every attempt and stored before Open, so even a
                             // failed Open leaves _plc pointing at an unopened instance;
                             // IsConnected then reports false.
