@@ -204,6 +204,9 @@ namespace TalroTix.Routes.OT
             {
                 Array.Reverse(bytes);
             }
+            // Reads ignore word order, so the base's word swap is undone.
+            if (tag.WordOrder == WordOrder.LittleEndian && bytes.Length is 4 or 8)
+                bytes = SwapWords(bytes);
             return bytes;
         }
 

@@ -291,12 +291,14 @@ namespace TalroTix.Routes.OT
         /// </summary>
         protected override string GetWriteParameterForAdapter(OTTag tag) => tag.DataType.ToString();
 
-        /// <summary>CIP values are little-endian, whatever byte order the tag names (reads ignore it too).</summary>
+        /// <summary>CIP values are little-endian, whatever byte or word order the tag names (reads ignore them too).</summary>
         protected override byte[] ConvertValueToBytes(double value, OTTag tag)
         {
             var bytes = base.ConvertValueToBytes(value, tag);
             if (tag.ByteOrder == ByteOrder.BigEndian && BitConverter.IsLittleEndian)
                 Array.Reverse(bytes);
+            if (tag.WordOrder == WordOrder.LittleEndian && bytes.Length is 4 or 8)
+                bytes = SwapWords(bytes);
             return bytes;
         }
 

@@ -136,9 +136,11 @@ namespace TalroTix.Routes.OT
 
             // Build the canonical big-endian representation first.
             var savedByteOrder = tag.ByteOrder;
+            var savedWordOrder = tag.WordOrder;
             // The tag object is mutated temporarily so the base conversion emits big-endian; the
             // finally block restores it even if conversion throws.
             tag.ByteOrder = ByteOrder.BigEndian;   // force the inner numeric conversion to big-endian
+            tag.WordOrder = WordOrder.BigEndian;   // the word order is applied below, not by the base
             byte[] bigEndian;
             try
             {
@@ -149,6 +151,7 @@ namespace TalroTix.Routes.OT
             finally
             {
                 tag.ByteOrder = savedByteOrder;
+                tag.WordOrder = savedWordOrder;
             }
 
             // Apply the requested layout.

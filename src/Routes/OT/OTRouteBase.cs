@@ -26,7 +26,7 @@ namespace TalroTix.Routes.OT
         protected readonly IOTAdapter _adapter;
 
         protected readonly ConcurrentDictionary<string, Task> _fastPollingTasks = new();
-        protected readonly CancellationTokenSource _cancellationTokenSource = new();
+        protected CancellationTokenSource _cancellationTokenSource = new();
 
         protected bool _disableBatching = false;
 
@@ -1324,6 +1324,12 @@ namespace TalroTix.Routes.OT
         {
             if (_isRunning) return;
 
+            // A source cancelled by an earlier StopAsync is replaced so the loops run again.
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource = new CancellationTokenSource();
+            }
+
             // Set before connecting so that the monitor and polling loops started below see a
             // running route even when the first connect fails.
             _isRunning = true;
@@ -1442,8 +1448,16 @@ namespace TalroTix.Routes.OT
                             var timer = new Timer(async _ =>
                             {
                                 // Exceptions thrown from this async timer callback are not
-                                // observed by the timer.
-                                await ExecuteEventAsync(eventName);
+                                // observed by the timer, so they are caught here.
+                                try
+                                {
+                                    await ExecuteEventAsync(eventName);
+                                }
+                                catch (Exception ex)
+                                {
+                                    await Logger.LogEventAsync(Level.Error, Outcome.Fail, nameof(OTRouteBase), nameof(StartAsync),
+                                        $"Scheduled event '{eventName}' failed in route '{Name}': {ex.Message}");
+                                }
                             }, null, TimeSpan.Zero, TimeSpan.FromSeconds(intervalSeconds));
 
                             _scheduledTimers[eventName] = timer;
@@ -1565,7 +1579,22 @@ namespace TalroTix.Routes.OT
                 else if (tag.DataType == OTDataType.WORD || tag.DataType == OTDataType.DWORD || tag.DataType == OTDataType.LWORD)
                 {
                     // Bit-string types: written as-is, no reverse scaling
-                    rawBytes = ConvertValueToBytes(Convert.ToDouble(value), tag);
+                    if (value is ulong lword)
+                    {
+                        // Each 32-bit half is exact as a double, so the halves are converted apart in
+                        // the route's byte layout and merged, keeping every bit
+                        rawBytes = ConvertValueToBytes(lword & 0xFFFFFFFF00000000UL, tag)
+                            .Zip(ConvertValueToBytes(lword & 0xFFFFFFFFUL, tag), (high, low) => (byte)(high | low)).ToArray();
+                    }
+                    else
+                    {
+                        rawBytes = ConvertValueToBytes(Convert.ToDouble(value), tag);
+                    }
+                }
+                else if (tag.DataType == OTDataType.WCHAR && value is string wchar && wchar.Length == 1)
+                {
+                    // Wide character: written as its UTF-16 code unit, no reverse scaling
+                    rawBytes = ConvertValueToBytes(wchar[0], tag);
                 }
                 else
                 {
@@ -1684,7 +1713,7 @@ namespace TalroTix.Routes.OT
                 OTDataType.ARRAY => payload, // Return parsed string, arrays need special handling
                 OTDataType.STRUCT => payload, // Return parsed string, structures need special handling
                 OTDataType.TIME => payload.StartsWith("T#", StringComparison.OrdinalIgnoreCase)
-                    ? payload.Substring(2).TrimEnd('s', 'm') switch { var s => int.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, out var t) ? t : throw new ArgumentException($"Invalid TIME value: '{payload}'") }
+                    ? ParseIecTime(payload)
                     : ParseNumericValue(payload, int.Parse, "TIME", "milliseconds or T# format"),
                 OTDataType.DATE => ParseNumericValue(payload, ushort.Parse, "DATE", "numeric days value"),
                 OTDataType.TOD => payload.Contains(":")
@@ -1737,6 +1766,43 @@ namespace TalroTix.Routes.OT
                 input = input.Substring(2);
             // Underscores are removed anywhere in the string, not only between groups.
             return input.Replace("_", "");
+        }
+
+        /// <summary>
+        /// Parse an IEC T# duration (ms, s or m suffix, milliseconds without suffix) to milliseconds.
+        /// </summary>
+        private static int ParseIecTime(string payload)
+        {
+            var text = payload.Substring(2);
+            var factor = 1;
+            if (text.EndsWith("ms", StringComparison.OrdinalIgnoreCase))
+            {
+                text = text.Substring(0, text.Length - 2);
+            }
+            else if (text.EndsWith("s", StringComparison.OrdinalIgnoreCase))
+            {
+                text = text.Substring(0, text.Length - 1);
+                factor = 1000;
+            }
+            else if (text.EndsWith("m", StringComparison.OrdinalIgnoreCase))
+            {
+                text = text.Substring(0, text.Length - 1);
+                factor = 60000;
+            }
+            if (!int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var t))
+                throw new ArgumentException($"Invalid TIME value: '{payload}'");
+            return checked(t * factor);
+        }
+
+        /// <summary>
+        /// Reverse the order of the 16-bit words in a 32- or 64-bit value, mirroring the read-side word swap.
+        /// </summary>
+        protected static byte[] SwapWords(byte[] data)
+        {
+            var swapped = new byte[data.Length];
+            for (int i = 0; i < data.Length; i += 2)
+                Array.Copy(data, i, swapped, data.Length - 2 - i, 2);
+            return swapped;
         }
 
         /// <summary>
@@ -1863,6 +1929,12 @@ namespace TalroTix.Routes.OT
                     break;
             }
 
+            // Apply word order - swap 16-bit words for little-endian word order, as on read
+            if (tag.WordOrder == WordOrder.LittleEndian && (bytes.Length == 4 || bytes.Length == 8))
+            {
+                bytes = SwapWords(bytes);
+            }
+
             // Apply byte order - reverse for big-endian targets on little-endian CPUs
             if (tag.ByteOrder == ByteOrder.BigEndian && BitConverter.IsLittleEndian)
             {
@@ -1915,8 +1987,8 @@ namespace TalroTix.Routes.OT
             // Cancel all background tasks
             try
             {
-                // Cancelled only after the disconnect. The source is never recreated, so a stopped
-                // route's loops exit at once if it is started again.
+                // Cancelled only after the disconnect. StartAsync replaces a cancelled source, so a
+                // restarted route's loops run again.
                 _cancellationTokenSource.Cancel();
             }
             catch (Exception ex)

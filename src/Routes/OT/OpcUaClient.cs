@@ -152,6 +152,9 @@ namespace TalroTix.Routes.OT
                 // 01 00 00 00 becomes 00 00 00 01.
                 Array.Reverse(bytes);
             }
+            // Reads ignore word order, so the base's word swap is undone.
+            if (tag.WordOrder == WordOrder.LittleEndian && bytes.Length is 4 or 8)
+                bytes = SwapWords(bytes);
 
             return bytes;
         }
