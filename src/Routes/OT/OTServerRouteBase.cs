@@ -200,6 +200,8 @@ namespace TalroTix.Routes.OT
             try
             {
                 await StartServerAsync();
+                if (_persistenceEnabled && _persistWriter == null)
+                    _persistWriter = new RoutePersistenceWriter((e) => _persistStore!.Upsert(Name, e));
                 // Set only once the server exists, but before restore and seeding, so live
                 // messages can interleave with them.
                 _isRunning = true;
