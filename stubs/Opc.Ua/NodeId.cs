@@ -13,6 +13,8 @@ namespace Opc.Ua
         public object Identifier { get; }
         private readonly char _kind;
 
+        public static readonly NodeId Null = new(0u);
+
         public NodeId(uint value, ushort namespaceIndex = 0) : this('i', value, namespaceIndex) { }
 
         public NodeId(string value, ushort namespaceIndex) : this('s', value, namespaceIndex) { }

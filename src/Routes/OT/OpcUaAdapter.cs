@@ -609,14 +609,14 @@ namespace TalroTix.Routes.OT
                 }
                 
                 // Use browse path translation to NodeId
-                return _browsePathCache.GetOrAdd(fullBrowsePath, path => TranslateBrowsePathToNodeId(path));
+                return _browsePathCache.GetOrAdd(fullBrowsePath, path => TranslateBrowsePathOrNull(path));
             }
 
             // Otherwise, check if address contains '/' which indicates browse path
             if (address.Contains("/"))
             {
                 // Use browse path translation to NodeId
-                return _browsePathCache.GetOrAdd(address, path => TranslateBrowsePathToNodeId(path));
+                return _browsePathCache.GetOrAdd(address, path => TranslateBrowsePathOrNull(path));
             }
 
             // Handle NodeId string format like "ns=2;s=Device1.Tag1" - use as-is
@@ -628,6 +628,20 @@ namespace TalroTix.Routes.OT
             {
                 // Try to treat as simple string identifier
                 return new NodeId(address, 2);
+            }
+        }
+
+        private NodeId TranslateBrowsePathOrNull(string browsePath)
+        {
+            try
+            {
+                return TranslateBrowsePathToNodeId(browsePath);
+            }
+            catch
+            {
+                // Unresolved paths map to a null NodeId until the next connection clears the cache;
+                // the server then reports a bad status for that tag only.
+                return NodeId.Null;
             }
         }
 
