@@ -118,7 +118,7 @@ namespace TalroTix.Routes.OT
         protected override void PublishTag(OTTag tag, object value)
         {
             // Check if this tag has a cached string value from the OPC UA adapter
-            if (tag.DataType == OTDataType.STRING || tag.IsArray)
+            if (tag.DataType == OTDataType.STRING || tag.DataType == OTDataType.CHAR || tag.IsArray)
             {
                 if (_stringValueCache.TryGetValue(tag.Name, out var cachedValue))
                 {
