@@ -407,7 +407,9 @@ namespace TalroTix.Routes.OT
                     SymbolicName = segments[segments.Length - 1],
                     ReferenceTypeId = ReferenceTypeIds.HasComponent,
                     TypeDefinitionId = VariableTypeIds.BaseDataVariableType,
-                    NodeId = new NodeId(topic, NamespaceIndex),
+                    // A folder made earlier for a deeper topic may already hold this path as its id;
+                    // the variable then takes a generated id.
+                    NodeId = _dynamicFolders.ContainsKey(topic) ? new NodeId(Guid.NewGuid(), NamespaceIndex) : new NodeId(topic, NamespaceIndex),
                     BrowseName = new QualifiedName(segments[segments.Length - 1], NamespaceIndex),
                     DisplayName = segments[segments.Length - 1],
                     DataType = dataType,
@@ -450,7 +452,11 @@ namespace TalroTix.Routes.OT
                     SymbolicName = segments[i],
                     ReferenceTypeId = ReferenceTypeIds.Organizes,
                     TypeDefinitionId = ObjectTypeIds.FolderType,
-                    NodeId = new NodeId(path, NamespaceIndex),
+                    // The path is the node id unless a variable already holds it (a value published on
+                    // this very topic); the folder then takes a generated id.
+                    NodeId = _topicToVariable.TryGetValue(path, out var clash) && clash.NodeId == new NodeId(path, NamespaceIndex)
+                        ? new NodeId(Guid.NewGuid(), NamespaceIndex)
+                        : new NodeId(path, NamespaceIndex),
                     BrowseName = new QualifiedName(segments[i], NamespaceIndex),
                     DisplayName = segments[i],
                     EventNotifier = EventNotifiers.None
