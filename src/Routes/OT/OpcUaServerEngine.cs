@@ -153,7 +153,10 @@ namespace TalroTix.Routes.OT
             {
                 appConfig.CertificateValidator.CertificateValidation += (s, e) =>
                 {
-                    e.Accept = true;
+                    if (e.Error != null && e.Error.StatusCode == StatusCodes.BadCertificateUntrusted)
+                    {
+                        e.Accept = true;
+                    }
                 };
             }
 
