@@ -13,6 +13,7 @@ public sealed class RoutePersistenceWriter : IAsyncDisposable
     private readonly Action<SnapshotEntry> _sink;
     private readonly ConcurrentDictionary<string, SnapshotEntry> _pending = new();
     private readonly SemaphoreSlim _signal = new(0);
+    private readonly object _drainLock = new();
     private readonly CancellationTokenSource _cts = new();
     private readonly Task _worker;
 
@@ -40,8 +41,8 @@ public sealed class RoutePersistenceWriter : IAsyncDisposable
     {
         // Give the worker a chance to consume pending releases.
         await Task.Yield();
-        // Drains on the caller's thread, so the sink can run here concurrently with the worker;
-        // keys are removed atomically, so each entry is still sunk once.
+        // Drains on the caller's thread; drains are serialised with the worker, and keys are
+        // removed atomically, so each entry is still sunk once and in order.
         DrainOnce();
     }
 
@@ -79,6 +80,7 @@ public sealed class RoutePersistenceWriter : IAsyncDisposable
     {
         // Enumerating a concurrent dictionary's keys reflects a moment in time; entries added
         // during the loop wait for the next drain.
+        lock (_drainLock)
         foreach (var key in _pending.Keys)
         {
             if (_pending.TryRemove(key, out var entry))
