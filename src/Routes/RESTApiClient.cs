@@ -546,8 +546,8 @@ namespace TalroTix.Routes
         {
             try
             {
-                // Parse CLEAN JSON format for custom operations
-                var request = ConvertCleanJsonToProperJson(query);
+                // Query has already been converted to proper JSON by the caller
+                var request = query;
                 
                 // Execute the request
                 var result = await QueryAsync("", request);
@@ -729,7 +729,7 @@ namespace TalroTix.Routes
         private string AddQuotesToPropertyNames(string input)
         {
             // Add quotes around property names (before colon)
-            return System.Text.RegularExpressions.Regex.Replace(input, @"(\w+):", @"""$1"":");
+            return System.Text.RegularExpressions.Regex.Replace(input, @"(?<=(?:^|[{,])\s*)(\w+):", @"""$1"":");
         }
         
         private string QuoteStringValues(string input)
@@ -785,6 +785,11 @@ namespace TalroTix.Routes
                     else if (trimmed.StartsWith("'") && trimmed.EndsWith("'"))
                     {
                         processedElements.Add($"\"{trimmed.Substring(1, trimmed.Length - 2)}\"");
+                    }
+                    else if (trimmed.StartsWith("\"") || trimmed == "true" || trimmed == "false" || trimmed == "null" || double.TryParse(trimmed, out _))
+                    {
+                        // Already a valid JSON value, keep it
+                        processedElements.Add(trimmed);
                     }
                     else
                     {
