@@ -117,7 +117,8 @@ internal static class KafkaConnectionDiagnostics
         else if (error.Contains("SASL authentication failed", StringComparison.OrdinalIgnoreCase)
                  || error.Contains("Authentication failed", StringComparison.OrdinalIgnoreCase)
                  || (error.Contains("SASL", StringComparison.OrdinalIgnoreCase)
-                     && error.Contains("failed", StringComparison.OrdinalIgnoreCase)))
+                     && error.Contains("failed", StringComparison.OrdinalIgnoreCase)
+                     && !error.Contains("timed out", StringComparison.OrdinalIgnoreCase)))
         {
             AppendHint(sb,
                 "SASL authentication failed. Verify SASL_MECHANISM, SASL_USERNAME, and SASL_PASSWORD " +
