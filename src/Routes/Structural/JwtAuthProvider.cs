@@ -228,7 +228,7 @@ public static class JwtAuthProvider
             _jwksUrl = jwksUrl;
             _jwksManager = new ConfigurationManager<OpenIdConnectConfiguration>(
                 jwksUrl,
-                new OpenIdConnectConfigurationRetriever(),
+                new JwksOrDiscoveryRetriever(),
                 new HttpDocumentRetriever());
         }
 
@@ -236,5 +236,24 @@ public static class JwtAuthProvider
         // own schedule.
         var config = _jwksManager.GetConfigurationAsync(CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
         return config.SigningKeys;
+    }
+
+    /// <summary>
+    /// Reads either a plain JWKS document or an OpenID Connect discovery document.
+    /// </summary>
+    private sealed class JwksOrDiscoveryRetriever : IConfigurationRetriever<OpenIdConnectConfiguration>
+    {
+        public async Task<OpenIdConnectConfiguration> GetConfigurationAsync(string address, IDocumentRetriever retriever, CancellationToken cancel)
+        {
+            string doc = await retriever.GetDocumentAsync(address, cancel).ConfigureAwait(false);
+            if (JObject.Parse(doc)["keys"] == null)
+                return await OpenIdConnectConfigurationRetriever.GetAsync(address, retriever, cancel).ConfigureAwait(false);
+
+            var jwks = new JsonWebKeySet(doc);
+            var oidc = new OpenIdConnectConfiguration { JsonWebKeySet = jwks };
+            foreach (var key in jwks.GetSigningKeys())
+                oidc.SigningKeys.Add(key);
+            return oidc;
+        }
     }
 }
