@@ -111,6 +111,7 @@ namespace TalroTix.Routes.Structural
                 _cancellationTokenSource?.Cancel();
                 _listener!.Stop();
                 _listener!.Close();
+                _listener = new HttpListener();
                 _isRunning = false;
 
                 await Logger.LogEventAsync(
