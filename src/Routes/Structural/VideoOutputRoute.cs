@@ -146,9 +146,10 @@ public class VideoOutputRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableR
             if (!string.IsNullOrEmpty(sourceTopic))
             {
                 // Replacing the queue drops frames left over from a previous START for this topic.
-                _frameBuffers[sourceTopic] = new Queue<byte[]>();
+                lock (_frameBuffers) _frameBuffers[sourceTopic] = new Queue<byte[]>();
                 RouteHandler.RegisterTopicHandler(sourceTopic, (topic, payload) =>
                 {
+                    lock (_frameBuffers)
                     if (_frameBuffers.TryGetValue(topic, out var buffer))
                     {
                         buffer.Enqueue(payload);
@@ -207,6 +208,20 @@ public class VideoOutputRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableR
             "RemoveEvent", $"Removed event '{eventName}' from video output route '{Name}'").Wait();
     }
     
+    private bool TryTakeFrame(string topic, out byte[] frame)
+    {
+        lock (_frameBuffers)
+        {
+            if (_frameBuffers.TryGetValue(topic, out var buffer) && buffer.Count > 0)
+            {
+                frame = buffer.Dequeue();
+                return true;
+            }
+        }
+        frame = Array.Empty<byte>();
+        return false;
+    }
+
     /// <summary>
     /// Serves one client at a time: the next GetContextAsync runs only after the current client's
     /// write loop ends.
@@ -225,11 +240,10 @@ public class VideoOutputRoute : IEventBasedRoute, IMonitoredRoute, ITriggerableR
 
                 while (context.Response.IsClientConnected() && _isRunning)
                 {
-                    if (_frameBuffers.TryGetValue(topic, out var buffer) && buffer.Count > 0)
+                    if (TryTakeFrame(topic, out var frame))
                     {
                         // Dequeue means each frame goes to a single client, and frames are removed
                         // from the queue as they are sent.
-                        var frame = buffer.Dequeue();
                         var boundary = Encoding.ASCII.GetBytes("--frame\r\nContent-Type: image/jpeg\r\n\r\n");
                         await stream.WriteAsync(boundary, 0, boundary.Length, _cancellationTokenSource.Token);
                         await stream.WriteAsync(frame, 0, frame.Length, _cancellationTokenSource.Token);
