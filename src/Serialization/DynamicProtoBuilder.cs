@@ -150,10 +150,13 @@ namespace TalroTix.Serialization
                     {
                         if (field.IsRepeated)
                         {
-                            // Only IEnumerable<object> is split into elements. A typed collection
-                            // such as List<int> does not match and is written as one value. A
-                            // string is not IEnumerable<object>, so it stays whole.
-                            if (value is IEnumerable<object> list)
+                            // IEnumerable<object> is split into elements. For scalar fields, a
+                            // typed collection such as List<int> is split as well. A string is
+                            // never split, so it stays whole.
+                            var list = value as IEnumerable<object>;
+                            if (list == null && value is System.Collections.IEnumerable typedList && !(value is string) && GetWireType(field.Type) != ProtobufWireType.LengthDelimited)
+                                list = typedList.Cast<object>();
+                            if (list != null)
                             {
                                 foreach (var item in list)
                                 {
@@ -207,8 +210,25 @@ namespace TalroTix.Serialization
                         continue;
                     }
 
-                    // Decoding follows the field's declared Type, not the wire type read from the
-                    // tag.
+                    // Apart from packed repeated scalars, decoding follows the field's declared
+                    // Type, not the wire type read from the tag.
+                    var expectedWireType = GetWireType(field.Type);
+                    if (field.IsRepeated && wireType == ProtobufWireType.LengthDelimited && expectedWireType != ProtobufWireType.LengthDelimited)
+                    {
+                        var packedLength = ReadLength(stream);
+                        var packedEnd = stream.Position + packedLength;
+                        if (!repeatedValues.TryGetValue(field.Name, out var packedList))
+                        {
+                            packedList = new List<object>();
+                            repeatedValues[field.Name] = packedList;
+                        }
+                        while (stream.Position < packedEnd)
+                        {
+                            packedList.Add(ReadField(stream, field, expectedWireType));
+                        }
+                        continue;
+                    }
+
                     var value = ReadField(stream, field, wireType);
                     
                     if (field.IsRepeated)
