@@ -112,7 +112,10 @@ namespace TalroTix.Station
                     // Set before decoding; if decoding throws, the file or derived source
                     // overwrites it.
                     _keySource = "environment";
-                    return Convert.FromBase64String(envKey);
+                    var envKeyBytes = Convert.FromBase64String(envKey);
+                    if (envKeyBytes.Length is 16 or 24 or 32)
+                        return envKeyBytes;
+                    Log.Warning("CALROREL_AUDIT_KEY does not decode to a 16, 24 or 32 byte key");
                 }
                 catch
                 {
@@ -131,9 +134,12 @@ namespace TalroTix.Station
                     // Trim drops a trailing newline that would otherwise break base64 decoding.
                     var keyContent = File.ReadAllText(keyFilePath).Trim();
                     _keySource = "file";
-                    // Decoded length is not checked here; AesGcm rejects keys that are not 16, 24
-                    // or 32 bytes at the first encrypt.
-                    return Convert.FromBase64String(keyContent);
+                    // Keys that do not decode to 16, 24 or 32 bytes fall through to the derived
+                    // key.
+                    var fileKeyBytes = Convert.FromBase64String(keyContent);
+                    if (fileKeyBytes.Length is 16 or 24 or 32)
+                        return fileKeyBytes;
+                    Log.Warning("audit.key file does not decode to a 16, 24 or 32 byte key");
                 }
                 catch
                 {
