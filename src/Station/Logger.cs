@@ -22,8 +22,7 @@ namespace TalroTix.Station
     public static class Logger
     {
         /// <summary>
-        /// A plain List shared by commands and the log sink with no locking; changes while Emit
-        /// runs can throw during enumeration.
+        /// A plain List shared by commands and the log sink; every access locks on the list itself.
         /// </summary>
         public static List<TracePoint> tracePoints = new List<TracePoint>();
 
@@ -100,19 +99,22 @@ namespace TalroTix.Station
         /// </summary>
         public static string ListTracePoints()
         {
-            if (!tracePoints.Any())
+            lock (tracePoints)
             {
-                return "No active trace points.";
-            }
+                if (!tracePoints.Any())
+                {
+                    return "No active trace points.";
+                }
 
-            var output = new System.Text.StringBuilder();
-            output.AppendLine("Active Trace Points:");
-            foreach (var tracePoint in tracePoints)
-            {
-                output.AppendLine($"Topic: {tracePoint.MqttTopic}, Level: {tracePoint.LogLevel}, Format: {tracePoint.Format}, Expires: {tracePoint.ExpiryUtc}");
-            }
+                var output = new System.Text.StringBuilder();
+                output.AppendLine("Active Trace Points:");
+                foreach (var tracePoint in tracePoints)
+                {
+                    output.AppendLine($"Topic: {tracePoint.MqttTopic}, Level: {tracePoint.LogLevel}, Format: {tracePoint.Format}, Expires: {tracePoint.ExpiryUtc}");
+                }
 
-            return output.ToString();
+                return output.ToString();
+            }
         }
 
         /// <summary>
@@ -120,7 +122,7 @@ namespace TalroTix.Station
         /// </summary>
         public static string RemoveAllTracePoints()
         {
-            tracePoints.Clear();
+            lock (tracePoints) tracePoints.Clear();
             return "All trace points have been removed.";
         }
 
@@ -131,7 +133,8 @@ namespace TalroTix.Station
         public static string RemoveTracePoint(string mqttTopic)
         {
             // Matches the topic ignoring case, whereas AddTracePoint compares exactly.
-            var removedCount = tracePoints.RemoveAll(tp => tp.MqttTopic.Equals(mqttTopic, StringComparison.OrdinalIgnoreCase));
+            int removedCount;
+            lock (tracePoints) removedCount = tracePoints.RemoveAll(tp => tp.MqttTopic.Equals(mqttTopic, StringComparison.OrdinalIgnoreCase));
             if (removedCount > 0)
             {
                 return $"Removed trace point(s) for topic {mqttTopic}.";
@@ -150,8 +153,11 @@ namespace TalroTix.Station
         {
             // Case-sensitive: topics differing only by letter case are kept as separate trace
             // points.
-            tracePoints.RemoveAll(tp => tp.MqttTopic == tracePoint.MqttTopic);
-            tracePoints.Add(tracePoint);
+            lock (tracePoints)
+            {
+                tracePoints.RemoveAll(tp => tp.MqttTopic == tracePoint.MqttTopic);
+                tracePoints.Add(tracePoint);
+            }
         }
 
         /// <summary>
@@ -160,7 +166,7 @@ namespace TalroTix.Station
         public static void CheckAndRemoveExpiredTracePoints()
         {
             // A point expires strictly after ExpiryUtc; default(DateTime) expires at once.
-            tracePoints.RemoveAll(tp => tp.ExpiryUtc < DateTime.UtcNow);
+            lock (tracePoints) tracePoints.RemoveAll(tp => tp.ExpiryUtc < DateTime.UtcNow);
         }
     }
     public class TracePoint
@@ -213,9 +219,14 @@ namespace TalroTix.Station
 
             // Removing expired points before the loop keeps the list from changing during
             // enumeration.
-            Logger.CheckAndRemoveExpiredTracePoints();
+            List<TracePoint> snapshot;
+            lock (Logger.tracePoints)
+            {
+                Logger.CheckAndRemoveExpiredTracePoints();
+                snapshot = Logger.tracePoints.ToList();
+            }
 
-            foreach (var tracePoint in Logger.tracePoints)
+            foreach (var tracePoint in snapshot)
             {
                 var logContext = new LogContext
                 {
