@@ -83,7 +83,7 @@ public static class A2UICompiler
             Children = new A2UIChildren
             {
                 ExplicitList = panel.Components
-                    .Where(c => c.ParentId == null)
+                    .Where(c => string.IsNullOrEmpty(c.ParentId))
                     .Select(c => c.Id)
                     .ToList()
             }
