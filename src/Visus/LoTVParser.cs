@@ -1533,9 +1533,9 @@ namespace TalroTix.Visus
                 Reference = topicRef
             };
 
-            // Only AS and WITH JSON_PATH are read after the reference. Any other word is skipped,
-            // including MAPPING, so a trailing MAPPING on this form is picked up by the line-based
-            // continuation in ParsePanel instead.
+            // Only AS, MAPPING and WITH JSON_PATH are read after the reference. Any other word is
+            // skipped. A MAPPING at the end of the line takes its pairs from the deeper lines,
+            // through the line-based continuation in ParsePanel.
             while (!string.IsNullOrEmpty(rest))
             {
                 var tok = ConsumeToken(ref rest);
@@ -1543,6 +1543,10 @@ namespace TalroTix.Visus
                 if (tok.Equals("AS", StringComparison.OrdinalIgnoreCase))
                 {
                     d.AsType = ConsumeToken(ref rest);
+                }
+                else if (tok.Equals("MAPPING", StringComparison.OrdinalIgnoreCase))
+                {
+                    ParseMappingClause(ref rest, d);
                 }
                 else if (tok.Equals("WITH", StringComparison.OrdinalIgnoreCase))
                 {
@@ -2033,9 +2037,10 @@ namespace TalroTix.Visus
             var h = new VisuEventHandler { Event = evt.ToUpperInvariant() };
 
             var peek = PeekToken(rest);
-            // Up to two tokens before DO make up the modifier, joined with a space. For example,
-            // KEYPRESS "Left" gives the modifier "Left", and a second token is appended.
-            if (peek != null && !peek.Equals("DO", StringComparison.OrdinalIgnoreCase))
+            // Up to two tokens before DO or an action verb make up the modifier, joined with a
+            // space. For example, KEYPRESS "Left" gives the modifier "Left", and a second token is
+            // appended.
+            if (peek != null && !peek.Equals("DO", StringComparison.OrdinalIgnoreCase) && !IsActionHead(peek))
             {
                 // optional event modifier — could be a quoted key, an ident,
                 // or even a bare number. We capture it as a single token.
@@ -2043,7 +2048,7 @@ namespace TalroTix.Visus
                 // optionally allow a second quoted/ident/number segment after the
                 // first (e.g. KEYPRESS "Left" or KEYPRESS 39 or KEYPRESS a)
                 var peek2 = PeekToken(rest);
-                if (peek2 != null && !peek2.Equals("DO", StringComparison.OrdinalIgnoreCase))
+                if (peek2 != null && !peek2.Equals("DO", StringComparison.OrdinalIgnoreCase) && !IsActionHead(peek2))
                 {
                     h.EventModifier = h.EventModifier + " " + ConsumeToken(ref rest);
                 }
@@ -2259,7 +2264,8 @@ namespace TalroTix.Visus
             var op = ConsumeToken(ref rest);   // operator
             var val = ConsumeToken(ref rest);  // value
             // optional THEN keyword
-            ConsumeToken(ref rest);
+            if (PeekToken(rest)?.Equals("THEN", StringComparison.OrdinalIgnoreCase) ?? false)
+                ConsumeToken(ref rest);
 
             var cma = new VisuAction
             {
@@ -2596,6 +2602,9 @@ namespace TalroTix.Visus
                                      || token.ToUpperInvariant() == "IF"
                                      || token.ToUpperInvariant() == "ELSE");
         }
+
+        private static bool IsActionHead(string token) =>
+            token != null && (IsActionVerb(token) || token.Equals("SET", StringComparison.OrdinalIgnoreCase));
 
         private static int CountUnescapedQuotes(string line)
         {
