@@ -171,8 +171,9 @@ namespace TalroTix.Helpers
             var now = DateTime.UtcNow;
             var active = new List<object>();
 
-            if (_traceAllExpiry.HasValue && now < _traceAllExpiry.Value)
-                active.Add(new { action = "*", expiresAt = _traceAllExpiry.Value.ToString("o"), ttlSeconds = (int)(_traceAllExpiry.Value - now).TotalSeconds });
+            var traceAllExpiry = _traceAllExpiry;
+            if (traceAllExpiry.HasValue && now < traceAllExpiry.Value)
+                active.Add(new { action = "*", expiresAt = traceAllExpiry.Value.ToString("o"), ttlSeconds = (int)(traceAllExpiry.Value - now).TotalSeconds });
 
             foreach (var kvp in _tracedActions)
             {
@@ -188,7 +189,8 @@ namespace TalroTix.Helpers
         {
             var now = DateTime.UtcNow;
 
-            if (_traceAllExpiry.HasValue && now >= _traceAllExpiry.Value)
+            var traceAllExpiry = _traceAllExpiry;
+            if (traceAllExpiry.HasValue && now >= traceAllExpiry.Value)
                 _traceAllExpiry = null;
 
             // Removing entries while enumerating is allowed by ConcurrentDictionary, and the
