@@ -1323,7 +1323,7 @@ namespace TalroTix.LOT
                         }
                         // Text in decimal form is truncated toward zero. "3.9" gives 3 and "-3.9"
                         // gives -3.
-                        if (double.TryParse(payload, out double doubleAsInt))
+                        if (double.TryParse(payload, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double doubleAsInt))
                         {
                             return (int)doubleAsInt;
                         }
@@ -1393,7 +1393,7 @@ namespace TalroTix.LOT
 
                     case ExpressionVarHolder.KeywordType.None:
                         // Auto-detect: try double first, then bool, then string
-                        if (double.TryParse(payload, out double autoDoubleValue))
+                        if (double.TryParse(payload, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double autoDoubleValue))
                         {
                             return autoDoubleValue;
                         }
