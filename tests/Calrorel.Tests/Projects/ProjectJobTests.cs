@@ -110,6 +110,14 @@ public sealed class ProjectJobTests(StationFixture station) : IDisposable
     }
 
     [Fact]
+    public async Task Zip64PayloadWithoutPaddingKeepsTheFolderNameAfterIt()
+    {
+        var unpadded = Enumerable.Range(1, 3).Select(n => Zip64(($"furnace/{new string('a', n)}.lotnb", "[]"))).First(b => !b.EndsWith('='));
+        Assert.Contains("Project 'bake' added successfully!", await Command($"-addProject zip64:{unpadded} bake"));
+        Assert.True(Directory.Exists(ProjectPath("bake")));
+    }
+
+    [Fact]
     public async Task GitProjectIsClonedPulledCheckedOutAndReported()
     {
         var work = Source("mill-work", ("mill.lotnb", Notebook((2, "lot", PlantTheme))));
