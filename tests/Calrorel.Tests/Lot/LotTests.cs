@@ -300,4 +300,23 @@ public class LotTests(LotStation station)
             ActionHandler.RemoveAction("LotWildHash");
         }
     }
+
+    [Fact]
+    public void OneTimeDateActionThatRanIsNotDueAgainWestOfUtc()
+    {
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var ran = new ActionNode { Name = "LotOnce", Trigger = triggerType.DATE_TIME, TriggerCondition = "01-01-2020 08:00:00" };
+            Assert.True(EventController.CalculateNextExecutionTimestamp(ran, now) > now);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
 }
