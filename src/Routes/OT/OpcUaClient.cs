@@ -632,14 +632,14 @@ namespace TalroTix.Routes.OT
             string unit = parts[1].ToLowerInvariant();
 
             // The result is an int. "10 minutes" gives 600000, and 24 days (2073600000) is the
-            // largest whole-day count that fits.
+            // largest whole-day count that fits; longer schedules are capped to the int range.
             return unit switch
             {
                 "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => value,
-                "second" or "seconds" => value * 1000,
-                "minute" or "minutes" => value * 60 * 1000,
-                "hour" or "hours" => value * 3600 * 1000,
-                "days" or "day" => value * 86400 * 1000,
+                "second" or "seconds" => (int)Math.Clamp((long)value * 1000, int.MinValue, int.MaxValue),
+                "minute" or "minutes" => (int)Math.Clamp((long)value * 60 * 1000, int.MinValue, int.MaxValue),
+                "hour" or "hours" => (int)Math.Clamp((long)value * 3600 * 1000, int.MinValue, int.MaxValue),
+                "days" or "day" => (int)Math.Clamp((long)value * 86400 * 1000, int.MinValue, int.MaxValue),
                 _ => 0
             };
         }
