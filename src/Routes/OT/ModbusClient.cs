@@ -642,15 +642,15 @@ namespace TalroTix.Routes.OT
 
             string unit = parts[1].ToLowerInvariant();
 
-            // Results are int milliseconds without overflow checks, so large day counts (about 25
-            // or more) wrap around.
+            // Results are int milliseconds, capped to the int range, so large day counts (about 25
+            // or more) do not wrap around.
             return unit switch
             {
                 "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => number,
-                "second" or "seconds" => number * 1000,
-                "minute" or "minutes" => number * 60 * 1000,
-                "hour" or "hours" => number * 60 * 60 * 1000,
-                "days" or "day" => number * 24 * 60 * 60 * 1000,
+                "second" or "seconds" => (int)Math.Clamp((long)number * 1000, int.MinValue, int.MaxValue),
+                "minute" or "minutes" => (int)Math.Clamp((long)number * 60 * 1000, int.MinValue, int.MaxValue),
+                "hour" or "hours" => (int)Math.Clamp((long)number * 60 * 60 * 1000, int.MinValue, int.MaxValue),
+                "days" or "day" => (int)Math.Clamp((long)number * 24 * 60 * 60 * 1000, int.MinValue, int.MaxValue),
                 _ => 0
             };
         }
