@@ -2109,15 +2109,15 @@ namespace TalroTix.Routes.OT
             if (!int.TryParse(parts[0], out var value))
                 return 0;
 
-            // Multiplication is unchecked int arithmetic. Example: "25 days" exceeds int range and
-            // wraps around.
+            // The product is capped to the int range. Example: "25 days" exceeds int range and
+            // gives int.MaxValue.
             return parts[1].ToLowerInvariant() switch
             {
                 "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => value,
-                "second" or "seconds" => value * 1000,
-                "minute" or "minutes" => value * 60 * 1000,
-                "hour" or "hours" => value * 3600 * 1000,
-                "days" or "day" => value * 86400 * 1000,
+                "second" or "seconds" => (int)Math.Clamp((long)value * 1000, int.MinValue, int.MaxValue),
+                "minute" or "minutes" => (int)Math.Clamp((long)value * 60 * 1000, int.MinValue, int.MaxValue),
+                "hour" or "hours" => (int)Math.Clamp((long)value * 3600 * 1000, int.MinValue, int.MaxValue),
+                "days" or "day" => (int)Math.Clamp((long)value * 86400 * 1000, int.MinValue, int.MaxValue),
                 _ => 0
             };
         }
