@@ -1324,8 +1324,8 @@ namespace TalroTix.Routes.OT
                 {
                     try
                     {
-                        // Runs back to back with a fixed 10 ms gap after each read and publish,
-                        // regardless of intervalMs; the loop ends on stop or cancellation.
+                        // Waits intervalMs (at least 10 ms) after each read and publish; the loop
+                        // ends on stop or cancellation.
                         while (_isRunning && !_cancellationTokenSource.Token.IsCancellationRequested)
                         {
                             try
@@ -1334,7 +1334,7 @@ namespace TalroTix.Routes.OT
                                 await PublishToTopic(destinationTopic, result);
 
                                 // Fast polling with minimal spacing between reads
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(intervalMs, 10), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {
