@@ -753,9 +753,9 @@ namespace TalroTix.Routes.OT
             // Windows Timer resolution is limited (~15ms minimum), so we use a Task loop for better precision
             if (intervalMs <= 100)
             {
-                // Intervals of 100 ms or less use a loop instead of a timer. Each pass waits 10 ms
-                // after publishing, so the period is the operation time plus 10 ms, and intervalMs
-                // only selects this path. After an error the loop waits 1 s before it retries.
+                // Intervals of 100 ms or less use a loop instead of a timer. Each pass waits
+                // intervalMs (at least 10 ms) after publishing, so the period is the operation time
+                // plus that wait. After an error the loop waits 1 s before it retries.
                 var fastPollingTask = Task.Run(async () =>
                 {
                     try
@@ -773,7 +773,7 @@ namespace TalroTix.Routes.OT
                                 await PublishToTopic(destinationTopic, result);
                                 
                                 // Minimal delay for fast polling (use Task.Delay for precision)
-                                await Task.Delay(10, _cancellationTokenSource.Token); // 10ms minimum granularity
+                                await Task.Delay(Math.Max(intervalMs, 10), _cancellationTokenSource.Token); // 10ms minimum granularity
                             }
                             catch (OperationCanceledException)
                             {
