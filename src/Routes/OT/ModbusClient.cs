@@ -713,8 +713,8 @@ namespace TalroTix.Routes.OT
         /// </summary>
         public void StartContinuousPolling(string mappingName, string query, string destinationTopic, int intervalMs)
         {
-            // Intervals of 100 ms or less ignore intervalMs and loop continuously with a 10 ms
-            // pause between cycles; errors back off for 1 s.
+            // Intervals of 100 ms or less loop continuously with a pause of intervalMs (at least
+            // 10 ms) between cycles; errors back off for 1 s.
             if (intervalMs <= 100)
             {
                 // Fast polling with dedicated task
@@ -728,7 +728,7 @@ namespace TalroTix.Routes.OT
                             {
                                 var response = await ExecuteModbusOperationAsync(query);
                                 await PublishToTopic(destinationTopic, response);
-                                await Task.Delay(10, _cancellationTokenSource.Token);
+                                await Task.Delay(Math.Max(intervalMs, 10), _cancellationTokenSource.Token);
                             }
                             catch (OperationCanceledException)
                             {
