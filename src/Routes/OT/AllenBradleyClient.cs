@@ -378,7 +378,8 @@ namespace TalroTix.Routes.OT
                             var patternToReplace = $"{{topic[{i}]}}";
                             if (payload.Contains(patternToReplace))
                             {
-                                payload = payload.Replace(patternToReplace, messageTopicParts[i]);
+                                // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
+                                payload = payload.Replace(patternToReplace, JsonConvert.ToString(messageTopicParts[i])[1..^1]);
                             }
                         }
                     
@@ -391,7 +392,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Only the first '+' position is used, but Replace changes
                                     // every {+} in the payload to that one segment.
-                                    payload = payload.Replace("{+}", messageTopicParts[i]);
+                                    payload = payload.Replace("{+}", JsonConvert.ToString(messageTopicParts[i])[1..^1]);
                                     break;
                                 }
                             }
