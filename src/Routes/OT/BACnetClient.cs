@@ -385,7 +385,8 @@ namespace TalroTix.Routes.OT
                             var placeholder = $"{{topic[{i}]}}";
                             if (query.Contains(placeholder))
                             {
-                                query = query.Replace(placeholder, actualTopicParts[i]);
+                                // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
+                                query = query.Replace(placeholder, JsonConvert.ToString(actualTopicParts[i])[1..^1]);
                             }
                         }
 
@@ -397,7 +398,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (sourceTopicParts[i] == "+")
                                 {
-                                    query = query.Replace("{+}", actualTopicParts[i]);
+                                    query = query.Replace("{+}", JsonConvert.ToString(actualTopicParts[i])[1..^1]);
                                     break;
                                 }
                             }
