@@ -299,8 +299,9 @@ namespace TalroTix.Routes.OT
                         {
                             // The doubled braces produce a literal such as {topic[2]}.
                             var wildcardPlaceholder = $"{{topic[{i}]}}";
+                            // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
                             if (query.Contains(wildcardPlaceholder))
-                                query = query.Replace(wildcardPlaceholder, actualSegments[i]);
+                                query = query.Replace(wildcardPlaceholder, JsonConvert.ToString(actualSegments[i])[1..^1]);
                         }
                         
                         // Also replace {+} with the segment at the first '+' wildcard position
@@ -312,7 +313,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Every {+} in the query takes the segment at the first '+';
                                     // later '+' wildcards cannot be addressed this way.
-                                    query = query.Replace("{+}", actualSegments[i]);
+                                    query = query.Replace("{+}", JsonConvert.ToString(actualSegments[i])[1..^1]);
                                     break; // Only the first '+' wildcard is used
                                 }
                             }
