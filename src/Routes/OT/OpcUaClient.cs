@@ -213,7 +213,8 @@ namespace TalroTix.Routes.OT
                             var placeholder = $"{{topic[{i}]}}";
                             if (topicQuery.Contains(placeholder))
                             {
-                                topicQuery = topicQuery.Replace(placeholder, actualTopicParts[i]);
+                                // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
+                                topicQuery = topicQuery.Replace(placeholder, JsonConvert.ToString(actualTopicParts[i])[1..^1]);
                             }
                         }
 
@@ -226,7 +227,7 @@ namespace TalroTix.Routes.OT
                                 if (sourceTopicParts[i] == "+")
                                 {
                                     // Replace {+} with the actual topic value at the same position
-                                    topicQuery = topicQuery.Replace("{+}", actualTopicParts[i]);
+                                    topicQuery = topicQuery.Replace("{+}", JsonConvert.ToString(actualTopicParts[i])[1..^1]);
                                     break; // Only replace the first {+} found
                                 }
                             }
