@@ -60,7 +60,7 @@ namespace TalroTix.Routes.OT
             // Total bytes that go into the buffer and are available after scan
             int tagSizeInBytes;
 
-            // Handle arrays: total size = element size × ArraySize
+            // Handle arrays: total size = start offset + element size × ArraySize
             if (tag.DataType == OTDataType.ARRAY)
             {
                 int elementSize;
@@ -106,7 +106,7 @@ namespace TalroTix.Routes.OT
                 }
                 if (tag.ArrayElementLength > 1)
                     elementSize = tag.ArrayElementLength;
-                return elementSize * tag.ArraySize;
+                return tag.ArrayStartOffset + elementSize * tag.ArraySize;
             }
 
             // Regular scalar types
