@@ -63,6 +63,9 @@ namespace TalroTix.Routes.OT
                     OTDataType.STRUCT => tag.ArrayElementLength > 0 ? tag.ArrayElementLength : 256,
                     _ => 1
                 };
+                // A configured element length above 1 overrides the type size, as in ParseArrayValue.
+                if (tag.ArrayElementLength > 1)
+                    elementSize = tag.ArrayElementLength;
                 // Total bytes for the start offset plus the whole array, e.g. offset 0 and 10 INT32
                 // elements give 4 * 10 = 40 bytes.
                 return tag.ArrayStartOffset + elementSize * tag.ArraySize;
