@@ -153,6 +153,44 @@ public class OtStationTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FinsRouteWritesLowWordFirstFloatTimeInSecondsAndWholeLword()
+    {
+        using var peer = new FinsPeer();
+        var client = await AddRouteAsync("OtFinsWrites", $"""
+            DEFINE ROUTE OtFinsWrites WITH TYPE FINS
+                ADD FINS_CONFIG
+                    WITH IP "127.0.0.1"
+                    WITH PORT {peer.Port}
+                    WITH PROTOCOL "TCP"
+                ADD MAPPING Plant
+                    WITH EVERY 200 MILLISECONDS
+                    ADD TAG Flow
+                        WITH ADDRESS "D200"
+                        WITH DATA_TYPE "FLOAT"
+                        WITH WORD_ORDER "LITTLE_ENDIAN"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "ot/finswrites/flow/set"
+                    ADD TAG Delay
+                        WITH ADDRESS "D210"
+                        WITH DATA_TYPE "TIME"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "ot/finswrites/delay/set"
+                    ADD TAG Mask
+                        WITH ADDRESS "D220"
+                        WITH DATA_TYPE "LWORD"
+                        WITH WRITABLE "true"
+                        WITH DESTINATION_TOPIC "ot/finswrites/mask/set"
+            """);
+
+        await WriteAsync(client, "ot/finswrites/flow/set", "1234.5");
+        Assert.Equal((0x5000, 0x449A), (peer.Words[(0x82, 200)], peer.Words[(0x82, 201)]));
+        await WriteAsync(client, "ot/finswrites/delay/set", "T#5s");
+        Assert.Equal(5000, peer.Words[(0x82, 210)] << 16 | peer.Words[(0x82, 211)]);
+        await WriteAsync(client, "ot/finswrites/mask/set", "16#FFFF_FFFF_FFFF_FFFE");
+        Assert.Equal(0xFFFE, peer.Words[(0x82, 223)]);
+    }
+
+    [Fact]
     public async Task FinsRouteOverUdpReadsAndWrites()
     {
         using var peer = new FinsPeer();
