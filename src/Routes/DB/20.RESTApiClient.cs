@@ -669,9 +669,8 @@ namespace TalroTix.Routes.DB
         {
             try
             {
-                // Convert clean JSON to proper JSON for execution
-                var properJsonQuery = ParameterReplacer.ConvertCleanJsonToProperJson(query);
-                var result = await QueryAsync("", properJsonQuery);
+                // Query has already been converted to proper JSON by the caller
+                var result = await QueryAsync("", query);
 
                 // Publish result to destination topic if specified
                 if (!string.IsNullOrEmpty(destinationTopic))
