@@ -112,7 +112,7 @@ namespace TalroTix.Routes.Base
         private static string AddQuotesToPropertyNames(string input)
         {
             // Add quotes around property names (before colon)
-            return System.Text.RegularExpressions.Regex.Replace(input, @"(\w+):", @"""$1"":");
+            return System.Text.RegularExpressions.Regex.Replace(input, @"(?<=(?:^|[{,])\s*)(\w+):", @"""$1"":");
         }
         
         private static string QuoteStringValues(string input)
@@ -168,6 +168,11 @@ namespace TalroTix.Routes.Base
                     else if (trimmed.StartsWith("'") && trimmed.EndsWith("'"))
                     {
                         processedElements.Add($"\"{trimmed.Substring(1, trimmed.Length - 2)}\"");
+                    }
+                    else if (trimmed.StartsWith("\"") || trimmed == "true" || trimmed == "false" || trimmed == "null" || double.TryParse(trimmed, out _))
+                    {
+                        // Already a valid JSON value, keep it
+                        processedElements.Add(trimmed);
                     }
                     else
                     {
