@@ -142,8 +142,8 @@ namespace TalroTix.Routes.DB
                 // Parse the JSON document
                 var document = BsonDocument.Parse(payload);
 
-                // Add timestamp if the model has no timestamp field
-                if (!(fields != null && fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase))))
+                // Add timestamp if neither the model nor the document has one
+                if (!(fields != null && fields.Any(f => f.Key.Equals("timestamp", StringComparison.OrdinalIgnoreCase))) && !document.Contains("timestamp"))
                 {
                     document.Add("timestamp", DateTime.UtcNow);
                 }
