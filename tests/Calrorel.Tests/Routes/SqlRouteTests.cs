@@ -26,6 +26,33 @@ public class SqlRouteTests : IClassFixture<PostgresServer>
     public Task PostgresRouteStoresPublishesAsRowsAndPublishesQueryResults() =>
         SqlRouteJob("POSTGRESQL", _pg.Port, _pg.Execute, "CREATE TABLE readings (id serial PRIMARY KEY, topic text, value text)");
 
+    [Fact]
+    public async Task MariaDbRouteFetchesTheValuesOfTheNamedColumns()
+    {
+        using var maria = new MariaDbServer();
+        maria.Execute("CREATE TABLE readings (id int AUTO_INCREMENT PRIMARY KEY, topic text, value text)");
+        maria.Execute("INSERT INTO readings (topic, value) VALUES ('plant/line1/temperature', '21.5')");
+        var added = RouteHandler.AddRoute($$"""
+            DEFINE ROUTE SqlMariaColumns WITH TYPE MARIADB
+                ADD SQL_CONFIG
+                    WITH SERVER "127.0.0.1"
+                    WITH PORT {{maria.Port}}
+                    WITH DATABASE "plant"
+                    WITH USERNAME "calrorel"
+                    WITH PASSWORD "x"
+            """);
+        Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
+        try
+        {
+            var rows = await new LOTGlobals("", null, "root", "").FetchDataByRouteAsync("SqlMariaColumns", "readings", "", "topic, value");
+            Assert.Equal("[{\"topic\":\"plant/line1/temperature\",\"value\":\"21.5\"}]", rows);
+        }
+        finally
+        {
+            Assert.True(RouteHandler.RemoveRoute("SqlMariaColumns ").Success);
+        }
+    }
+
     private static async Task SqlRouteJob(string type, int port, Func<string, object?> execute, string createTable)
     {
         execute(createTable);
