@@ -3,6 +3,7 @@ using TalroTix.Routes.Base;
 using MQTTnet;
 using MQTTnet.Protocol;
 using System.Buffers.Binary;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
@@ -102,6 +103,8 @@ namespace TalroTix.Routes.Structural
                         {
                             tls.WithCertificateValidationHandler(context =>
                             {
+                                if ((context.SslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                                    return false;
                                 var chain = new X509Chain();
                                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
