@@ -137,14 +137,14 @@ namespace TalroTix.Routes.Streaming
             SecurityProtocol protocol = ParseSecurityProtocol(config.SecurityProtocol);
             target.SecurityProtocol = protocol;
 
-            // TLS file paths and the keystore password are copied only for SSL and SASL_SSL; for
+            // TLS file paths and the key password are copied only for SSL and SASL_SSL; for
             // other protocols they are ignored even if configured.
             if (RequiresTls(protocol))
             {
                 target.SslCaLocation = config.SslCaLocation;
                 target.SslCertificateLocation = config.SslCertificateLocation;
                 target.SslKeyLocation = config.SslKeyLocation;
-                target.SslKeystorePassword = config.SslKeystorePassword;
+                target.SslKeyPassword = config.SslKeystorePassword;
             }
 
             if (RequiresSasl(protocol))
