@@ -422,6 +422,10 @@ public class EmailRouteClient : IEventBasedRoute, IMonitoredRoute, ITriggerableR
                     {
                         value = nested;
                     }
+                    else if (value is JObject jobj && jobj.TryGetValue(key, out var token))
+                    {
+                        value = token;
+                    }
                     else
                     {
                         return string.Empty;
