@@ -173,6 +173,40 @@ public class MessagingRouteTests
     }
 
     [Fact]
+    public async Task EmailTemplateFillsAFieldNestedTwoLevelsDeep()
+    {
+        using var smtp = new SmtpServer();
+        var template = Path.Combine(Directory.CreateTempSubdirectory("calrorel-mail-").FullName, "valve.html");
+        File.WriteAllText(template, "<p>Valve {value.json.valve.state}</p>");
+        await AddRoute($$"""
+            DEFINE ROUTE ValveMail WITH TYPE EMAIL
+                ADD SMTP_CONFIG
+                    WITH HOST "127.0.0.1"
+                    WITH PORT {{smtp.Port}}
+                    WITH USERNAME "station@example.com"
+                    WITH PASSWORD "unused"
+                    WITH USE_TLS "false"
+                ADD MAPPING ValveMail
+                    WITH SOURCE_TOPIC "mail/+/valve"
+                    WITH SUBJECT "Valve"
+                    WITH RECIPIENT "operator@example.com"
+                    WITH TEMPLATE_PATH "{{template}}"
+            """);
+        try
+        {
+            using var client = await _station.ConnectAsync();
+            await client.PublishStringAsync("mail/line1/valve", "{\"valve\": {\"state\": \"open\"}}");
+
+            var mail = smtp.NextMail(20);
+            Assert.Equal("<p>Valve open</p>", Encoding.UTF8.GetString(Convert.FromBase64String(mail[(mail.IndexOf("\n\n") + 2)..])));
+        }
+        finally
+        {
+            await Command("-removeRoute ValveMail");
+        }
+    }
+
+    [Fact]
     public async Task VideoOutputRouteServesEachPublishedFrameToAnOpenViewer()
     {
         var dir = Directory.CreateTempSubdirectory("calrorel-video-").FullName;
