@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
@@ -448,7 +449,7 @@ namespace TalroTix.Routes.AI
             // Numeric settings that are missing or fail to parse keep AgentConfig's own default,
             // with no error raised.
             if (agentConfig.Settings.TryGetValue("TEMPERATURE", out var tempStr))
-                if (double.TryParse(RouteHandler.ResolveConfigValue(tempStr), out var temp))
+                if (double.TryParse(RouteHandler.ResolveConfigValue(tempStr), NumberStyles.Float, CultureInfo.InvariantCulture, out var temp))
                     config.Temperature = temp;
 
             if (agentConfig.Settings.TryGetValue("MAX_ITERATIONS", out var iterStr))
