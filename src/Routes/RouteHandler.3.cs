@@ -3,6 +3,7 @@ using TalroTix.LOT;
 using TalroTix.Routes.OT;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 namespace TalroTix.Routes
 {
@@ -280,9 +281,9 @@ namespace TalroTix.Routes
 
             if (llmConfig.Settings.TryGetValue("TEMPERATURE", out string? tempStr))
             {
-                // double.TryParse uses the current culture, so whether "0,7" or "0.7" is accepted
-                // depends on the machine's locale. The range is inclusive, so 0 and 2 both pass.
-                if (!double.TryParse(tempStr, out double temp) || temp < 0 || temp > 2)
+                // The number is read with the invariant culture, so "0.7" is accepted on every
+                // machine. The range is inclusive, so 0 and 2 both pass.
+                if (!double.TryParse(tempStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double temp) || temp < 0 || temp > 2)
                 {
                     result.Errors.Add("TEMPERATURE parameter must be a number between 0 and 2.");
                     result.Success = false;
