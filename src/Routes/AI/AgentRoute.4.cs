@@ -282,7 +282,7 @@ namespace TalroTix.Routes.AI
                     // renaming or validation.
                     var parameters = string.IsNullOrEmpty(arguments)
                         ? new Dictionary<string, object>()
-                        : JsonConvert.DeserializeObject<Dictionary<string, object>>(arguments)!;
+                        : System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(arguments)!;
 
                     var mcpResult = await targetMcpRoute.ExecuteToolAsync(toolName, parameters);
                     LogDebug("ExecuteToolCall", $"MCP tool {routeName}.{toolName} returned {mcpResult?.Length ?? 0} chars");
