@@ -304,7 +304,7 @@ namespace TalroTix.Routes.AI
                     foreach (var toolCall in toolCalls)
                     {
                         var arguments = toolCall["function"]?["arguments"] is JObject argumentsObject
-                            ? argumentsObject.ToObject<Dictionary<string, object>>()!
+                            ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(argumentsObject.ToString())!
                             : new Dictionary<string, object>();
                         messages.Add(new { role = "tool", content = await ExecuteMcpTool(toolCall["function"]?["name"]?.ToString() ?? "", arguments) });
                     }
