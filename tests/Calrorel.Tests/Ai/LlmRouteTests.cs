@@ -21,4 +21,18 @@ public class LlmRouteTests : IClassFixture<LlmServiceFixture>
         Assert.True((bool)published["success"]!);
         Assert.Equal("Stand-in answer to: status of line 4?", (string?)published["response"]);
     }
+
+    [Fact]
+    public async Task ARestartedRouteStillAnswers()
+    {
+        var llm = new OllamaRoute(new OllamaConfig { BaseUrl = _fx.Llm.BaseUrl, Model = "stand-in" }, "llm3");
+        await llm.StartAsync();
+        await llm.StopAsync();
+        await llm.StartAsync();
+
+        await llm.TriggerAsync("", "{\"prompt\": \"status of line 5?\"}", "ask");
+
+        var published = JObject.Parse(_fx.Published.Last(p => p.Topic == "llm3/llm/response").Payload);
+        Assert.True((bool)published["success"]!);
+    }
 }
