@@ -34,6 +34,23 @@ public class McpClientTests : IClassFixture<LlmServiceFixture>
         Assert.True(Exited(pid), "the stdio server process still runs after StopAsync");
     }
 
+    [Fact]
+    public async Task AStartThatFailedIsRetriedByTheNextStart()
+    {
+        var dir = Directory.CreateTempSubdirectory("calrorel-mcp-");
+        var script = Path.Combine(dir.FullName, "peer.py");
+        var route = new McpClientRoute(new McpConfig { ServerCommand = "python3", ServerArguments = { script, Path.Combine(dir.FullName, "pid") } }, "stdioRetry");
+
+        await Assert.ThrowsAnyAsync<Exception>(route.StartAsync);
+        File.WriteAllText(script, AiStationTests.StdioPeer);
+        await route.StartAsync();
+        var tools = route.GetAvailableTools().Keys.ToList();
+        await route.StopAsync();
+        dir.Delete(true);
+
+        Assert.Equal(new[] { "calc.add" }, tools);
+    }
+
     private static bool Exited(int pid)
     {
         for (var i = 0; i < 50; i++)
