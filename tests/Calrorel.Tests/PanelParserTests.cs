@@ -21,4 +21,17 @@ public class PanelParserTests
         Assert.False(bad.Success);
         Assert.Contains("Source must start with DEFINE PANEL or DEFINE VISU.", bad.Errors);
     }
+
+    [Fact]
+    public void AHandlerWithoutDoKeepsItsAction()
+    {
+        var parsed = LoTVParser.Parse(
+            "DEFINE PANEL \"pump\"\n" +
+            "    ADD COMPONENT \"stop\" WITH TYPE \"button\"\n" +
+            "        ON CLICK PUBLISH VALUE \"plant/pump/cmd\" TO \"off\"\n");
+
+        var handler = Assert.Single(parsed.Panel!.Components[0].EventHandlers);
+        Assert.Null(handler.EventModifier);
+        Assert.Equal("plant/pump/cmd", Assert.Single(handler.Actions).Topic);
+    }
 }
