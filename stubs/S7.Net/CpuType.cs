@@ -1,5 +1,5 @@
 // Stand-in for CpuType of S7.Net (S7netplus, not served here), written from its callers
-// (src/Routes/OT/SiemensS7Config.cs, OT.cs and the CPU names RouteHandler.3.cs accepts): the
+// (src/Routes/OT/SiemensS7Config.cs, OT.cs and the CPU names RouteHandler.Validators.cs accepts): the
 // Siemens CPU families a Plc can be opened for.
 namespace S7.Net
 {
