@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TalroTix.Actions;
 
 /// <summary>
-/// Caller-scoped state passed down the invocation stack (Variables Phase 3, PRD-4b).
+/// Caller-scoped state passed down the invocation stack.
 /// Populated once at the entry point — <c>InvokeActionTask</c> (BASv3 ACTN) or the
 /// <c>Calrorel/Actions/Invoke</c> publish-trigger handler — and threaded through
 /// <c>ActionsRoute → ActionManager.LaunchConfiguredTask → ScriptExecutionEngine →
