@@ -168,7 +168,7 @@ namespace TalroTix.Routes
                 _kafkaClients.Clear();
                 _restApiClients.Clear();
                 _openSearchConnections.Clear();
-                _crateBridgeRoutes.Clear();
+                _crateDbHandlers.Clear();
                 _mongoDbClients.Clear();
                 _restApiDbClients.Clear();
 
@@ -326,7 +326,7 @@ namespace TalroTix.Routes
                 _kafkaClients.Remove(route.Name);
                 _restApiClients.Remove(route.Name);
                 _openSearchConnections.Remove(route.Name);
-                _crateBridgeRoutes.Remove(route.Name);
+                _crateDbHandlers.Remove(route.Name);
                 _mongoDbClients.Remove(route.Name);
                 _restApiDbClients.Remove(route.Name);
 

@@ -65,7 +65,7 @@ namespace TalroTix.Routes
 		private static Dictionary<string, OpenSearchClient> _openSearchConnections = new();
 		private static Dictionary<string, MongoDBClient> _mongoDbClients = new();
 		private static Dictionary<string, RESTApiClient> _restApiDbClients = new();
-		public static Dictionary<string, CrateDBHandler> _crateBridgeRoutes = new();
+		public static Dictionary<string, CrateDBHandler> _crateDbHandlers = new();
 		private static readonly ConcurrentDictionary<string, Func<string, byte[], object>> MappingHandler = new();
 		// Dictionary to keep local and destinations clients for load balancing checks on MQTT BRIDGES
 		private static Dictionary<string, (MqttBridgeClient local, MqttBridgeClient destination)> _mqttBridgeRoutes = new();

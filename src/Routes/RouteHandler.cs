@@ -438,8 +438,8 @@ namespace TalroTix.Routes
                     case "CRATEDB":
                         CrateDBHandler.InitializeCrateDBBridgeRoute(route);
                         // The route is monitored only if the CrateDB initializer placed a handler
-                        // in _crateBridgeRoutes under this name.
-                        if (_crateBridgeRoutes.TryGetValue(route.Name, out var crateHandler))
+                        // in _crateDbHandlers under this name.
+                        if (_crateDbHandlers.TryGetValue(route.Name, out var crateHandler))
                             RegisterMonitoredRoute(route.Name, crateHandler);
                         break;
                     case "MYSQL":

@@ -87,7 +87,7 @@ namespace TalroTix.Routes.DB
                 RouteHandler._storableRoutes[route.Name] = handlerInstance;
 
                 // Also keep it in the CrateDB dictionary for potential specific CrateDB operations
-                RouteHandler._crateBridgeRoutes[route.Name] = handlerInstance;
+                RouteHandler._crateDbHandlers[route.Name] = handlerInstance;
             }
             catch (Exception e)
             {
@@ -291,7 +291,7 @@ namespace TalroTix.Routes.DB
             try
             {
                 // Get the handler from the central route handler instead of a static dictionary
-                if (!RouteHandler._crateBridgeRoutes.TryGetValue(routeName, out var handlerInstance))
+                if (!RouteHandler._crateDbHandlers.TryGetValue(routeName, out var handlerInstance))
                 {
                     throw new Exception($"Route Name: '{routeName}' is not configured in Routes.");
                 }
@@ -325,7 +325,7 @@ namespace TalroTix.Routes.DB
             catch (Exception ex)
             {
                 // Record error on the handler instance
-                if (RouteHandler._crateBridgeRoutes.TryGetValue(routeName, out var errorHandler))
+                if (RouteHandler._crateDbHandlers.TryGetValue(routeName, out var errorHandler))
                 {
                     errorHandler.Status.RecordError();
                 }
