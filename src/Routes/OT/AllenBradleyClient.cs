@@ -577,7 +577,7 @@ namespace TalroTix.Routes.OT
                     values[0] = (sbyte)data[0];
                     break;
                 case "BYTE" or "USINT":
-                    values[0] = (byte)data[0];
+                    values[0] = data[0];
                     break;
                 case "INT":
                     values[0] = BitConverter.ToInt16(data, 0);
@@ -719,7 +719,7 @@ namespace TalroTix.Routes.OT
                     return new byte[] { (byte)sbyte.Parse(value) };
                     
                 case "BYTE" or "USINT":
-                    return new byte[] { (byte)byte.Parse(value) };
+                    return new byte[] { byte.Parse(value) };
                     
                 case "INT":
                     return BitConverter.GetBytes(short.Parse(value));
