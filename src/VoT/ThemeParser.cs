@@ -86,7 +86,6 @@ public static class ThemeParser
 
         // This prefix also matches DEFINE THEME_VARIANT lines, so theme and variant blocks split
         // the same way.
-        const string kw = "DEFINE THEME";
         var blocks  = new List<string>();
         var current = new StringBuilder();
 
@@ -94,7 +93,7 @@ public static class ThemeParser
         foreach (var rawLine in text.Split('\n'))
         {
             bool isNewBlock = rawLine.TrimStart()
-                .StartsWith(kw, StringComparison.OrdinalIgnoreCase);
+                .StartsWith(KwDefineTheme, StringComparison.OrdinalIgnoreCase);
 
             // Text before the first DEFINE line forms a block of its own. Parse then rejects it.
             if (isNewBlock && current.Length > 0)
