@@ -404,9 +404,9 @@ namespace TalroTix.Routes.AI
                 return $"(diagnostic) server process exited with code {proc.ExitCode} (ready={readyDetected}). " +
                        $"Real server output below:\n{TailLines(output.ToString())}";
             }
-            catch (Exception diiex)
+            catch (Exception diagnosticEx)
             {
-                return "(diagnostic) failed to run startup diagnostic: " + diiex.Message;
+                return "(diagnostic) failed to run startup diagnostic: " + diagnosticEx.Message;
             }
         }
 
@@ -449,13 +449,13 @@ namespace TalroTix.Routes.AI
 
                 object? tools = null;
 
-                var ltmethods = _mcpClient.GetType().GetMethods()
+                var listToolsMethods = _mcpClient.GetType().GetMethods()
                     .Where(m => m.Name == "ListToolsAsync")
                     .ToArray();
 
-                foreach (var ltm in ltmethods)
+                foreach (var listToolsMethod in listToolsMethods)
                 {
-                    var pars = ltm.GetParameters();
+                    var pars = listToolsMethod.GetParameters();
                     await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, nameof(McpClientRoute), nameof(DiscoverToolsFromServerAsync), $"Found McpClient.ListToolsAsync({string.Join(", ", pars.Select(p => $"{p.ParameterType.Name} {p.Name}"))})");
 
                     try
@@ -471,7 +471,7 @@ namespace TalroTix.Routes.AI
                                 args[i] = null!;
                         }
 
-                        var result = await InvokeAsyncMethod(ltm, _mcpClient, args);
+                        var result = await InvokeAsyncMethod(listToolsMethod, _mcpClient, args);
                         tools = result;
                         if (tools != null) break;
                     }
@@ -751,13 +751,13 @@ namespace TalroTix.Routes.AI
                 // Only CallToolAsync overloads whose first parameter is the tool name are tried. A
                 // dictionary parameter receives the arguments, a CancellationToken parameter
                 // receives None, and anything else receives null.
-                var ctmethods = _mcpClient.GetType().GetMethods()
+                var callToolMethods = _mcpClient.GetType().GetMethods()
                     .Where(m => m.Name == "CallToolAsync" && m.GetParameters().Length > 0 && m.GetParameters()[0].ParameterType == typeof(string))
                     .ToArray();
 
-                foreach (var ctm in ctmethods)
+                foreach (var callToolMethod in callToolMethods)
                 {
-                    var pars = ctm.GetParameters();
+                    var pars = callToolMethod.GetParameters();
                     try
                     {
                         var args = new object?[pars.Length];
@@ -772,7 +772,7 @@ namespace TalroTix.Routes.AI
                                 args[i] = null;
                         }
 
-                        result = await InvokeAsyncMethod(ctm, _mcpClient, args);
+                        result = await InvokeAsyncMethod(callToolMethod, _mcpClient, args);
                         if (result != null) break;
                     }
                     catch (Exception ex)
@@ -783,10 +783,10 @@ namespace TalroTix.Routes.AI
 
                 if (result == null)
                 {
-                    var aextAssemblies = AppDomain.CurrentDomain.GetAssemblies()
+                    var mcpAssemblies = AppDomain.CurrentDomain.GetAssemblies()
                         .Where(a => a.GetName().Name != null && a.GetName().Name!.StartsWith("ModelContextProtocol", StringComparison.OrdinalIgnoreCase));
 
-                    foreach (var assembly in aextAssemblies)
+                    foreach (var assembly in mcpAssemblies)
                     {
                         var extType = assembly.GetTypes().FirstOrDefault(t => t.Name == "McpClientExtensions");
                         if (extType == null) continue;
