@@ -721,12 +721,6 @@ namespace TalroTix.Routes.OT
             await ExecuteAdsOperationAsync(payload);
         }
 
-        private static string EscapeJsonText(string text)
-        {
-            string quoted = JsonConvert.ToString(text ?? "");
-            return quoted.Substring(1, quoted.Length - 2);
-        }
-
         // Execute ADS Operation
         private async Task<string> ExecuteAdsOperationAsync(string operationJson)
         {

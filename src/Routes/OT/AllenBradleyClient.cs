@@ -378,8 +378,7 @@ namespace TalroTix.Routes.OT
                             var patternToReplace = $"{{topic[{i}]}}";
                             if (payload.Contains(patternToReplace))
                             {
-                                // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
-                                payload = payload.Replace(patternToReplace, JsonConvert.ToString(messageTopicParts[i])[1..^1]);
+                                payload = payload.Replace(patternToReplace, EscapeJsonText(messageTopicParts[i]));
                             }
                         }
                     
@@ -392,7 +391,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Only the first '+' position is used, but Replace changes
                                     // every {+} in the payload to that one segment.
-                                    payload = payload.Replace("{+}", JsonConvert.ToString(messageTopicParts[i])[1..^1]);
+                                    payload = payload.Replace("{+}", EscapeJsonText(messageTopicParts[i]));
                                     break;
                                 }
                             }

@@ -385,8 +385,7 @@ namespace TalroTix.Routes.OT
                             var placeholder = $"{{topic[{i}]}}";
                             if (query.Contains(placeholder))
                             {
-                                // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
-                                query = query.Replace(placeholder, JsonConvert.ToString(actualTopicParts[i])[1..^1]);
+                                query = query.Replace(placeholder, EscapeJsonText(actualTopicParts[i]));
                             }
                         }
 
@@ -398,7 +397,7 @@ namespace TalroTix.Routes.OT
                             {
                                 if (sourceTopicParts[i] == "+")
                                 {
-                                    query = query.Replace("{+}", JsonConvert.ToString(actualTopicParts[i])[1..^1]);
+                                    query = query.Replace("{+}", EscapeJsonText(actualTopicParts[i]));
                                     break;
                                 }
                             }

@@ -299,9 +299,8 @@ namespace TalroTix.Routes.OT
                         {
                             // The doubled braces produce a literal such as {topic[2]}.
                             var wildcardPlaceholder = $"{{topic[{i}]}}";
-                            // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
                             if (query.Contains(wildcardPlaceholder))
-                                query = query.Replace(wildcardPlaceholder, JsonConvert.ToString(actualSegments[i])[1..^1]);
+                                query = query.Replace(wildcardPlaceholder, EscapeJsonText(actualSegments[i]));
                         }
                         
                         // Also replace {+} with the segment at the first '+' wildcard position
@@ -313,7 +312,7 @@ namespace TalroTix.Routes.OT
                                 {
                                     // Every {+} in the query takes the segment at the first '+';
                                     // later '+' wildcards cannot be addressed this way.
-                                    query = query.Replace("{+}", JsonConvert.ToString(actualSegments[i])[1..^1]);
+                                    query = query.Replace("{+}", EscapeJsonText(actualSegments[i]));
                                     break; // Only the first '+' wildcard is used
                                 }
                             }

@@ -1795,6 +1795,15 @@ namespace TalroTix.Routes.OT
         }
 
         /// <summary>
+        /// JSON-escapes text (outer quotes cut off), so topic text put into a query stays inside its string value.
+        /// </summary>
+        protected static string EscapeJsonText(string text)
+        {
+            string quoted = JsonConvert.ToString(text ?? "");
+            return quoted.Substring(1, quoted.Length - 2);
+        }
+
+        /// <summary>
         /// Reverse the order of the 16-bit words in a 32- or 64-bit value, mirroring the read-side word swap.
         /// </summary>
         protected static byte[] SwapWords(byte[] data)

@@ -213,8 +213,7 @@ namespace TalroTix.Routes.OT
                             var placeholder = $"{{topic[{i}]}}";
                             if (topicQuery.Contains(placeholder))
                             {
-                                // JSON-escaped (outer quotes cut off) so the topic text stays inside its string value
-                                topicQuery = topicQuery.Replace(placeholder, JsonConvert.ToString(actualTopicParts[i])[1..^1]);
+                                topicQuery = topicQuery.Replace(placeholder, EscapeJsonText(actualTopicParts[i]));
                             }
                         }
 
@@ -227,7 +226,7 @@ namespace TalroTix.Routes.OT
                                 if (sourceTopicParts[i] == "+")
                                 {
                                     // Replace {+} with the actual topic value at the same position
-                                    topicQuery = topicQuery.Replace("{+}", JsonConvert.ToString(actualTopicParts[i])[1..^1]);
+                                    topicQuery = topicQuery.Replace("{+}", EscapeJsonText(actualTopicParts[i]));
                                     break; // Only replace the first {+} found
                                 }
                             }
