@@ -1235,29 +1235,6 @@ namespace TalroTix.Routes.OT
         #region Methods
 
 
-        public static int ParseScheduleToMilliseconds(string schedule)
-        {
-            if (string.IsNullOrWhiteSpace(schedule))
-                return 0;
-
-            var parts = schedule.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length != 2) return 0;
-
-            if (!int.TryParse(parts[0], out int value))
-                return 0;
-
-            // Large values are capped to the int range. Example: "25 days" is 2,160,000,000 ms,
-            // beyond int.MaxValue.
-            return parts[1].ToLowerInvariant() switch
-            {
-                "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => value,
-                "second" or "seconds" => (int)Math.Clamp((long)value * 1000, int.MinValue, int.MaxValue),
-                "minute" or "minutes" => (int)Math.Clamp((long)value * 60 * 1000, int.MinValue, int.MaxValue),
-                "hour" or "hours" => (int)Math.Clamp((long)value * 3600 * 1000, int.MinValue, int.MaxValue),
-                "days" or "day" => (int)Math.Clamp((long)value * 86400 * 1000, int.MinValue, int.MaxValue),
-                _ => 0
-            };
-        }
         public static int ParseScheduleToSeconds(string schedule)
         {
             // Integer division drops sub-second parts, so "500 milliseconds" yields 0.

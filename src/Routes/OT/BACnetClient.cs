@@ -676,31 +676,6 @@ namespace TalroTix.Routes.OT
 
         // ---- Schedule parsing ----
 
-        public static int ParseScheduleToMilliseconds(string schedule)
-        {
-            if (string.IsNullOrWhiteSpace(schedule))
-                return 0;
-
-            var parts = schedule.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            // Exactly two space-separated tokens are required; "5minutes" or "every 5 minutes"
-            // yields 0. The product is capped to the int range, since 25 days (2,160,000,000 ms)
-            // exceeds int.MaxValue.
-            if (parts.Length != 2 || !int.TryParse(parts[0], out var interval))
-                return 0;
-
-            // Units are matched case-insensitively, and the misspelled forms
-            // "milisecond"/"miliseconds" are accepted. Example: "5 minutes" → 300000.
-            return parts[1].ToLowerInvariant() switch
-            {
-                "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => interval,
-                "second" or "seconds" => (int)Math.Clamp((long)interval * 1000, int.MinValue, int.MaxValue),
-                "minute" or "minutes" => (int)Math.Clamp((long)interval * 60 * 1000, int.MinValue, int.MaxValue),
-                "hour" or "hours" => (int)Math.Clamp((long)interval * 3600 * 1000, int.MinValue, int.MaxValue),
-                "days" or "day" => (int)Math.Clamp((long)interval * 86400 * 1000, int.MinValue, int.MaxValue),
-                _ => 0
-            };
-        }
-
         public static int ParseScheduleToSeconds(string schedule)
         {
             // Integer division truncates, so "1500 milliseconds" → 1 and anything below 1000 ms →

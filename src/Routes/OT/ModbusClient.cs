@@ -626,34 +626,6 @@ namespace TalroTix.Routes.OT
             }
         }
 
-        public static int ParseScheduleToMilliseconds(string schedule)
-        {
-            if (string.IsNullOrWhiteSpace(schedule))
-                return 0;
-
-            var parts = schedule.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            // Exactly "<number> <unit>" is accepted, for example "5 seconds" gives 5000; any other
-            // form gives 0.
-            if (parts.Length != 2)
-                return 0;
-
-            if (!int.TryParse(parts[0], out int number))
-                return 0;
-
-            string unit = parts[1].ToLowerInvariant();
-
-            // Results are int milliseconds, capped to the int range, so large day counts (about 25
-            // or more) do not wrap around.
-            return unit switch
-            {
-                "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => number,
-                "second" or "seconds" => (int)Math.Clamp((long)number * 1000, int.MinValue, int.MaxValue),
-                "minute" or "minutes" => (int)Math.Clamp((long)number * 60 * 1000, int.MinValue, int.MaxValue),
-                "hour" or "hours" => (int)Math.Clamp((long)number * 60 * 60 * 1000, int.MinValue, int.MaxValue),
-                "days" or "day" => (int)Math.Clamp((long)number * 24 * 60 * 60 * 1000, int.MinValue, int.MaxValue),
-                _ => 0
-            };
-        }
         public static int ParseScheduleToSeconds(string schedule)
         {
             // Integer division drops sub-second parts: "1500 milliseconds" gives 1.

@@ -610,41 +610,6 @@ namespace TalroTix.Routes.OT
         }
 
         /// <summary>
-        /// Parse schedule interval from "value unit" format to milliseconds
-        /// Supports: "1 milliseconds", "1 miliseconds", "5 seconds", "10 minutes", etc.
-        /// </summary>
-        public static int ParseScheduleToMilliseconds(string schedule)
-        {
-            // Returns 0 for anything it cannot read, so callers cannot tell an invalid schedule
-            // from "0 seconds".
-            if (string.IsNullOrWhiteSpace(schedule))
-                return 0;
-
-            var parts = schedule.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            // Requires exactly two tokens, so "5seconds" and "1.5 seconds" both give 0. The unit
-            // is case-insensitive, and negative numbers pass through: "-5 seconds" gives -5000.
-            if (parts.Length != 2)
-                return 0;
-
-            if (!int.TryParse(parts[0], out int value))
-                return 0;
-
-            string unit = parts[1].ToLowerInvariant();
-
-            // The result is an int. "10 minutes" gives 600000, and 24 days (2073600000) is the
-            // largest whole-day count that fits; longer schedules are capped to the int range.
-            return unit switch
-            {
-                "millisecond" or "miliseconds" or "milliseconds" or "milisecond" => value,
-                "second" or "seconds" => (int)Math.Clamp((long)value * 1000, int.MinValue, int.MaxValue),
-                "minute" or "minutes" => (int)Math.Clamp((long)value * 60 * 1000, int.MinValue, int.MaxValue),
-                "hour" or "hours" => (int)Math.Clamp((long)value * 3600 * 1000, int.MinValue, int.MaxValue),
-                "days" or "day" => (int)Math.Clamp((long)value * 86400 * 1000, int.MinValue, int.MaxValue),
-                _ => 0
-            };
-        }
-
-        /// <summary>
         /// Parse schedule interval from "value unit" format to seconds (for legacy compatibility)
         /// </summary>
         public static int ParseScheduleToSeconds(string schedule)
