@@ -85,6 +85,7 @@ namespace Opc.Ua
     public class CertificateValidationEventArgs : EventArgs
     {
         public bool Accept { get; set; }
+        public ServiceResult? Error { get; set; }
     }
 
     public delegate void CertificateValidationEventHandler(object sender, CertificateValidationEventArgs e);

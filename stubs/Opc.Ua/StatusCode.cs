@@ -24,6 +24,7 @@ namespace Opc.Ua
     {
         public const uint Good = 0x00000000;
         public const uint BadNothingToDo = 0x800F0000;
+        public const uint BadCertificateUntrusted = 0x801A0000;
         public const uint BadNodeIdUnknown = 0x80340000;
         public const uint BadAttributeIdInvalid = 0x80350000;
         public const uint BadConfigurationError = 0x80890000;

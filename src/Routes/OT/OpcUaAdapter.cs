@@ -198,7 +198,10 @@ namespace TalroTix.Routes.OT
                 {
                     appConfig.CertificateValidator.CertificateValidation += (s, e) =>
                     {
-                        e.Accept = true;
+                        if (e.Error != null && e.Error.StatusCode.Code == StatusCodes.BadCertificateUntrusted)
+                        {
+                            e.Accept = true;
+                        }
                     };
                 }
 
