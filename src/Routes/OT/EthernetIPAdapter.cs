@@ -204,6 +204,8 @@ namespace TalroTix.Routes.OT
             registerPacket.AddRange(BitConverter.GetBytes((ushort)1));      // Protocol Version
             registerPacket.AddRange(BitConverter.GetBytes((ushort)0));      // Options Flags
 
+            // Socket timeouts do not apply to async reads, so the reply wait is bounded by a token.
+            using var cts = new CancellationTokenSource(_config.ReadWriteTimeout > 0 ? _config.ReadWriteTimeout : Timeout.Infinite);
             var registerBuffer = registerPacket.ToArray();
             await _stream.WriteAsync(registerBuffer, 0, registerBuffer.Length).ConfigureAwait(false);
             // Same flush as ReadAsync/WriteAsync: TCP_NODELAY=false, so the 28-byte register packet
@@ -215,7 +217,7 @@ namespace TalroTix.Routes.OT
             int totalBytesRead = 0;
             while (totalBytesRead < responseHeader.Length)
             {
-                int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead).ConfigureAwait(false);
+                int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead, cts.Token).ConfigureAwait(false);
                 if (bytesRead == 0)
                     throw new InvalidOperationException("Connection closed during RegisterSession response");
                 totalBytesRead += bytesRead;
@@ -232,7 +234,7 @@ namespace TalroTix.Routes.OT
                 totalBytesRead = 0;
                 while (totalBytesRead < payload.Length)
                 {
-                    int bytesRead = await _stream.ReadAsync(payload, totalBytesRead, payload.Length - totalBytesRead).ConfigureAwait(false);
+                    int bytesRead = await _stream.ReadAsync(payload, totalBytesRead, payload.Length - totalBytesRead, cts.Token).ConfigureAwait(false);
                     if (bytesRead == 0)
                         throw new InvalidOperationException("Connection closed during RegisterSession payload");
                     totalBytesRead += bytesRead;
@@ -410,6 +412,7 @@ namespace TalroTix.Routes.OT
         {
             // Wrap in EtherNet/IP encapsulation
             var encapsulatedMessage = EncapsulateMessage(cipMessage);
+            using var cts = new CancellationTokenSource(_config.ReadWriteTimeout > 0 ? _config.ReadWriteTimeout : Timeout.Infinite);
 
             // Send request
             await _stream.WriteAsync(encapsulatedMessage, 0, encapsulatedMessage.Length);
@@ -422,7 +425,7 @@ namespace TalroTix.Routes.OT
 
             while (totalBytesRead < responseHeader.Length)
             {
-                int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead);
+                int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead, cts.Token);
                 // Zero bytes means the peer closed the socket; without this check the loop
                 // would spin forever.
                 if (bytesRead == 0)
@@ -448,7 +451,7 @@ namespace TalroTix.Routes.OT
 
             while (totalBytesRead < responseData.Length)
             {
-                int bytesRead = await _stream.ReadAsync(responseData, totalBytesRead, responseData.Length - totalBytesRead);
+                int bytesRead = await _stream.ReadAsync(responseData, totalBytesRead, responseData.Length - totalBytesRead, cts.Token);
                 if (bytesRead == 0)
                 {
                     throw new InvalidOperationException($"Incomplete response data received (got {totalBytesRead} of {dataLength} bytes)");
@@ -527,6 +530,7 @@ namespace TalroTix.Routes.OT
 
                 // Wrap in EtherNet/IP encapsulation
                 var encapsulatedMessage = EncapsulateMessage(cipMessage);
+                using var cts = new CancellationTokenSource(_config.ReadWriteTimeout > 0 ? _config.ReadWriteTimeout : Timeout.Infinite);
 
                 // Send request
                 await _stream.WriteAsync(encapsulatedMessage, 0, encapsulatedMessage.Length);
@@ -538,7 +542,7 @@ namespace TalroTix.Routes.OT
 
                 while (totalBytesRead < responseHeader.Length)
                 {
-                    int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead);
+                    int bytesRead = await _stream.ReadAsync(responseHeader, totalBytesRead, responseHeader.Length - totalBytesRead, cts.Token);
                     if (bytesRead == 0)
                     {
                         throw new InvalidOperationException($"Incomplete write acknowledgment received (got {totalBytesRead} bytes, expected 24)");
@@ -563,7 +567,7 @@ namespace TalroTix.Routes.OT
                     totalBytesRead = 0;
                     while (totalBytesRead < responsePayload.Length)
                     {
-                        int bytesRead = await _stream.ReadAsync(responsePayload, totalBytesRead, responsePayload.Length - totalBytesRead);
+                        int bytesRead = await _stream.ReadAsync(responsePayload, totalBytesRead, responsePayload.Length - totalBytesRead, cts.Token);
                         if (bytesRead == 0)
                         {
                             throw new InvalidOperationException($"Incomplete write response payload (got {totalBytesRead} bytes, expected {payloadLength})");

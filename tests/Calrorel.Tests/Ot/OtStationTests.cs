@@ -250,6 +250,34 @@ public class OtStationTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task EtherNetIpRouteReadsAgainAfterAReplyThatNeverCame()
+    {
+        using var peer = new EtherNetIpPeer();
+        peer.Attributes["4.100.3"] = BitConverter.GetBytes(5000);
+
+        var client = await AddRouteAsync("OtEipSilent", $"""
+            DEFINE ROUTE OtEipSilent WITH TYPE ETHERNETIP
+                ADD ETHERNETIP_CONFIG
+                    WITH IP "127.0.0.1"
+                    WITH PORT {peer.Port}
+                    WITH READ_WRITE_TIMEOUT "500"
+                ADD MAPPING Plant
+                    WITH EVERY 200 MILLISECONDS
+                    ADD TAG Counter
+                        WITH ADDRESS "4.100.3.0"
+                        WITH DATA_TYPE "DINT"
+                        WITH SOURCE_TOPIC "ot/eipsilent/counter"
+            """);
+
+        Assert.Equal("5000", await NextAsync(client, "ot/eipsilent/counter"));
+        peer.Silent = true;
+        await Task.Delay(1000);
+        peer.Attributes["4.100.3"] = BitConverter.GetBytes(6000);
+        peer.Silent = false;
+        Assert.Equal("6000", await NextAsync(client, "ot/eipsilent/counter", p => p == "6000"));
+    }
+
+    [Fact]
     public async Task AllenBradleyRouteReadsAndWritesSymbols()
     {
         using var peer = new EtherNetIpPeer();

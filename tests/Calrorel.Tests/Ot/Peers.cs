@@ -229,6 +229,8 @@ public sealed class EtherNetIpPeer : LoopbackPeer
     public readonly ConcurrentDictionary<string, byte[]> Attributes = new();
     public readonly ConcurrentDictionary<string, (byte[] Type, byte[] Data)> Symbols = new(StringComparer.OrdinalIgnoreCase);
     public int UnconnectedSends;
+    /// <summary>While set, Send RR Data requests get no reply (the session stays open).</summary>
+    public volatile bool Silent;
 
     protected override async Task Serve(NetworkStream stream, CancellationToken token)
     {
@@ -244,6 +246,7 @@ public sealed class EtherNetIpPeer : LoopbackPeer
                 continue;
             }
             if (command != 0x6F) return;
+            if (Silent) continue;
 
             var itemCount = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(6));
             var index = 8;
