@@ -211,6 +211,7 @@ namespace TalroTix.MQTT
                         server.ClientDisconnectedAsync += DisconnectDetectedAsync;
                         server.InterceptingUnsubscriptionAsync += dataHub.InterceptUnsubscriptionAsync;
                         server.ClientSubscribedTopicAsync += dataHub.OnClientSubscribedTopicAsync;
+                        server.InterceptingClientEnqueueAsync += dataHub.InterceptClientEnqueueAsync;
                         server.LoadingRetainedMessageAsync += dataHub.LoadRetainedMessagesAsync;
                         server.RetainedMessageChangedAsync += dataHub.StoreRetainedMessagesAsync;
                         server.RetainedMessagesClearedAsync += dataHub.ClearRetainedMessagesAsync;

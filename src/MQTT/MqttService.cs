@@ -191,6 +191,18 @@ namespace TalroTix.MQTT
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// The catalog topic is shared by all users, so a catalog that VisusHandler sends (under its
+        /// own client id) goes only to the clients of the user it names.
+        /// </summary>
+        public Task InterceptClientEnqueueAsync(InterceptingClientApplicationMessageEnqueueEventArgs eventArgs)
+        {
+            if (eventArgs.ApplicationMessage.Topic == CatalogTopic && eventArgs.SenderClientId == nameof(VisusHandler))
+                eventArgs.AcceptEnqueue = connectedUsers.TryGetValue(eventArgs.ReceiverClientId, out var user)
+                    && (string?)Newtonsoft.Json.Linq.JObject.Parse(eventArgs.ApplicationMessage.ConvertPayloadToString())["username"] == user.UserName;
+            return Task.CompletedTask;
+        }
+
         public Task InterceptApplicationMessagePublishAsync(InterceptingPublishEventArgs eventArgs)
         {
             var message = eventArgs.ApplicationMessage;

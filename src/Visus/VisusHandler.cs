@@ -790,7 +790,7 @@ public static class VisusHandler
     {
         var catalog = BuildCatalogJson(username, user);
         // BuildCatalogJson never returns null, so this check always passes. All users' catalogs
-        // share one unretained topic.
+        // share one unretained topic; the broker hands each only to its user's clients.
         if (catalog != null)
         {
             StationRuntime.SendPublishOfTopic("$Visu/Catalog", catalog, _brokerClientId, qos: 0, retain: false);

@@ -106,6 +106,16 @@ public class PanelStationTests(StationFixture station)
     }
 
     [Fact]
+    public async Task AUsersCatalogGoesToThatUserOnly()
+    {
+        await AddTwoPanels(StationFixture.RootUser);
+
+        using var guest = await station.ConnectAsync(Guest, GuestPassword);
+        await Assert.ThrowsAsync<TimeoutException>(() => StationFixture.WaitForMessageAsync(guest, "$Visu/Catalog",
+            (_, p) => p.Contains($"\"username\":\"{Ops}\""), timeoutSeconds: 3, afterSubscribe: () => Catalog(Ops)));
+    }
+
+    [Fact]
     public async Task ASharedPanelsRuleKeepsANonMemberOffItsTopic()
     {
         await AddTwoPanels(StationFixture.RootUser);
