@@ -201,6 +201,8 @@ public static class ThemeHandler
                 result.Message = $"Theme '{themeName}' not found.";
                 return result;
             }
+            // The retained topic carries the name as the theme defines it, whatever case was typed.
+            themeName = ParsedThemes[themeName].Name;
 
             CompiledThemes.Remove(themeName);
             ParsedThemes.Remove(themeName);

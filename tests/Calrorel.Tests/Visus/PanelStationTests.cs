@@ -315,6 +315,17 @@ public class PanelStationTests(StationFixture station)
     }
 
     [Fact]
+    public async Task RemovingAThemeInOtherLetterCaseClearsItsRetainedTheme()
+    {
+        Assert.Contains("added successfully", await Command(Ops, "-addTheme DEFINE THEME Dusk\\n    SET COLOR_BG WITH \"#111\"\\n"));
+        Assert.Contains("\"name\":\"Dusk\"", await Retained("$SYS/Calrorel/VoT/Themes/Dusk"));
+
+        await Command(Ops, "-removeTheme dusk");
+        using var client = await station.ConnectAsync(StationFixture.RootUser, StationFixture.RootPassword);
+        await Assert.ThrowsAsync<TimeoutException>(() => StationFixture.WaitForMessageAsync(client, "$SYS/Calrorel/VoT/Themes/Dusk", (_, p) => p.Length > 0, timeoutSeconds: 3));
+    }
+
+    [Fact]
     public async Task ThemeExtendsCycleIsCut()
     {
         Assert.Contains("added successfully", await Command(Ops, "-addTheme DEFINE THEME Ying EXTENDS Yang\\n    SET COLOR_BG WITH \"#000\"\\n\\n" +
