@@ -722,7 +722,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                         case "$in":
                             if (prop.Value is JArray inArray)
                             {
-                                if (!inArray.Contains(itemValue))
+                                if (!inArray.Any(v => JToken.DeepEquals(v, itemValue)))
                                     return false;
                             }
                             break;
@@ -730,7 +730,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                         case "$nin":
                             if (prop.Value is JArray ninArray)
                             {
-                                if (ninArray.Contains(itemValue))
+                                if (ninArray.Any(v => JToken.DeepEquals(v, itemValue)))
                                     return false;
                             }
                             break;

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using TalroTix.Actions;
 using TalroTix.LOT;
 using TalroTix.Routes;
+using TalroTix.Routes.DB;
 using TalroTix.Station;
 using Xunit;
 
@@ -68,5 +69,20 @@ public class FileStorageRouteTests
             StationRuntime.onUpdateTopicFromScripts -= capture;
             RouteHandler.RemoveRoute($"Files{format}");
         }
+    }
+
+    [Fact]
+    public async Task AdvancedQueryMatchesListedValues()
+    {
+        var dir = Directory.CreateTempSubdirectory("calrorel-files-").FullName;
+        File.WriteAllText(Path.Combine(dir, "readings.json"),
+            "[{\"line\": \"line1\", \"n\": 1}, {\"line\": \"line2\", \"n\": 2}, {\"line\": \"line3\", \"n\": 3}]");
+        var client = new FileStorageClient(
+            new FileStorageConfig { StorageDirectory = dir, Format = FileStorageFormat.JSON, FileNamePattern = "{0}.json" }, "FilesAdvanced");
+
+        var listed = await client.QueryJsonAdvanced("readings", "{\"filter\": {\"line\": {\"$in\": [\"line1\", \"line3\"]}}}");
+        Assert.Equal(new[] { 1, 3 }, listed.Select(r => (int)r["n"]!));
+        var unlisted = await client.QueryJsonAdvanced("readings", "{\"filter\": {\"line\": {\"$nin\": [\"line1\", \"line3\"]}}}");
+        Assert.Equal(new[] { 2 }, unlisted.Select(r => (int)r["n"]!));
     }
 }
