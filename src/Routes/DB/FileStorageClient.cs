@@ -604,6 +604,21 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 result = ApplySort(result, query["sort"]);
             }
             
+            // Apply skip if present
+            if (query.ContainsKey("skip") && query["skip"].Type == JTokenType.Integer)
+            {
+                int skip = query["skip"].Value<int>();
+                if (skip > 0)
+                {
+                    var skippedResult = new JArray();
+                    for (int i = skip; i < result.Count; i++)
+                    {
+                        skippedResult.Add(result[i]);
+                    }
+                    result = skippedResult;
+                }
+            }
+            
             // Apply limit if present
             if (query.ContainsKey("limit") && query["limit"].Type == JTokenType.Integer)
             {
@@ -616,21 +631,6 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                         limitedResult.Add(result[i]);
                     }
                     result = limitedResult;
-                }
-            }
-            
-            // Apply skip if present
-            if (query.ContainsKey("skip") && query["skip"].Type == JTokenType.Integer)
-            {
-                int skip = query["skip"].Value<int>();
-                if (skip > 0 && skip < result.Count)
-                {
-                    var skippedResult = new JArray();
-                    for (int i = skip; i < result.Count; i++)
-                    {
-                        skippedResult.Add(result[i]);
-                    }
-                    result = skippedResult;
                 }
             }
             

@@ -72,7 +72,7 @@ public class FileStorageRouteTests
     }
 
     [Fact]
-    public async Task AdvancedQueryMatchesListedValues()
+    public async Task AdvancedQueryMatchesListedValuesAndSkipsBeforeItLimits()
     {
         var dir = Directory.CreateTempSubdirectory("calrorel-files-").FullName;
         File.WriteAllText(Path.Combine(dir, "readings.json"),
@@ -84,5 +84,8 @@ public class FileStorageRouteTests
         Assert.Equal(new[] { 1, 3 }, listed.Select(r => (int)r["n"]!));
         var unlisted = await client.QueryJsonAdvanced("readings", "{\"filter\": {\"line\": {\"$nin\": [\"line1\", \"line3\"]}}}");
         Assert.Equal(new[] { 2 }, unlisted.Select(r => (int)r["n"]!));
+        // The second page of two.
+        var page = await client.QueryJsonAdvanced("readings", "{\"skip\": 2, \"limit\": 2}");
+        Assert.Equal(new[] { 3 }, page.Select(r => (int)r["n"]!));
     }
 }
