@@ -61,6 +61,8 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 // Create file path using pattern
                 string fileName = string.Format(_config.FileNamePattern, tableName);
                 string filePath = Path.Combine(_config.StorageDirectory, fileName);
+                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(_config.StorageDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    throw new ArgumentException($"Table name '{tableName}' leads outside the storage folder");
                 
                 // Parse JSON data
                 var jObject = JsonConvert.DeserializeObject<JObject>(data);
@@ -105,6 +107,8 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 // Create file path using pattern
                 string fileName = string.Format(_config.FileNamePattern, tableName);
                 string filePath = Path.Combine(_config.StorageDirectory, fileName);
+                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(_config.StorageDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    throw new ArgumentException($"Table name '{tableName}' leads outside the storage folder");
                 
                 // No file exists yet
                 if (!File.Exists(filePath))
@@ -143,6 +147,8 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 // Create file path using pattern
                 string fileName = string.Format(_config.FileNamePattern, tableName);
                 string filePath = Path.Combine(_config.StorageDirectory, fileName);
+                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(_config.StorageDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    throw new ArgumentException($"Table name '{tableName}' leads outside the storage folder");
                 
                 // No file exists yet
                 if (!File.Exists(filePath))

@@ -72,6 +72,31 @@ public class FileStorageRouteTests
     }
 
     [Fact]
+    public async Task TableNameWithAParentSegmentIsNotWrittenOutsideTheFolder()
+    {
+        var parent = Directory.CreateTempSubdirectory("calrorel-files-").FullName;
+        EnvManager.SetEnv("FILES_TEST_DIR", Path.Combine(parent, "store"));
+        try
+        {
+            var added = RouteHandler.AddRoute("""
+                DEFINE ROUTE FilesFolder WITH TYPE FILE_STORAGE
+                    ADD FILE_STORAGE_CONFIG
+                        WITH STORAGE_DIR GET ENV "FILES_TEST_DIR"
+                        WITH FORMAT "JSON"
+                """);
+            Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
+
+            await Assert.ThrowsAnyAsync<Exception>(() =>
+                new LOTGlobals("", null, "root", "").StoreDataByRouteAsync("FilesFolder", "../readings", "{\"value\": 19}"));
+            Assert.False(File.Exists(Path.Combine(parent, "readings.json")));
+        }
+        finally
+        {
+            RouteHandler.RemoveRoute("FilesFolder");
+        }
+    }
+
+    [Fact]
     public async Task AdvancedQueryMatchesListedValuesAndSkipsBeforeItLimits()
     {
         var dir = Directory.CreateTempSubdirectory("calrorel-files-").FullName;
