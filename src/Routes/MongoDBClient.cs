@@ -373,8 +373,9 @@ namespace TalroTix.Routes
                 }
                 else
                 {
-                    // Execute the query as regular MongoDB query
-                    var result = await QueryAsync("", query);
+                    // Execute the query as regular MongoDB query, on the collection it names
+                    string properQuery = query.StartsWith("CLEAN:") ? ConvertCleanJsonToProperJson(query.Substring(6)) : query;
+                    var result = await QueryAsync(JObject.Parse(properQuery)["collection"]?.ToString(), properQuery);
 
                     // Publish result to destination topic if configured
                     if (!string.IsNullOrEmpty(dbEvent.DestinationTopic))
