@@ -1,26 +1,27 @@
+using System.Collections.Concurrent;
 using TalroTix.Station;
 
 namespace TalroTix.Routes
 {
     /// <summary>
     /// Tracks one outbound link per route name, with every per-route dictionary keyed by that name.
-    /// Nothing here takes a lock, so timer callbacks and callers share these dictionaries
-    /// unguarded.
+    /// Timer callbacks and callers share these dictionaries and caches, so they are concurrent
+    /// ones.
     /// </summary>
     public class ConnectionManager
     {
-        private readonly Dictionary<string, IConnectionHandler> _connectionHandlers = new();
+        private readonly ConcurrentDictionary<string, IConnectionHandler> _connectionHandlers = new();
         /// <summary>
         /// Holds at most MaxCacheSize unsent records per route; when full, the oldest record is
         /// dropped first.
         /// </summary>
-        private readonly Dictionary<string, Queue<object>> _dataCache = new();
-        private readonly Dictionary<string, Timer> _retryTimers = new();
-        private readonly Dictionary<string, Timer> _healthCheckTimers = new();
-        private readonly Dictionary<string, ConnectionState> _connectionStates = new();
-        private readonly Dictionary<string, DateTime> _lastFailureTimes = new();
-        private readonly Dictionary<string, int> _consecutiveFailures = new();
-        private readonly Dictionary<string, TimeSpan> _currentBackoff = new();
+        private readonly ConcurrentDictionary<string, ConcurrentQueue<object>> _dataCache = new();
+        private readonly ConcurrentDictionary<string, Timer> _retryTimers = new();
+        private readonly ConcurrentDictionary<string, Timer> _healthCheckTimers = new();
+        private readonly ConcurrentDictionary<string, ConnectionState> _connectionStates = new();
+        private readonly ConcurrentDictionary<string, DateTime> _lastFailureTimes = new();
+        private readonly ConcurrentDictionary<string, int> _consecutiveFailures = new();
+        private readonly ConcurrentDictionary<string, TimeSpan> _currentBackoff = new();
         
         private const int MaxCacheSize = 100;
         private const int MaxConsecutiveFailures = 10;
@@ -51,7 +52,7 @@ namespace TalroTix.Routes
         public void RegisterConnection(string routeName, IConnectionHandler handler)
         {
             _connectionHandlers[routeName] = handler;
-            _dataCache[routeName] = new Queue<object>();
+            _dataCache[routeName] = new ConcurrentQueue<object>();
             _connectionStates[routeName] = new ConnectionState();
             _consecutiveFailures[routeName] = 0;
             _currentBackoff[routeName] = TimeSpan.FromMilliseconds(MinBackoffMs);
@@ -72,22 +73,22 @@ namespace TalroTix.Routes
             if (_retryTimers.TryGetValue(routeName, out var retryTimer))
             {
                 retryTimer.Dispose();
-                _retryTimers.Remove(routeName);
+                _retryTimers.TryRemove(routeName, out _);
             }
 
             if (_healthCheckTimers.TryGetValue(routeName, out var healthTimer))
             {
                 healthTimer.Dispose();
-                _healthCheckTimers.Remove(routeName);
+                _healthCheckTimers.TryRemove(routeName, out _);
             }
 
             // Clean up all per-connection state
-            _connectionHandlers.Remove(routeName);
-            _dataCache.Remove(routeName);
-            _connectionStates.Remove(routeName);
-            _lastFailureTimes.Remove(routeName);
-            _consecutiveFailures.Remove(routeName);
-            _currentBackoff.Remove(routeName);
+            _connectionHandlers.TryRemove(routeName, out _);
+            _dataCache.TryRemove(routeName, out _);
+            _connectionStates.TryRemove(routeName, out _);
+            _lastFailureTimes.TryRemove(routeName, out _);
+            _consecutiveFailures.TryRemove(routeName, out _);
+            _currentBackoff.TryRemove(routeName, out _);
         }
 
         private void StartHealthMonitoring(string routeName)
@@ -164,7 +165,7 @@ namespace TalroTix.Routes
                     state.TotalFailures = 0;
                     _consecutiveFailures[routeName] = 0;
                     _currentBackoff[routeName] = TimeSpan.FromMilliseconds(MinBackoffMs);
-                    if (_retryTimers.Remove(routeName, out var retryTimer))
+                    if (_retryTimers.TryRemove(routeName, out var retryTimer))
                     {
                         retryTimer.Dispose();
                     }
@@ -201,7 +202,7 @@ namespace TalroTix.Routes
 
             state.IsConnected = false;  
             state.TotalFailures++;
-            _consecutiveFailures[routeName]++;
+            _consecutiveFailures.AddOrUpdate(routeName, 1, (_, count) => count + 1);
             _lastFailureTimes[routeName] = DateTime.UtcNow;
 
             // Each failure replaces any pending retry timer, so at most one retry stays scheduled
@@ -334,7 +335,7 @@ namespace TalroTix.Routes
             // Limit cache size
             while (cache.Count > MaxCacheSize)
             {
-                cache.Dequeue();
+                cache.TryDequeue(out _);
             }
 
             // Logs at 10, 20 … 100; the second condition is already covered because 100 is
@@ -362,7 +363,7 @@ namespace TalroTix.Routes
             // connect.
             while (cache.Count > 0)
             {
-                var data = cache.Dequeue();
+                if (!cache.TryDequeue(out var data)) break;
                 try
                 {
                     if (await handler.SendDataAsync(data))
