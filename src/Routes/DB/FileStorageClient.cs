@@ -768,10 +768,10 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             {
                 if (value1.Type == JTokenType.Integer && value2.Type == JTokenType.Integer)
                 {
-                    result = value1.Value<int>().CompareTo(value2.Value<int>());
+                    result = value1.Value<long>().CompareTo(value2.Value<long>());
                     return true;
                 }
-                else if (value1.Type == JTokenType.Float && value2.Type == JTokenType.Float)
+                else if ((value1.Type is JTokenType.Float or JTokenType.Integer) && (value2.Type is JTokenType.Float or JTokenType.Integer))
                 {
                     result = value1.Value<double>().CompareTo(value2.Value<double>());
                     return true;
@@ -876,9 +876,9 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             {
                 if (a.Type == JTokenType.Integer && b.Type == JTokenType.Integer)
                 {
-                    return a.Value<int>().CompareTo(b.Value<int>());
+                    return a.Value<long>().CompareTo(b.Value<long>());
                 }
-                else if (a.Type == JTokenType.Float && b.Type == JTokenType.Float)
+                else if ((a.Type is JTokenType.Float or JTokenType.Integer) && (b.Type is JTokenType.Float or JTokenType.Integer))
                 {
                     return a.Value<double>().CompareTo(b.Value<double>());
                 }

@@ -97,11 +97,12 @@ public class FileStorageRouteTests
     }
 
     [Fact]
-    public async Task AdvancedQueryMatchesListedValuesAndSkipsBeforeItLimits()
+    public async Task AdvancedQueryFiltersSortsAndPagesByValue()
     {
         var dir = Directory.CreateTempSubdirectory("calrorel-files-").FullName;
         File.WriteAllText(Path.Combine(dir, "readings.json"),
-            "[{\"line\": \"line1\", \"n\": 1}, {\"line\": \"line2\", \"n\": 2}, {\"line\": \"line3\", \"n\": 3}]");
+            "[{\"line\": \"line1\", \"n\": 1, \"value\": 10}, {\"line\": \"line2\", \"n\": 2, \"value\": 2.5}, " +
+            "{\"line\": \"line3\", \"n\": 3, \"value\": 1700000000000}]");
         var client = new FileStorageClient(
             new FileStorageConfig { StorageDirectory = dir, Format = FileStorageFormat.JSON, FileNamePattern = "{0}.json" }, "FilesAdvanced");
 
@@ -109,6 +110,9 @@ public class FileStorageRouteTests
         Assert.Equal(new[] { 1, 3 }, listed.Select(r => (int)r["n"]!));
         var unlisted = await client.QueryJsonAdvanced("readings", "{\"filter\": {\"line\": {\"$nin\": [\"line1\", \"line3\"]}}}");
         Assert.Equal(new[] { 2 }, unlisted.Select(r => (int)r["n"]!));
+        // Whole and decimal numbers, small and large, compare as numbers.
+        var above = await client.QueryJsonAdvanced("readings", "{\"filter\": {\"value\": {\"$gt\": 2}}, \"sort\": {\"value\": 1}}");
+        Assert.Equal(new[] { 2, 1, 3 }, above.Select(r => (int)r["n"]!));
         // The second page of two.
         var page = await client.QueryJsonAdvanced("readings", "{\"skip\": 2, \"limit\": 2}");
         Assert.Equal(new[] { 3 }, page.Select(r => (int)r["n"]!));
