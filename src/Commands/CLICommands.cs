@@ -482,6 +482,12 @@ namespace TalroTix.Commands
                 InstallWithToken(Argument0, this.isInstallWithToken, "1_0_0");
             else if (isUninstall != null)
             {
+                var user = MQTTUsers.Users.FirstOrDefault(u => u.UserName == this.informedRequestUser);
+                if (user == null || !PermissionRules.CheckPermission(OperationType.AssetManagementRemove, user))
+                {
+                    ProvidePermissionDeniedFeedback("Uninstall Asset", isUninstall);
+                    return;
+                }
                 string feedbackUninstall = "";
                 global::TalroTix.Station.Instances.UninstallFeedback result =
                 global::TalroTix.Cloud.CloudController.UninstallAsset(isUninstall, out feedbackUninstall);

@@ -41,7 +41,7 @@ public class AssetJobTests(StationFixture station)
     }
 
     [Fact]
-    public async Task AUserWithoutAssetRightsIsRefusedStartStopAndPolicy()
+    public async Task AUserWithoutAssetRightsIsRefusedStartStopUninstallAndPolicy()
     {
         await station.SendCommandAsync("-addUser erin erin-pass");
         // erin may use the command channel (log management) but not handle assets.
@@ -49,7 +49,7 @@ public class AssetJobTests(StationFixture station)
         using var erin = await station.ConnectAsync("erin", "erin-pass");
         using var root = await station.ConnectAsync();
 
-        foreach (var (command, operation) in new[] { ("-R pump", "Start Asset"), ("-S pump", "Stop Asset"), ("-assetPolicySet pump Always", "Set Asset Policy") })
+        foreach (var (command, operation) in new[] { ("-R pump", "Start Asset"), ("-S pump", "Stop Asset"), ("-U pump", "Uninstall Asset"), ("-assetPolicySet pump Always", "Set Asset Policy") })
         {
             var (_, reply) = await StationFixture.WaitForMessageAsync(root, StationFixture.ReplyTopic,
                 afterSubscribe: () => erin.PublishStringAsync(StationFixture.CommandTopic, command));
