@@ -597,7 +597,7 @@ namespace TalroTix.Commands
             }
             else if (!string.IsNullOrEmpty(Argument0) && !string.IsNullOrEmpty(isUninstallMultiple))
             {
-                this.UninstallAll(isUninstallMultiple + " " + Argument0);
+                this.UninstallAll(Argument0);
                 return;
             }
             else if (isAddRule)
