@@ -453,7 +453,7 @@ namespace TalroTix.Commands
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
-        private async void OnExecuteAsync()
+        private async Task OnExecuteAsync()
         {
             if (isHelp)
             {
