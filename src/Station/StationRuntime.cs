@@ -711,7 +711,9 @@ namespace TalroTix.Station
                         if (!string.IsNullOrEmpty(filePath) && !filePath.EndsWith(Path.AltDirectorySeparatorChar))
                         {
                             // Combine the extraction path with the entry's path to create the full path
-                            string destinationPath = Path.Combine(extractPath, filePath);
+                            string destinationPath = Path.GetFullPath(Path.Combine(extractPath, filePath));
+                            if (!destinationPath.StartsWith(Path.GetFullPath(extractPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                                throw new IOException($"Zip entry '{filePath}' lies outside the extraction folder.");
 
                             // Create the directory if it doesn't exist
                             if (!Directory.Exists(Path.GetDirectoryName(destinationPath)))
