@@ -924,7 +924,10 @@ public static class McpServerTools
                 });
             }
 
-            if (!Rules.PermissionRules.CheckPermission(spec.RequiredPermission, mqttUser, null, null))
+            // A caller may name a narrower user, never one beyond the server's own DEFAULT_USER
+            var serverUser = Users.MQTTUsers.Users.FirstOrDefault(u => u.UserName == (Config?.DefaultUser ?? "admin"));
+            if (!Rules.PermissionRules.CheckPermission(spec.RequiredPermission, mqttUser, null, null) ||
+                !Rules.PermissionRules.CheckPermission(spec.RequiredPermission, serverUser, null, null))
             {
                 return JsonConvert.SerializeObject(new
                 {

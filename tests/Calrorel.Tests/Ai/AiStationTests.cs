@@ -384,7 +384,7 @@ for line in sys.stdin:
     }
 
     [Fact]
-    public async Task AnMcpServerConfigBlockServesOnlyItsEnabledTools()
+    public async Task AnMcpServerConfigBlockServesOnlyItsEnabledToolsWithinItsDefaultUsersRights()
     {
         // A station of its own: the MCP server's tool settings are shared by every MCP_SERVER route.
         var other = new StationFixture();
@@ -392,6 +392,7 @@ for line in sys.stdin:
         try
         {
             var port = LlmServiceFixture.FreePort();
+            Assert.Contains("successfully", await other.SendCommandAsync("-addUser aiNarrowViewer viewer-pass"));
             Assert.Contains("successfully", await other.SendCommandAsync($$"""
                 -addRoute DEFINE ROUTE aiNarrow WITH TYPE MCP_SERVER
                     ADD MCP_SERVER_CONFIG
@@ -400,6 +401,7 @@ for line in sys.stdin:
                         WITH HTTP_PORT {{port}}
                         WITH ENABLE_ALL_TOOLS "false"
                         WITH ENABLED_TOOLS "list_routes,get_broker_info"
+                        WITH DEFAULT_USER "aiNarrowViewer"
                 """, timeoutSeconds: 60));
             await using var mcp = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
             {
@@ -409,10 +411,12 @@ for line in sys.stdin:
 
             var tools = (await mcp.ListToolsAsync()).Select(t => t.Name).Order().ToArray();
             var info = JObject.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/info"));
+            var asRoot = await CallAsync(mcp, "list_routes", new() { ["user"] = "root" });
 
             Assert.Equal(new[] { "get_broker_info", "list_routes" }, tools);
             Assert.Equal(new[] { "list_routes", "get_broker_info" }, info["tools"]!.ToObject<string[]>());
             await Assert.ThrowsAnyAsync<McpException>(() => mcp.CallToolAsync("list_env", new Dictionary<string, object?>()).AsTask());
+            Assert.Contains("Permission denied", (string?)asRoot["message"]);
         }
         finally
         {
