@@ -90,7 +90,7 @@ public class CSharpGenerator
     /// A C# string literal holding the LOT text. LOT strings keep \", \\, \n, \r and \t escapes;
     /// any other backslash is kept as written (regex patterns).
     /// </summary>
-    private static string Str(string text)
+    internal static string Str(string text)
     {
         var sb = new StringBuilder("\"");
         for (int i = 0; i < (text ?? "").Length; i++)

@@ -96,9 +96,9 @@ namespace TalroTix.Models
             if (fetchDef == null)
                 return "null";
 
-            // The stored values are inserted between quotes exactly as they are, with no escaping.
-            // When no definition is found, the result is the literal text "null".
-            return $"await globals.FetchDataByRouteAsync(\"{fetchDef.ConnectionName}\", \"{fetchDef.TableName}\", \"{whereClause}\", \"{fetchDef.Columns}\", \"{fetchDef.OrderBy}\", \"{fetchDef.Limit}\")";
+            // The values become C# string literals the way the generator writes LOT strings. When
+            // no definition is found, the result is the literal text "null".
+            return $"await globals.FetchDataByRouteAsync({CSharpGenerator.Str(fetchDef.ConnectionName)}, {CSharpGenerator.Str(fetchDef.TableName)}, {CSharpGenerator.Str(whereClause)}, {CSharpGenerator.Str(fetchDef.Columns)}, {CSharpGenerator.Str(fetchDef.OrderBy)}, {CSharpGenerator.Str(fetchDef.Limit)})";
         }
 
         /// <summary>

@@ -91,6 +91,25 @@ public class LotTests(LotStation station)
     }
 
     [Fact]
+    public void ModelFetchWithABackslashInItsConditionRunsAndPublishes()
+    {
+        Assert.True(ModelHandler.AddModel("""
+            DEFINE MODEL LotFetched WITH TOPIC "lot/fetched"
+                ADD DOUBLE "level" WITH TOPIC "lot/fetched/level"
+                FETCH FROM "LotNoRoute" TO TABLE "levels" WHERE folder == "C:\plant"
+            """).Success);
+        try
+        {
+            Publish("lot/fetched/level", "3");
+            Assert.NotNull(station.WaitFor("lot/fetched"));
+        }
+        finally
+        {
+            ModelHandler.RemoveModel("LotFetched");
+        }
+    }
+
+    [Fact]
     public void DefaultRulesAllowOneUserAndDenyAnother()
     {
         var manager = new MQTTUser { UserName = "lot-manager", AllowedUserManagement = true };
