@@ -932,7 +932,8 @@ namespace TalroTix.Actions
                     // Clear event registrations BEFORE reloading actions
                     ClearEventRegistrations();
 
-                    Actions.Clear();
+                    // Route events keep their place, as ClearEventRegistrations keeps theirs.
+                    Actions.RemoveAll(a => !a.IsRouteEvent);
                     CompiledActionScripts.Clear();
 
                     LoadActionsFromFile(actionsFilePath);
@@ -981,7 +982,8 @@ namespace TalroTix.Actions
                 // Clear event registrations BEFORE reloading actions
                 ClearEventRegistrations();
 
-                Actions.Clear();
+                // Route events keep their place, as ClearEventRegistrations keeps theirs.
+                Actions.RemoveAll(a => !a.IsRouteEvent);
                 CompiledActionScripts.Clear();
 
                 LoadActionsFromFile(actionsFilePath);

@@ -3,6 +3,8 @@ using Newtonsoft.Json.Linq;
 using TalroTix.Actions;
 using TalroTix.LOT;
 using TalroTix.Models;
+using TalroTix.Routes;
+using TalroTix.Routes.Base;
 using TalroTix.Rules;
 using TalroTix.Users;
 using Xunit;
@@ -236,6 +238,28 @@ public class LotTests(LotStation station)
         {
             ActionHandler.RemoveAllActions();
             ModelHandler.RemoveModel("LotLate");
+        }
+    }
+
+    [Fact]
+    public void RemovingActionsKeepsTheRouteEvents()
+    {
+        RouteEventController.RegisterTopicTriggeredRoute("LotRoute", "OnLevel", new DatabaseEvent { Name = "OnLevel", SourceTopic = "lot/route/level" });
+        Add("""
+            DEFINE ACTION LotBesideRoute
+                ON TOPIC "lot/beside/in" DO
+                    PUBLISH TOPIC "lot/beside/out" MESSAGE PAYLOAD
+            """);
+        try
+        {
+            Assert.True(ActionHandler.RemoveAction("LotBesideRoute").Success);
+            Assert.Contains("LotRoute: 1 events", RouteEventController.GetActionUsageReport().Message);
+            Assert.True(ActionHandler.RemoveAllActions().Success);
+            Assert.Contains("LotRoute: 1 events", RouteEventController.GetActionUsageReport().Message);
+        }
+        finally
+        {
+            RouteEventController.UnregisterRoute("LotRoute");
         }
     }
 
