@@ -180,11 +180,11 @@ namespace TalroTix.Models
                             // set when the routing map is rebuilt at the end of the pass.
                             model.DependentTopics = ScriptManager.CollectDependentTopics(model, null);
                             
-                            ModelHandler.Models.Add(model);
-                            // This call throws if a script is already stored under the name. The
-                            // model has already been added to Models by then, and the exception is
-                            // caught below, so the pending entry is not removed.
+                            // This call throws if a script is already stored under the name,
+                            // before the model reaches Models, and the exception is caught below,
+                            // so the pending entry is not removed.
                             ModelHandler.CompiledModelScripts.Add(model.Name ?? "UnknownModel", script);
+                            ModelHandler.Models.Add(model);
                         }
                         
                         // Store fetch definitions for later runtime registration
@@ -267,10 +267,10 @@ namespace TalroTix.Models
                         // branch.
                         action.DependentTopics = ScriptManager.CollectDependentTopics(ast.RunActions, null);
                         
-                        ActionHandler.Actions.Add(action);
-                        // Like the model case, a duplicate name throws here after the action has
-                        // already been added to Actions.
+                        // Like the model case, a duplicate name throws here before the action
+                        // reaches Actions.
                         ActionHandler.CompiledActionScripts.Add(action.Name ?? "UnknownAction", script);
+                        ActionHandler.Actions.Add(action);
                         ActionHandler.RegisterSingleActionToEvents(action);
                         
                         // The action is dequeued only once it has been added and its script

@@ -242,6 +242,48 @@ public class LotTests(LotStation station)
     }
 
     [Fact]
+    public void WaitingModelAndActionWhoseNamesWereAddedSinceAreNotAddedTwice()
+    {
+        // A project loads them before their model, then the same names are added without it.
+        ModelHandler.ParseModels("""
+            DEFINE MODEL LotTwinChild FROM LotTwinParent WITH TOPIC "lot/twin/child"
+                ADD DOUBLE "size"
+            """);
+        ActionHandler.ParseActions("""
+            DEFINE ACTION LotTwinAction
+                ON TOPIC "lot/twin/in" DO
+                    PUBLISH MODEL "LotTwinParent" WITH
+                        size = PAYLOAD
+            """);
+        try
+        {
+            Assert.True(ModelHandler.AddModel("""
+                DEFINE MODEL LotTwinChild WITH TOPIC "lot/twin/child"
+                    ADD DOUBLE "size"
+                """).Success);
+            Add("""
+                DEFINE ACTION LotTwinAction
+                    ON TOPIC "lot/twin/in" DO
+                        PUBLISH TOPIC "lot/twin/out" MESSAGE PAYLOAD
+                """);
+            Assert.True(ModelHandler.AddModel("""
+                DEFINE MODEL LotTwinParent WITH TOPIC "lot/twin/parent"
+                    ADD DOUBLE "size"
+                """).Success);
+
+            Assert.Single(ModelHandler.Models, m => m.Name == "LotTwinChild");
+            Assert.Single(ActionHandler.Actions, a => a.Name == "LotTwinAction");
+        }
+        finally
+        {
+            DependencyManager.ClearAllPending();
+            ActionHandler.RemoveAllActions();
+            ModelHandler.RemoveModel("LotTwinChild");
+            ModelHandler.RemoveModel("LotTwinParent");
+        }
+    }
+
+    [Fact]
     public void RemovingActionsKeepsTheRouteEvents()
     {
         RouteEventController.RegisterTopicTriggeredRoute("LotRoute", "OnLevel", new DatabaseEvent { Name = "OnLevel", SourceTopic = "lot/route/level" });
