@@ -1633,15 +1633,23 @@ namespace TalroTix.Python
         }
 
         /// <summary>
-        /// The store format splits scripts on blank lines. A script whose own code contains a blank
-        /// line is cut into blocks: only the part with the name comment is registered, and the rest
-        /// is skipped with a warning. Saving then persists that truncated code.
+        /// The store format separates scripts with blank lines. A block without a name comment is
+        /// the rest of the script before it, whose own code has a blank line; one before any script
+        /// is skipped with a warning.
         /// </summary>
         private static void ParsePythonScriptsFromFile(string scriptsContent)
         {
             try
             {
-                var scripts = scriptsContent.Split(new[] { "\r\n\r\n", "\n\n" }, StringSplitOptions.RemoveEmptyEntries);
+                var blocks = scriptsContent.Split(new[] { "\r\n\r\n", "\n\n" }, StringSplitOptions.RemoveEmptyEntries);
+                var scripts = new List<string>();
+                foreach (var block in blocks)
+                {
+                    if (scripts.Count > 0 && string.IsNullOrEmpty(ExtractScriptNameFromComment(block)))
+                        scripts[^1] += Environment.NewLine + Environment.NewLine + block;
+                    else
+                        scripts.Add(block);
+                }
                 foreach (var scriptBlock in scripts)
                 {
                     if (string.IsNullOrWhiteSpace(scriptBlock.Trim())) continue;

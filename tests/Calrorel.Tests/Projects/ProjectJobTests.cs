@@ -212,6 +212,26 @@ public sealed class ProjectJobTests(StationFixture station) : IDisposable
     }
 
     [Fact]
+    public async Task PythonScriptWithABlankLineKeepsItsWholeCodeOverARestart()
+    {
+        Assert.Contains("Python script 'steps' added successfully!", await Command(
+            "-addPython # Script Name: steps\ndef double(x):\n    return x * 2\n\ndef triple(x):\n    return x * 3\n"));
+        await station.RestartAsync();
+        Assert.Contains("added successfully", await Command("-addAction DEFINE ACTION \"Tripler\"\n    ON TOPIC \"steps/in\" DO\n" +
+            "        SET v TO GET TOPIC \"steps/in\" AS DOUBLE\n" +
+            "        CALL PYTHON \"steps.triple\" WITH ({v}) RETURN AS {r}\n" +
+            "        PUBLISH TOPIC \"steps/out\" MESSAGE {r}\n"));
+
+        using var client = await station.ConnectAsync();
+        var (_, tripled) = await StationFixture.WaitForMessageAsync(client, "steps/out",
+            afterSubscribe: () => client.PublishStringAsync("steps/in", "21"));
+        Assert.Equal("63", tripled);
+
+        await Command("-removeAction Tripler");
+        await Command("-removePython steps");
+    }
+
+    [Fact]
     public async Task Zip64PayloadThatIsNotACompleteSafeZipIsRefused()
     {
         Assert.Contains("does not look like a ZIP file", await Command("-addProject zip64:" + Convert.ToBase64String("hello world"u8.ToArray())));
