@@ -17,6 +17,9 @@ public static class ProjectManager
     public static string? ActiveProjectPath { get; private set; }
     public static string? ProjectsRoot { get; private set; }
 
+    // Names of the rules the last loaded project added next to the station's.
+    private static readonly List<string> _projectRules = new();
+
     /// <summary>
     /// Initializes the project system, ensuring the projects directory exists.
     /// </summary>
@@ -111,7 +114,7 @@ public static class ProjectManager
             foreach (var rule in parseResult.Rules)
             {
                 var r = Rules.PermissionRules.AddRule(rule.Content);
-                if (r.Success) loadedCount++;
+                if (r.Success) { loadedCount++; _projectRules.Add(r.Message); }
                 else loadErrors.Add($"Rule '{rule.Name}': {r.Message}");
             }
 
@@ -1184,6 +1187,9 @@ public static class ProjectManager
         InvokeHandler("TalroTix.Python", "PythonExecutor", "RemoveAllPythonScripts", null);
         InvokeHandler("TalroTix.Visus", "VisusHandler", "RemoveAllVisus", null);
         VoT.ThemeHandler.RemoveAllThemes();
+        foreach (var rule in _projectRules)
+            Rules.PermissionRules.RemoveRule(rule);
+        _projectRules.Clear();
     }
 
     private static void WriteEntityToProject(string entityType, string entityName, string entityContent)

@@ -189,6 +189,20 @@ public sealed class ProjectJobTests(StationFixture station) : IDisposable
     }
 
     [Fact]
+    public async Task ProjectLoadedAfterOneWithRulesTakesTheirRulesAway()
+    {
+        await Command("-addProject " + Source("grill", ("rules.lotnb", Notebook((2, "lot",
+            "DEFINE RULE GrillSys WITH PRIORITY 1 FOR PublishSys TO TOPIC \"$SYS/Calrorel/Grill/#\"\n    IF USER IS \"root\" THEN\n        ALLOW\n    ELSE\n        DENY\n")))));
+        await Command("-addProject " + Source("toaster", ("look.lotnb", Notebook((2, "lot", NightTheme)))));
+
+        Assert.Contains("Project 'grill' loaded: 1 entities loaded successfully.", await Command("-loadProject grill"));
+        Assert.Contains("Project 'toaster' loaded: 1 entities loaded successfully.", await Command("-loadProject toaster"));
+
+        Assert.Contains("Rule 'GrillSys' not found.", await Command("-removeRule GrillSys"));
+        await Command("-unloadProject");
+    }
+
+    [Fact]
     public async Task PythonScriptIsAddedCalledByAnActionListedAndRemoved()
     {
         Assert.Contains("Script name comment not found", await Command("-addPython def orphan():\n    return 1\n"));
