@@ -61,8 +61,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 // Create file path using pattern
                 string fileName = string.Format(_config.FileNamePattern, tableName);
                 string filePath = Path.Combine(_config.StorageDirectory, fileName);
-                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(_config.StorageDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-                    throw new ArgumentException($"Table name '{tableName}' leads outside the storage folder");
+                EnsureInsideStorage(filePath, tableName);
                 
                 // Parse JSON data
                 var jObject = JsonConvert.DeserializeObject<JObject>(data);
@@ -107,8 +106,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 // Create file path using pattern
                 string fileName = string.Format(_config.FileNamePattern, tableName);
                 string filePath = Path.Combine(_config.StorageDirectory, fileName);
-                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(_config.StorageDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-                    throw new ArgumentException($"Table name '{tableName}' leads outside the storage folder");
+                EnsureInsideStorage(filePath, tableName);
                 
                 // No file exists yet
                 if (!File.Exists(filePath))
@@ -147,8 +145,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 // Create file path using pattern
                 string fileName = string.Format(_config.FileNamePattern, tableName);
                 string filePath = Path.Combine(_config.StorageDirectory, fileName);
-                if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(_config.StorageDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-                    throw new ArgumentException($"Table name '{tableName}' leads outside the storage folder");
+                EnsureInsideStorage(filePath, tableName);
                 
                 // No file exists yet
                 if (!File.Exists(filePath))
@@ -177,6 +174,13 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
             }
         }
         
+        // A table name must not lead its file outside the storage folder
+        private void EnsureInsideStorage(string filePath, string tableName)
+        {
+            if (!Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(_config.StorageDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new ArgumentException($"Table name '{tableName}' leads outside the storage folder");
+        }
+
         // Write data to CSV file
         private async Task WriteDataToCsv(string filePath, JObject data, Dictionary<string, ModelField>? fields)
         {
