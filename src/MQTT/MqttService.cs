@@ -197,7 +197,7 @@ namespace TalroTix.MQTT
         /// </summary>
         public Task InterceptClientEnqueueAsync(InterceptingClientApplicationMessageEnqueueEventArgs eventArgs)
         {
-            if (eventArgs.ApplicationMessage.Topic == CatalogTopic && eventArgs.SenderClientId == nameof(VisusHandler))
+            if (eventArgs.ApplicationMessage.Topic == CatalogTopic && eventArgs.SenderClientId == VisusHandler._brokerClientId)
                 eventArgs.AcceptEnqueue = connectedUsers.TryGetValue(eventArgs.ReceiverClientId, out var user)
                     && (string?)Newtonsoft.Json.Linq.JObject.Parse(eventArgs.ApplicationMessage.ConvertPayloadToString())["username"] == user.UserName;
             return Task.CompletedTask;

@@ -25,7 +25,7 @@ public static class VisusHandler
         = new(StringComparer.OrdinalIgnoreCase);
 
     private static string? _visuFilePath;
-    private const string _brokerClientId = "VisusHandler";
+    internal const string _brokerClientId = "VisusHandler";
 
     private static readonly Regex AgentPanelStateNonPublished = new(
         @"WITH\s+STATE\s+(?!PUBLISHED\b)(?:""[^""]*""|'[^']*'|\w+)",
