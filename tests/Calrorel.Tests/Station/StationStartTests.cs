@@ -228,8 +228,11 @@ public class StationStartTests
         await _station.RestartAsync();
 
         using var client = await _station.ConnectAsync();
-        // The saved routes are loaded first, and those of other tests may wait on their peers.
-        var (_, payload) = await StationFixture.WaitForMessageAsync(client, "station/started", timeoutSeconds: 60);
+        // The saved routes are loaded first, and those of other tests may wait on their peers. A
+        // retained message published while the broker takes the subscription can miss it, so the
+        // topic is subscribed again once the retained message is there.
+        var (_, payload) = await StationFixture.WaitForMessageAsync(client, "station/started", timeoutSeconds: 60,
+            afterSubscribe: async () => { await Task.Delay(2000); await client.SubscribeAsync("station/started"); });
         Assert.Equal("online", payload);
     }
 
