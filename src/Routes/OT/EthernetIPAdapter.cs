@@ -498,8 +498,8 @@ namespace TalroTix.Routes.OT
         }
 
         /// <summary>
-        /// Unlike ReadAsync, extra address parts beyond four are ignored without parsing, and the
-        /// reply payload is drained but its CIP status is not checked.
+        /// Unlike ReadAsync, extra address parts beyond four are ignored without parsing. A nonzero
+        /// CIP status in the reply throws CipStatusException.
         /// </summary>
         public async Task WriteAsync(string address, byte[] data, string addressType)
         {
@@ -559,8 +559,8 @@ namespace TalroTix.Routes.OT
 
                 // Check length field - if > 0, there's CIP response or error data
                 int payloadLength = BitConverter.ToUInt16(responseHeader, 2);
-                // The payload is drained even though it is not inspected, to keep the stream
-                // aligned for the next request.
+                // The payload is drained, keeping the stream aligned for the next request, and
+                // its CIP status checked.
                 if (payloadLength > 0)
                 {
                     var responsePayload = new byte[payloadLength];
@@ -574,6 +574,7 @@ namespace TalroTix.Routes.OT
                         }
                         totalBytesRead += bytesRead;
                     }
+                    ExtractDataFromResponse(responsePayload);
                 }
 
                 await Logger.LogEventAsync(Logger.Level.Information, Logger.Outcome.Success, GetLogName(), "WriteAsync",

@@ -247,6 +247,11 @@ public class OtStationTests : IAsyncLifetime
         Assert.Equal("5000", await NextAsync(client, "ot/eip/counter"));
         await WriteAsync(client, "ot/eip/output/set", "513");
         Assert.Equal(new byte[] { 0x01, 0x02 }, peer.Attributes["4.150.3"]);
+
+        peer.RefuseWrites = true;
+        var refused = await StationFixture.WaitForMessageAsync(client, "ot/eip/output/set/result",
+            afterSubscribe: () => client.PublishStringAsync("ot/eip/output/set", "7"));
+        Assert.False((bool)JObject.Parse(refused.Payload)["success"]!, refused.Payload);
     }
 
     [Fact]

@@ -231,6 +231,8 @@ public sealed class EtherNetIpPeer : LoopbackPeer
     public int UnconnectedSends;
     /// <summary>While set, Send RR Data requests get no reply (the session stays open).</summary>
     public volatile bool Silent;
+    /// <summary>While set, Set Attribute Single answers general status 0x0E (not settable).</summary>
+    public volatile bool RefuseWrites;
 
     protected override async Task Serve(NetworkStream stream, CancellationToken token)
     {
@@ -288,6 +290,7 @@ public sealed class EtherNetIpPeer : LoopbackPeer
                 var key = string.Join(".", ids);
                 if (service == 0x10)
                 {
+                    if (RefuseWrites) return new byte[] { 0x90, 0, 0x0E, 0 };
                     Attributes[key] = body;
                     return new byte[] { 0x90, 0, 0, 0 };
                 }
