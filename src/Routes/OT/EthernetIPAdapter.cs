@@ -137,17 +137,27 @@ namespace TalroTix.Routes.OT
                 {
                     await connectTask; // Ensure any exception is thrown
 
-                    lock (_lock)
+                    // The swap and the session registration hold the stream lock, so they never
+                    // close or interleave with a request another caller has in flight.
+                    await _streamLock.WaitAsync();
+                    try
                     {
-                        // The old client is closed only once the new one is connected, so a failed
-                        // attempt leaves the previous objects in place.
-                        _tcpClient?.Close();
-                        _tcpClient = newClient;
-                        _stream = _tcpClient.GetStream();
-                    }
+                        lock (_lock)
+                        {
+                            // The old client is closed only once the new one is connected, so a failed
+                            // attempt leaves the previous objects in place.
+                            _tcpClient?.Close();
+                            _tcpClient = newClient;
+                            _stream = _tcpClient.GetStream();
+                        }
 
-                    // Register session
-                    await RegisterSessionAsync();
+                        // Register session
+                        await RegisterSessionAsync();
+                    }
+                    finally
+                    {
+                        _streamLock.Release();
+                    }
 
                     lock (_lock)
                     {
