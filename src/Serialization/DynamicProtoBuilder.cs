@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using TalroTix.LOT;
 using TalroTix.Models;
 
@@ -299,7 +300,10 @@ namespace TalroTix.Serialization
 
                 case ExpressionVarHolder.KeywordType.MODEL:
                     // Handle nested MODEL type - serialize recursively
-                    if (!string.IsNullOrEmpty(field.NestedModelName) && value is Dictionary<string, object> nestedDict)
+                    // Any other object (a JObject, say) is taken as its JSON object's fields, as the
+                    // reader decodes a nested model's bytes as protobuf.
+                    var nestedDict = value as Dictionary<string, object> ?? (value == null ? null : JToken.FromObject(value) as JObject)?.ToObject<Dictionary<string, object>>();
+                    if (!string.IsNullOrEmpty(field.NestedModelName) && nestedDict != null)
                     {
                         // The nested model is looked up by name in ModelHandler.Models every time
                         // a value is written.
@@ -312,7 +316,7 @@ namespace TalroTix.Serialization
                             break;
                         }
                     }
-                    // Fallthrough if nested model not found or value is not a dictionary
+                    // Fallthrough if nested model not found or value is not an object
                     goto case ExpressionVarHolder.KeywordType.ARRAY;
 
                 case ExpressionVarHolder.KeywordType.ARRAY:
