@@ -431,10 +431,21 @@ namespace TalroTix.Actions
                 // newline. Both parse back the same way, since splitting is on the keyword.
                 string updatedText = string.Join(Environment.NewLine + Environment.NewLine, actionList);
 
-                File.WriteAllText(actionsFilePath, updatedText);
+                // Register the new action in memory. When its code can't be made, the old action
+                // goes back as it was, and the file is written only after a success.
+                try
+                {
+                    RegisterSingleActionInMemory(parseResult.ParsedAction, actionText);
+                }
+                catch when (existingAction != null && existingActionText != null)
+                {
+                    RegisterSingleActionInMemory(existingAction, existingActionText);
+                    RegisterSingleActionToEvents(existingAction);
+                    LOT.ScriptManager.AddActionToTopicMap(existingAction);
+                    throw;
+                }
 
-                // Register the new action in memory
-                RegisterSingleActionInMemory(parseResult.ParsedAction, actionText);
+                File.WriteAllText(actionsFilePath, updatedText);
 
                 RegisterSingleActionToEvents(parseResult.ParsedAction);
 

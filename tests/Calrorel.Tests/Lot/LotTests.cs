@@ -6,6 +6,7 @@ using TalroTix.Models;
 using TalroTix.Routes;
 using TalroTix.Routes.Base;
 using TalroTix.Rules;
+using TalroTix.Station;
 using TalroTix.Users;
 using Xunit;
 
@@ -43,6 +44,12 @@ public class LotTests(LotStation station)
         Publish("lot/doubler/in", "21");
 
         Assert.Equal("42", station.WaitFor("lot/doubler/out"));
+
+        // An update whose code can't be generated keeps the action as it was.
+        Assert.False(ActionHandler.AddAction("DEFINE ACTION LotDoubler\n    ON TOPIC \"lot/doubler/in\" DO\n        CALL ACTION \"LotDoubler\"").Success);
+        Publish("lot/doubler/in", "5");
+        Assert.Equal("10", station.WaitFor("lot/doubler/out", p => p == "10"));
+        Assert.DoesNotContain("CALL ACTION", File.ReadAllText(StationRuntime.ConfigPathActions));
         Assert.True(ActionHandler.RemoveAction("LotDoubler").Success);
     }
 
