@@ -286,9 +286,10 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                         {
                             jsonArray = JArray.Parse(existingContent);
                         }
-                        catch (JsonReaderException)
+                        catch (JsonReaderException ex)
                         {
-                            // File might be corrupted, start with empty array
+                            // An unreadable file fails the store rather than being overwritten
+                            throw new InvalidDataException($"Existing file '{filePath}' could not be read: {ex.Message}", ex);
                         }
                     }
                 }

@@ -116,5 +116,9 @@ public class FileStorageRouteTests
         // The second page of two.
         var page = await client.QueryJsonAdvanced("readings", "{\"skip\": 2, \"limit\": 2}");
         Assert.Equal(new[] { 3 }, page.Select(r => (int)r["n"]!));
+        // A file that does not parse fails the store and is kept as it was.
+        File.WriteAllText(Path.Combine(dir, "broken.json"), "[{broken");
+        await Assert.ThrowsAnyAsync<Exception>(() => client.StoreData("broken", "{\"n\": 4}"));
+        Assert.Equal("[{broken", File.ReadAllText(Path.Combine(dir, "broken.json")));
     }
 }
