@@ -1130,7 +1130,7 @@ public class FileStorageClient : IStorableRoute, IEventBasedRoute, IMonitoredRou
                 }
 
                 // Check if this is a full CRUD operation (table, data) or just a query operation
-                if (query.Contains("table:") && query.Contains("data:"))
+                if (Regex.IsMatch(query, @"table""?\s*:") && Regex.IsMatch(query, @"data""?\s*:"))
                 {
                     // This is a store/insert operation
                     var result = await ExecuteStoreOperationAsync(query);

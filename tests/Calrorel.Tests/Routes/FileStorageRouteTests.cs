@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using TalroTix.Actions;
 using TalroTix.LOT;
 using TalroTix.Routes;
+using TalroTix.Routes.Base;
 using TalroTix.Routes.DB;
 using TalroTix.Station;
 using Xunit;
@@ -120,5 +121,9 @@ public class FileStorageRouteTests
         File.WriteAllText(Path.Combine(dir, "broken.json"), "[{broken");
         await Assert.ThrowsAnyAsync<Exception>(() => client.StoreData("broken", "{\"n\": 4}"));
         Assert.Equal("[{broken", File.ReadAllText(Path.Combine(dir, "broken.json")));
+        // An event's plain JSON store query, keys quoted, stores its data.
+        client.AddEvent(new DatabaseEvent { Name = "StorePlain", Query = "{\"table\": \"readings\", \"data\": {\"n\": 5}}" });
+        await client.ExecuteEventAsync("StorePlain");
+        Assert.Contains("\"n\": 5", File.ReadAllText(Path.Combine(dir, "readings.json")));
     }
 }
