@@ -253,10 +253,12 @@ namespace TalroTix.Station
                     if ((value.StartsWith("\"") && value.EndsWith("\"")) || 
                         (value.StartsWith("'") && value.EndsWith("'")))
                     {
-                        // Only one matching outer pair of quotes is removed; escaped quotes inside
-                        // are not unescaped. A lone quote character passes both checks and becomes
-                        // an empty string.
+                        // Only one matching outer pair of quotes is removed; inside double quotes
+                        // the \" that SaveEnvFile writes is read back as ". A lone quote character
+                        // passes both checks and becomes an empty string.
+                        var doubleQuoted = value.StartsWith("\"");
                         value = value.Substring(1, value.Length - 2);
+                        if (doubleQuoted) value = value.Replace("\\\"", "\"");
                     }
 
                     // A later line with the same name, in any letter case, overwrites an earlier
@@ -295,9 +297,8 @@ namespace TalroTix.Station
                     // Quote values containing spaces or special characters
                     if (value.Contains(" ") || value.Contains("\"") || value.Contains("'"))
                     {
-                        // Example: the value a "b" is written as "a \"b\"". LoadEnvFile strips
-                        // only the outer quotes, so the backslashes come back as part of the
-                        // value.
+                        // Example: the value a "b" is written as "a \"b\"", which LoadEnvFile
+                        // reads back as a "b".
                         value = $"\"{value.Replace("\"", "\\\"")}\"";
                     }
                     sb.AppendLine($"{kvp.Key}={value}");

@@ -156,6 +156,10 @@ public class StationStartTests
         Assert.DoesNotContain("hunter2", secrets);
         Assert.Contains("removed", await _station.SendCommandAsync("-removeSecret DB_PASS"));
         Assert.DoesNotContain("DB_PASS", await _station.SendCommandAsync("-listSecrets"));
+
+        Assert.Contains("set successfully", await _station.SendCommandAsync("-setEnv QUOTED=a\"b"));
+        await _station.RestartAsync();
+        Assert.Contains("\"QUOTED\": \"a\\\"b\"", await _station.SendCommandAsync("-listEnv"));
     }
 
     [Fact]
