@@ -1176,6 +1176,8 @@ namespace TalroTix.Station
             try
             {
                 
+                var property = user.GetType().GetProperty(settingName, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                var oldValue = property?.GetValue(user);
                 var result = ChangeProperty(user, settingName, value);
                 if (!result)
                 {
@@ -1184,6 +1186,7 @@ namespace TalroTix.Station
 
                 if (user.IsValidUserSettings() != "OK!")
                 {
+                    property.SetValue(user, oldValue);
                     return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
                 }
                 else
