@@ -35,6 +35,8 @@ namespace TalroTix.Station
 
         // Whether EnvManager has been initialized
         private static bool _initialized = false;
+        // Set when secrets.json exists but failed to load, so SaveSecrets does not overwrite it
+        private static bool _secretsLoadFailed = false;
         /// <summary>
         /// Set once by Initialize; EncryptValue and DecryptValue use it directly, so calling
         /// SetSecret or GetSecret on a stored entry before Initialize has no key to work with.
@@ -493,9 +495,10 @@ namespace TalroTix.Station
             }
             catch (Exception ex)
             {
-                // A corrupt file is logged and skipped, and the next SaveSecrets overwrites it
-                // with only the secrets set since.
+                // A corrupt file is logged and skipped, and SaveSecrets then refuses to overwrite
+                // it.
                 Log.Error(ex, "Failed to load secrets.json");
+                _secretsLoadFailed = true;
             }
         }
 
@@ -506,6 +509,8 @@ namespace TalroTix.Station
         {
             try
             {
+                if (_secretsLoadFailed)
+                    throw new InvalidOperationException("secrets.json failed to load and is not overwritten");
                 var secretsFile = new SecretsFile
                 {
                     Version = 1,

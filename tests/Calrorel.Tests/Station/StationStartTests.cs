@@ -164,6 +164,24 @@ public class StationStartTests
     }
 
     [Fact]
+    public async Task ASecretsFileThatFailedToLoadIsNotOverwritten()
+    {
+        var other = new StationFixture();
+        var file = Path.Combine(Directory.CreateDirectory(other.DataPath).FullName, "secrets.json");
+        File.WriteAllText(file, "{ broken");
+        await other.InitializeAsync();
+        try
+        {
+            await other.SendCommandAsync("-setSecret NEW_PASS=x");
+            Assert.Equal("{ broken", File.ReadAllText(file));
+        }
+        finally
+        {
+            await other.DisposeAsync();
+        }
+    }
+
+    [Fact]
     public async Task TheAuditTrailRecordsLoginsAndIsReadBack()
     {
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
