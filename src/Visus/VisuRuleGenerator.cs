@@ -30,14 +30,18 @@ public static class VisuRuleGenerator
     }
 
     /// <summary>
-    /// Matching is by the "Visu_&lt;escaped panel&gt;_" name prefix, ignoring case. Panels whose
-    /// escaped names share a prefix, such as "A" and "A_B", will remove each other's rules.
+    /// Matching is by the "Visu_&lt;escaped panel&gt;_" name prefix, ignoring case, and by a topic
+    /// that ends in this panel's name, so panels whose escaped names share a prefix, such as "A"
+    /// and "A_B", keep each other's rules.
     /// </summary>
     public static void RemoveRules(string panelName)
     {
         var prefix = $"Visu_{EscapeName(panelName)}_";
         var toRemove = PermissionRules.CompiledScripts.Keys
-            .Where(k => k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            .Where(k => k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+                && PermissionRules.RulesByOperation.Values.Any(rules => rules.Any(r => r.Name == k
+                    && (r.Topic.EndsWith("/" + panelName, StringComparison.OrdinalIgnoreCase)
+                        || r.Topic.EndsWith("/" + panelName + "/Interact/+", StringComparison.OrdinalIgnoreCase)))))
             .ToList();
         foreach (var name in toRemove)
             PermissionRules.RemoveRule(name);

@@ -119,12 +119,16 @@ public class PanelStationTests(StationFixture station)
     public async Task ASharedPanelsRuleKeepsANonMemberOffItsTopic()
     {
         await AddTwoPanels(StationFixture.RootUser);
+        // Publishing "boiler" keeps the rules of "boiler_room", whose rule names start alike.
+        await Command(StationFixture.RootUser, "-addPanel DEFINE PANEL \"boiler_room\"\\n    WITH STATE PUBLISHED\\n    WITH VISIBILITY SHARED\\n    WITH SHARE TO GROUP \"operators\"\\n");
         await Command(StationFixture.RootUser, "-updateVisuState boiler PUBLISHED");
 
         using var guest = await station.ConnectAsync(Guest, GuestPassword);
         using var ops = await station.ConnectAsync(Ops, OpsPassword);
         Assert.Equal(MqttClientSubscribeResultCode.NotAuthorized, Assert.Single((await guest.SubscribeAsync("$Visu/Groups/operators/boiler")).Items).ResultCode);
         Assert.Equal(MqttClientSubscribeResultCode.GrantedQoS0, Assert.Single((await ops.SubscribeAsync("$Visu/Groups/operators/boiler")).Items).ResultCode);
+        Assert.Equal(MqttClientSubscribeResultCode.NotAuthorized, Assert.Single((await guest.SubscribeAsync("$Visu/Groups/operators/boiler_room")).Items).ResultCode);
+        await Command(StationFixture.RootUser, "-removePanel boiler_room");
     }
 
     [Fact]
