@@ -321,7 +321,8 @@ public static class RouteEventController
 
     /// <summary>
     /// Removes the route, its entries in both event maps, and every route-event action node
-    /// carrying this route name. The last step frees those quota slots.
+    /// carrying this route name, from Actions (freeing those quota slots) and from the topic and
+    /// time dispatch.
     /// </summary>
     public static void UnregisterRoute(string routeName)
     {
@@ -368,6 +369,7 @@ public static class RouteEventController
         foreach (var actionNode in actionsToRemove)
         {
             Actions.ActionHandler.Actions.Remove(actionNode);
+            EventController.UnregisterAction(actionNode.Name);
         }
     }
 

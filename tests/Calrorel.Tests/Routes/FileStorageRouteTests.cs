@@ -33,7 +33,7 @@ public class FileStorageRouteTests
         StationRuntime.onUpdateTopicFromScripts += capture;
         try
         {
-            var added = RouteHandler.AddRoute($$$"""
+            var route = $$$"""
                 DEFINE ROUTE Files{{{format}}} WITH TYPE FILE_STORAGE
                     ADD FILE_STORAGE_CONFIG
                         WITH STORAGE_DIR GET ENV "FILES_TEST_DIR"
@@ -45,7 +45,8 @@ public class FileStorageRouteTests
                         WITH EVERY 1 SECONDS
                         WITH QUERY "CLEAN:{table: readings}"
                         WITH DESTINATION_TOPIC "plant/readings/latest"
-                """);
+                """;
+            var added = RouteHandler.AddRoute(route);
             Assert.True(added.Success, added.Message + string.Join("; ", added.Errors));
 
             await EventController.DispatchTopicEvent("plant/line1/temperature",
@@ -64,6 +65,13 @@ public class FileStorageRouteTests
             Assert.Contains("\"line\":\"line1\"", latest.Payload);
             Assert.Contains("line2", latest.Payload);
             Assert.Contains("\"timestamp\":", latest.Payload);
+
+            // Removed and added again on another topic, the route no longer takes the old one.
+            RouteHandler.RemoveRoute($"Files{format}");
+            Assert.True(RouteHandler.AddRoute(route.Replace("+/temperature", "+/pressure")).Success);
+            await EventController.DispatchTopicEvent("plant/line3/temperature",
+                new Dictionary<string, string> { ["plant/line3/temperature"] = "{\"line\": \"line3\"}" });
+            Assert.DoesNotContain("line3", File.ReadAllText(file));
         }
         finally
         {
