@@ -487,13 +487,14 @@ public static partial class RouteHandler
             {
                 if (client is MongoDBClient mongoClient)
                 {
-                    mongoClient.TestConnectionAsync().Wait(TimeSpan.FromSeconds(10));
+                    // A test still running after 10 seconds counts as failed.
+                    bool connected = mongoClient.TestConnectionAsync().Wait(TimeSpan.FromSeconds(10));
                     return new
                     {
-                        success = true,
+                        success = connected,
                         route = route.Name,
                         type = route.Type,
-                        message = "MongoDB connection successful.",
+                        message = connected ? "MongoDB connection successful." : "MongoDB connection failed.",
                         config = new 
                         { 
                             database,

@@ -29,6 +29,9 @@ namespace Calrorel.Stubs
         /// <summary>The name of every command received, in order.</summary>
         public ConcurrentQueue<string> Commands { get; } = new();
 
+        /// <summary>How long the server waits before it answers each request.</summary>
+        public TimeSpan ReplyDelay { get; set; }
+
         public void Start(int port)
         {
             _listener = new TcpListener(IPAddress.Loopback, port);
@@ -63,6 +66,7 @@ namespace Calrorel.Stubs
                     int length = BitConverter.ToInt32(header, 0), requestId = BitConverter.ToInt32(header, 4), opCode = BitConverter.ToInt32(header, 12);
                     var body = new byte[length - 16];
                     await stream.ReadExactlyAsync(body);
+                    await Task.Delay(ReplyDelay);
 
                     if (opCode == OpMsg)
                     {

@@ -51,6 +51,13 @@ public class MongoRouteTests
             // The query event publishes the stored documents.
             var (_, latest) = await StationFixture.WaitForMessageAsync(client, "mongo/readings/latest", (_, p) => p.Contains("line1"));
             Assert.Contains("21.5", latest);
+
+            // A server that answers each request after 4.5 seconds outlasts the check's 10 seconds.
+            server.Stop();
+            server.ReplyDelay = TimeSpan.FromSeconds(4.5);
+            server.Start(port);
+            await Task.Delay(1500);
+            Assert.Contains("\"success\": false", await _station.SendCommandAsync("-checkRouteConnection StationMongo"));
         }
         finally
         {
