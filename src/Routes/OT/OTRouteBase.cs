@@ -355,10 +355,9 @@ namespace TalroTix.Routes.OT
                 {
                     if (!_isRunning) return;
                     if (_cancellationTokenSource?.IsCancellationRequested == true) return;
-                    // The timer path skips cycles while disconnected, so the BAD publish and
-                    // reconnect trigger inside ReadAndPublishTags are reached only from the fast
-                    // loop and event calls.
-                    if (_adapter == null || !_adapter.IsConnected) return;
+                    // Cycles run while disconnected too, so ReadAndPublishTags marks the tags BAD
+                    // and triggers the reconnect, as in the fast loop.
+                    if (_adapter == null) return;
 
                     // Per-mapping overlap guard: a read that outlasts the interval must not
                     // stack overlapping reads on the device.

@@ -19,8 +19,14 @@ public class OtRouteRuleTests
     private static async Task<FinsClient> StartAsync(FinsPeer peer, params OTTag[] tags)
     {
         var route = new FinsClient(new FinsConfig { IP = "127.0.0.1", Port = peer.Port, Timeout = 1 }, "FinsRule" + Guid.NewGuid().ToString("N")[..6]);
-        route.AddTagsToMapping("Poll", tags.ToList());
+        route.AddTagsToMapping("Poll", tags.Where(t => t.Name != "Slow").ToList());
         route.AddEvent(new DatabaseEvent { Name = "Poll", Type = EventType.Scheduled, Schedule = "100 milliseconds" });
+        // A tag named Slow goes to a second mapping, polled by timer every 3 seconds.
+        if (tags.Any(t => t.Name == "Slow"))
+        {
+            route.AddTagsToMapping("Slow", tags.Where(t => t.Name == "Slow").ToList());
+            route.AddEvent(new DatabaseEvent { Name = "Slow", Type = EventType.Scheduled, Schedule = "3 seconds" });
+        }
         await route.StartAsync();
         return route;
     }
@@ -79,12 +85,16 @@ public class OtRouteRuleTests
         using var publishes = new Publishes();
         peer.Words[(0x82, 7)] = 1;
         var tag = new OTTag { Name = "Count", Address = "D7", DataType = OTDataType.INT16, PublishMode = OTPublishMode.JSON, SourceTopic = Topic("count") };
-        var route = await StartAsync(peer, tag);
+        // The slower mapping finds the link already lost by the first one.
+        var slow = new OTTag { Name = "Slow", Address = "D8", DataType = OTDataType.INT16, PublishMode = OTPublishMode.JSON, SourceTopic = Topic("slow") };
+        var route = await StartAsync(peer, tag, slow);
         try
         {
             await publishes.WaitAsync(tag.SourceTopic, p => p.Contains("\"value\":1.0") || p.Contains("\"value\":1,"));
+            await publishes.WaitAsync(slow.SourceTopic, p => p.Contains("\"quality\":\"GOOD\""));
             peer.Stop();
             await publishes.WaitAsync(tag.SourceTopic, p => p.Contains("\"quality\":\"BAD\""));
+            await publishes.WaitAsync(slow.SourceTopic, p => p.Contains("\"quality\":\"BAD\""));
             Assert.False(route.IsConnected);
 
             peer.Words[(0x82, 7)] = 2;
