@@ -166,6 +166,8 @@ namespace TalroTix.Routes
                 foreach (var kafkaClient in _kafkaClients.Values.SelectMany(clients => clients))
                     kafkaClient.StopAsync().Wait();
                 _kafkaClients.Clear();
+                foreach (var restApiClient in _restApiClients.Values.SelectMany(clients => clients))
+                    restApiClient.Dispose();
                 _restApiClients.Clear();
                 _openSearchConnections.Clear();
                 _crateDbHandlers.Clear();
@@ -324,6 +326,8 @@ namespace TalroTix.Routes
                 if (_kafkaClients.TryGetValue(route.Name, out var kafkaClients))
                     kafkaClients.ForEach(kafkaClient => kafkaClient.StopAsync().Wait());
                 _kafkaClients.Remove(route.Name);
+                if (_restApiClients.TryGetValue(route.Name, out var restApiClients))
+                    restApiClients.ForEach(restApiClient => restApiClient.Dispose());
                 _restApiClients.Remove(route.Name);
                 _openSearchConnections.Remove(route.Name);
                 _crateDbHandlers.Remove(route.Name);

@@ -120,6 +120,8 @@ namespace TalroTix.Routes
             foreach (var kafkaClient in _kafkaClients.Values.SelectMany(clients => clients))
                 kafkaClient.StopAsync().Wait();
             _kafkaClients.Clear();
+            foreach (var restApiClient in _restApiClients.Values.SelectMany(clients => clients))
+                restApiClient.Dispose();
             _restApiClients.Clear();
 
             // The routes file is reloaded on every call, after the MQTT bridge clients are

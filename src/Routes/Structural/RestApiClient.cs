@@ -11,7 +11,7 @@ using TalroTix.Station;
 
 namespace TalroTix.Routes.Structural;
 
-public class RestApiClient
+public class RestApiClient : IDisposable
 {
     private readonly HttpClient _httpClient;
     private readonly RestApiConfig _config;
@@ -97,6 +97,9 @@ public class RestApiClient
             throw;
         }
     }
+
+    /// <summary>Closes the client's connections; it sends nothing after this.</summary>
+    public void Dispose() => _httpClient.Dispose();
 }
 
 public class RestApiRequest

@@ -58,6 +58,11 @@ public class MessagingRouteTests
 
             var request = peer.Next();
             Assert.Equal(("POST", "/telemetry", "{\"value\": 21.5}"), (request.Method, request.Path, request.Body));
+
+            // Removing the route closes its connection to the endpoint (01: still established).
+            await Command("-removeRoute BrokerToRest");
+            await Task.Delay(500);
+            Assert.DoesNotMatch($"0100007F:{peer.Port:X4} 0100007F:\\w+ 01 ", File.ReadAllText("/proc/net/tcp"));
         }
         finally
         {
