@@ -1163,7 +1163,7 @@ namespace TalroTix.Station
                 return MQTTUser.UserChangeFeedback.PermissionDenied;
             }
 
-            string[] parts = settingWithItsValue.Split(' ');
+            string[] parts = settingWithItsValue?.Split(' ') ?? Array.Empty<string>();
 
             if (parts.Length != 2) return MQTTUser.UserChangeFeedback.SettingsChangeFailed;
 

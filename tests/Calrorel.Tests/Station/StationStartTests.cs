@@ -131,6 +131,7 @@ public class StationStartTests
         await _station.SendCommandAsync("-addUser erin erin-pass");
         Assert.Contains("Failed", await _station.SendCommandAsync("-changeUserPassword erin"));
         Assert.Contains("Failed", await _station.SendCommandAsync("-changeUserSettings erin Password "));
+        Assert.Contains("Failed", await _station.SendCommandAsync("-changeUserSettings erin"));
 
         using var erin = await _station.ConnectAsync("erin", "erin-pass");
         Assert.True(erin.IsConnected);
