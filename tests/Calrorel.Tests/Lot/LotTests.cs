@@ -64,7 +64,8 @@ public class LotTests(LotStation station)
             """);
         try
         {
-            var first = station.WaitFor("lot/timed/ms");
+            // The first wait takes in the process's first script compile, which alone can near 5 s.
+            var first = station.WaitFor("lot/timed/ms", timeoutSeconds: 20);
             Assert.NotNull(first);
             Assert.NotNull(station.WaitFor("lot/timed/ms", p => p != first));
         }
