@@ -63,7 +63,10 @@ public sealed class StationFixture : IAsyncLifetime
     public async Task<IMqttClient> ConnectAsync(string? user = RootUser, string? password = RootPassword, bool webSocket = false)
     {
         var client = new MqttClientFactory().CreateMqttClient();
-        var options = new MqttClientOptionsBuilder().WithClientId("test-" + Guid.NewGuid().ToString("N")[..12]).WithTimeout(TimeSpan.FromSeconds(10));
+        // The broker runs a command inside its sender's publish, so that client's pings wait for
+        // it: the keep-alive outlasts the longest command, or the client drops before its reply.
+        var options = new MqttClientOptionsBuilder().WithClientId("test-" + Guid.NewGuid().ToString("N")[..12]).WithTimeout(TimeSpan.FromSeconds(10))
+            .WithKeepAlivePeriod(TimeSpan.FromSeconds(ReloadSeconds));
         options = webSocket
             ? options.WithWebSocketServer(o => o.WithUri($"ws://127.0.0.1:{WebSocketPort}/mqtt"))
             : options.WithTcpServer("127.0.0.1", MqttPort);
